@@ -1,0 +1,9 @@
+/*
+ * Empty request shape for the electrical settings command; it carries no fields.
+ */
+namespace RevitMCPCommandSet.Models.MEP
+{
+    public class ElectricalSettingsRequestInfo
+    {
+    }
+}

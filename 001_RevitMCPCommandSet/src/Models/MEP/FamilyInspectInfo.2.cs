@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+
+namespace RevitMCPCommandSet.Models.MEP
+{
+    public class FamilyInspectInfo
+    {
+        [JsonProperty("familyTypeId")]
+        public string FamilyTypeId { get; set; }
+
+        [JsonProperty("familyTypeName")]
+        public string FamilyTypeName { get; set; }
+
+        [JsonProperty("includeTypeValues")]
+        public bool? IncludeTypeValues { get; set; }
+    }
+}
