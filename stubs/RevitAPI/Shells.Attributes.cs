@@ -1,0 +1,18 @@
+// Stand-in for Revit's API: type shells of Autodesk.Revit.Attributes, as this project's callers name them.
+// Members live in the partial files beside this one.
+using System;
+
+namespace Autodesk.Revit.Attributes
+{
+    public partial class TransactionAttribute : System.Attribute
+    {
+    }
+
+    public enum TransactionMode
+    {
+    }
+
+    public partial class RegenerationAttribute : System.Attribute
+    {
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for Revit's API: type shells of Autodesk.Revit.UI.Selection, as this project's callers name them.
+// Members live in the partial files beside this one.
+using System;
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public enum ObjectType
+    {
+    }
+
+    public partial class Selection
+    {
+    }
+
+    public partial interface ISelectionFilter
+    {
+    }
+}
