@@ -1,0 +1,46 @@
+// Stands in for the RevitMCPSDK package: the base of commands that run their handler through an ExternalEvent.
+using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
+using RevitMCPSDK.API.Interfaces;
+
+namespace RevitMCPSDK.API.Base
+{
+    /// <summary>
+    /// A command whose work runs in Revit's API context: the handler is bound to an ExternalEvent
+    /// once, and each call raises the event and waits for the handler to report completion.
+    /// </summary>
+    public abstract class ExternalEventCommandBase : IRevitCommand
+    {
+        protected ExternalEventCommandBase(IWaitableExternalEventHandler handler, UIApplication uiApp)
+        {
+            Handler = handler;
+            UiApp = uiApp;
+            Event = ExternalEvent.Create(handler);
+        }
+
+        public abstract string CommandName { get; }
+
+        public abstract object Execute(JObject parameters, string requestId);
+
+        /// <summary>
+        /// The handler given to the constructor; commands cast it to their own handler type.
+        /// </summary>
+        protected IWaitableExternalEventHandler Handler { get; }
+
+        /// <summary>
+        /// The event bound to Handler.
+        /// </summary>
+        protected ExternalEvent Event { get; }
+
+        protected UIApplication UiApp { get; }
+
+        /// <summary>
+        /// Raises the event and waits up to the timeout for the handler; false on a timeout.
+        /// </summary>
+        protected bool RaiseAndWaitForCompletion(int timeoutMilliseconds)
+        {
+            Event.Raise();
+            return Handler.WaitForCompletion(timeoutMilliseconds);
+        }
+    }
+}
