@@ -6,6 +6,7 @@ namespace Autodesk.Revit.UI.Selection
 {
     public enum ObjectType
     {
+        Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement
     }
 
     public partial class Selection

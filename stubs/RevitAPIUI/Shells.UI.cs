@@ -26,22 +26,27 @@ namespace Autodesk.Revit.UI
 
     public enum ExternalEventRequest
     {
+        Accepted, Pending, Denied, TimedOut
     }
 
     public partial class TaskDialog
     {
     }
 
+    [Flags]
     public enum TaskDialogCommonButtons
     {
+        None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32
     }
 
     public enum TaskDialogResult
     {
+        None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004
     }
 
     public enum Result
     {
+        Failed = -1, Succeeded = 0, Cancelled = 1
     }
 
     public partial class ExternalCommandData
@@ -94,6 +99,7 @@ namespace Autodesk.Revit.UI
 
     public enum PostableCommand
     {
+        SaveAsTemplate
     }
 
     public partial class DockablePane
@@ -114,6 +120,7 @@ namespace Autodesk.Revit.UI
 
     public enum DockPosition
     {
+        Top, Left, Right, Bottom, Floating, Tabbed
     }
 
     public partial interface IDockablePaneProvider
