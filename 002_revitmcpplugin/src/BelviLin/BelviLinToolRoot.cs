@@ -171,7 +171,7 @@ public static class ToolUi
         });
         // Close is both the default and the cancel button, so Enter and Escape both dismiss the
         // dialog.
-        window.Action("Close", () => window.Close(), primary: true, cancel: true);
+        window.Action("Close", () => window.Close(), accent: true, cancel: true);
         window.ShowDialog();
     }
 
@@ -188,7 +188,7 @@ public static class ToolUi
             LineHeight = 21
         });
         window.Action("Cancel", () => window.DialogResult = false, cancel: true);
-        window.Action(action, () => window.DialogResult = true, primary: true);
+        window.Action(action, () => window.DialogResult = true, accent: true);
         // Closing the window without either button leaves DialogResult null, which is reported as
         // false.
         return window.ShowDialog() == true;
@@ -231,7 +231,7 @@ public static class ToolUi
             result = list.SelectedItems.Cast<PickOption<T>>()
                 .Select(option => option.Value).ToList();
             window.DialogResult = true;
-        }, primary: true);
+        }, accent: true);
         window.ShowDialog();
         return result;
     }
@@ -399,10 +399,10 @@ public sealed class ToolWindow : Window
     }
 
     public Button Action(
-        string label, Action action, bool primary = false, bool cancel = false)
+        string label, Action action, bool accent = false, bool cancel = false)
     {
         var button = new Button { Content = label, IsCancel = cancel };
-        if (primary)
+        if (accent)
         {
             button.Background = Brush("#354C3B");
             button.Foreground = Brushes.White;

@@ -108,6 +108,53 @@ internal static class CleanViewSession
         entries.Remove(entry);
     }
 
+    /// <summary>
+    /// Starts Print Preview in the view, or ends it when this view's preview is active. The
+    /// preview is a temporary view template made from the view, with a filter hiding viewer
+    /// markers that are on no sheet, applied as temporary view properties; thin lines are
+    /// switched off while any preview is active. Returns true when a preview was started.
+    /// </summary>
+    internal static bool Toggle(Document doc, View view)
+    {
+        var running = entries.FirstOrDefault(e => e.Doc.Equals(doc) && e.View == view.UniqueId && Active(e));
+        if (running != null)
+        {
+            Remove(running, true);
+            RestoreThinLines();
+            return false;
+        }
+        if (view.IsTemplate || !view.CanEnableTemporaryViewPropertiesMode())
+            throw new InvalidOperationException("Print Preview cannot run in this view. Open a plan, section, elevation, 3D view or drafting view.");
+        if (view.IsInTemporaryViewMode(TemporaryViewMode.TemporaryViewProperties) || view.IsInTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate))
+            throw new InvalidOperationException("Finish the existing temporary view mode in this view first.");
+        if (doc.IsReadOnly || doc.IsModifiable)
+            throw new InvalidOperationException("Finish the current edit or restore document access before starting Print Preview.");
+        var entry = new Entry { Doc = doc, View = view.UniqueId };
+        using (var t = new Transaction(doc, "BelviLin · Print Preview"))
+        {
+            t.Start();
+            View template = view.CreateViewTemplate();
+            template.Name = "BelviLin Print Preview " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var hidden = UnreferencedTags(doc, view);
+            if (hidden.Count > 0)
+            {
+                var filter = SelectionFilterElement.Create(doc, template.Name);
+                filter.SetElementIds(hidden);
+                template.AddFilter(filter.Id);
+                template.SetFilterVisibility(filter.Id, false);
+                entry.Filter = filter.UniqueId;
+            }
+            view.EnableTemporaryViewPropertiesMode(template.Id);
+            entry.Template = template.UniqueId;
+            if (t.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Print Preview was rolled back.");
+        }
+        entries.Add(entry);
+        // The user's setting is kept once, from before the first preview, and restored after the last.
+        if (!originalThinLines.HasValue) originalThinLines = ThinLinesOptions.AreThinLinesEnabled;
+        ThinLinesOptions.AreThinLinesEnabled = false;
+        return true;
+    }
+
     internal static void Cleanup(object sender, IdlingEventArgs args)
     {
         // Idle calls run at most once every two seconds; a null sender forces an immediate pass.
