@@ -2,8 +2,6 @@ using System;
 using Autodesk.Revit.UI;
 using revit_mcp_plugin.BelviLin;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("RevitMCP.Tests")]
-
 namespace revit_mcp_plugin.Licensing
 {
     /// <summary>
