@@ -96,6 +96,9 @@ namespace revit_mcp_plugin.Core
         // A welcomed connection resets the reconnect backoff.
         private volatile bool _linkEstablished;
 
+        /// <summary>Set while the loop waits between attempts; RetrySoon completes it.</summary>
+        private TaskCompletionSource<bool> _backoffWake;
+
         internal const string NoKeyMessage =
             "Gardetec Cloud is selected but no licence key is saved. In Revit: Gardetec tab -> Settings, and check the licence key in Settings.";
 
@@ -228,11 +231,14 @@ namespace revit_mcp_plugin.Core
             return string.Equals(endpoint.Scheme, "ws", StringComparison.OrdinalIgnoreCase) && endpoint.IsLoopback;
         }
 
-        public void Stop()
+        /// <summary>
+        /// Returns whether the loop ended within its wait; a shutdown budget caps the waits.
+        /// </summary>
+        public bool Stop(ShutdownBudget budget = null)
         {
             // Cleared first so the loop's exit check and any repeated Stop see the link as
             // stopped.
-            if (!_isRunning) return;
+            if (!_isRunning) return true;
             _isRunning = false;
             SetStatus("Not linked");
 
@@ -264,8 +270,8 @@ namespace revit_mcp_plugin.Core
                     // the shutdown path.
                     if (socket.State == WebSocketState.Open)
                     {
-                        Task closing = socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "stopped", CancellationToken.None);
-                        closing.Wait(2000);
+                        int closeMs = ShutdownBudget.Wait(budget, 2000, ShutdownBudget.CloseCapMs);
+                        if (closeMs > 0) socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "stopped", CancellationToken.None).Wait(closeMs);
                     }
                 }
                 catch (Exception)
@@ -302,7 +308,7 @@ namespace revit_mcp_plugin.Core
             {
                 // Waits up to two seconds for the loop to finish. Together with the close wait
                 // above, Stop can block its caller for about four seconds.
-                if (_loop != null) finished = _loop.Wait(2000);
+                if (_loop != null) finished = _loop.Wait(ShutdownBudget.Wait(budget, 2000, ShutdownBudget.LoopCapMs));
             }
             catch (Exception)
             {
@@ -326,6 +332,55 @@ namespace revit_mcp_plugin.Core
             _cts = null;
             _loop = null;
             _logger.Info("Gardetec cloud link stopped.");
+            return finished;
+        }
+
+        /// <summary>
+        /// Cuts a reconnect wait short, for example when the chat link learns the cloud is back.
+        /// </summary>
+        internal void RetrySoon()
+        {
+            if (!_isRunning) return;
+            TaskCompletionSource<bool> wake;
+            lock (_stateLock) wake = _backoffWake;
+            wake?.TrySetResult(true);
+        }
+
+        /// <summary>
+        /// Tells the service the command set changed (after a hot reload), on the open link only.
+        /// </summary>
+        internal void SendCapabilities()
+        {
+            ClientWebSocket socket;
+            lock (_stateLock) socket = _socket;
+            if (socket == null || socket.State != WebSocketState.Open || SocketService.Instance.Registry == null) return;
+            string frame = new JObject
+            {
+                ["type"] = "capabilities",
+                ["protocol"] = LinkProtocol,
+                ["commands"] = new JArray(SocketService.Instance.Registry.GetRegisteredCommands())
+            }.ToString(Newtonsoft.Json.Formatting.None);
+            _ = Task.Run(async () =>
+            {
+                await _sendGate.WaitAsync().ConfigureAwait(false);
+                try { await socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(frame)), WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false); }
+                catch (Exception ex) { _logger.Warning("Gardetec cloud link: capabilities not sent: {0}", ex.Message); }
+                finally { _sendGate.Release(); }
+            });
+        }
+
+        /// <summary>
+        /// The HTTP status a failed WebSocket upgrade reports in its exception chain, or 0.
+        /// </summary>
+        internal static int UpgradeStatusCode(Exception ex)
+        {
+            for (Exception e = ex; e != null; e = e.InnerException)
+            {
+                if (e is System.Net.Http.HttpRequestException http && http.StatusCode.HasValue) return (int)http.StatusCode.Value;
+                var match = System.Text.RegularExpressions.Regex.Match(e.Message ?? "", @"status code '(\d{3})'");
+                if (match.Success) return int.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            return 0;
         }
 
         /// <summary>
@@ -387,15 +442,13 @@ namespace revit_mcp_plugin.Core
                 // Traced: after the first failure (attempt 1) the wait is 0.8 to 1.2 s, attempt 4
                 // waits 6.4 to 9.6 s, and attempt 7 and later wait 48 to 72 s.
                 int delayMs = BackoffMilliseconds(attempt, jitter);
-                try
-                {
-                    await Task.Delay(delayMs, ct).ConfigureAwait(false);
-                }
-                catch (Exception)
-                {
-                    // Cancellation during the wait ends the loop.
-                    break;
-                }
+                // RetrySoon completes the wake to end the wait early.
+                var wake = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                lock (_stateLock) _backoffWake = wake;
+                await Task.WhenAny(Task.Delay(delayMs, ct), wake.Task).ConfigureAwait(false);
+                lock (_stateLock) if (_backoffWake == wake) _backoffWake = null;
+                // Cancellation during the wait ends the loop.
+                if (ct.IsCancellationRequested) break;
             }
 
             lock (_stateLock)
@@ -764,7 +817,7 @@ namespace revit_mcp_plugin.Core
         /// 8s, 16s, 32s capped at 60s, each decorated with ±20 percent jitter
         /// and never below half a second.
         /// </summary>
-        private static int BackoffMilliseconds(int attempt, Random jitter)
+        internal static int BackoffMilliseconds(int attempt, Random jitter)
         {
             // Traced: attempt 3 gives exponent 2 and 4 s. A jitter draw of 0.75 adds 4 × 0.2 × 0.5
             // = 0.4 s, giving 4400 ms. The exponent cap of 6 gives 64 s, which the 60 s cap then
@@ -867,7 +920,7 @@ namespace revit_mcp_plugin.Core
             return ((int)age.TotalHours) + " h ago";
         }
 
-        private static void EnableTls12()
+        internal static void EnableTls12()
         {
             // .NET 8 already negotiates TLS 1.2/1.3 by default, so there is
             // nothing to set here.

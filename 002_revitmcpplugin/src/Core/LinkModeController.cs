@@ -94,6 +94,23 @@ namespace revit_mcp_plugin.Core
             if (SocketService.Instance.IsRunning) SocketService.Instance.Stop();
         }
 
+        /// <summary>
+        /// After a sign-in stored a new key: restarts, off the caller's thread, the cloud link
+        /// this session set up, so it dials with the new key, and the chat link, which re-reads it.
+        /// False when no cloud link was set up here; then only a Revit restart connects.
+        /// </summary>
+        internal static bool RequestRestart()
+        {
+            if (SocketService.Instance.Executor == null || Normalize(CloudLink.LoadSettings().Mode) == Local) return false;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                CloudLink.Instance.Stop();
+                CloudLink.Instance.Start();
+                Gardetec.ChatLink.Instance.ApplyMode();
+            });
+            return true;
+        }
+
         internal static string Normalize(string mode)
         {
             // Examples: null or empty gives local, " Cloud " gives cloud, and an unknown word such
