@@ -2,7 +2,7 @@
  * Defines the data the updater reads from JSON: the site's update answer, a version's payload.json
  * and the components object both of them carry. Each parser is lenient field by field: a missing
  * or wrongly typed field becomes null or zero, and only text that does not parse as a JSON object
- * makes the whole result null. UpdateKind names the three outcomes Apply acts on.
+ * makes the whole result null. UpdateKind (UpdateKind.cs) names the outcomes Apply acts on.
  */
 using System;
 using System.IO;
@@ -13,12 +13,6 @@ using revit_mcp_plugin.Utils;
 
 namespace revit_mcp_plugin.Gardetec.Updates
 {
-    /// <summary>
-    /// Staged waits for the next Revit start; HotCommandset and PanelOnly go to
-    /// CommandSetHotReload, with HotCommandset passed there as true.
-    /// </summary>
-    internal enum UpdateKind { PanelOnly, HotCommandset, Staged }
-
     /// <summary>The payload manifest's components; a field is null when it is absent or not a string.</summary>
     internal sealed class Components
     {
