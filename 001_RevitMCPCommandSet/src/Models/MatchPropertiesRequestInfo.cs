@@ -23,5 +23,7 @@ namespace RevitMCPCommandSet.Models
         public bool AllowCrossCategory { get; set; }
 
         [JsonProperty("dryRun")] public bool DryRun { get; set; }
+
+        [JsonProperty("strict")] public bool Strict { get; set; } = true;
     }
 }
