@@ -6,7 +6,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RevitMCPCommandSet.Services.Core;
 
 namespace RevitMCPCommandSet.Services.Analysis
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
-using RevitMCPCommandSet.Services.Core;
 
 namespace RevitMCPCommandSet.Services.Analysis
 {

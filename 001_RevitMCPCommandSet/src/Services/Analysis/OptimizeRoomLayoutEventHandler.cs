@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
-using RevitMCPCommandSet.Services.Core;
 
 namespace RevitMCPCommandSet.Services.Analysis
 {

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
-using RevitMCPCommandSet.Commands.ElementOperations;
 using RevitMCPCommandSet.Utils;
 using RevitMCPSDK;
 using RevitMCPSDK.API.Interfaces;
