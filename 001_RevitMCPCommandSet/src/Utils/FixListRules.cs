@@ -483,7 +483,7 @@ namespace RevitMCPCommandSet.Utils
         }
 
         /// <summary>The fix items of one step's reply, one per code and location.</summary>
-        public static List<FixItem> ForStep(JObject reply, IEnumerable<KeyValuePair<string, string>> items, IEnumerable<string> stepIrRefs, string systemRef)
+        public static List<FixItem> ForStep(JObject reply, IEnumerable<KeyValuePair<string, string>> items, IEnumerable<string> stepIrRefs, string systemRef = null)
         {
             // A reply without a flags array gives an empty list, never null.
             var result = new List<FixItem>();

@@ -167,6 +167,8 @@ namespace RevitMCPCommandSet.Utils
         public double? RadiusFt { get; set; }
         public double? WidthFt { get; set; }
         public double? HeightFt { get; set; }
+        /// <summary>A pipe connector's nominal diameter, in feet; null when not read.</summary>
+        public double? NominalDiameterFt { get; set; }
         public long? SystemId { get; set; }
         public long? SystemTypeId { get; set; }
         public string SystemClassification { get; set; }

@@ -77,13 +77,13 @@ namespace RevitMCPCommandSet.Utils
         }
 
         /// <summary>1 mm = 1/304.8 ft.</summary>
-        public static double MillimetersToFeet(double mm) => UnitUtils.ConvertToInternalUnits(mm, UnitTypeId.Millimeters);
+        public static double MillimetersToFeet(this double mm) => UnitUtils.ConvertToInternalUnits(mm, UnitTypeId.Millimeters);
 
         /// <summary>
         /// This is the inverse of MillimetersToFeet: an internal value of 1.0 foot converts to
         /// 304.8 mm. It is the conversion used for every length row in this helper.
         /// </summary>
-        public static double FeetToMillimeters(double feet) => UnitUtils.ConvertFromInternalUnits(feet, UnitTypeId.Millimeters);
+        public static double FeetToMillimeters(this double feet) => UnitUtils.ConvertFromInternalUnits(feet, UnitTypeId.Millimeters);
 
         /// <summary>
         /// Converts from the internal square feet. For example, 10.7639 square feet gives about 1.0
@@ -1258,12 +1258,21 @@ namespace RevitMCPCommandSet.Utils
         /// Unknown means the data type could not be read, which is distinct from a known spec that
         /// is not a length.
         /// </summary>
-        public enum LengthKind { Length, NotLength, Unknown }
+        public enum LengthKind { Length, NotLength, Unknown, Millimeters = Length, Yes = Length, No = NotLength }
 
         /// <summary>
         /// Other covers non-measurable specs and measures with no mapped unit. Unknown only means
         /// the data type could not be read at all.
         /// </summary>
         public enum MeasureKind { Length, Area, Volume, Flow, Velocity, Other, Unknown }
+    }
+
+    /// <summary>
+    /// The other name callers give <see cref="ParameterUnitHelper.LengthKind"/>: Detected is a
+    /// parameter measured as a length.
+    /// </summary>
+    public static class LengthVerdict
+    {
+        public const ParameterUnitHelper.LengthKind Detected = ParameterUnitHelper.LengthKind.Length;
     }
 }

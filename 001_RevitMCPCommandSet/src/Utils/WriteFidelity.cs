@@ -258,8 +258,12 @@ namespace RevitMCPCommandSet.Utils
         public static bool AlwaysFix(string code) =>
             FixListRules.FixOnlyCodes.Contains(code);
 
+        /// <summary>A value in Revit's internal units, converted to the given display unit.</summary>
+        public static double FeetToUnit(double internalValue, Autodesk.Revit.DB.ForgeTypeId unit) =>
+            Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(internalValue, unit);
+
         /// <summary>Culture-stable number text for flag messages.</summary>
-        public static string Invariant(double v) => v.ToString("0.####", CultureInfo.InvariantCulture);
+        public static string Invariant(this double v) => v.ToString("0.####", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -321,8 +325,19 @@ namespace RevitMCPCommandSet.Utils
 
         public FidelityFlag Raise(string code, string message, string? elementId = null, string? reference = null,
             string? field = null, object? requested = null, object? actual = null,
-            string? unit = null, double? tolerance = null, string? ruleId = null)
+            string? unit = null, double? tolerance = null, string? ruleId = null,
+            string? id = null, object? want = null, string? kind = null, object? value = null,
+            string? profile = null, object? requestedValue = null, string? fieldName = null,
+            string? target = null, string? parameter = null, string? path = null, string? check = null,
+            object? expected = null, object? received = null)
         {
+            // Callers name the same slots in their own words (id, want, kind, profile, path...);
+            // each spelling lands in the one slot it names.
+            elementId ??= id;
+            reference ??= target ?? path;
+            field ??= fieldName ?? parameter ?? check ?? profile;
+            requested ??= want ?? value ?? requestedValue ?? expected ?? received;
+            unit ??= kind;
             // The code is checked before anything is built, so an unknown code throws and leaves
             // the ledger unchanged.
             if (!FidelityCodes.IsKnown(code))
@@ -352,8 +367,11 @@ namespace RevitMCPCommandSet.Utils
         /// Stores exactly what it is given: the caller decides ok, and no flag is raised here.
         /// </summary>
         public FidelityRow AddRow(string elementId, string field, object? requested, object? actual,
-            string? unit, double? rawInternal, bool ok)
+            string? unit = null, double? rawInternal = null, bool ok = false, bool? match = null, string? kind = null)
         {
+            // A row without an actual is not ok unless the caller says so (ok, or match).
+            ok = ok || match == true;
+            unit ??= kind;
             var row = new FidelityRow
             {
                 ElementId = elementId,
@@ -374,9 +392,10 @@ namespace RevitMCPCommandSet.Utils
         /// double, kept verbatim.
         /// </summary>
         public CompareOutcome CheckNumber(string elementId, string field, double requested, double actual,
-            double? rawInternal, string unit, FidelityQuantity quantity,
-            IEnumerable<double>? catalogue = null, string? reference = null)
+            double? rawInternal = null, string? unit = null, FidelityQuantity quantity = FidelityQuantity.Other,
+            IEnumerable<double>? catalogue = null, string? reference = null, string? kind = null)
         {
+            unit ??= kind;
             // There is one row per call whatever the outcome; the row is ok only on Match, so a
             // Snapped value is both flagged and recorded as not ok.
             var outcome = WriteFidelity.Compare(quantity, requested, actual, catalogue);
