@@ -10,6 +10,17 @@ namespace Autodesk.Revit.DB.Electrical
 
     public enum ElectricalSystemType
     {
+        UndefinedSystemType = 0,
+        Data,
+        PowerCircuit,
+        PowerUnBalanced,
+        PowerBalanced,
+        Telephone,
+        Security,
+        FireAlarm,
+        NurseCall,
+        Controls,
+        Communication,
     }
 
     public partial class Conduit : MEPCurve
@@ -34,6 +45,8 @@ namespace Autodesk.Revit.DB.Electrical
 
     public enum WiringType
     {
+        Arc = 0,
+        Chamfer = 1,
     }
 
     public partial class ConduitType : MEPCurveType
@@ -58,10 +71,15 @@ namespace Autodesk.Revit.DB.Electrical
 
     public enum ElectricalPhase
     {
+        SinglePhase = 0,
+        ThreePhase = 1,
     }
 
     public enum ElectricalPhaseConfiguration
     {
+        Undefined = 0,
+        Wye,
+        Delta,
     }
 
     public partial class CableTraySizes

@@ -22,6 +22,13 @@ namespace Autodesk.Revit.DB.Mechanical
 
     public enum DuctSystemType
     {
+        UndefinedSystemType = 0,
+        SupplyAir,
+        ReturnAir,
+        ExhaustAir,
+        OtherAir,
+        Fitting,
+        Global,
     }
 
     public partial class Space : SpatialElement
@@ -46,6 +53,9 @@ namespace Autodesk.Revit.DB.Mechanical
 
     public enum DuctShape
     {
+        Round = 0,
+        Rectangular = 1,
+        Oval = 2,
     }
 
     public static partial class MechanicalUtils

@@ -18,6 +18,21 @@ namespace Autodesk.Revit.DB.Plumbing
 
     public enum PipeSystemType
     {
+        UndefinedSystemType = 0,
+        SupplyHydronic,
+        ReturnHydronic,
+        DomesticHotWater,
+        DomesticColdWater,
+        Sanitary,
+        Vent,
+        Storm,
+        FireProtectWet,
+        FireProtectDry,
+        FireProtectPreaction,
+        FireProtectOther,
+        OtherPipe,
+        Fitting,
+        Global,
     }
 
     public partial class FlexPipe : MEPCurve

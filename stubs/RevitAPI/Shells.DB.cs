@@ -962,6 +962,36 @@ namespace Autodesk.Revit.DB
 
     public enum PartType
     {
+        Undefined = 0,
+        Normal,
+        DuctMounted,
+        JunctionBox,
+        AttachesTo,
+        BreaksInto,
+        Elbow,
+        Tee,
+        Cross,
+        Transition,
+        Union,
+        Cap,
+        TapPerpendicular,
+        TapAdjustable,
+        Offset,
+        MultiPort,
+        PipeMechanicalCoupling,
+        ValveBreaksInto,
+        SpudAdjustable,
+        SpudPerpendicular,
+        LateralTee,
+        LateralCross,
+        Wye,
+        PanelBoard,
+        SwitchBoard,
+        Other,
+        Pants,
+        EndCap,
+        ChannelCableTray,
+        LadderCableTray,
     }
 
     public partial class Level : Element
@@ -1114,22 +1144,67 @@ namespace Autodesk.Revit.DB
 
     public enum ConnectorType
     {
+        End = 1,
+        Curve = 2,
+        Physical = 19,
+        Reference = 16,
+        Invalid = 0,
     }
 
     public enum ConnectorProfileType
     {
+        Invalid = -1,
+        Round = 0,
+        Rectangular = 1,
+        Oval = 2,
     }
 
     public enum Domain
     {
+        DomainUndefined = 0,
+        DomainHvac = 1,
+        DomainElectrical = 2,
+        DomainPiping = 3,
+        DomainCableTrayConduit = 4,
     }
 
     public enum FlowDirectionType
     {
+        Bidirectional = 0,
+        In = 1,
+        Out = 2,
     }
 
     public enum MEPSystemClassification
     {
+        UndefinedSystemClassification = 0,
+        SupplyAir,
+        ReturnAir,
+        ExhaustAir,
+        SupplyHydronic,
+        ReturnHydronic,
+        DomesticHotWater,
+        DomesticColdWater,
+        Sanitary,
+        Vent,
+        Storm,
+        FireProtectWet,
+        FireProtectDry,
+        FireProtectPreaction,
+        FireProtectOther,
+        OtherPipe,
+        PowerCircuit,
+        PowerBalanced,
+        PowerUnBalanced,
+        DataCircuit,
+        CableTrayConduit,
+        OtherAir,
+        Communication,
+        Controls,
+        FireAlarm,
+        NurseCall,
+        Security,
+        Telephone,
     }
 
     public partial class MEPCurve : Element
@@ -1174,6 +1249,18 @@ namespace Autodesk.Revit.DB
 
     public enum RoutingPreferenceRuleGroupType
     {
+        Undefined = -1,
+        Segments = 0,
+        Elbows,
+        Junctions,
+        Crosses,
+        Transitions,
+        Unions,
+        MechanicalJoints,
+        TransitionsRectangularToRound,
+        TransitionsRectangularToOval,
+        TransitionsOvalToRound,
+        Caps,
     }
 
     public partial class PrimarySizeCriterion

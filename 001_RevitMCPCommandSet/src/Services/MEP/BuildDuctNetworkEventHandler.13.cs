@@ -146,6 +146,12 @@ namespace RevitMCPCommandSet.Services.MEP
             Truncate(_fittings, m.Fittings);
         }
 
+        /// <summary>Drops the entries past <paramref name="count"/>.</summary>
+        private static void Truncate<T>(List<T> list, int count)
+        {
+            if (list.Count > count) list.RemoveRange(count, list.Count - count);
+        }
+
         /// <summary>
         /// Joins a connect_to terminal to its segment's duct by drawing a short branch duct from
         /// the neck up to that duct and tapping it with a takeoff fitting. Returns true when the

@@ -281,6 +281,41 @@ namespace RevitMCPCommandSet.Services.MEP
             public string Reason;
         }
 
+        /// <summary>
+        /// A refusal of one stage at one list index; Execute reports both in the envelope
+        /// (failedStage, failedIndex).
+        /// </summary>
+        private sealed class StageFailureException : Exception
+        {
+            public StageFailureException(string stage, int index, string message) : base(message)
+            {
+                Stage = stage;
+                Index = index;
+            }
+
+            public string Stage { get; }
+            public int Index { get; }
+        }
+
+        /// <summary>
+        /// One terminal flow the build wrote (or skipped), read back after the commit: the
+        /// terminal, its IR reference and the flow asked for in L/s.
+        /// </summary>
+        private sealed class PendingFlow
+        {
+            public ElementId ElementId;
+            public string Reference;
+            public double? RequestedLps;
+            public bool Written;
+        }
+
+        /// <summary>The fitting's provenance plan and the segments it was built from.</summary>
+        private partial class FittingRecord
+        {
+            public ProvenancePlan Provenance = ProvenancePlan.Empty;
+            public List<string> InputSegmentIds = new List<string>();
+        }
+
         private partial class FittingRecord
         {
             public ElementId Id;

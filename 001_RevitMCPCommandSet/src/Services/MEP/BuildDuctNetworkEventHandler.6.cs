@@ -23,6 +23,9 @@ namespace RevitMCPCommandSet.Services.MEP
 {
     public partial class BuildDuctNetworkEventHandler : IExternalEventHandler, IWaitableExternalEventHandler, ICompletionReset
     {
+        /// <summary>The id's value; `using static` does not reach the extension method as a plain call.</summary>
+        private static long GetValue(ElementId id) => id.GetValue();
+
         public FamilyConnectorCache FamilyCache { get; set; }
 
         /// <summary>

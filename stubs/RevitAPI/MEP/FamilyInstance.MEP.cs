@@ -1,0 +1,157 @@
+// Stand-in for Revit's API: the MEP side of family instances and families (MEPModel, MechanicalFitting, family connector definitions), written from this project's callers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB.Electrical;
+using Newtonsoft.Json.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class FamilyInstance
+    {
+        private MEPModel _mepModel;
+
+        /// <summary>
+        /// The instance's MEP side: a fitting's model, or one whose connectors come from the
+        /// family's connector definitions placed by the instance's transform. Null for a family
+        /// without connectors.
+        /// </summary>
+        public MEPModel MEPModel
+        {
+            get
+            {
+                if (_mepModel != null) return _mepModel;
+                var family = Symbol?.Family;
+                if (family == null) return null;
+                var defs = family.ConnectorDefs;
+                bool fitting = family.IsFittingPartType;
+                if (defs.Count == 0 && !fitting) return null;
+                _mepModel = fitting ? new MechanicalFitting(this) : new MEPModel(this);
+                for (int i = 0; i < defs.Count; i++)
+                {
+                    var def = defs[i];
+                    var c = new Connector(this, i, def.Domain, def.Shape)
+                    {
+                        OriginSource = () => GetTransform().OfPoint(def.Origin),
+                        FacingSource = () => GetTransform().OfVector(def.Facing),
+                        SystemClassificationInternal = def.Classification,
+                        Direction = def.Direction,
+                        AssignedFlowDirection = def.Direction,
+                        ElectricalSystemTypeInternal = def.ElectricalSystemType
+                    };
+                    c.InitSize(def.Radius, def.Width, def.Height);
+                    _mepModel.ConnectorManager.List.Add(c);
+                }
+                return _mepModel;
+            }
+        }
+
+        /// <summary>Gives a fitting the model its creation built.</summary>
+        internal void SetMepModel(MEPModel model) => _mepModel = model;
+    }
+
+    /// <summary>The MEP side of a family instance: its connectors.</summary>
+    public partial class MEPModel
+    {
+        internal MEPModel(FamilyInstance owner)
+        {
+            Owner = owner;
+            ConnectorManager = new ConnectorManager(owner);
+        }
+
+        internal FamilyInstance Owner { get; }
+        public ConnectorManager ConnectorManager { get; }
+    }
+
+    /// <summary>A duct or pipe fitting: its part type says what it joins.</summary>
+    public partial class MechanicalFitting
+    {
+        internal MechanicalFitting(FamilyInstance owner) : base(owner) { }
+
+        internal PartType? PartTypeOverride;
+
+        public PartType PartType => PartTypeOverride ?? Owner?.Symbol?.Family?.PartTypeInternal ?? PartType.Undefined;
+    }
+
+    public partial class Family
+    {
+        /// <summary>The connectors the family defines, in family coordinates (feet).</summary>
+        internal readonly List<FamilyConnectorDef> ConnectorDefs = new List<FamilyConnectorDef>();
+
+        /// <summary>The family's part type (elbow, tee, ...), for fittings and accessories.</summary>
+        internal PartType PartTypeInternal = PartType.Undefined;
+
+        internal bool IsFittingPartType =>
+            PartTypeInternal == PartType.Elbow || PartTypeInternal == PartType.Tee || PartTypeInternal == PartType.Cross
+            || PartTypeInternal == PartType.Transition || PartTypeInternal == PartType.Union || PartTypeInternal == PartType.Cap
+            || PartTypeInternal == PartType.TapPerpendicular || PartTypeInternal == PartType.TapAdjustable
+            || PartTypeInternal == PartType.SpudAdjustable || PartTypeInternal == PartType.SpudPerpendicular
+            || PartTypeInternal == PartType.Wye || PartTypeInternal == PartType.LateralTee;
+
+        /// <summary>
+        /// Reads the MEP part of a family's data: "partType" and a "connectors" list of
+        /// {domain, shape, origin [x,y,z] ft, facing [x,y,z], diameter|width|height ft,
+        /// classification, direction, electricalSystemType}.
+        /// </summary>
+        internal void ReadMepData(JObject data)
+        {
+            if (data == null) return;
+            if (Enum.TryParse((string)data["partType"] ?? "", out PartType pt)) PartTypeInternal = pt;
+            if (!(data["connectors"] is JArray list)) return;
+            foreach (var item in list.OfType<JObject>())
+            {
+                var def = new FamilyConnectorDef();
+                if (Enum.TryParse((string)item["domain"] ?? "", out Domain d)) def.Domain = d;
+                if (Enum.TryParse((string)item["shape"] ?? "", out ConnectorProfileType s)) def.Shape = s;
+                if (Enum.TryParse((string)item["classification"] ?? "", out MEPSystemClassification cl)) def.Classification = cl;
+                if (Enum.TryParse((string)item["direction"] ?? "", out FlowDirectionType fd)) def.Direction = fd;
+                if (Enum.TryParse((string)item["electricalSystemType"] ?? "", out ElectricalSystemType et)) def.ElectricalSystemType = et;
+                def.Origin = Vec(item["origin"]) ?? XYZ.Zero;
+                def.Facing = Vec(item["facing"]) ?? XYZ.BasisZ;
+                def.Radius = ((double?)item["diameter"] ?? 0) / 2.0;
+                def.Width = (double?)item["width"] ?? 0;
+                def.Height = (double?)item["height"] ?? 0;
+                ConnectorDefs.Add(def);
+            }
+        }
+
+        /// <summary>Writes the MEP part back in the form <see cref="ReadMepData"/> reads.</summary>
+        internal JObject WriteMepData()
+        {
+            if (ConnectorDefs.Count == 0 && PartTypeInternal == PartType.Undefined) return null;
+            return new JObject
+            {
+                ["partType"] = PartTypeInternal.ToString(),
+                ["connectors"] = new JArray(ConnectorDefs.Select(d => new JObject
+                {
+                    ["domain"] = d.Domain.ToString(),
+                    ["shape"] = d.Shape.ToString(),
+                    ["classification"] = d.Classification.ToString(),
+                    ["direction"] = d.Direction.ToString(),
+                    ["electricalSystemType"] = d.ElectricalSystemType.ToString(),
+                    ["origin"] = new JArray(d.Origin.X, d.Origin.Y, d.Origin.Z),
+                    ["facing"] = new JArray(d.Facing.X, d.Facing.Y, d.Facing.Z),
+                    ["diameter"] = d.Radius * 2.0,
+                    ["width"] = d.Width,
+                    ["height"] = d.Height
+                }))
+            };
+        }
+
+        private static XYZ Vec(JToken t) =>
+            t is JArray a && a.Count == 3 ? new XYZ((double)a[0], (double)a[1], (double)a[2]) : null;
+    }
+
+    /// <summary>One connector a family defines.</summary>
+    internal sealed class FamilyConnectorDef
+    {
+        public Domain Domain = Domain.DomainHvac;
+        public ConnectorProfileType Shape = ConnectorProfileType.Round;
+        public XYZ Origin = XYZ.Zero;
+        public XYZ Facing = XYZ.BasisZ;
+        public double Radius, Width, Height;
+        public MEPSystemClassification Classification = MEPSystemClassification.UndefinedSystemClassification;
+        public FlowDirectionType Direction = FlowDirectionType.Bidirectional;
+        public ElectricalSystemType ElectricalSystemType = ElectricalSystemType.PowerCircuit;
+    }
+}
