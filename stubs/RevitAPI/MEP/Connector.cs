@@ -1,4 +1,5 @@
 // Stand-in for Revit's API: MEP connectors (Connector, ConnectorManager, ConnectorSet), written from this project's callers.
+#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -307,3 +308,5 @@ namespace Autodesk.Revit.DB
         public void Reset() => _index = -1;
     }
 }
+
+#endif

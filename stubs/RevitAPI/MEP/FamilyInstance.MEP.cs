@@ -1,4 +1,5 @@
 // Stand-in for Revit's API: the MEP side of family instances and families (MEPModel, MechanicalFitting, family connector definitions), written from this project's callers.
+#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -155,3 +156,5 @@ namespace Autodesk.Revit.DB
         public ElectricalSystemType ElectricalSystemType = ElectricalSystemType.PowerCircuit;
     }
 }
+
+#endif

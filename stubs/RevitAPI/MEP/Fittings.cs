@@ -1,4 +1,5 @@
 // Stand-in for Revit's API: the MEP New* methods of Autodesk.Revit.Creation.Document (fittings, systems, spaces, zones), written from this project's callers.
+#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -177,3 +178,5 @@ namespace Autodesk.Revit.DB
         }
     }
 }
+
+#endif

@@ -1,4 +1,5 @@
 // Stand-in for Revit's API: MEP systems (MEPSystem, MechanicalSystem, PipingSystem, ElectricalSystem and their types), written from this project's callers.
+#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -236,3 +237,5 @@ namespace Autodesk.Revit.DB.Plumbing
             Enum.TryParse(SystemClassification.ToString(), out PipeSystemType t) ? t : PipeSystemType.UndefinedSystemType;
     }
 }
+
+#endif

@@ -1,4 +1,5 @@
 // Stand-in for Revit's API: spaces and zones, insulation and lining, and the mechanical/plumbing utilities (BreakCurve, ConnectAirTerminalOnDuct), written from this project's callers.
+#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -206,3 +207,5 @@ namespace Autodesk.Revit.DB
         }
     }
 }
+
+#endif
