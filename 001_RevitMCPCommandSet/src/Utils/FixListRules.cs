@@ -873,7 +873,7 @@ namespace RevitMCPCommandSet.Utils
         }
 
         /// <summary>The fix item of a flow verdict, or null when the verdict needs none.</summary>
-        public static FixItem FlowFix(string verdict, IEnumerable<string> elementIds, string irRef, string reason, string systemRef)
+        public static FixItem FlowFix(string verdict, IEnumerable<string> elementIds, string irRef, string reason, string systemRef = null)
         {
             // Only the two verdicts that need work map to codes; verified and flow_mismatch give
             // no item.

@@ -329,7 +329,7 @@ namespace RevitMCPCommandSet.Utils
             string? id = null, object? want = null, string? kind = null, object? value = null,
             string? profile = null, object? requestedValue = null, string? fieldName = null,
             string? target = null, string? parameter = null, string? path = null, string? check = null,
-            object? expected = null, object? received = null)
+            object? expected = null, object? received = null, object? applied = null, string? builtIn = null)
         {
             // Callers name the same slots in their own words (id, want, kind, profile, path...);
             // each spelling lands in the one slot it names.
@@ -337,6 +337,8 @@ namespace RevitMCPCommandSet.Utils
             reference ??= target ?? path;
             field ??= fieldName ?? parameter ?? check ?? profile;
             requested ??= want ?? value ?? requestedValue ?? expected ?? received;
+            actual ??= applied;
+            field ??= builtIn;
             unit ??= kind;
             // The code is checked before anything is built, so an unknown code throws and leaves
             // the ledger unchanged.
@@ -691,9 +693,10 @@ namespace RevitMCPCommandSet.Utils
         /// severity becomes REVIT_FAILURE, a duplicate "Mark" value becomes DUPLICATE_MARK, every
         /// other failure a warnings[] entry, never silence. Pure data in, plain data out.
         /// </summary>
-        public void AbsorbCaptured(IEnumerable<CapturedFailure>? failures, int maxWarnings = 60)
+        public void AbsorbCaptured(IEnumerable<CapturedFailure>? failures, int maxWarnings = 60, int? cap = null)
         {
             if (failures == null) return;
+            maxWarnings = cap ?? maxWarnings;
             // kept and omitted count this batch only: the cap ignores warnings already in the
             // envelope and applies to plain warnings, never to errors or duplicate marks.
             int kept = 0, omitted = 0;

@@ -219,7 +219,11 @@ namespace Autodesk.Revit.DB
         public ConnectorManager ConnectorManager => (Owner as MEPCurve)?.ConnectorManager
             ?? (Owner as FamilyInstance)?.MEPModel?.ConnectorManager;
 
-        public MEPConnectorInfo GetMEPConnectorInfo() => new MEPConnectorInfo(this);
+        public MEPConnectorInfo GetMEPConnectorInfo() =>
+            Owner is FamilyInstance ? new MEPFamilyConnectorInfo(this) : new MEPConnectorInfo(this);
+
+        /// <summary>The connector's own parameter values (voltage, poles...), from the family.</summary>
+        internal Dictionary<BuiltInParameter, object> ParamsInternal = new Dictionary<BuiltInParameter, object>();
 
         internal static DuctSystemType DuctSystemTypeOfClassification(MEPSystemClassification c) =>
             c == MEPSystemClassification.SupplyAir ? DuctSystemType.SupplyAir
@@ -231,9 +235,9 @@ namespace Autodesk.Revit.DB
     /// <summary>What the family says about one connector.</summary>
     public partial class MEPConnectorInfo
     {
-        private readonly Connector _connector;
-        internal MEPConnectorInfo(Connector connector) { _connector = connector; }
-        public bool IsPrimary => _connector.Id == 0 || _connector.Id == 1;
+        internal readonly Connector Connector;
+        internal MEPConnectorInfo(Connector connector) { Connector = connector; }
+        public bool IsPrimary => Connector.Id == 0;
         public bool IsSecondary => !IsPrimary;
         public ElementId LinkedConnectorId => ElementId.InvalidElementId;
     }

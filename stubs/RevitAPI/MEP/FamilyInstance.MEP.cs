@@ -21,7 +21,8 @@ namespace Autodesk.Revit.DB
         {
             get
             {
-                if (_mepModel != null) return _mepModel;
+                // A copied instance (memberwise clone) gets connectors of its own.
+                if (_mepModel != null && ReferenceEquals(_mepModel.Owner, this)) return _mepModel;
                 var family = Symbol?.Family;
                 if (family == null) return null;
                 var defs = family.ConnectorDefs;
@@ -38,7 +39,8 @@ namespace Autodesk.Revit.DB
                         SystemClassificationInternal = def.Classification,
                         Direction = def.Direction,
                         AssignedFlowDirection = def.Direction,
-                        ElectricalSystemTypeInternal = def.ElectricalSystemType
+                        ElectricalSystemTypeInternal = def.ElectricalSystemType,
+                        ParamsInternal = new Dictionary<BuiltInParameter, object>(def.Params)
                     };
                     c.InitSize(def.Radius, def.Width, def.Height);
                     _mepModel.ConnectorManager.List.Add(c);
@@ -112,6 +114,10 @@ namespace Autodesk.Revit.DB
                 def.Radius = ((double?)item["diameter"] ?? 0) / 2.0;
                 def.Width = (double?)item["width"] ?? 0;
                 def.Height = (double?)item["height"] ?? 0;
+                if (item["parameters"] is JObject ps)
+                    foreach (var kv in ps.Properties())
+                        if (Enum.TryParse(kv.Name, out BuiltInParameter bip))
+                            def.Params[bip] = kv.Value.Type == JTokenType.Integer ? (object)(int)kv.Value : (double)kv.Value;
                 ConnectorDefs.Add(def);
             }
         }
@@ -134,7 +140,8 @@ namespace Autodesk.Revit.DB
                     ["facing"] = new JArray(d.Facing.X, d.Facing.Y, d.Facing.Z),
                     ["diameter"] = d.Radius * 2.0,
                     ["width"] = d.Width,
-                    ["height"] = d.Height
+                    ["height"] = d.Height,
+                    ["parameters"] = new JObject(d.Params.Select(kv => new JProperty(kv.Key.ToString(), kv.Value)))
                 }))
             };
         }
@@ -154,6 +161,7 @@ namespace Autodesk.Revit.DB
         public MEPSystemClassification Classification = MEPSystemClassification.UndefinedSystemClassification;
         public FlowDirectionType Direction = FlowDirectionType.Bidirectional;
         public ElectricalSystemType ElectricalSystemType = ElectricalSystemType.PowerCircuit;
+        public Dictionary<BuiltInParameter, object> Params = new Dictionary<BuiltInParameter, object>();
     }
 }
 

@@ -28,7 +28,8 @@ namespace Autodesk.Revit.DB
         {
             get
             {
-                if (_manager != null) return _manager;
+                // A copied element (memberwise clone) gets connectors of its own.
+                if (_manager != null && ReferenceEquals(_manager.Owner, this)) return _manager;
                 _manager = new ConnectorManager(this);
                 for (int i = 0; i < 2; i++)
                 {

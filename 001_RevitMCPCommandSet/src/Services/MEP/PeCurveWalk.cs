@@ -198,7 +198,7 @@ namespace RevitMCPCommandSet.Services.MEP
             // The domain picks the size parameters below and is compared with each neighbour's
             // kind to find direct joints.
             var domain = PeFactsRead.CurveDomainOf(c)!;
-            var (start, end) = EndsOf(c);
+            var (start, endPoint) = EndsOf(c);
             var rc = new RawCurve
             {
                 Domain = domain,
@@ -207,7 +207,7 @@ namespace RevitMCPCommandSet.Services.MEP
                 Seed = _seeds.Contains(id),
                 IsFlex = c is FlexPipe,
                 Start = start,
-                End = end,
+                End = endPoint,
                 Shape = ShapeOf(c),
                 TypeName = _doc.GetElement(c.GetTypeId())?.Name,
                 LevelName = PeFactsRead.ReferenceLevelName(_doc, c),

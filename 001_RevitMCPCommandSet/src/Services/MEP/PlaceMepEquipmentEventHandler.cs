@@ -526,7 +526,7 @@ namespace RevitMCPCommandSet.Services.MEP
                         // Height-based placement uses the same Place and Orient calls as the point
                         // path.
                         newInstance = MepPlacement.Place(_doc, symbol, level, info.XyzPoint, warnings, ledger,
-                            writeSet, coordinateProven: true);
+                            writeSet, true);
                         placedId = StrictParameterWrite.IdOf(newInstance);
                         MepPlacement.Orient(_doc, newInstance, info.RotationDeg, info.Mirrored, origin, ledger);
                     }
