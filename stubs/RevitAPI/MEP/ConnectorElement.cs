@@ -63,9 +63,6 @@ namespace Autodesk.Revit.DB
                 var ce = new ConnectorElement { Def = def, IsPrimary = first };
                 first = false;
                 familyDoc.AddElement(ce);
-                ce.SetCategory(def.Domain == Domain.DomainPiping ? BuiltInCategory.OST_PipeConnectors
-                    : def.Domain == Domain.DomainElectrical ? BuiltInCategory.OST_ElectricalConnectors
-                    : def.Domain == Domain.DomainCableTrayConduit ? BuiltInCategory.OST_CableTrayConnectors : BuiltInCategory.OST_DuctConnectors);
             }
         }
     }

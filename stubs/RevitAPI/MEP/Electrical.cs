@@ -34,7 +34,7 @@ namespace Autodesk.Revit.DB.Electrical
             var circuit = Make<ElectricalSystem>(document, null, Domain.DomainElectrical, null, members,
                 (document.AllElements.OfType<ElectricalSystem>().Count() + 1).ToString());
             circuit.SystemTypeInternal = systemType;
-            circuit.SetParam(BuiltInParameter.RBS_ELEC_CIRCUIT_RATING_PARAM, 20.0);
+            circuit.AddParam("Rating", StorageType.Double, 20.0, SpecTypeId.Current);
             return circuit;
         }
 
@@ -43,11 +43,11 @@ namespace Autodesk.Revit.DB.Electrical
 
         public double Rating
         {
-            get => get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_RATING_PARAM)?.AsDouble() ?? 20.0;
+            get => LookupParameter("Rating")?.AsDouble() ?? 20.0;
             set
             {
                 if (!(value > 0)) throw new Autodesk.Revit.Exceptions.ArgumentException("The rating must be greater than 0.");
-                SetParam(BuiltInParameter.RBS_ELEC_CIRCUIT_RATING_PARAM, value);
+                AddParam("Rating", StorageType.Double, value, SpecTypeId.Current);
             }
         }
 
@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB.Electrical
             MemberIds.Select(id => Document?.GetElement(id)).OfType<FamilyInstance>();
 
         /// <summary>The members' apparent load (VA), from their connectors' apparent load parameter.</summary>
-        public double ApparentLoad => MemberInstances.Sum(m => m.get_Parameter(BuiltInParameter.RBS_ELEC_APPARENT_LOAD)?.AsDouble() ?? 0);
+        public double ApparentLoad => MemberInstances.Sum(m => m.get_Parameter(BuiltInParameter.ELEC_APPARENT_LOAD)?.AsDouble() ?? 0);
         public double Voltage => BaseEquipment?.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE)?.AsDouble()
             ?? MemberInstances.Select(m => m.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE)?.AsDouble()).FirstOrDefault(v => v.HasValue) ?? 0;
         public double ApparentCurrent => Voltage > 0 ? ApparentLoad / Voltage : 0;
@@ -64,8 +64,8 @@ namespace Autodesk.Revit.DB.Electrical
         public string CircuitNumber => BaseEquipment == null ? "<unnamed>" : (SlotIndex).ToString();
         public string LoadName
         {
-            get => get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_NAME)?.AsString() ?? string.Join(", ", MemberInstances.Select(m => m.Name));
-            set => SetParam(BuiltInParameter.RBS_ELEC_CIRCUIT_NAME, value);
+            get => LookupParameter("Load Name")?.AsString() ?? string.Join(", ", MemberInstances.Select(m => m.Name));
+            set => AddParam("Load Name", StorageType.String, value);
         }
         public int StartSlot => SlotIndex;
         public int SlotIndex => BaseEquipment == null ? 0

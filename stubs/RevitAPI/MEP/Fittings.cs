@@ -100,7 +100,7 @@ namespace Autodesk.Revit.DB
     internal static class Fittings
     {
         internal static Domain DomainOf(MEPCurveType type) =>
-            type is PipeType || type is FlexPipeType ? Domain.DomainPiping
+            type is PipeType ? Domain.DomainPiping
             : type is ConduitType || type is CableTrayType ? Domain.DomainCableTrayConduit : Domain.DomainHvac;
 
         private static BuiltInCategory FittingCategory(Domain d, MEPCurveType type) =>

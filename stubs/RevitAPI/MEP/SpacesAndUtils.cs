@@ -15,11 +15,11 @@ namespace Autodesk.Revit.DB
 
         public double Thickness
         {
-            get => get_Parameter(BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_DUCT)?.AsDouble() ?? 0;
+            get => get_Parameter(BuiltInParameter.RBS_REFERENCE_INSULATION_THICKNESS)?.AsDouble() ?? 0;
             set
             {
                 if (!(value > 0)) throw new Autodesk.Revit.Exceptions.ArgumentException("The thickness must be greater than 0.");
-                SetParam(BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_DUCT, value);
+                SetParam(BuiltInParameter.RBS_REFERENCE_INSULATION_THICKNESS, value);
             }
         }
 
@@ -100,11 +100,11 @@ namespace Autodesk.Revit.DB.Mechanical
 
     public partial class Space
     {
-        public double CalculatedHeatingLoad => get_Parameter(BuiltInParameter.ROOM_CALCULATED_HEATING_LOAD_PARAM)?.AsDouble() ?? 0;
-        public double CalculatedCoolingLoad => get_Parameter(BuiltInParameter.ROOM_CALCULATED_COOLING_LOAD_PARAM)?.AsDouble() ?? 0;
-        public double CalculatedSupplyAirflow => get_Parameter(BuiltInParameter.ROOM_CALCULATED_SUPPLY_AIRFLOW_PARAM)?.AsDouble() ?? 0;
-        public double ActualLightingLoad => get_Parameter(BuiltInParameter.ROOM_ACTUAL_LIGHTING_LOAD_PARAM)?.AsDouble() ?? 0;
-        public double ActualPowerLoad => get_Parameter(BuiltInParameter.ROOM_ACTUAL_POWER_LOAD_PARAM)?.AsDouble() ?? 0;
+        public double CalculatedHeatingLoad => LookupParameter("Calculated Heating Load")?.AsDouble() ?? 0;
+        public double CalculatedCoolingLoad => LookupParameter("Calculated Cooling Load")?.AsDouble() ?? 0;
+        public double CalculatedSupplyAirflow => LookupParameter("Calculated Supply Airflow")?.AsDouble() ?? 0;
+        public double ActualLightingLoad => LookupParameter("Actual Lighting Load")?.AsDouble() ?? 0;
+        public double ActualPowerLoad => LookupParameter("Actual Power Load")?.AsDouble() ?? 0;
         public Zone Zone => Document?.AllElements.OfType<Zone>().FirstOrDefault(z => z.SpaceIds.Contains(Id));
     }
 
