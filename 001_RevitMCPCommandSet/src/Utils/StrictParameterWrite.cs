@@ -724,7 +724,7 @@ namespace RevitMCPCommandSet.Utils
     public static class ConnectorOrdering
     {
         /// <summary>The items ordered by id.</summary>
-        public static List<T> ById<T>(IEnumerable<T> items, Func<T, int> idOf)
+        public static List<T> ById<T>(this IEnumerable<T> items, Func<T, int> idOf)
         {
             // A null sequence yields an empty list before idOf is checked, so null items with a
             // null selector do not throw.

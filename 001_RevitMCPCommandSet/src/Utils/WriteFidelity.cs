@@ -395,9 +395,10 @@ namespace RevitMCPCommandSet.Utils
         /// </summary>
         public CompareOutcome CheckNumber(string elementId, string field, double requested, double actual,
             double? rawInternal = null, string? unit = null, FidelityQuantity quantity = FidelityQuantity.Other,
-            IEnumerable<double>? catalogue = null, string? reference = null, string? kind = null)
+            IEnumerable<double>? catalogue = null, string? reference = null, string? kind = null, double? rawValue = null)
         {
             unit ??= kind;
+            rawInternal ??= rawValue;
             // There is one row per call whatever the outcome; the row is ok only on Match, so a
             // Snapped value is both flagged and recorded as not ok.
             var outcome = WriteFidelity.Compare(quantity, requested, actual, catalogue);

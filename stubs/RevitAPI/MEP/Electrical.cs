@@ -61,16 +61,17 @@ namespace Autodesk.Revit.DB.Electrical
         public double ApparentCurrent => Voltage > 0 ? ApparentLoad / Voltage : 0;
         public int PolesNumber => MemberInstances.Select(m => m.get_Parameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES)?.AsInteger()).FirstOrDefault(v => v.HasValue) ?? 1;
         public string PanelName => BaseEquipment?.Name ?? "";
-        public string CircuitNumber => BaseEquipment == null ? "<unnamed>" : (SlotIndex).ToString();
+        public string CircuitNumber => BaseEquipment == null ? "<unnamed>" : SlotIndex.Replace(";", ",");
         public string LoadName
         {
             get => LookupParameter("Load Name")?.AsString() ?? string.Join(", ", MemberInstances.Select(m => m.Name));
             set => AddParam("Load Name", StorageType.String, value);
         }
-        public int StartSlot => SlotIndex;
-        public int SlotIndex => BaseEquipment == null ? 0
+        public int StartSlot => BaseEquipment == null ? 0
             : Document.AllElements.OfType<ElectricalSystem>().Where(s => s.BaseEquipmentIdInternal == BaseEquipmentIdInternal)
                 .OrderBy(s => s.Id.Value).ToList().IndexOf(this) + 1;
+        /// <summary>The slots the circuit takes on its panel, ';'-joined.</summary>
+        public string SlotIndex => BaseEquipment == null ? "" : string.Join(";", Enumerable.Range(StartSlot, PolesNumber));
         public int Ways => PolesNumber;
         public double Length => MemberInstances.Select(m => (m.Location as LocationPoint)?.Point).Where(p => p != null && BaseEquipment?.Location is LocationPoint)
             .Sum(p => p.DistanceTo(((LocationPoint)BaseEquipment.Location).Point));

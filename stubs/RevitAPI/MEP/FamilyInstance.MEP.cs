@@ -64,6 +64,14 @@ namespace Autodesk.Revit.DB
 
         internal FamilyInstance Owner { get; }
         public ConnectorManager ConnectorManager { get; }
+
+        /// <summary>The circuits the instance is on (as a load).</summary>
+        public ISet<ElectricalSystem> GetElectricalSystems() =>
+            new HashSet<ElectricalSystem>(Owner.Document.AllElements.OfType<ElectricalSystem>().Where(s => s.MemberIds.Contains(Owner.Id)));
+
+        /// <summary>The circuits the instance feeds (as their panel).</summary>
+        public ISet<ElectricalSystem> GetAssignedElectricalSystems() =>
+            new HashSet<ElectricalSystem>(Owner.Document.AllElements.OfType<ElectricalSystem>().Where(s => s.BaseEquipmentIdInternal == Owner.Id));
     }
 
     /// <summary>A duct or pipe fitting: its part type says what it joins.</summary>

@@ -108,10 +108,11 @@ namespace Autodesk.Revit.DB.Plumbing
 namespace Autodesk.Revit.DB.Electrical
 {
     /// <summary>The project's cable tray sizes.</summary>
-    public partial class CableTraySizes : IEnumerable
+    public partial class CableTraySizes : IEnumerable<MEPSize>
     {
         public static CableTraySizes GetCableTraySizes(Document document) => new CableTraySizes();
-        public IEnumerator GetEnumerator() => MepSizeTables.Of(MepSizeTables.Tray).GetEnumerator();
+        public IEnumerator<MEPSize> GetEnumerator() => MepSizeTables.Of(MepSizeTables.Tray).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class CableTrayType

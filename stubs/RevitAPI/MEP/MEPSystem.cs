@@ -37,8 +37,23 @@ namespace Autodesk.Revit.DB
 
         public FamilyInstance BaseEquipment => Document?.GetElement(BaseEquipmentIdInternal) as FamilyInstance;
 
-        public Connector BaseEquipmentConnector => BaseEquipment?.MEPModel?.ConnectorManager?.List
-            .FirstOrDefault(c => c.Domain == DomainInternal);
+        internal Connector BaseConnectorInternal;
+
+        /// <summary>The base equipment's connector the system runs from; setting it sets the base equipment.</summary>
+        public Connector BaseEquipmentConnector
+        {
+            get => BaseEquipment == null ? null
+                : BaseConnectorInternal != null && ReferenceEquals(BaseConnectorInternal.Owner, BaseEquipment) ? BaseConnectorInternal
+                : BaseEquipment.MEPModel?.ConnectorManager?.List.FirstOrDefault(c => c.Domain == DomainInternal);
+            set
+            {
+                var oldId = BaseEquipmentIdInternal;
+                var oldC = BaseConnectorInternal;
+                Document?.RecordUndo(() => { BaseEquipmentIdInternal = oldId; BaseConnectorInternal = oldC; });
+                BaseConnectorInternal = value;
+                BaseEquipmentIdInternal = value?.Owner?.Id ?? ElementId.InvalidElementId;
+            }
+        }
 
         public ConnectorManager ConnectorManager => BaseEquipment?.MEPModel?.ConnectorManager;
 

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
+using RevitMCPCommandSet.Utils;
 
 namespace RevitMCPCommandSet.Services.MEP
 {
