@@ -107,6 +107,7 @@ namespace Autodesk.Revit.DB
         internal void ReadMepData(JObject data)
         {
             if (data == null) return;
+            ConnectorDefs.Clear();
             if (Enum.TryParse((string)data["partType"] ?? "", out PartType pt)) PartTypeInternal = pt;
             if (!(data["connectors"] is JArray list)) return;
             foreach (var item in list.OfType<JObject>())
@@ -129,6 +130,17 @@ namespace Autodesk.Revit.DB
                 ConnectorDefs.Add(def);
             }
         }
+
+        partial void OnReadData(JObject data) => ReadMepData(data);
+
+        partial void OnWriteData(JObject data)
+        {
+            var mep = WriteMepData();
+            if (mep == null) return;
+            foreach (var p in mep.Properties()) data[p.Name] = p.Value;
+        }
+
+        partial void OnFillFamilyDocument(Document familyDocument) => ConnectorElement.AddTo(familyDocument, this);
 
         /// <summary>Writes the MEP part back in the form <see cref="ReadMepData"/> reads.</summary>
         internal JObject WriteMepData()

@@ -70,6 +70,9 @@ namespace Autodesk.Revit.DB
                 var diffuser = LoadableFamily(doc, "Supply Diffuser", "600x600", BuiltInCategory.OST_DuctTerminal, PartType.Normal);
                 diffuser.ConnectorDefs.Add(new FamilyConnectorDef { Domain = Domain.DomainHvac, Shape = ConnectorProfileType.Round,
                     Facing = XYZ.BasisZ, Origin = new XYZ(0, 0, 0), Radius = 125 * Mm, Classification = MEPSystemClassification.SupplyAir, Direction = FlowDirectionType.In });
+                var grille = LoadableFamily(doc, "Sidewall Grille", "400x200", BuiltInCategory.OST_DuctTerminal, PartType.Normal);
+                grille.ConnectorDefs.Add(new FamilyConnectorDef { Domain = Domain.DomainHvac, Shape = ConnectorProfileType.Rectangular,
+                    Facing = XYZ.BasisY.Negate(), Origin = XYZ.Zero, Width = 400 * Mm, Height = 200 * Mm, Classification = MEPSystemClassification.SupplyAir, Direction = FlowDirectionType.In });
                 var unit = LoadableFamily(doc, "Air Handling Unit", "Standard", BuiltInCategory.OST_MechanicalEquipment, PartType.Normal);
                 unit.ConnectorDefs.Add(new FamilyConnectorDef { Domain = Domain.DomainHvac, Shape = ConnectorProfileType.Rectangular,
                     Origin = new XYZ(1000 * Mm, 0, 500 * Mm), Facing = XYZ.BasisX, Width = 400 * Mm, Height = 300 * Mm, Classification = MEPSystemClassification.SupplyAir, Direction = FlowDirectionType.Out });
