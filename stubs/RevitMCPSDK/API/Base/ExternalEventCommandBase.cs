@@ -35,11 +35,12 @@ namespace RevitMCPSDK.API.Base
         protected UIApplication UiApp { get; }
 
         /// <summary>
-        /// Raises the event and waits up to the timeout for the handler; false on a timeout.
+        /// Raises the event and waits up to the timeout for the handler; false when Revit refuses
+        /// the event or the handler does not finish in time.
         /// </summary>
         protected bool RaiseAndWaitForCompletion(int timeoutMilliseconds)
         {
-            Event.Raise();
+            if (Event.Raise() != ExternalEventRequest.Accepted) return false;
             return Handler.WaitForCompletion(timeoutMilliseconds);
         }
     }
