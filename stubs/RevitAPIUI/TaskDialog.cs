@@ -34,6 +34,12 @@ namespace Autodesk.Revit.UI
             return Answer;
         }
 
+        /// <summary>A message with a Close button: recorded, answered Close.</summary>
+        public static TaskDialogResult Show(string title, string mainInstruction)
+        {
+            return new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = TaskDialogCommonButtons.Close }.Show();
+        }
+
         private TaskDialogResult Answer => DefaultButton != TaskDialogResult.None ? DefaultButton : TaskDialogResult.Close;
     }
 }
