@@ -279,7 +279,7 @@ namespace revit_mcp_plugin.Chat
             new System.Windows.Interop.WindowInteropHelper(win).Owner =
                 System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
             win.Action("Cancel", () => win.DialogResult = false, cancel: true);
-            win.Action("Open Setup", () => win.DialogResult = true, primary: true);
+            win.Action("Open Setup", () => win.DialogResult = true, accent: true);
             if (win.ShowDialog() == true) await UpdateCenter.InstallAsync();
         }
 

@@ -675,7 +675,7 @@ namespace revit_mcp_plugin.Gardetec.Updates
                     // directory entry; overwrite is true, so a repeated name replaces the earlier
                     // file.
                     Directory.CreateDirectory(Path.GetDirectoryName(destination));
-                    entry.ExtractToFile(destination, true);
+                    System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, destination, true);
                 }
             }
         }
