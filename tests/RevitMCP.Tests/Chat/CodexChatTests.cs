@@ -51,6 +51,22 @@ namespace RevitMCP.Tests.Chat
         }
 
         [Fact]
+        public async Task ClaudeTerminalRunsTheClientAndPassesKeystrokes()
+        {
+            string root = RuntimeSession.FindRoot(typeof(CodexChat).Assembly.Location);
+            var session = new RuntimeSession(root, 40123, new string('t', 43));
+            var output = new System.Text.StringBuilder();
+            using var terminal = new ClaudeTerminal();
+            terminal.Output += text => { lock (output) output.Append(text); };
+            terminal.Start(session.Claude, new[] { "--tools", "" }, root, session.EnvironmentFor(false), 80, 24);
+            Assert.True(terminal.IsRunning);
+            terminal.Write("hello\n");
+            await Until(() => { lock (output) return output.ToString().Contains("hello\r\n"); });
+            terminal.Dispose();
+            Assert.False(terminal.IsRunning);
+        }
+
+        [Fact]
         public async Task StopEndsTheTurnWithoutAConfirmedAnswer()
         {
             using CodexChat chat = Start();
