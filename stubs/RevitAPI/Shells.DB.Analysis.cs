@@ -6,10 +6,16 @@ namespace Autodesk.Revit.DB.Analysis
 {
     public enum EnergyModelType
     {
+        SpatialElement,
+        BuildingElement,
     }
 
     public enum EnergyAnalysisDetailModelTier
     {
+        NotComputed,
+        FirstLevelBoundaries,
+        SecondLevelBoundaries,
+        Final,
     }
 
     public partial class EnergyAnalysisDetailModel : Element

@@ -6,6 +6,12 @@ namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralType
     {
+        NonStructural,
+        Beam,
+        Brace,
+        Column,
+        Footing,
+        UnknownFraming,
     }
 
     public partial class PointLoadType : ElementType

@@ -938,6 +938,16 @@ namespace Autodesk.Revit.DB
 
     public enum FamilyPlacementType
     {
+        OneLevelBased,
+        OneLevelBasedHosted,
+        TwoLevelsBased,
+        ViewBased,
+        WorkPlaneBased,
+        CurveBased,
+        CurveBasedDetail,
+        CurveDrivenStructural,
+        Adaptive,
+        Invalid,
     }
 
     public partial interface IFamilyLoadOptions
@@ -946,6 +956,8 @@ namespace Autodesk.Revit.DB
 
     public enum FamilySource
     {
+        Family,
+        Project,
     }
 
     public static partial class FamilyUtils
@@ -1012,6 +1024,10 @@ namespace Autodesk.Revit.DB
 
     public enum WallKind
     {
+        Unknown,
+        Basic,
+        Curtain,
+        Stacked,
     }
 
     public partial class Floor : HostObject
@@ -1048,6 +1064,8 @@ namespace Autodesk.Revit.DB
 
     public enum ShellLayerType
     {
+        Exterior,
+        Interior,
     }
 
     public partial class CompoundStructure
@@ -1285,6 +1303,8 @@ namespace Autodesk.Revit.DB
 
     public enum ArrayAnchorMember
     {
+        Second,
+        Last,
     }
 
     public partial class LinearArray : Element

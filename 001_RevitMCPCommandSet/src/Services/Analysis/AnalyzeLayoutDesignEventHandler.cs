@@ -57,6 +57,7 @@ namespace RevitMCPCommandSet.Services.Analysis
                     .WhereElementIsNotElementType().OfType<FamilyInstance>().ToList();
 
                 var results = new List<object>();
+                int withIssues = 0;
                 foreach (var room in rooms)
                 {
                     double area = room.Area;
@@ -78,6 +79,7 @@ namespace RevitMCPCommandSet.Services.Analysis
                     if (circulation < minCirculation)
                         issues.Add($"Free floor {circulation:P0} is below the {minCirculation:P0} needed to move through");
                     if (items == 0) issues.Add("No furniture placed");
+                    if (issues.Count > 0) withIssues++;
 
                     results.Add(new
                     {
@@ -100,7 +102,7 @@ namespace RevitMCPCommandSet.Services.Analysis
                     success = true,
                     operation = "analyze_layout_design",
                     roomCount = results.Count,
-                    roomsWithIssues = results.Count(r => !((bool)r.GetType().GetProperty("layoutOk").GetValue(r))),
+                    roomsWithIssues = withIssues,
                     missingRoomIds = missing,
                     rooms = results
                 };
