@@ -24,7 +24,7 @@ namespace RevitMCPCommandSet.Services.Analysis
             try
             {
                 var roomIds = _parameters?["roomIds"]?.ToObject<List<long>>() ?? new List<long>();
-                double minCirculation = _parameters?["minCirculationRatio"]?.Value<double>() ?? 0.4;
+                double minCirculation = _parameters?["minCirculationRatio"]?.ToObject<double?>() ?? 0.4;
 
                 var rooms = new List<Room>();
                 var missing = new List<long>();

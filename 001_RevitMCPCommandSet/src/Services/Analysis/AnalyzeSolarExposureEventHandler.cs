@@ -24,9 +24,9 @@ namespace RevitMCPCommandSet.Services.Analysis
             try
             {
                 var elementIds = _parameters?["elementIds"]?.ToObject<List<long>>() ?? new List<long>();
-                bool includeWalls = _parameters?["includeWalls"]?.Value<bool>() ?? true;
-                bool includeWindows = _parameters?["includeWindows"]?.Value<bool>() ?? true;
-                int limit = Math.Max(1, Math.Min(_parameters?["limit"]?.Value<int>() ?? 200, 2000));
+                bool includeWalls = _parameters?["includeWalls"]?.ToObject<bool?>() ?? true;
+                bool includeWindows = _parameters?["includeWindows"]?.ToObject<bool?>() ?? true;
+                int limit = Math.Max(1, Math.Min(_parameters?["limit"]?.ToObject<int?>() ?? 200, 2000));
 
                 double latitudeDeg = 0;
                 var site = doc.SiteLocation;
