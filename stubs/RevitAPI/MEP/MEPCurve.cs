@@ -43,6 +43,7 @@ namespace Autodesk.Revit.DB
                     };
                     _manager.List.Add(c);
                 }
+                ResolvePendingLinks();
                 return _manager;
             }
         }

@@ -1,0 +1,121 @@
+// Stand-in for Revit's API: the MEP elements' own state in a saved document's "extra" record (joins, system members, types), written from this project's callers.
+#if MEP_STANDIN_READY // until the core contract is on main
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB.Mechanical;
+using Newtonsoft.Json.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class MEPCurve
+    {
+        /// <summary>Joins read from a saved document, made when the connectors are first used.</summary>
+        private List<(int mine, long otherId, int other)> _pendingLinks;
+
+        internal override void WriteExtra(JObject extra)
+        {
+            base.WriteExtra(extra);
+            var links = new JArray();
+            foreach (var c in ConnectorManager.List)
+                foreach (Connector o in c.AllRefs)
+                    links.Add(new JArray(c.Id, o.Owner.Id.Value, o.Id));
+            if (links.Count > 0) extra["mepLinks"] = links;
+        }
+
+        internal override void ReadExtra(JObject extra)
+        {
+            base.ReadExtra(extra);
+            if (extra["mepLinks"] is JArray links)
+                _pendingLinks = links.OfType<JArray>().Select(l => ((int)l[0], (long)l[1], (int)l[2])).ToList();
+        }
+
+        /// <summary>Makes the saved joins whose other element is a curve (fittings are rebuilt by their own joins).</summary>
+        private void ResolvePendingLinks()
+        {
+            if (_pendingLinks == null || Document == null) return;
+            var pending = _pendingLinks;
+            _pendingLinks = null;
+            foreach (var (mine, otherId, other) in pending)
+            {
+                var a = _manager.Lookup(mine);
+                var b = (Document.GetElement(new ElementId(otherId)) as MEPCurve)?.ConnectorManager.Lookup(other);
+                if (a != null && b != null && !a.IsConnectedTo(b)) Connector.Link(a, b);
+            }
+        }
+    }
+
+    public partial class MEPSystem
+    {
+        internal override void WriteExtra(JObject extra)
+        {
+            base.WriteExtra(extra);
+            extra["mepDomain"] = DomainInternal.ToString();
+            extra["mepMembers"] = new JArray(MemberIds.Select(i => i.Value));
+            if (BaseEquipmentIdInternal != ElementId.InvalidElementId) extra["mepBase"] = BaseEquipmentIdInternal.Value;
+        }
+
+        internal override void ReadExtra(JObject extra)
+        {
+            base.ReadExtra(extra);
+            if (Enum.TryParse((string)extra["mepDomain"] ?? "", out Domain d)) DomainInternal = d;
+            MemberIds.Clear();
+            if (extra["mepMembers"] is JArray m) MemberIds.AddRange(m.Select(x => new ElementId((long)x)));
+            BaseEquipmentIdInternal = extra["mepBase"] == null ? ElementId.InvalidElementId : new ElementId((long)extra["mepBase"]);
+        }
+    }
+
+    public partial class MEPSystemType
+    {
+        internal override void WriteExtra(JObject extra)
+        {
+            base.WriteExtra(extra);
+            extra["classification"] = SystemClassification.ToString();
+            if (Abbreviation != null) extra["abbreviation"] = Abbreviation;
+        }
+
+        internal override void ReadExtra(JObject extra)
+        {
+            base.ReadExtra(extra);
+            if (Enum.TryParse((string)extra["classification"] ?? "", out MEPSystemClassification c)) SystemClassification = c;
+            Abbreviation = (string)extra["abbreviation"];
+        }
+    }
+
+    public partial class InsulationLiningBase
+    {
+        internal override void WriteExtra(JObject extra)
+        {
+            base.WriteExtra(extra);
+            extra["hostId"] = HostElementId.Value;
+        }
+
+        internal override void ReadExtra(JObject extra)
+        {
+            base.ReadExtra(extra);
+            if (extra["hostId"] != null) HostElementId = new ElementId((long)extra["hostId"]);
+        }
+    }
+}
+
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public partial class Zone
+    {
+        internal override void WriteExtra(JObject extra)
+        {
+            base.WriteExtra(extra);
+            extra["spaceIds"] = new JArray(SpaceIds.Select(i => i.Value));
+            extra["phaseId"] = PhaseIdInternal.Value;
+        }
+
+        internal override void ReadExtra(JObject extra)
+        {
+            base.ReadExtra(extra);
+            SpaceIds.Clear();
+            if (extra["spaceIds"] is JArray a) SpaceIds.AddRange(a.Select(x => new ElementId((long)x)));
+            if (extra["phaseId"] != null) PhaseIdInternal = new ElementId((long)extra["phaseId"]);
+        }
+    }
+}
+#endif
