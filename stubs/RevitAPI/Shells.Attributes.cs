@@ -10,6 +10,9 @@ namespace Autodesk.Revit.Attributes
 
     public enum TransactionMode
     {
+        Automatic,
+        Manual,
+        ReadOnly,
     }
 
     public partial class RegenerationAttribute : System.Attribute

@@ -22,6 +22,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public enum AccessLevel
     {
+        Public,
+        Vendor,
+        Application,
     }
 
     public partial class Field

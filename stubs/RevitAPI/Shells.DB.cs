@@ -38,18 +38,350 @@ namespace Autodesk.Revit.DB
 
     public enum CategoryType
     {
+        Invalid,
+        Model,
+        Annotation,
+        Internal,
+        AnalyticalModel,
     }
 
     public enum BuiltInCategory
     {
+        INVALID = -1,
+        OST_Areas = -2000001,
+        OST_CableTray = -2000002,
+        OST_CableTrayTags = -2000003,
+        OST_Casework = -2000004,
+        OST_CeilingTags = -2000005,
+        OST_Ceilings = -2000006,
+        OST_Columns = -2000007,
+        OST_Conduit = -2000008,
+        OST_ConduitTags = -2000009,
+        OST_CurtaWallPanels = -2000010,
+        OST_DoorTags = -2000011,
+        OST_Doors = -2000012,
+        OST_DuctAccessory = -2000013,
+        OST_DuctAccessoryTags = -2000014,
+        OST_DuctCurves = -2000015,
+        OST_DuctFitting = -2000016,
+        OST_DuctFittingTags = -2000017,
+        OST_DuctInsulations = -2000018,
+        OST_DuctSystem = -2000019,
+        OST_DuctSystemTags = -2000020,
+        OST_DuctTags = -2008001,
+        OST_DuctTerminal = -2000021,
+        OST_DuctTerminalTags = -2000022,
+        OST_ElectricalEquipment = -2000023,
+        OST_ElectricalEquipmentTags = -2000024,
+        OST_ElectricalFixtureTags = -2000025,
+        OST_ElectricalFixtures = -2000026,
+        OST_ElevationMarks = -2000027,
+        OST_FabricationDuctwork = -2000028,
+        OST_FabricationHangerTags = -2000029,
+        OST_FabricationHangers = -2000030,
+        OST_FlexDuctCurves = -2000031,
+        OST_FlexDuctTags = -2000032,
+        OST_FlexPipeCurves = -2000033,
+        OST_FlexPipeTags = -2000034,
+        OST_FloorTags = -2000035,
+        OST_Floors = -2000036,
+        OST_Furniture = -2000037,
+        OST_FurnitureSystems = -2000038,
+        OST_GenericModel = -2000039,
+        OST_Grids = -2000040,
+        OST_KeynoteTags = -2000041,
+        OST_LightingFixtureTags = -2000042,
+        OST_LightingFixtures = -2000043,
+        OST_Lines = -2000044,
+        OST_MEPSpaceTags = -2000045,
+        OST_MEPSpaces = -2000046,
+        OST_Mass = -2000047,
+        OST_Materials = -2000048,
+        OST_MechEquipmentSet = -2000049,
+        OST_MechanicalAccessories = -2000050,
+        OST_MechanicalEquipment = -2000051,
+        OST_MechanicalEquipmentTags = -2000052,
+        OST_MechanicalFabricationPart = -2000053,
+        OST_MechanicalFittingAnnotations = -2000054,
+        OST_MechanicalFittings = -2000055,
+        OST_MechanicalInsulation = -2000056,
+        OST_MechanicalLoadAnnotations = -2000057,
+        OST_MechanicalLoadTags = -2000058,
+        OST_MechanicalLoads = -2000059,
+        OST_MechanicalSpecialty = -2000060,
+        OST_Parking = -2000061,
+        OST_PipeAccessory = -2000062,
+        OST_PipeAccessoryTags = -2000063,
+        OST_PipeCurves = -2000064,
+        OST_PipeFitting = -2000065,
+        OST_PipeFittingTags = -2000066,
+        OST_PipeInsulations = -2000067,
+        OST_PipeTags = -2008045,
+        OST_Planting = -2000068,
+        OST_PlumbingFixtureTags = -2000069,
+        OST_PlumbingFixtures = -2000070,
+        OST_Railings = -2000071,
+        OST_Revisions = -2000072,
+        OST_Roofs = -2000073,
+        OST_RoomTags = -2000074,
+        OST_Rooms = -2000160,
+        OST_ShaftOpening = -2000075,
+        OST_Sheets = -2000076,
+        OST_Site = -2000077,
+        OST_SiteProperty = -2000078,
+        OST_SpecialityEquipment = -2000079,
+        OST_Stairs = -2000080,
+        OST_StairsRailing = -2000081,
+        OST_StructuralColumnTags = -2000082,
+        OST_StructuralColumns = -2000083,
+        OST_StructuralFoundation = -2000084,
+        OST_StructuralFraming = -2000085,
+        OST_StructuralFramingTags = -2000086,
+        OST_TitleBlocks = -2000087,
+        OST_Topography = -2000088,
+        OST_Viewers = -2000089,
+        OST_Views = -2000090,
+        OST_VolumeOfInterest = -2000091,
+        OST_WallTags = -2000092,
+        OST_Walls = -2000093,
+        OST_WindowTags = -2000094,
+        OST_Windows = -2000095,
+        OST_Levels = -2000096,
+        OST_TextNotes = -2000097,
+        OST_Dimensions = -2000098,
+        OST_ProjectInformation = -2000099,
+        OST_RvtLinks = -2000100,
+        OST_GenericAnnotation = -2000101,
+        OST_MultiCategoryTags = -2000102,
+        OST_GenericModelTags = -2000103,
+        OST_LinePatterns = -2000104,
+        OST_SharedBasePoint = -2000105,
+        OST_ProjectBasePoint = -2000106,
+        OST_IOSModelGroups = -2000107,
+        OST_Assemblies = -2000108,
+        OST_ImportObjectStyles = -2000109,
+        OST_Cameras = -2000110,
+        OST_Sections = -2000111,
+        OST_Elev = -2000112,
+        OST_CLines = -2000113,
+        OST_SpotElevations = -2000114,
+        OST_RoomSeparationLines = -2000115,
+        OST_AreaSchemes = -2000116,
+        OST_Phases = -2000117,
+        OST_Schedules = -2000118,
+        OST_ScheduleGraphics = -2000119,
+        OST_Viewports = -2000120,
+        OST_CurtainWallPanels = -2000121,
+        OST_RevisionClouds = -2000122,
+        OST_PipingSystem = -2000123,
+        OST_ElectricalCircuit = -2000124,
+        OST_Wire = -2000125,
+        OST_ConduitFitting = -2000126,
+        OST_CableTrayFitting = -2000127,
+        OST_DuctLinings = -2000128,
+        OST_ColorFillSchema = -2000129,
+        OST_PointLoads = -2000130,
+        OST_LineLoads = -2000131,
+        OST_StairsRuns = -2000132,
+        OST_Ramps = -2000133,
+        OST_StructConnections = -2000134,
+        OST_Parts = -2000135,
+        OST_SWallRectOpening = -2000136,
+        OST_FloorOpening = -2000137,
+        OST_WallsDefault = -2000138,
+        OST_ReferencePoints = -2000139,
+        OST_SketchLines = -2000140,
+        OST_DesignOptions = -2000141,
+        OST_DesignOptionSets = -2000142,
+        OST_Reveals = -2000143,
+        OST_PlaceHolderDucts = -2000144,
+        OST_PlaceHolderPipes = -2000145,
+        OST_FabricationPipework = -2000146,
+        OST_FabricationContainment = -2000147,
+        OST_Entourage = -2000148,
+        OST_BuildingPad = -2000149,
+        OST_DataStorage = -2000150,
+        OST_AreaTags = -2000151,
+        OST_ElectricalCircuitTags = -2000152,
+        OST_WireTags = -2000153,
+        OST_MechanicalEquipmentSetTags = -2000154,
+        OST_ZoneSchemes = -2000155,
+        OST_HVAC_Zones = -2000156,
+        OST_DetailComponents = -2000190,
+        OST_MaskingRegion = -2000194,
+        OST_Toposolid = -2001079,
     }
 
     public enum BuiltInParameter
     {
+        INVALID = -1,
+        ALL_MODEL_MARK = -1001001,
+        CEILING_HEIGHTABOVELEVEL_PARAM = -1001002,
+        CONNECTOR_CURRENT = -1001003,
+        CONNECTOR_VOLTAGE = -1001004,
+        CURVE_ELEM_LENGTH = -1001005,
+        ELEC_APPARENT_LOAD = -1001006,
+        ELEM_PARTITION_PARAM = -1001007,
+        FAMILY_CONTENT_PART_TYPE = -1001008,
+        FAMILY_LEVEL_PARAM = -1001009,
+        FAMILY_TOP_LEVEL_PARAM = -1001010,
+        FLOOR_HEIGHTABOVELEVEL_PARAM = -1001011,
+        IMPORT_APPLIED_UNIT = -1001012,
+        IMPORT_BASE_AVG_FACTOR = -1001013,
+        IMPORT_BASE_FACTOR = -1001014,
+        IMPORT_BASE_LEVEL = -1001015,
+        IMPORT_BASE_OFFSET = -1001016,
+        IMPORT_INSTANCE_TOTAL_SCALE = -1001017,
+        INSTANCE_ELEVATION_PARAM = -1001018,
+        INSTANCE_FREE_HOST_OFFSET_PARAM = -1001019,
+        INSTANCE_REFERENCE_LEVEL_PARAM = -1001020,
+        INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM = -1001021,
+        LEVEL_ROOM_COMPUTATION_HEIGHT = -1001022,
+        LINEAR_UNIT = -1001023,
+        PHASE_CREATED = -1001024,
+        PHASE_DEMOLISHED = -1001025,
+        RBS_CABLETRAY_HEIGHT_PARAM = -1001026,
+        RBS_CABLETRAY_WIDTH_PARAM = -1001027,
+        RBS_CALCULATED_SIZE = -1001028,
+        RBS_CONDUIT_DIAMETER_PARAM = -1001029,
+        RBS_CURVE_DIAMETER_PARAM = -1001030,
+        RBS_CURVE_HEIGHT_PARAM = -1001031,
+        RBS_CURVE_WIDTH_PARAM = -1001032,
+        RBS_DUCT_FLOW_PARAM = -1001033,
+        RBS_DUCT_SYSTEM_TYPE_PARAM = -1001034,
+        RBS_ELEC_NUMBER_OF_POLES = -1001035,
+        RBS_ELEC_PANEL_BRANCH_CIRCUIT_APPARENT_LOAD_PHASEA = -1001036,
+        RBS_ELEC_PANEL_BRANCH_CIRCUIT_APPARENT_LOAD_PHASEB = -1001037,
+        RBS_ELEC_PANEL_BRANCH_CIRCUIT_APPARENT_LOAD_PHASEC = -1001038,
+        RBS_ELEC_VOLTAGE = -1001039,
+        RBS_FAMILY_CONTENT_DISTRIBUTION_SYS = -1001040,
+        RBS_FRICTION = -1001041,
+        RBS_PIPE_DIAMETER_PARAM = -1001042,
+        RBS_PIPE_FLOW_PARAM = -1001043,
+        RBS_PIPE_FRICTION_PARAM = -1001044,
+        RBS_PIPE_INNER_DIAM_PARAM = -1001045,
+        RBS_PIPE_VELOCITY_PARAM = -1001046,
+        RBS_PIPING_SYSTEM_TYPE_PARAM = -1001047,
+        RBS_PRESSURE_DROP = -1001048,
+        RBS_VELOCITY = -1001049,
+        ROOF_LEVEL_OFFSET_PARAM = -1001050,
+        ROOM_ACTUAL_SUPPLY_AIRFLOW_PARAM = -1001051,
+        ROOM_DESIGN_SUPPLY_AIRFLOW_PARAM = -1001052,
+        ROOM_HEIGHT = -1001053,
+        ROOM_NAME = -1001054,
+        ROOM_NUMBER = -1001055,
+        ROOM_PHASE = -1001056,
+        ROOM_UPPER_LEVEL = -1001057,
+        ROOM_UPPER_OFFSET = -1001058,
+        SCHEDULE_LEVEL_PARAM = -1001059,
+        SYMBOL_NAME_PARAM = -1001060,
+        SYSTEM_NAME_PARAM = -1001061,
+        TEXT_FONT = -1001062,
+        TEXT_SIZE = -1001063,
+        TEXT_STYLE_BOLD = -1001064,
+        TEXT_STYLE_ITALIC = -1001065,
+        TEXT_WIDTH_SCALE = -1001066,
+        VIEWER_BOUND_OFFSET_FAR = -1001067,
+        VIEWER_CROP_REGION = -1001068,
+        VIEWER_SHEET_NUMBER = -1001069,
+        VIEWER_VOLUME_OF_INTEREST_CROP = -1001070,
+        VIEWPORT_ATTR_SHOW_TITLE = -1001071,
+        VIEW_PHASE = -1001072,
+        WALL_HEIGHT_TYPE = -1001073,
+        ELEM_TYPE_PARAM = -1001074,
+        ELEM_FAMILY_PARAM = -1001075,
+        ELEM_FAMILY_AND_TYPE_PARAM = -1001076,
+        ALL_MODEL_TYPE_NAME = -1001077,
+        ALL_MODEL_FAMILY_NAME = -1001078,
+        ALL_MODEL_INSTANCE_COMMENTS = -1001079,
+        ALL_MODEL_TYPE_COMMENTS = -1001080,
+        ALL_MODEL_DESCRIPTION = -1001081,
+        ALL_MODEL_MODEL = -1001082,
+        ALL_MODEL_MANUFACTURER = -1001083,
+        ELEM_CATEGORY_PARAM = -1001084,
+        ELEM_LEVEL_PARAM = -1001085,
+        LEVEL_ELEV = -1001086,
+        LEVEL_PARAM = -1001087,
+        DATUM_TEXT = -1001088,
+        VIEW_NAME = -1001089,
+        VIEW_SCALE = -1001090,
+        VIEW_DESCRIPTION = -1001091,
+        VIEW_TEMPLATE = -1001092,
+        SHEET_NUMBER = -1001093,
+        SHEET_NAME = -1001094,
+        PROJECT_NAME = -1001095,
+        PROJECT_NUMBER = -1001096,
+        CLIENT_NAME = -1001097,
+        PROJECT_ADDRESS = -1001098,
+        PROJECT_STATUS = -1001099,
+        PROJECT_ISSUE_DATE = -1001100,
+        RBS_START_LEVEL_PARAM = -1001101,
+        RBS_OFFSET_PARAM = -1001102,
+        RBS_START_OFFSET_PARAM = -1001103,
+        RBS_END_OFFSET_PARAM = -1001104,
+        RBS_SYSTEM_CLASSIFICATION_PARAM = -1001105,
+        RBS_SYSTEM_NAME_PARAM = -1001106,
+        RBS_SYSTEM_ABBREVIATION_PARAM = -1001107,
+        RBS_CTC_BOTTOM_ELEVATION = -1001108,
+        RBS_CTC_TOP_ELEVATION = -1001109,
+        RBS_DUCT_SLOPE = -1001110,
+        RBS_PIPE_SLOPE = -1001111,
+        RBS_REFERENCE_INSULATION_THICKNESS = -1001112,
+        RBS_REFERENCE_LINING_THICKNESS = -1001113,
+        RBS_CONDUIT_OUTER_DIAM_PARAM = -1001114,
+        RBS_PIPE_OUTER_DIAMETER = -1001115,
+        WALL_BASE_CONSTRAINT = -1001116,
+        WALL_USER_HEIGHT_PARAM = -1001117,
+        WALL_BASE_OFFSET = -1001118,
+        WALL_TOP_OFFSET = -1001119,
+        WALL_ATTR_WIDTH_PARAM = -1001120,
+        WALL_KEY_REF_PARAM = -1001121,
+        WALL_STRUCTURAL_SIGNIFICANT = -1001122,
+        HOST_AREA_COMPUTED = -1001123,
+        HOST_VOLUME_COMPUTED = -1001124,
+        HOST_PERIMETER_COMPUTED = -1001125,
+        FLOOR_ATTR_THICKNESS_PARAM = -1001126,
+        ROOF_BASE_LEVEL_PARAM = -1001127,
+        CEILING_THICKNESS = -1001128,
+        ROOM_AREA = -1001129,
+        ROOM_VOLUME = -1001130,
+        ROOM_LEVEL_ID = -1001131,
+        ROOM_DEPARTMENT = -1001132,
+        FAMILY_BASE_LEVEL_PARAM = -1001133,
+        FAMILY_BASE_LEVEL_OFFSET_PARAM = -1001134,
+        FAMILY_TOP_LEVEL_OFFSET_PARAM = -1001135,
+        INSTANCE_SILL_HEIGHT_PARAM = -1001136,
+        INSTANCE_HEAD_HEIGHT_PARAM = -1001137,
+        FAMILY_WIDTH_PARAM = -1001138,
+        FAMILY_HEIGHT_PARAM = -1001139,
+        DOOR_WIDTH = -1001140,
+        DOOR_HEIGHT = -1001141,
+        WINDOW_WIDTH = -1001142,
+        WINDOW_HEIGHT = -1001143,
+        DESIGN_OPTION_ID = -1001144,
+        MATERIAL_ID_PARAM = -1001145,
+        STRUCTURAL_MATERIAL_PARAM = -1001146,
+        IFC_GUID = -1001147,
+        IFC_EXPORT_ELEMENT = -1001148,
+        ALL_MODEL_IMAGE = -1001149,
+        ALL_MODEL_URL = -1001150,
+        ALL_MODEL_COST = -1001151,
+        UNIFORMAT_CODE = -1001152,
+        KEYNOTE_PARAM = -1001153,
+        DOOR_NUMBER = -1001154,
+        ELEM_ROOM_NUMBER = -1001155,
+        ELEM_ROOM_NAME = -1001156,
+        EDITED_BY = -1001157,
+        ELEM_TYPE_LABEL = -1001158,
     }
 
     public enum StorageType
     {
+        None,
+        Integer,
+        Double,
+        String,
+        ElementId,
     }
 
     public partial class ForgeTypeId
@@ -78,6 +410,8 @@ namespace Autodesk.Revit.DB
 
     public enum UnitSystem
     {
+        Imperial,
+        Metric,
     }
 
     public partial class FormatOptions
@@ -186,6 +520,13 @@ namespace Autodesk.Revit.DB
 
     public enum TransactionStatus
     {
+        Uninitialized,
+        Started,
+        RolledBack,
+        Committed,
+        Pending,
+        Error,
+        Proceed,
     }
 
     public partial interface IFailuresPreprocessor
@@ -202,10 +543,18 @@ namespace Autodesk.Revit.DB
 
     public enum FailureProcessingResult
     {
+        Continue,
+        ProceedWithRollBack,
+        ProceedWithCommit,
+        WaitForUserInput,
     }
 
     public enum FailureSeverity
     {
+        None,
+        Warning,
+        Error,
+        DocumentCorruption,
     }
 
     public partial class FailureHandlingOptions
@@ -278,6 +627,8 @@ namespace Autodesk.Revit.DB
 
     public enum ElementTypeGroup
     {
+        LinearDimensionType,
+        TextNoteType,
     }
 
     public partial class FamilyParameter
@@ -318,6 +669,10 @@ namespace Autodesk.Revit.DB
 
     public enum DetachFromCentralOption
     {
+        DoNotDetach,
+        DetachAndPreserveWorksets,
+        DetachAndDiscardWorksets,
+        ClearTransmittedSaveAsNewCentral,
     }
 
     public static partial class WorksharingUtils
@@ -326,6 +681,9 @@ namespace Autodesk.Revit.DB
 
     public enum CheckoutStatus
     {
+        OwnedByCurrentUser,
+        NotOwned,
+        OwnedByOtherUser,
     }
 
     public partial class Workset
@@ -338,6 +696,11 @@ namespace Autodesk.Revit.DB
 
     public enum WorksetKind
     {
+        UserWorkset,
+        StandardWorkset,
+        FamilyWorkset,
+        ViewWorkset,
+        OtherWorkset,
     }
 
     public partial class FilteredWorksetCollector
@@ -350,6 +713,13 @@ namespace Autodesk.Revit.DB
 
     public enum ElementOnPhaseStatus
     {
+        None,
+        Past,
+        Existing,
+        Demolished,
+        New,
+        Temporary,
+        Future,
     }
 
     public partial class DesignOption : Element
@@ -362,6 +732,14 @@ namespace Autodesk.Revit.DB
 
     public enum MaterialFunctionAssignment
     {
+        None,
+        Structure,
+        Substrate,
+        Insulation,
+        Finish1,
+        Finish2,
+        Membrane,
+        StructuralDeck,
     }
 
     public partial class Color
@@ -378,6 +756,8 @@ namespace Autodesk.Revit.DB
 
     public enum FillPatternTarget
     {
+        Drafting,
+        Model,
     }
 
     public partial class LinePatternElement : Element
@@ -486,6 +866,9 @@ namespace Autodesk.Revit.DB
 
     public enum BooleanOperationsType
     {
+        Union,
+        Difference,
+        Intersect,
     }
 
     public partial class IntersectionResult
@@ -498,6 +881,14 @@ namespace Autodesk.Revit.DB
 
     public enum SetComparisonResult
     {
+        LeftEmpty,
+        RightEmpty,
+        BothEmpty,
+        Disjoint,
+        Overlap,
+        Subset,
+        Superset,
+        Equal,
     }
 
     public partial class Edge : GeometryObject
@@ -542,6 +933,12 @@ namespace Autodesk.Revit.DB
 
     public enum FindReferenceTarget
     {
+        Element,
+        Mesh,
+        Edge,
+        Curve,
+        Face,
+        All,
     }
 
     public partial class View : Element

@@ -1,0 +1,176 @@
+// Stand-in for Revit's API: failures raised at commit, the preprocessor the code installs, and their accessors.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial interface IFailuresPreprocessor
+    {
+        FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
+    }
+
+    public partial class FailureHandlingOptions
+    {
+        internal IFailuresPreprocessor Preprocessor;
+        public bool ClearAfterRollback { get; private set; }
+        public bool ForcedModalHandling { get; private set; } = true;
+        public bool DelayedMiniWarnings { get; private set; }
+
+        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
+        public IFailuresPreprocessor GetFailuresPreprocessor() => Preprocessor;
+        public FailureHandlingOptions SetClearAfterRollback(bool clear) { ClearAfterRollback = clear; return this; }
+        public bool GetClearAfterRollback() => ClearAfterRollback;
+        public FailureHandlingOptions SetForcedModalHandling(bool forced) { ForcedModalHandling = forced; return this; }
+        public bool GetForcedModalHandling() => ForcedModalHandling;
+        public FailureHandlingOptions SetDelayedMiniWarnings(bool delayed) { DelayedMiniWarnings = delayed; return this; }
+        public bool GetDelayedMiniWarnings() => DelayedMiniWarnings;
+    }
+
+    public partial class FailureDefinitionId : IEquatable<FailureDefinitionId>
+    {
+        public FailureDefinitionId(Guid guid) { Guid = guid; }
+        internal FailureDefinitionId(Guid guid, FailureSeverity severity, string text) { Guid = guid; Severity = severity; Text = text; }
+        public Guid Guid { get; }
+        internal FailureSeverity Severity { get; } = FailureSeverity.Warning;
+        internal string Text { get; } = "";
+        public bool IsValidObject => true;
+        public bool Equals(FailureDefinitionId other) => other is object && other.Guid == Guid;
+        public override bool Equals(object obj) => Equals(obj as FailureDefinitionId);
+        public override int GetHashCode() => Guid.GetHashCode();
+        public static bool operator ==(FailureDefinitionId a, FailureDefinitionId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(FailureDefinitionId a, FailureDefinitionId b) => !(a == b);
+    }
+
+    public static partial class BuiltInFailures
+    {
+        private static FailureDefinitionId D(string g, FailureSeverity s, string text) => new FailureDefinitionId(new Guid(g), s, text);
+
+        public static class GeneralFailures
+        {
+            public static FailureDefinitionId DuplicateValue { get; } = D("6f1e8e0a-0000-4000-8000-000000000001", FailureSeverity.Warning, "Elements have duplicate 'Mark' values.");
+        }
+
+        public static class GroupFailures
+        {
+            public static FailureDefinitionId MembersExcluded { get; } = D("6f1e8e0a-0000-4000-8000-000000000002", FailureSeverity.Error, "Group members were excluded.");
+            public static FailureDefinitionId MembersExcludedWarn { get; } = D("6f1e8e0a-0000-4000-8000-000000000003", FailureSeverity.Warning, "Group members were excluded.");
+        }
+
+        public static class OverlapFailures
+        {
+            public static FailureDefinitionId DuplicateInstances { get; } = D("6f1e8e0a-0000-4000-8000-000000000004", FailureSeverity.Warning, "There are identical instances in the same place.");
+        }
+
+        public static class JoinElementsFailures
+        {
+            public static FailureDefinitionId CannotJoinElementsError { get; } = D("6f1e8e0a-0000-4000-8000-000000000005", FailureSeverity.Error, "Can't keep elements joined.");
+        }
+    }
+
+    public partial class FailureMessage
+    {
+        private readonly List<ElementId> _failing = new List<ElementId>();
+        private readonly List<ElementId> _additional = new List<ElementId>();
+        private string _text;
+
+        public FailureMessage(FailureDefinitionId id) { FailureDefinitionId = id; }
+
+        public FailureDefinitionId FailureDefinitionId { get; }
+        public FailureDefinitionId GetFailureDefinitionId() => FailureDefinitionId;
+        public FailureSeverity GetSeverity() => FailureDefinitionId?.Severity ?? FailureSeverity.Warning;
+        public string GetDescriptionText() => _text ?? FailureDefinitionId?.Text ?? "";
+        public FailureMessage SetDescriptionText(string text) { _text = text; return this; }
+        public FailureMessage SetFailingElement(ElementId id) { _failing.Add(id); return this; }
+        public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _failing.AddRange(ids); return this; }
+        public FailureMessage SetAdditionalElement(ElementId id) { _additional.Add(id); return this; }
+        public FailureMessage SetAdditionalElements(ICollection<ElementId> ids) { _additional.AddRange(ids); return this; }
+        public ICollection<ElementId> GetFailingElements() => _failing.ToList();
+        public ICollection<ElementId> GetAdditionalElements() => _additional.ToList();
+        public bool HasResolutions() => GetSeverity() == FailureSeverity.Error;
+    }
+
+    public partial class FailureMessageAccessor
+    {
+        internal FailureMessageAccessor(FailureMessage m) { Message = m; }
+        internal FailureMessage Message { get; }
+        internal bool Resolved;
+        public bool IsValidObject => true;
+        public string GetDescriptionText() => Message.GetDescriptionText();
+        public FailureSeverity GetSeverity() => Message.GetSeverity();
+        public FailureDefinitionId GetFailureDefinitionId() => Message.FailureDefinitionId;
+        public ICollection<ElementId> GetFailingElementIds() => Message.GetFailingElements();
+        public ICollection<ElementId> GetAdditionalElementIds() => Message.GetAdditionalElements();
+        public bool HasResolutions() => Message.HasResolutions();
+        public string GetDefaultResolutionCaption() => HasResolutions() ? "Delete element(s)" : "";
+        public FailureMessage CloneFailureMessage() => Message;
+    }
+
+    public partial class FailuresAccessor
+    {
+        private readonly Document _doc;
+        private readonly Transaction _tx;
+        internal readonly List<FailureMessageAccessor> Items;
+        internal bool RollBackAsked;
+        internal FailureHandlingOptions Options;
+
+        internal FailuresAccessor(Document doc, Transaction tx, IEnumerable<FailureMessage> messages, FailureHandlingOptions options)
+        {
+            _doc = doc; _tx = tx; Options = options;
+            Items = messages.Select(m => new FailureMessageAccessor(m)).ToList();
+        }
+
+        public bool IsValidObject => true;
+        public Document GetDocument() => _doc;
+        public string GetTransactionName() => _tx?.Name ?? "";
+        public bool IsTransactionBeingCommitted() => true;
+        public bool IsPending() => true;
+
+        public IList<FailureMessageAccessor> GetFailureMessages() => Items.ToList();
+        public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) => Items.Where(i => i.GetSeverity() == severity).ToList();
+
+        public FailureSeverity GetSeverity() =>
+            Items.Count == 0 ? FailureSeverity.None : Items.Max(i => i.GetSeverity());
+
+        public void DeleteWarning(FailureMessageAccessor failure)
+        {
+            if (failure.GetSeverity() != FailureSeverity.Warning) throw new Autodesk.Revit.Exceptions.ArgumentException("Only warnings can be deleted.");
+            Items.Remove(failure);
+        }
+
+        public void DeleteAllWarnings() => Items.RemoveAll(i => i.GetSeverity() == FailureSeverity.Warning);
+
+        public void ResolveFailure(FailureMessageAccessor failure)
+        {
+            if (!failure.HasResolutions()) throw new Autodesk.Revit.Exceptions.ArgumentException("The failure has no resolution.");
+            // The default resolution deletes the failing elements.
+            var ids = failure.GetFailingElementIds().Where(id => _doc.GetElement(id) != null).ToList();
+            if (ids.Count > 0) _doc.Delete(ids);
+            Items.Remove(failure);
+        }
+
+        public void ResolveFailures(IList<FailureMessageAccessor> failures) { foreach (var f in failures.ToList()) ResolveFailure(f); }
+
+        public FailureHandlingOptions GetFailureHandlingOptions() => Options;
+        public void SetFailureHandlingOptions(FailureHandlingOptions options) => Options = options;
+        public TransactionStatus RollBackPendingTransaction() { RollBackAsked = true; return TransactionStatus.RolledBack; }
+    }
+
+    /// <summary>Runs the installed preprocessor on the failures posted during a transaction.</summary>
+    internal static class FailureProcessing
+    {
+        internal static FailureProcessingResult Process(Document doc, Transaction tx, FailureHandlingOptions options)
+        {
+            if (doc.PendingFailures.Count == 0) return FailureProcessingResult.Continue;
+            var accessor = new FailuresAccessor(doc, tx, doc.PendingFailures.ToList(), options);
+            doc.PendingFailures.Clear();
+            var result = FailureProcessingResult.Continue;
+            if (options?.Preprocessor != null) result = options.Preprocessor.PreprocessFailures(accessor);
+            if (accessor.RollBackAsked || result == FailureProcessingResult.ProceedWithRollBack) return FailureProcessingResult.ProceedWithRollBack;
+            // Errors nobody resolved roll the transaction back; warnings left over are shown and dismissed.
+            if (accessor.Items.Any(i => i.GetSeverity() >= FailureSeverity.Error)) return FailureProcessingResult.ProceedWithRollBack;
+            doc.Application.RecordWarnings(doc, accessor.Items.Select(i => i.Message));
+            return FailureProcessingResult.Continue;
+        }
+    }
+}
