@@ -1335,6 +1335,16 @@ namespace Autodesk.Revit.DB
 
     public enum FamilyPlacementType
     {
+        OneLevelBased,
+        OneLevelBasedHosted,
+        TwoLevelsBased,
+        ViewBased,
+        WorkPlaneBased,
+        CurveBased,
+        CurveBasedDetail,
+        CurveDrivenStructural,
+        Adaptive,
+        Invalid,
     }
 
     public partial interface IFamilyLoadOptions
@@ -1343,6 +1353,8 @@ namespace Autodesk.Revit.DB
 
     public enum FamilySource
     {
+        Family,
+        Project,
     }
 
     public static partial class FamilyUtils
@@ -1359,6 +1371,36 @@ namespace Autodesk.Revit.DB
 
     public enum PartType
     {
+        Undefined = 0,
+        Normal,
+        DuctMounted,
+        JunctionBox,
+        AttachesTo,
+        BreaksInto,
+        Elbow,
+        Tee,
+        Cross,
+        Transition,
+        Union,
+        Cap,
+        TapPerpendicular,
+        TapAdjustable,
+        Offset,
+        MultiPort,
+        PipeMechanicalCoupling,
+        ValveBreaksInto,
+        SpudAdjustable,
+        SpudPerpendicular,
+        LateralTee,
+        LateralCross,
+        Wye,
+        PanelBoard,
+        SwitchBoard,
+        Other,
+        Pants,
+        EndCap,
+        ChannelCableTray,
+        LadderCableTray,
     }
 
     public partial class Level : Element
@@ -1379,6 +1421,10 @@ namespace Autodesk.Revit.DB
 
     public enum WallKind
     {
+        Unknown,
+        Basic,
+        Curtain,
+        Stacked,
     }
 
     public partial class Floor : HostObject
@@ -1415,6 +1461,8 @@ namespace Autodesk.Revit.DB
 
     public enum ShellLayerType
     {
+        Exterior,
+        Interior,
     }
 
     public partial class CompoundStructure
@@ -1511,22 +1559,67 @@ namespace Autodesk.Revit.DB
 
     public enum ConnectorType
     {
+        End = 1,
+        Curve = 2,
+        Physical = 19,
+        Reference = 16,
+        Invalid = 0,
     }
 
     public enum ConnectorProfileType
     {
+        Invalid = -1,
+        Round = 0,
+        Rectangular = 1,
+        Oval = 2,
     }
 
     public enum Domain
     {
+        DomainUndefined = 0,
+        DomainHvac = 1,
+        DomainElectrical = 2,
+        DomainPiping = 3,
+        DomainCableTrayConduit = 4,
     }
 
     public enum FlowDirectionType
     {
+        Bidirectional = 0,
+        In = 1,
+        Out = 2,
     }
 
     public enum MEPSystemClassification
     {
+        UndefinedSystemClassification = 0,
+        SupplyAir,
+        ReturnAir,
+        ExhaustAir,
+        SupplyHydronic,
+        ReturnHydronic,
+        DomesticHotWater,
+        DomesticColdWater,
+        Sanitary,
+        Vent,
+        Storm,
+        FireProtectWet,
+        FireProtectDry,
+        FireProtectPreaction,
+        FireProtectOther,
+        OtherPipe,
+        PowerCircuit,
+        PowerBalanced,
+        PowerUnBalanced,
+        DataCircuit,
+        CableTrayConduit,
+        OtherAir,
+        Communication,
+        Controls,
+        FireAlarm,
+        NurseCall,
+        Security,
+        Telephone,
     }
 
     public partial class MEPCurve : Element
@@ -1571,6 +1664,18 @@ namespace Autodesk.Revit.DB
 
     public enum RoutingPreferenceRuleGroupType
     {
+        Undefined = -1,
+        Segments = 0,
+        Elbows,
+        Junctions,
+        Crosses,
+        Transitions,
+        Unions,
+        MechanicalJoints,
+        TransitionsRectangularToRound,
+        TransitionsRectangularToOval,
+        TransitionsOvalToRound,
+        Caps,
     }
 
     public partial class PrimarySizeCriterion
@@ -1595,6 +1700,8 @@ namespace Autodesk.Revit.DB
 
     public enum ArrayAnchorMember
     {
+        Second,
+        Last,
     }
 
     public partial class LinearArray : Element
