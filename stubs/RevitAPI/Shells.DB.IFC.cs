@@ -10,9 +10,13 @@ namespace Autodesk.Revit.DB.IFC
 
     public enum IFCImportAction
     {
+        Open,
+        Link,
     }
 
     public enum IFCImportIntent
     {
+        Parametric,
+        Reference,
     }
 }

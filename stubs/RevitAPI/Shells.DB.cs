@@ -878,10 +878,21 @@ namespace Autodesk.Revit.DB
 
     public enum ImportPlacement
     {
+        Origin,
+        Centered,
+        Shared,
+        Site,
     }
 
     public enum ImportUnit
     {
+        Default,
+        Foot,
+        Inch,
+        Meter,
+        Decimeter,
+        Centimeter,
+        Millimeter,
     }
 
     public static partial class ThinLinesOptions
@@ -914,6 +925,13 @@ namespace Autodesk.Revit.DB
 
     public enum LinkedFileStatus
     {
+        Invalid,
+        Loaded,
+        Unloaded,
+        NotFound,
+        LocallyUnloaded,
+        InClosedWorkset,
+        Imported,
     }
 
     public partial class ExternalFileReference
