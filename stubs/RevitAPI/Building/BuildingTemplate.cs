@@ -1,5 +1,5 @@
 // Stand-in for Revit's API: the building content a new stand-in project starts with (levels, wall/floor/ceiling/roof/foundation/stair/railing types, window, door, furniture and structural families, area scheme, site).
-#if BUILDING_STANDIN_READY // until the core contract is on main
+#if true // BUILDING_STANDIN_READY
 using System.Linq;
 using Autodesk.Revit.DB.Architecture;
 

@@ -1,5 +1,5 @@
 // Stand-in for Revit's API: the family editor side (family documents, FamilyManager, family types and parameters), written from this project's callers.
-#if BUILDING_STANDIN_READY // until the core contract is on main
+#if true // BUILDING_STANDIN_READY
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for Revit's API: Revit and IFC model links, and CAD files linked or imported (with their layers), written from this project's callers.
-#if BUILDING_STANDIN_READY // until the core contract is on main
+#if true // BUILDING_STANDIN_READY
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -333,7 +333,7 @@ namespace Autodesk.Revit.DB
             inst.TypeIdInternal = type.Id;
             inst.Name = name;
             if (options.ThisViewOnly) inst.OwnerViewId = view.Id;
-            var level = (view as ViewPlan)?.GenLevel;
+            var level = Autodesk.Revit.Creation.Document.LevelOf(view as ViewPlan);
             if (level != null) inst.LevelId = level.Id;
             var styles = new Dictionary<string, ElementId>(StringComparer.OrdinalIgnoreCase);
             ElementId StyleOf(string layer)
