@@ -32,5 +32,8 @@ namespace RevitMCPCommandSet.Models.DataExtraction
         [JsonProperty("name")] public string Name { get; set; }
 
         [JsonProperty("value")] public JToken Value { get; set; }
+
+        /// <summary>The unit the value is given in (e.g. "Millimeters"); null when it needs none.</summary>
+        [JsonProperty("unit")] public string Unit { get; set; }
     }
 }

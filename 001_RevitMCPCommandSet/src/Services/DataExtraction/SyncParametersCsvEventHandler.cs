@@ -770,7 +770,7 @@ namespace RevitMCPCommandSet.Services.DataExtraction
                     var param = ParameterUnitHelper.ResolveParameter(_doc, el, name, out var owner, out var viaType, out var resolveReason);
                     if (param == null)
                     {
-                        ledger.Raise("PARAM_MISSING", resolveReason ?? $"Parameter '{name}' not found on element {idStr} (instance or type).", elementId: idStr, reference: reference, field: name, given: cellValue);
+                        ledger.Raise("PARAM_MISSING", resolveReason ?? $"Parameter '{name}' not found on element {idStr} (instance or type).", elementId: idStr, reference: reference, field: name, received: cellValue);
                     }
                     else
                     {
@@ -883,7 +883,7 @@ namespace RevitMCPCommandSet.Services.DataExtraction
                         $"Ambiguous edit refused: the '{name}' column was changed to '{cellValue}' but its '{name} (mm)' column still holds " +
                         $"the original value ({mmValue:0.####}mm). The raw mm column is what gets written, so importing would silently discard " +
                         $"your edit. Edit the '{name} (mm)' column instead (or clear it to write the display text), then re-import.",
-                        elementId: idStr, reference: reference, field: name, given: cellValue);
+                        elementId: idStr, reference: reference, field: name, given: cellValue, unit: null);
                     return false;
                 }
                 // Any declared unit whose member name is not Millimeters contradicts the '(mm)'
@@ -906,7 +906,7 @@ namespace RevitMCPCommandSet.Services.DataExtraction
             {
                 ParameterUnitHelper.RaiseRefusal(ledger, "UNIT_NOT_DECLARED",
                     $"'{name}' is a length parameter but no usable raw mm value was found (expected a '{name} (mm)' column with a plain number); a display string is never read as millimetres. Re-export with the raw mm column and edit that, or declare a unit for the column in units.",
-                    elementId: idStr, reference: reference, field: name, given: cellValue);
+                    elementId: idStr, reference: reference, field: name, given: cellValue, unit: null);
                 return false;
             }
 
@@ -917,7 +917,7 @@ namespace RevitMCPCommandSet.Services.DataExtraction
                 ParameterUnitHelper.RaiseRefusal(ledger, "SET_RETURNED_FALSE",
                     $"'{name}': the cell '{cellValue}' is display text, not a plain number, so no Set was attempted and nothing was written. " +
                     $"Edit the cell to a plain number and declare its unit for '{name}' in units (a cell left exactly as exported is skipped as unchanged).",
-                    elementId: idStr, reference: reference, field: name, given: cellValue);
+                    elementId: idStr, reference: reference, field: name, given: cellValue, unit: null);
                 return false;
             }
 
