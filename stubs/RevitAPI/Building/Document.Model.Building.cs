@@ -66,7 +66,7 @@ namespace Autodesk.Revit.DB
         internal PhaseArray(IEnumerable<Phase> items) { _items = items.ToList(); }
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public Phase get_Item(int index) => _items[index];
+        public Phase this[int index] => _items[index];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
