@@ -41,7 +41,13 @@ namespace Autodesk.Revit.DB
         internal override void EnsureDerivedParameters()
         {
             base.EnsureDerivedParameters();
-            SetDerived(BuiltInParameter.ROOM_AREA, Area);
+            if (DerivingInternal) return;
+            DerivingInternal = true;
+            try
+            {
+                SetDerived(BuiltInParameter.ROOM_AREA, Area);
+            }
+            finally { DerivingInternal = false; }
         }
 
         internal sealed class Segment
@@ -215,7 +221,13 @@ namespace Autodesk.Revit.DB.Architecture
         internal override void EnsureDerivedParameters()
         {
             base.EnsureDerivedParameters();
-            SetDerived(BuiltInParameter.ROOM_VOLUME, Volume);
+            if (DerivingInternal) return;
+            DerivingInternal = true;
+            try
+            {
+                SetDerived(BuiltInParameter.ROOM_VOLUME, Volume);
+            }
+            finally { DerivingInternal = false; }
         }
     }
 }

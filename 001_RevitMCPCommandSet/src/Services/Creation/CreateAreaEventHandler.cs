@@ -70,7 +70,7 @@ namespace RevitMCPCommandSet.Services.Creation
             finally { _resetEvent.Set(); }
         }
 
-        public bool WaitForCompletion(int timeoutMilliseconds = 10000) { _resetEvent.Reset(); return _resetEvent.WaitOne(timeoutMilliseconds); }
+        public bool WaitForCompletion(int timeoutMilliseconds = 10000) { return _resetEvent.WaitOne(timeoutMilliseconds); }
         public string GetName() => "Create Area";
     }
 }

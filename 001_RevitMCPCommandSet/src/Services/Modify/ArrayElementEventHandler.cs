@@ -107,7 +107,6 @@ namespace RevitMCPCommandSet.Services.Modify
 
         public bool WaitForCompletion(int timeoutMilliseconds = 10000)
         {
-            _resetEvent.Reset();
             return _resetEvent.WaitOne(timeoutMilliseconds);
         }
 

@@ -88,7 +88,6 @@ namespace RevitMCPCommandSet.Services.Modify
         /// </summary>
         public bool WaitForCompletion(int timeoutMilliseconds = 10000)
         {
-            _resetEvent.Reset();
             return _resetEvent.WaitOne(timeoutMilliseconds);
         }
 

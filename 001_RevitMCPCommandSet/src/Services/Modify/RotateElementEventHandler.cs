@@ -71,10 +71,10 @@ namespace RevitMCPCommandSet.Services.Modify
         }
 
         /// <summary>
-        /// The wait handle is cleared again here before waiting, so a Set that lands before this
-        /// call is lost and the wait runs to the timeout.
+        /// The wait handle is cleared by SetParameters, so a Set that lands before this call still
+        /// ends the wait.
         /// </summary>
-        public bool WaitForCompletion(int timeoutMilliseconds = 10000) { _resetEvent.Reset(); return _resetEvent.WaitOne(timeoutMilliseconds); }
+        public bool WaitForCompletion(int timeoutMilliseconds = 10000) { return _resetEvent.WaitOne(timeoutMilliseconds); }
         public string GetName() => "Rotate Element";
     }
 }

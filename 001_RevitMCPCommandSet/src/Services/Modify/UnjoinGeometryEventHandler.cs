@@ -60,7 +60,7 @@ namespace RevitMCPCommandSet.Services.Modify
             finally { _resetEvent.Set(); }
         }
 
-        public bool WaitForCompletion(int timeoutMilliseconds = 10000) { _resetEvent.Reset(); return _resetEvent.WaitOne(timeoutMilliseconds); }
+        public bool WaitForCompletion(int timeoutMilliseconds = 10000) { return _resetEvent.WaitOne(timeoutMilliseconds); }
         public string GetName() => "Unjoin Geometry";
     }
 }
