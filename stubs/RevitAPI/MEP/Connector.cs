@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: MEP connectors (Connector, ConnectorManager, ConnectorSet), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -312,5 +311,3 @@ namespace Autodesk.Revit.DB
         public void Reset() => _index = -1;
     }
 }
-
-#endif

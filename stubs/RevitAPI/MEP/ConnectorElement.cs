@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: connector elements of a family document (ConnectorElement), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -67,4 +66,3 @@ namespace Autodesk.Revit.DB
         }
     }
 }
-#endif

@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: electrical circuits, settings, voltage and distribution types (DB.Electrical), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -144,5 +143,3 @@ namespace Autodesk.Revit.DB.Electrical
         public VoltageType VoltageLineToLine => Document?.GetElement(LookupParameter("Line to Line Voltage")?.AsElementId() ?? ElementId.InvalidElementId) as VoltageType;
     }
 }
-
-#endif

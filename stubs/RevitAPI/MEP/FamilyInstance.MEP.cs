@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: the MEP side of family instances and families (MEPModel, MechanicalFitting, family connector definitions), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,6 +20,7 @@ namespace Autodesk.Revit.DB
         {
             get
             {
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
                 // A copied instance (memberwise clone) gets connectors of its own.
                 if (_mepModel != null && ReferenceEquals(_mepModel.Owner, this)) return _mepModel;
                 var family = Symbol?.Family;
@@ -46,6 +46,10 @@ namespace Autodesk.Revit.DB
                     _mepModel.ConnectorManager.List.Add(c);
                 }
                 return _mepModel;
+
+#else
+                return _mepModel;
+#endif
             }
         }
 
@@ -81,7 +85,12 @@ namespace Autodesk.Revit.DB
 
         internal PartType? PartTypeOverride;
 
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
         public PartType PartType => PartTypeOverride ?? Owner?.Symbol?.Family?.PartTypeInternal ?? PartType.Undefined;
+#else
+        public PartType PartType => PartTypeOverride ?? PartType.Undefined;
+#endif
+
     }
 
     public partial class Family
@@ -131,6 +140,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
+#if BUILDING_STANDIN_READY // the family data hooks arrive with the building stand-in
         partial void OnReadData(JObject data) => ReadMepData(data);
 
         partial void OnWriteData(JObject data)
@@ -141,6 +151,7 @@ namespace Autodesk.Revit.DB
         }
 
         partial void OnFillFamilyDocument(Document familyDocument) => ConnectorElement.AddTo(familyDocument, this);
+#endif
 
         /// <summary>Writes the MEP part back in the form <see cref="ReadMepData"/> reads.</summary>
         internal JObject WriteMepData()
@@ -184,5 +195,3 @@ namespace Autodesk.Revit.DB
         public Dictionary<BuiltInParameter, object> Params = new Dictionary<BuiltInParameter, object>();
     }
 }
-
-#endif

@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: the MEP New* methods of Autodesk.Revit.Creation.Document (fittings, systems, spaces, zones), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -72,7 +71,12 @@ namespace Autodesk.Revit.Creation
             Doc.AddElement(space);
             space.SetCategory(BuiltInCategory.OST_MEPSpaces);
             space.LevelId = level.Id;
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
             space.Location = new LocationPoint(new XYZ(point?.U ?? 0, point?.V ?? 0, level.Elevation));
+#else
+            space.Location = new LocationPoint(new XYZ(point?.U ?? 0, point?.V ?? 0, 0));
+#endif
+
             int n = Doc.AllElements.OfType<Space>().Count();
             space.SetParam(BuiltInParameter.ROOM_NUMBER, n.ToString());
             space.SetParam(BuiltInParameter.ROOM_NAME, "Space");
@@ -123,9 +127,14 @@ namespace Autodesk.Revit.DB
         {
             var d = DomainOf(type);
             var cat = FittingCategory(d, type);
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
             return doc.AllElements.OfType<FamilySymbol>()
                 .Where(s => s.Family != null && GroupTakes(group, s.Family.PartTypeInternal)
                     && (s.Category == null || s.Category.BuiltInCategory == cat));
+#else
+            return Enumerable.Empty<FamilySymbol>();
+#endif
+
         }
 
         /// <summary>
@@ -142,6 +151,7 @@ namespace Autodesk.Revit.DB
                 ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("failed to insert " + what + ": no MEP curve among the connectors.");
             var type = doc.GetElement(curve.GetTypeId()) as MEPCurveType;
             var rpm = type?.RoutingPreferenceManager;
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
             FamilySymbol symbol = null;
             int n = rpm?.GetNumberOfRules(group) ?? 0;
             for (int i = 0; i < n && symbol == null; i++)
@@ -175,8 +185,10 @@ namespace Autodesk.Revit.DB
                 Connector.Link(mine, c);
             }
             return fi;
+
+#else
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("failed to insert " + what + ": no fitting families.");
+#endif
         }
     }
 }
-
-#endif

@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: the MEP elements' own state in a saved document's "extra" record (joins, system members, types), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -118,4 +117,3 @@ namespace Autodesk.Revit.DB.Mechanical
         }
     }
 }
-#endif

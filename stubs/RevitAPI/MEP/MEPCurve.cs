@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: MEP curves (MEPCurve, Duct, Pipe, Conduit, CableTray, FlexDuct, FlexPipe, Wire) and their types, written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -326,5 +325,3 @@ namespace Autodesk.Revit.DB.Electrical
         }
     }
 }
-
-#endif

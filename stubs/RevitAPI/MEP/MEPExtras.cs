@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: size tables, family connector records, system type creation and the fabrication entry points, written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -121,4 +120,3 @@ namespace Autodesk.Revit.DB.Electrical
         public bool IsWithFitting => LookupParameter("With Fitting")?.AsInteger() != 0;
     }
 }
-#endif

@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: MEP systems (MEPSystem, MechanicalSystem, PipingSystem, ElectricalSystem and their types), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -252,5 +251,3 @@ namespace Autodesk.Revit.DB.Plumbing
             Enum.TryParse(SystemClassification.ToString(), out PipeSystemType t) ? t : PipeSystemType.UndefinedSystemType;
     }
 }
-
-#endif

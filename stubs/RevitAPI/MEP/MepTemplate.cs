@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: the MEP content a new stand-in project starts with (curve and system types, fitting families and a few loadable MEP families with connectors).
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -148,9 +147,12 @@ namespace Autodesk.Revit.DB
             var f = Named<Family>(doc, family, cat);
             f.PartTypeInternal = part;
             var s = Named<FamilySymbol>(doc, type, cat);
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
             s.FamilyIdInternal = f.Id;
+#else
+#endif
+
             return f;
         }
     }
 }
-#endif

@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: routing preferences, pipe segments and sizes (RoutingPreferenceManager, RoutingPreferenceRule, PrimarySizeCriterion, Segment, MEPSize), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -135,5 +134,3 @@ namespace Autodesk.Revit.DB
         public bool UsedInSizing { get; }
     }
 }
-
-#endif

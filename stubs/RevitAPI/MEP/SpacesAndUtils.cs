@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: spaces and zones, insulation and lining, and the mechanical/plumbing utilities (BreakCurve, ConnectAirTerminalOnDuct), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -126,7 +125,12 @@ namespace Autodesk.Revit.DB.Mechanical
             }
         }
 
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
         public double Area => Spaces.Items.Sum(s => s.Area);
+#else
+        public double Area => 0;
+#endif
+
 
         public bool AddSpaces(SpaceSet spaces)
         {
@@ -207,5 +211,3 @@ namespace Autodesk.Revit.DB
         }
     }
 }
-
-#endif

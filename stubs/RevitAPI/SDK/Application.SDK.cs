@@ -3,6 +3,5 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
-        public string VersionNumber { get; internal set; } = "2025";
     }
 }
