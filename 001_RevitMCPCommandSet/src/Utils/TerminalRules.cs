@@ -132,10 +132,10 @@ namespace RevitMCPCommandSet.Utils
             double len = Math.Sqrt(runX * runX + runY * runY + runZ * runZ);
             if (!(len > 1e-9)) return false;
             bool horizontal = Math.Abs(runZ) / len < 0.01;
+            // A work-plane or face-based terminal sits on a ceiling plane with its neck up.
             bool verticalNeck = familyPlacementType != null
                 && (familyPlacementType.IndexOf("WorkPlane", StringComparison.OrdinalIgnoreCase) >= 0
-                    || familyPlacementType.IndexOf("Face", StringComparison.OrdinalIgnoreCase) >= 0
-                    || familyPlacementType.IndexOf("OneLevelBased", StringComparison.OrdinalIgnoreCase) >= 0);
+                    || familyPlacementType.IndexOf("Face", StringComparison.OrdinalIgnoreCase) >= 0);
             return horizontal && verticalNeck;
         }
     }

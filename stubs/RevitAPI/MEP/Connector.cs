@@ -172,6 +172,7 @@ namespace Autodesk.Revit.DB
             a._refs.Add(b);
             b._refs.Add(a);
             a.Owner?.Document?.RecordUndo(() => { a._refs.Remove(b); b._refs.Remove(a); });
+            MEPSystem.FormOnJoin(a, b);
         }
 
         internal static void Unlink(Connector a, Connector b)

@@ -53,6 +53,33 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        /// <summary>
+        /// An instance of a family with connectors carries the MEP instance parameters its
+        /// category has: an air terminal its flow, an electrical device its voltage and poles.
+        /// </summary>
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
+        internal override void EnsureDerivedParameters()
+        {
+            base.EnsureDerivedParameters();
+            if (Document == null || Category == null) return;
+            var cat = Category.BuiltInCategory;
+            void Ensure(BuiltInParameter bip, object value)
+            {
+                if (!ParamList.Any(p => p.BuiltIn == bip)) SetParam(bip, value);
+            }
+            if (cat == BuiltInCategory.OST_DuctTerminal) Ensure(BuiltInParameter.RBS_DUCT_FLOW_PARAM, 0.0);
+            if (cat == BuiltInCategory.OST_ElectricalFixtures || cat == BuiltInCategory.OST_ElectricalEquipment
+                || cat == BuiltInCategory.OST_LightingFixtures)
+            {
+                var power = Symbol?.Family?.ConnectorDefs.FirstOrDefault(d => d.Domain == Domain.DomainElectrical);
+                if (power == null) return;
+                Ensure(BuiltInParameter.RBS_ELEC_VOLTAGE, power.Params.TryGetValue(BuiltInParameter.RBS_ELEC_VOLTAGE, out var v) ? Convert.ToDouble(v) : 0.0);
+                Ensure(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, power.Params.TryGetValue(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, out var n) ? Convert.ToInt32(n) : 1);
+                Ensure(BuiltInParameter.ELEC_APPARENT_LOAD, 180.0);
+            }
+        }
+#endif
+
         /// <summary>Gives a fitting the model its creation built.</summary>
         internal void SetMepModel(MEPModel model) => _mepModel = model;
     }

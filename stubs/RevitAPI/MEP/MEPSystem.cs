@@ -144,6 +144,34 @@ namespace Autodesk.Revit.DB
             return null;
         }
 
+        /// <summary>
+        /// What Revit does when elements join: a curve that carries a system type and is on no
+        /// system forms one of that type over everything connected to it; two systems of one
+        /// type that become connected merge into the first.
+        /// </summary>
+        internal static void FormOnJoin(Connector a, Connector b)
+        {
+            var doc = a.Owner?.Document;
+            if (doc == null || doc.OpenTransaction == null || a.Domain == Domain.DomainElectrical) return;
+            var sa = SystemOf(a.Owner, a.Domain);
+            var sb = SystemOf(b.Owner, b.Domain);
+            if (sa != null && sb != null && sa != sb && sa.GetTypeId() == sb.GetTypeId() && sb.IsValidObject)
+            {
+                foreach (var id in sb.MemberIds.ToList()) sa.AddMember(doc.GetElement(id));
+                if (sa.BaseEquipmentIdInternal == ElementId.InvalidElementId) sa.BaseEquipmentIdInternal = sb.BaseEquipmentIdInternal;
+                doc.Delete(sb.Id);
+                return;
+            }
+            if (sa != null || sb != null) return;
+            var curve = (a.Owner as MEPCurve) ?? (b.Owner as MEPCurve);
+            var typeId = curve?.get_Parameter(curve.SystemTypeParam)?.AsElementId();
+            if (!(doc.GetElement(typeId ?? ElementId.InvalidElementId) is MEPSystemType type)) return;
+            if (type is Mechanical.MechanicalSystemType)
+                Make<Mechanical.MechanicalSystem>(doc, type, Domain.DomainHvac, null, new[] { curve });
+            else if (type is Plumbing.PipingSystemType)
+                Make<Plumbing.PipingSystem>(doc, type, Domain.DomainPiping, null, new[] { curve });
+        }
+
         /// <summary>Creates a system of the given type, naming it after the type with the next free number.</summary>
         internal static T Make<T>(Document doc, MEPSystemType type, Domain domain, Connector baseConnector,
             IEnumerable<Element> members, string name = null) where T : MEPSystem, new()
@@ -156,7 +184,7 @@ namespace Autodesk.Revit.DB
                 : domain == Domain.DomainPiping ? BuiltInCategory.OST_PipingSystem : BuiltInCategory.OST_ElectricalCircuit);
             if (baseConnector != null) sys.BaseEquipmentIdInternal = baseConnector.Owner.Id;
             foreach (var m in members ?? Enumerable.Empty<Element>()) sys.AddMember(m);
-            sys.Name = name ?? UniqueName(doc, type?.Abbreviation ?? type?.Name ?? "System");
+            sys.Name = name ?? UniqueName(doc, type?.Name ?? "System");
             return sys;
         }
 
