@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: the MEP side of family instances and families (MEPModel, MechanicalFitting, family connector definitions), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,6 +20,7 @@ namespace Autodesk.Revit.DB
         {
             get
             {
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
                 // A copied instance (memberwise clone) gets connectors of its own.
                 if (_mepModel != null && ReferenceEquals(_mepModel.Owner, this)) return _mepModel;
                 var family = Symbol?.Family;
@@ -46,8 +46,39 @@ namespace Autodesk.Revit.DB
                     _mepModel.ConnectorManager.List.Add(c);
                 }
                 return _mepModel;
+
+#else
+                return _mepModel;
+#endif
             }
         }
+
+        /// <summary>
+        /// An instance of a family with connectors carries the MEP instance parameters its
+        /// category has: an air terminal its flow, an electrical device its voltage and poles.
+        /// </summary>
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
+        internal override void EnsureDerivedParameters()
+        {
+            base.EnsureDerivedParameters();
+            if (Document == null || Category == null) return;
+            var cat = Category.BuiltInCategory;
+            void Ensure(BuiltInParameter bip, object value)
+            {
+                if (!ParamList.Any(p => p.BuiltIn == bip)) SetParam(bip, value);
+            }
+            if (cat == BuiltInCategory.OST_DuctTerminal) Ensure(BuiltInParameter.RBS_DUCT_FLOW_PARAM, 0.0);
+            if (cat == BuiltInCategory.OST_ElectricalFixtures || cat == BuiltInCategory.OST_ElectricalEquipment
+                || cat == BuiltInCategory.OST_LightingFixtures)
+            {
+                var power = Symbol?.Family?.ConnectorDefs.FirstOrDefault(d => d.Domain == Domain.DomainElectrical);
+                if (power == null) return;
+                Ensure(BuiltInParameter.RBS_ELEC_VOLTAGE, power.Params.TryGetValue(BuiltInParameter.RBS_ELEC_VOLTAGE, out var v) ? Convert.ToDouble(v) : 0.0);
+                Ensure(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, power.Params.TryGetValue(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, out var n) ? Convert.ToInt32(n) : 1);
+                Ensure(BuiltInParameter.ELEC_APPARENT_LOAD, 180.0);
+            }
+        }
+#endif
 
         /// <summary>Gives a fitting the model its creation built.</summary>
         internal void SetMepModel(MEPModel model) => _mepModel = model;
@@ -81,7 +112,12 @@ namespace Autodesk.Revit.DB
 
         internal PartType? PartTypeOverride;
 
+#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
         public PartType PartType => PartTypeOverride ?? Owner?.Symbol?.Family?.PartTypeInternal ?? PartType.Undefined;
+#else
+        public PartType PartType => PartTypeOverride ?? PartType.Undefined;
+#endif
+
     }
 
     public partial class Family
@@ -131,6 +167,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
+#if BUILDING_STANDIN_READY // the family data hooks arrive with the building stand-in
         partial void OnReadData(JObject data) => ReadMepData(data);
 
         partial void OnWriteData(JObject data)
@@ -141,6 +178,7 @@ namespace Autodesk.Revit.DB
         }
 
         partial void OnFillFamilyDocument(Document familyDocument) => ConnectorElement.AddTo(familyDocument, this);
+#endif
 
         /// <summary>Writes the MEP part back in the form <see cref="ReadMepData"/> reads.</summary>
         internal JObject WriteMepData()
@@ -184,5 +222,3 @@ namespace Autodesk.Revit.DB
         public Dictionary<BuiltInParameter, object> Params = new Dictionary<BuiltInParameter, object>();
     }
 }
-
-#endif
