@@ -5,8 +5,6 @@ using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
 using RevitMCPSDK;
 using RevitMCPSDK.API.Interfaces;
-using RevitMCPCommandSet.Handlers;
-using RevitMCPCommandSet.Algorithms;
 
 namespace RevitMCPCommandSet.Services.AnnotationComponents
 {
