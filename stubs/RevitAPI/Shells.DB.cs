@@ -373,6 +373,13 @@ namespace Autodesk.Revit.DB
         ELEM_ROOM_NAME = -1001156,
         EDITED_BY = -1001157,
         ELEM_TYPE_LABEL = -1001158,
+        VIS_GRAPHICS_FILTERS = -1006964,
+        VIEW_SCALE_PULLDOWN_METRIC = -1009001,
+        VIEW_SCALE_PULLDOWN_IMPERIAL = -1009002,
+        VIEW_DISCIPLINE = -1009003,
+        VIEW_DETAIL_LEVEL = -1009004,
+        PLAN_VIEW_RANGE = -1009005,
+        VIEWPORT_SHEET_NUMBER = -1009006,
     }
 
     public enum StorageType
@@ -965,7 +972,7 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    public partial class ViewSchedule : View
+    public partial class ViewSchedule : TableView
     {
     }
 
@@ -979,22 +986,27 @@ namespace Autodesk.Revit.DB
 
     public enum ViewFamily
     {
+        Invalid = 0, ThreeDimensional = 102, Walkthrough = 103, ImageView = 104, Schedule = 106, CostReport = 107, Legend = 108, FloorPlan = 109, CeilingPlan = 110, AreaPlan = 111, Elevation = 112, Section = 113, Detail = 114, StructuralPlan = 115, Drafting = 116, Sheet = 117, PanelSchedule = 118
     }
 
     public enum ViewType
     {
+        Undefined = 0, FloorPlan = 1, EngineeringPlan = 115, AreaPlan = 116, CeilingPlan = 2, Elevation = 3, Section = 117, Detail = 118, ThreeD = 4, Schedule = 5, DrawingSheet = 6, ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, SystemBrowser = 12, CostReport = 13, LoadsReport = 14, PanelSchedule = 123, ColumnSchedule = 122, Walkthrough = 124, Rendering = 125, Internal = 214
     }
 
     public enum ViewDiscipline
     {
+        Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095
     }
 
     public enum ViewDetailLevel
     {
+        Undefined = 0, Coarse = 1, Medium = 2, Fine = 3
     }
 
     public enum ViewDuplicateOption
     {
+        Duplicate = 0, AsDependent = 1, WithDetailing = 2
     }
 
     public partial class PlanViewRange
@@ -1003,6 +1015,7 @@ namespace Autodesk.Revit.DB
 
     public enum PlanViewPlane
     {
+        TopClipPlane = 0, CutPlane = 1, BottomClipPlane = 2, UnderlayBottom = 3, ViewDepthPlane = 4
     }
 
     public partial class ViewOrientation3D
@@ -1011,10 +1024,12 @@ namespace Autodesk.Revit.DB
 
     public enum SectionType
     {
+        None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3
     }
 
     public enum TemporaryViewMode
     {
+        TemporaryHideIsolate = 0, TemporaryViewProperties = 1, RevealHiddenElements = 2
     }
 
     public partial class ElevationMarker : Element
@@ -1047,10 +1062,12 @@ namespace Autodesk.Revit.DB
 
     public enum ScheduleFieldType
     {
+        Instance = 0, ElementType = 1, Count = 2, ViewBased = 3, Formula = 4, Percentage = 5
     }
 
     public enum ScheduleFieldDisplayType
     {
+        Standard = 0, Totals = 1, MinMax = 2, Max = 3, Min = 4
     }
 
     public partial class ScheduleSortGroupField
@@ -1059,6 +1076,7 @@ namespace Autodesk.Revit.DB
 
     public enum ScheduleSortOrder
     {
+        Ascending = 0, Descending = 1
     }
 
     public partial class TableData
@@ -1099,6 +1117,7 @@ namespace Autodesk.Revit.DB
 
     public enum ZoomFitType
     {
+        FitToPage = 0, Zoom = 1
     }
 
     public partial class ViewCropRegionShapeManager
@@ -1131,10 +1150,12 @@ namespace Autodesk.Revit.DB
 
     public enum HorizontalTextAlignment
     {
+        Left = 0, Center = 1, Right = 2
     }
 
     public enum VerticalTextAlignment
     {
+        Top = 0, Middle = 1, Bottom = 2
     }
 
     public partial class Leader
@@ -1167,10 +1188,12 @@ namespace Autodesk.Revit.DB
 
     public enum TagMode
     {
+        TM_ADDBY_CATEGORY = 0, TM_ADDBY_MULTICATEGORY = 1, TM_ADDBY_MATERIAL = 2
     }
 
     public enum TagOrientation
     {
+        Horizontal = 0, Vertical = 1, AnyModelDirection = 2
     }
 
     public partial class FilledRegion : Element
@@ -1219,18 +1242,22 @@ namespace Autodesk.Revit.DB
 
     public enum ImageFileType
     {
+        BMP = 0, JPEGLossless = 1, JPEGMedium = 2, JPEGSmallest = 3, PNG = 4, TARGA = 5, TIFF = 6
     }
 
     public enum ImageResolution
     {
+        DPI_72 = 0, DPI_150 = 1, DPI_300 = 2, DPI_600 = 3
     }
 
     public enum ExportRange
     {
+        CurrentView = 0, VisibleRegionOfCurrentView = 1, SetOfViews = 2
     }
 
     public enum FitDirectionType
     {
+        Horizontal = 0, Vertical = 1
     }
 
     public partial class PDFExportOptions
@@ -1247,6 +1274,7 @@ namespace Autodesk.Revit.DB
 
     public enum IFCVersion
     {
+        Default = 0, IFC2x2 = 1, IFC2x3 = 2, IFC2x3FM = 3, IFC4 = 4, IFC4DTV = 5, IFC4x3 = 6
     }
 
     public partial class DWGImportOptions
