@@ -72,6 +72,10 @@ namespace RevitMCPCommandSet.Commands.ExecuteDynamicCode
                 arguments = (args as JArray)?.Select(a => a is JValue v ? v.Value : (object)a.ToString()).ToArray() ?? new object[0];
                 waitMs = CommandTimeouts.CodeWaitMs((parameters["timeout_seconds"] as JValue)?.Value, out _);
 
+                // A timed-out call still queued in Revit runs with the handler's parameters when
+                // Revit gets to it, so new code must not replace them before then.
+                if (Event.IsPending)
+                    throw new InvalidOperationException("A previous send_code_to_revit call is still queued in Revit and may still run; check the model, then call again.");
                 var clock = Stopwatch.StartNew();
                 MethodInfo method = Compile(code, result);
                 clock.Stop();
@@ -80,7 +84,7 @@ namespace RevitMCPCommandSet.Commands.ExecuteDynamicCode
 
                 _handler.SetParameters(method, arguments, autoMode, result);
             }
-            catch (ArgumentException ex)
+            catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException)
             {
                 result.Success = false;
                 result.ErrorMessage = ex.Message;
