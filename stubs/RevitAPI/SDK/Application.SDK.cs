@@ -1,8 +1,0 @@
-// Stands in for Revit's API: the application's version number, as the SDK stand-in reads it.
-namespace Autodesk.Revit.ApplicationServices
-{
-    public partial class Application
-    {
-        public string VersionNumber { get; internal set; } = "2025";
-    }
-}
