@@ -73,6 +73,7 @@ namespace revit_mcp_plugin.BelviLin
                 // were open.
                 RequireSavedLocalSource(source);
                 string beforeHash = Hash(source.PathName);
+                object result;
                 using (var progress = new TemplateProgress(app))
                 {
                 progress.Update("Copying saved source", 0, 1, 0, 2);
@@ -97,7 +98,7 @@ namespace revit_mcp_plugin.BelviLin
                 // The plan is rebuilt on the opened copy because element ids in the source plan
                 // apply to a different document.
                 plan = TemplateBuilder.Analyze(working, choice, progress.Update);
-                var result = TemplateBuilder.Cleanup(working, source, plan, progress.Update);
+                result = TemplateBuilder.Cleanup(working, source, plan, progress.Update);
                 progress.Update("Saving verified working RVT", 0, 1, 99, 0);
                 // Checked last before saving: if the source file or its in-memory state changed,
                 // the cleaned copy is not written.

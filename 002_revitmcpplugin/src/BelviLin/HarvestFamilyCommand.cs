@@ -73,7 +73,7 @@ namespace revit_mcp_plugin.BelviLin
                     finished = true;
                     start.IsEnabled = true;
                     start.Content = "Close";
-                    stop.Visibility = Visibility.Collapsed;
+                    stop.Visibility = System.Windows.Visibility.Collapsed;
                 }
                 window.Status.Text = (cancel ? "Stopped. " : "Finished. ") + (int)progress.Value + " of " + families.Count + " families processed.";
                 window.Body.Children.Add(new TextBox { Text = string.Join(Environment.NewLine, messages), IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) });
