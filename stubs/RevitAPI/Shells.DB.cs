@@ -1275,10 +1275,21 @@ namespace Autodesk.Revit.DB
 
     public enum ImportPlacement
     {
+        Origin,
+        Centered,
+        Shared,
+        Site,
     }
 
     public enum ImportUnit
     {
+        Default,
+        Foot,
+        Inch,
+        Meter,
+        Decimeter,
+        Centimeter,
+        Millimeter,
     }
 
     public static partial class ThinLinesOptions
@@ -1311,6 +1322,13 @@ namespace Autodesk.Revit.DB
 
     public enum LinkedFileStatus
     {
+        Invalid,
+        Loaded,
+        Unloaded,
+        NotFound,
+        LocallyUnloaded,
+        InClosedWorkset,
+        Imported,
     }
 
     public partial class ExternalFileReference
