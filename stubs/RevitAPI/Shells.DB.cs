@@ -1015,6 +1015,11 @@ namespace Autodesk.Revit.DB
 
     public enum TemporaryViewMode
     {
+        TemporaryHideIsolate,
+        RevealHiddenElements,
+        WorksharingDisplay,
+        RevealConstraints,
+        TemporaryViewProperties,
     }
 
     public partial class ElevationMarker : Element
@@ -1095,6 +1100,10 @@ namespace Autodesk.Revit.DB
 
     public enum SunAndShadowType
     {
+        StillSun,
+        OneDayStudy,
+        MultiDayStudy,
+        Lighting,
     }
 
     public enum ZoomFitType
