@@ -1015,11 +1015,6 @@ namespace Autodesk.Revit.DB
 
     public enum TemporaryViewMode
     {
-        TemporaryHideIsolate,
-        RevealHiddenElements,
-        WorksharingDisplay,
-        RevealConstraints,
-        TemporaryViewProperties,
     }
 
     public partial class ElevationMarker : Element

@@ -14,9 +14,6 @@ namespace Autodesk.Revit.DB
 
         public bool CanEnableTemporaryViewPropertiesMode() => !(this is ViewSheet);
 
-        public bool IsInTemporaryViewMode(TemporaryViewMode mode) =>
-            mode == TemporaryViewMode.TemporaryViewProperties && temporaryProperties != ElementId.InvalidElementId;
-
         public void EnableTemporaryViewPropertiesMode(ElementId templateId)
         {
             if (!(Document.GetElement(templateId) is View)) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a view template.");
@@ -36,13 +33,6 @@ namespace Autodesk.Revit.DB
             Document.RecordUndo(() => temporaryProperties = before);
             Document.MarkModified(this);
         }
-
-        /// <summary>Plans and other views look down the model's Z axis unless a 3D camera says otherwise.</summary>
-        internal XYZ RightInternal = XYZ.BasisX, UpInternal = XYZ.BasisY, TowardViewerInternal = XYZ.BasisZ;
-
-        public XYZ RightDirection => RightInternal;
-        public XYZ UpDirection => UpInternal;
-        public XYZ ViewDirection => TowardViewerInternal;
     }
 
     public partial class ViewOrientation3D
