@@ -49,17 +49,14 @@ namespace Autodesk.Revit.DB
 
     public partial class View3D
     {
+        /// <summary>Points the camera: the crop box's frame takes right, up and toward-the-viewer from it.</summary>
         public void SetOrientation(ViewOrientation3D orientation)
         {
-            Document.CheckModifiable();
             XYZ forward = orientation.ForwardDirection.Normalize(), up = orientation.UpDirection.Normalize();
             if (System.Math.Abs(forward.DotProduct(up)) > 1e-6) throw new Autodesk.Revit.Exceptions.ArgumentException("The up direction must be perpendicular to the forward direction.");
-            (XYZ, XYZ, XYZ) before = (RightInternal, UpInternal, TowardViewerInternal);
-            TowardViewerInternal = forward.Negate();
-            UpInternal = up;
-            RightInternal = forward.CrossProduct(up);
-            Document.RecordUndo(() => (RightInternal, UpInternal, TowardViewerInternal) = before);
-            Document.MarkModified(this);
+            BoundingBoxXYZ box = CropBox;
+            box.Transform = new Transform(Transform.Identity) { Origin = orientation.EyePosition, BasisX = forward.CrossProduct(up), BasisY = up, BasisZ = forward.Negate() };
+            CropBox = box;
         }
     }
 
