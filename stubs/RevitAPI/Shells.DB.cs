@@ -1113,6 +1113,10 @@ namespace Autodesk.Revit.DB
 
     public enum SunAndShadowType
     {
+        StillSun,
+        OneDayStudy,
+        MultiDayStudy,
+        Lighting,
     }
 
     public enum ZoomFitType
