@@ -172,24 +172,6 @@ namespace Autodesk.Revit.DB
             BoundaryInternal = old.Select(t.OfPoint).ToList();
         }
     }
-
-    /// <summary>The model curves a creation call made.</summary>
-    public partial class ModelCurveArray : System.Collections.IEnumerable
-    {
-        private readonly List<ModelCurve> _items = new List<ModelCurve>();
-
-        public ModelCurveArray() { }
-
-        public int Size => _items.Count;
-
-        public bool IsEmpty => _items.Count == 0;
-
-        public void Append(ModelCurve item) => _items.Add(item);
-
-        public ModelCurve get_Item(int index) => _items[index];
-
-        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
 }
 
 namespace Autodesk.Revit.DB.Architecture
