@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: the building content a new stand-in project starts with (levels, wall/floor/ceiling/roof/foundation/stair/railing types, window, door, furniture and structural families, area scheme, site).
-#if true // BUILDING_STANDIN_READY
 using System.Linq;
 using Autodesk.Revit.DB.Architecture;
 
@@ -78,4 +77,3 @@ namespace Autodesk.Revit.DB
         }
     }
 }
-#endif

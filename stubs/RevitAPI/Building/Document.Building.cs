@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: loading and editing families, and the site of a document, written from this project's callers.
-#if true // BUILDING_STANDIN_READY
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -243,4 +242,3 @@ namespace Autodesk.Revit.DB
         }
     }
 }
-#endif

@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: the family editor side (family documents, FamilyManager, family types and parameters), written from this project's callers.
-#if true // BUILDING_STANDIN_READY
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -162,4 +161,3 @@ namespace Autodesk.Revit.DB
         internal FamilyParameter AssociatedFamilyParameterInternal { get; set; }
     }
 }
-#endif

@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: groups, assemblies, arrays, reference points and direct shapes, written from this project's callers.
-#if true // BUILDING_STANDIN_READY
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -227,4 +226,3 @@ namespace Autodesk.Revit.DB
         }
     }
 }
-#endif

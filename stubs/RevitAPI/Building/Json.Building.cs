@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: the building elements' own state in a saved document's "extra" record, written from this project's callers.
-#if true // BUILDING_STANDIN_READY
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -308,4 +307,3 @@ namespace Autodesk.Revit.DB.Architecture
         }
     }
 }
-#endif

@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: Revit and IFC model links, and CAD files linked or imported (with their layers), written from this project's callers.
-#if true // BUILDING_STANDIN_READY
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -446,4 +445,3 @@ namespace Autodesk.Revit.ApplicationServices
         }
     }
 }
-#endif

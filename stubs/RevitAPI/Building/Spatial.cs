@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: rooms, areas and other spatial elements with their boundaries, written from this project's callers.
-#if true // BUILDING_STANDIN_READY
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -231,4 +230,3 @@ namespace Autodesk.Revit.DB.Architecture
         }
     }
 }
-#endif

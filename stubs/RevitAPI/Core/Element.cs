@@ -49,11 +49,11 @@ namespace Autodesk.Revit.DB
 
         public ElementId GetTypeId() => _typeId;
 
-        public virtual Element ChangeTypeId(ElementId typeId)
+        public virtual ElementId ChangeTypeId(ElementId typeId)
         {
             Document?.CheckModifiable();
             TypeIdInternal = typeId;
-            return this;
+            return Id;
         }
 
         public bool IsValidObject => Document != null && Document.Contains(this);

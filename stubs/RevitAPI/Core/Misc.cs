@@ -193,12 +193,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class WorksetTable
+    public partial class WorksetTable
     {
         private readonly Document _doc;
         internal WorksetTable(Document doc) { _doc = doc; }
         public Workset GetWorkset(WorksetId id) => _doc.WorksetsInternal.FirstOrDefault(w => w.Id == id);
-        public WorksetId GetActiveWorksetId() => _doc.WorksetsInternal.First().Id;
+        public WorksetId GetActiveWorksetId() => _doc.ActiveWorksetIdInternal ?? _doc.WorksetsInternal.First().Id;
     }
 
     public partial class Phase : Element
