@@ -1,0 +1,40 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace RevitMCP.Tests.Services
+{
+    [Collection("Revit host")]
+    public class QueryAnalysisTests : ServicesBridge
+    {
+        [Fact]
+        public void ClashesAreFoundAndQuantitiesTotalled()
+        {
+            // A duct at 2.8 m crossing under a beam whose underside is at 2.6 m: they overlap.
+            var beam = Beam(new XYZ(0, 2000, 3000), new XYZ(6000, 2000, 3000));
+            var duct = Build(() => Duct.Create(Doc, new FilteredElementCollector(Doc).OfClass(typeof(MechanicalSystemType)).FirstElementId(),
+                new FilteredElementCollector(Doc).OfClass(typeof(DuctType)).FirstElementId(), Level("Level 1").Id, new XYZ(3000 * Mm, 0, 2800 * Mm), new XYZ(3000 * Mm, 4000 * Mm, 2800 * Mm)));
+            var clash = Ok("clash_detection", new { categoryA = "OST_DuctCurves", categoryB = "OST_StructuralFraming" });
+            var pair = (JObject)clash["clashes"].Single();
+            Assert.Contains(Id(duct).ToString(), pair.ToString());
+            Assert.Contains(Id(beam).ToString(), pair.ToString());
+            var detect = Ok("detect_clashes", new { elementIds1 = new[] { Id(duct) }, elementIds2 = new[] { Id(beam) } })["response"];
+            Assert.Equal(1, (int)detect["count"]);
+            Assert.Contains("categoryA is required", Call("clash_detection", new { categoryB = "OST_Walls" }).ToString());
+
+            // Costs: 45 per square foot of a wall's surface.
+            var wall = Wall(0, 6000, 4000, 6000);
+            double a = 4000 * Mm, b = 200 * Mm, h = 3000 * Mm;
+            var costs = Ok("calculate_costs", new { elementIds = new[] { Id(wall), Id(beam) } })["response"];
+            Assert.Equal(2, (int)costs["elementCount"]);
+            Assert.Equal(System.Math.Round(2 * (a * b + b * h + a * h) * 45, 2), (double)costs["elements"][0]["estimatedCost"], 1);
+            Assert.Equal(costs["elements"].Sum(e => (double)e["estimatedCost"]), (double)costs["totalEstimatedCost"], 1);
+            Assert.Equal(0, (int)Ok("calculate_costs", new { elementIds = new[] { 999999 } })["response"]["elementCount"]);
+
+            var distance = Ok("measure_distance", new { fromPoint = new { x = 0, y = 0, z = 0 }, toPoint = new { x = 3000, y = 4000, z = 0 } })["response"];
+            Assert.Contains("5000", distance.ToString());
+        }
+    }
+}
