@@ -15,6 +15,11 @@ namespace RevitMCP.Tests.Services
         {
             var wall = Wall(0, 0, 4000, 0);
             Ok("move_element", new { elementIds = new[] { Id(wall) }, translation = new { x = 1000, y = 500, z = 0 } });
+            var details = Call("get_element_details", new { elementIds = new[] { Id(wall).ToString() } });
+            var loc = details["elements"][0]["location"];
+            Assert.Equal(new[] { 1000.0, 500, 0 }, Mm3(loc["start"]).Select(v => System.Math.Round(v, 3)));
+            Assert.Equal(new[] { 5000.0, 500, 0 }, Mm3(loc["end"]).Select(v => System.Math.Round(v, 3)));
+
             int walls() => new FilteredElementCollector(Doc).OfClass(typeof(Wall)).GetElementCount();
             Ok("copy_element", new { elementIds = new[] { Id(wall) }, translation = new { x = 0, y = 3000, z = 0 } });
             Ok("mirror_element", new { elementIds = new[] { Id(wall) }, axis = new { p0 = new { x = 0, y = -1000, z = 0 }, p1 = new { x = 10, y = -1000, z = 0 } }, copy = true });

@@ -1,0 +1,45 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace RevitMCP.Tests.Services
+{
+    [Collection("Revit host")]
+    public class CreationTests : ServicesBridge
+    {
+        [Fact]
+        public void WindowsStairsCurtainWallsAndRoomAnalysesUseTheModel()
+        {
+            // A 6 x 4 m room closed by four walls drawn clockwise (exterior outside); a window in the south wall.
+            var south = Wall(6000, 0, 0, 0);
+            Wall(0, 0, 0, 4000); Wall(0, 4000, 6000, 4000); Wall(6000, 4000, 6000, 0);
+            var room = Build(() => { var r = new Room(); r.SetCategory(BuiltInCategory.OST_Rooms); r.LevelId = Level("Level 1").Id; r.Location = new LocationPoint(new XYZ(3000 * Mm, 2000 * Mm, 0)); r.Name = "Office"; return Doc.AddElement(r); });
+            Assert.Equal(5.8 * 3.8 / (0.3048 * 0.3048), room.Area, 3);
+
+            var windows = Ok("create_window", new { data = new[] { new { locationPoint = new { x = 3000, y = 30, z = 0 }, sillHeight = 900 } } })["response"];
+            var window = (FamilyInstance)Doc.GetElement(new ElementId((long)windows[0]));
+            Assert.Equal(south.Id, window.Host.Id);
+            Assert.Equal(900 * Mm, window.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM).AsDouble(), 6);
+            Assert.Equal(room.Id, (window.FromRoom ?? window.ToRoom).Id);
+            Assert.Contains("no wall passes", Call("create_window", new { data = new[] { new { locationPoint = new { x = 3000, y = 2000, z = 0 } } } })["message"].ToString());
+
+            var stairs = Ok("create_stairs", new { data = new[] { new { startPoint = new { x = 8000, y = 0, z = 0 }, endPoint = new { x = 8000, y = 5000, z = 0 }, width = 1200 } } })["response"];
+            var s = (Stairs)Doc.GetElement(new ElementId((long)stairs[0]));
+            Assert.Equal((4000 * Mm, 1), (s.Height, s.GetStairsRuns().Count));
+            Assert.False((bool)Call("create_stairs", new { data = new[] { new { startPoint = new { x = 0, y = 0, z = 0 }, endPoint = new { x = 0, y = 0, z = 0 } } } })["success"]);
+
+            var curtain = Ok("create_curtain_wall", new { p0 = new { x = 0, y = 9000, z = 0 }, p1 = new { x = 5000, y = 9000, z = 0 }, levelId = Id(Level("Level 1")), height = 3500 });
+            Assert.Equal(WallKind.Curtain, ((Wall)Doc.GetElement(new ElementId((long)curtain["response"]))).WallType.Kind);
+
+            var daylight = Ok("calculate_daylighting", new { roomIds = new[] { Id(room) } })["response"]["rooms"][0];
+            Assert.Equal(1, (int)daylight["windowCount"]);
+            var layout = Ok("analyze_layout_design", new { roomIds = new[] { Id(room) } })["response"]["rooms"][0];
+            Assert.Equal((0, 1), ((int)layout["furnitureCount"], (int)layout["doorCount"] + 1));
+            var solar = Ok("analyze_solar_exposure", new { elementIds = new[] { Id(south), Id(window) } })["response"]["elements"];
+            Assert.All(solar, e => Assert.Equal("S", (string)e["facing"]));
+            Assert.Contains("No placed room", Call("analyze_layout_design", new { roomIds = new[] { 999999 } })["message"].ToString());
+        }
+    }
+}
