@@ -212,6 +212,8 @@ namespace Autodesk.Revit.DB
             };
             root["worksets"] = new JArray(WorksetsInternal.Select(w => new JObject { ["id"] = w.Id.IntegerValue, ["name"] = w.Name, ["kind"] = w.Kind.ToString() }));
             root["elements"] = new JArray(AllElements.Select(ElementToJson));
+            if (DefaultTypesInternal.Count > 0) root["defaultTypes"] = new JObject(DefaultTypesInternal.Select(kv => new JProperty(kv.Key.ToString(), kv.Value.Value)));
+            if (JoinsInternal.Count > 0) root["joins"] = new JArray(JoinsInternal.Select(j => new JArray(j.Item1.Value, j.Item2.Value)));
             if (_bindings != null)
                 root["bindings"] = new JArray(_bindings.Items.Select(kv => new JObject
                 {
@@ -327,6 +329,10 @@ namespace Autodesk.Revit.DB
                         ParameterBindings.Items.Add(new KeyValuePair<Definition, Binding>(pe.DefinitionInternal, binding));
                         ApplyBinding(pe.DefinitionInternal, binding);
                     }
+                if (root["defaultTypes"] is JObject dt)
+                    foreach (var prop in dt.Properties())
+                        if (Enum.TryParse<ElementTypeGroup>(prop.Name, out var grp)) DefaultTypesInternal[grp] = new ElementId((long)prop.Value);
+                if (root["joins"] is JArray js) foreach (JArray j in js) JoinsInternal.Add(Tuple.Create(new ElementId((long)j[0]), new ElementId((long)j[1])));
                 if (root["extra"] is JObject dx) DocumentExtraReaders?.Invoke(this, dx);
                 ActiveViewIdInternal = new ElementId((long?)root["activeViewId"] ?? -1);
                 var next = (long?)root["nextId"] ?? 0;

@@ -170,6 +170,9 @@ namespace Autodesk.Revit.DB
             // Errors nobody resolved roll the transaction back; warnings left over are shown and dismissed.
             if (accessor.Items.Any(i => i.GetSeverity() >= FailureSeverity.Error)) return FailureProcessingResult.ProceedWithRollBack;
             doc.Application.RecordWarnings(doc, accessor.Items.Select(i => i.Message));
+            var kept = accessor.Items.Select(i => i.Message).ToList();
+            doc.WarningsInternal.AddRange(kept);
+            doc.RecordUndo(() => doc.WarningsInternal.RemoveAll(kept.Contains));
             return FailureProcessingResult.Continue;
         }
     }
