@@ -197,6 +197,9 @@ namespace Autodesk.Revit.DB
             var c = (Element)MemberwiseClone();
             c.ParamList = new List<Parameter>();
             c.DependsOnExtra = new List<ElementId>(DependsOnExtra);
+            c.HiddenInViewIdsInternal = new HashSet<ElementId>(HiddenInViewIdsInternal);
+            c.Entities = Entities.ToDictionary(kv => kv.Key, kv => new Autodesk.Revit.DB.ExtensibleStorage.Entity(kv.Value));
+            c.PaintInternal = new Dictionary<string, ElementId>(PaintInternal);
             c._location = null;
             c.OnClonedInternal(this);
             return c;
@@ -234,6 +237,13 @@ namespace Autodesk.Revit.DB
         }
 
         public virtual bool CanBeHidden(View view) => true;
+
+        /// <summary>Ids of the views that hide this element (the views stand-in fills it).</summary>
+        internal HashSet<ElementId> HiddenInViewIdsInternal = new HashSet<ElementId>();
+
+        public bool IsHidden(View view) => view != null && HiddenInViewIdsInternal.Contains(view.Id);
+
+        public bool CanHaveTypeAssigned() => !(this is ElementType) && _typeId != ElementId.InvalidElementId;
 
         public virtual bool CanBeLocked() => false;
 

@@ -271,7 +271,15 @@ namespace Autodesk.Revit.DB
         }
 
         public static bool IsModifiableSpec(ForgeTypeId specTypeId) => UnitUtils.IsMeasurableSpec(specTypeId);
+
+        public DecimalSymbol DecimalSymbol { get; set; } = DecimalSymbol.Dot;
+        public DigitGroupingSymbol DigitGroupingSymbol { get; set; } = DigitGroupingSymbol.Comma;
+        public DigitGroupingAmount DigitGroupingAmount { get; set; } = DigitGroupingAmount.Three;
     }
+
+    public enum DecimalSymbol { Dot, Comma }
+    public enum DigitGroupingSymbol { Dot, Comma, Space, Apostrophe, Tick }
+    public enum DigitGroupingAmount { Two, Three }
 
     public partial class FormatOptions
     {
@@ -284,6 +292,10 @@ namespace Autodesk.Revit.DB
         public bool UseDefault { get; set; }
         public double Accuracy { get; set; } = 1;
         public bool SuppressTrailingZeros { get; set; }
+        public bool SuppressLeadingZeros { get; set; }
+        public bool SuppressSpaces { get; set; }
+        public bool UseDigitGrouping { get; set; }
+        public bool UsePlusPrefix { get; set; }
         public ForgeTypeId SymbolTypeId { get; private set; }
 
         public ForgeTypeId GetUnitTypeId() => _unit;
