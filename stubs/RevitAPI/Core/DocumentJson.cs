@@ -279,7 +279,7 @@ namespace Autodesk.Revit.DB
             return o;
         }
 
-        private void Load(JObject root)
+        internal void Load(JObject root)
         {
             using (Unchecked())
             {

@@ -319,3 +319,50 @@ namespace Autodesk.Revit.DB
         public GraphicsStyleType GraphicsStyleType { get; internal set; } = GraphicsStyleType.Projection;
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    using Newtonsoft.Json.Linq;
+
+    public partial class Material
+    {
+        internal override void WriteExtra(JObject extra)
+        {
+            base.WriteExtra(extra);
+            extra["color"] = new JArray(ColorInternal.Red, ColorInternal.Green, ColorInternal.Blue);
+            if (!string.IsNullOrEmpty(MaterialClass)) extra["materialClass"] = MaterialClass;
+            if (Transparency != 0) extra["transparency"] = Transparency;
+        }
+
+        internal override void ReadExtra(JObject extra)
+        {
+            base.ReadExtra(extra);
+            if (extra["color"] is JArray c && c.Count == 3) ColorInternal = new Color((byte)(int)c[0], (byte)(int)c[1], (byte)(int)c[2]);
+            MaterialClass = (string)extra["materialClass"] ?? "";
+            Transparency = (int?)extra["transparency"] ?? 0;
+        }
+    }
+
+    public partial class FillPatternElement
+    {
+        internal override void WriteExtra(JObject extra)
+        {
+            base.WriteExtra(extra);
+            extra["target"] = PatternInternal.Target.ToString();
+            if (PatternInternal.IsSolidFill) extra["solid"] = true;
+            extra["angle"] = PatternInternal.Angle;
+            extra["spacing"] = PatternInternal.Spacing;
+        }
+
+        internal override void ReadExtra(JObject extra)
+        {
+            base.ReadExtra(extra);
+            PatternInternal = new FillPattern
+            {
+                Name = Name,
+                Target = System.Enum.TryParse<FillPatternTarget>((string)extra["target"], out var t) ? t : FillPatternTarget.Drafting,
+                IsSolidFill = (bool?)extra["solid"] ?? false, Angle = (double?)extra["angle"] ?? 0, Spacing = (double?)extra["spacing"] ?? 0,
+            };
+        }
+    }
+}
