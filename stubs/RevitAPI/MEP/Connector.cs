@@ -1,5 +1,4 @@
 // Stand-in for Revit's API: MEP connectors (Connector, ConnectorManager, ConnectorSet), written from this project's callers.
-#if MEP_STANDIN_READY // until the core contract is on main
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -173,6 +172,7 @@ namespace Autodesk.Revit.DB
             a._refs.Add(b);
             b._refs.Add(a);
             a.Owner?.Document?.RecordUndo(() => { a._refs.Remove(b); b._refs.Remove(a); });
+            MEPSystem.FormOnJoin(a, b);
         }
 
         internal static void Unlink(Connector a, Connector b)
@@ -312,5 +312,3 @@ namespace Autodesk.Revit.DB
         public void Reset() => _index = -1;
     }
 }
-
-#endif
