@@ -87,7 +87,6 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged { add => ApplicationInternal.DocumentChanged += value; remove => ApplicationInternal.DocumentChanged -= value; }
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened { add => ApplicationInternal.DocumentOpened += value; remove => ApplicationInternal.DocumentOpened -= value; }
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed { add => ApplicationInternal.DocumentClosed += value; remove => ApplicationInternal.DocumentClosed -= value; }
-        public event EventHandler<DocumentSynchronizingWithCentralEventArgs> DocumentSynchronizingWithCentral { add => ApplicationInternal.DocumentSynchronizingWithCentral += value; remove => ApplicationInternal.DocumentSynchronizingWithCentral -= value; }
     }
 
     /// <summary>The application's open documents.</summary>

@@ -199,7 +199,6 @@ namespace Autodesk.Revit.DB
             c.DependsOnExtra = new List<ElementId>(DependsOnExtra);
             c.HiddenInViewIdsInternal = new HashSet<ElementId>(HiddenInViewIdsInternal);
             c.Entities = Entities.ToDictionary(kv => kv.Key, kv => new Autodesk.Revit.DB.ExtensibleStorage.Entity(kv.Value));
-            c.PaintInternal = new Dictionary<string, ElementId>(PaintInternal);
             c._location = null;
             c.OnClonedInternal(this);
             return c;
@@ -242,8 +241,6 @@ namespace Autodesk.Revit.DB
         internal HashSet<ElementId> HiddenInViewIdsInternal = new HashSet<ElementId>();
 
         public bool IsHidden(View view) => view != null && HiddenInViewIdsInternal.Contains(view.Id);
-
-        public bool CanHaveTypeAssigned() => !(this is ElementType) && _typeId != ElementId.InvalidElementId;
 
         public virtual bool CanBeLocked() => false;
 

@@ -135,9 +135,6 @@ namespace Autodesk.Revit.DB
             return UnitUtils.ConvertFromInternalUnits(AsDouble(), options.GetUnitTypeId()).ToString("0.###", CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The global parameter driving this one (none in the stand-in).</summary>
-        public ElementId GetAssociatedGlobalParameter() => ElementId.InvalidElementId;
-
         public bool ClearValue()
         {
             SetRaw(null);

@@ -272,14 +272,9 @@ namespace Autodesk.Revit.DB
 
         public static bool IsModifiableSpec(ForgeTypeId specTypeId) => UnitUtils.IsMeasurableSpec(specTypeId);
 
-        public DecimalSymbol DecimalSymbol { get; set; } = DecimalSymbol.Dot;
-        public DigitGroupingSymbol DigitGroupingSymbol { get; set; } = DigitGroupingSymbol.Comma;
-        public DigitGroupingAmount DigitGroupingAmount { get; set; } = DigitGroupingAmount.Three;
     }
 
-    public enum DecimalSymbol { Dot, Comma }
-    public enum DigitGroupingSymbol { Dot, Comma, Space, Apostrophe, Tick }
-    public enum DigitGroupingAmount { Two, Three }
+
 
     public partial class FormatOptions
     {
