@@ -153,6 +153,14 @@ namespace Autodesk.Revit.DB
             var rpm = type?.RoutingPreferenceManager;
 #if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
             FamilySymbol symbol = null;
+            // A conduit or cable tray type names its fittings in type parameters.
+            var slot = part == PartType.Elbow ? BuiltInParameter.RBS_CURVETYPE_DEFAULT_HORIZONTAL_BEND_PARAM
+                : part == PartType.Tee ? BuiltInParameter.RBS_CURVETYPE_DEFAULT_TEE_PARAM
+                : part == PartType.Cross ? BuiltInParameter.RBS_CURVETYPE_DEFAULT_CROSS_PARAM
+                : part == PartType.Transition ? BuiltInParameter.RBS_CURVETYPE_DEFAULT_TRANSITION_PARAM
+                : part == PartType.Union ? BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM : BuiltInParameter.INVALID;
+            if (DomainOf(type) == Domain.DomainCableTrayConduit && slot != BuiltInParameter.INVALID)
+                symbol = doc.GetElement(type.get_Parameter(slot)?.AsElementId() ?? ElementId.InvalidElementId) as FamilySymbol;
             int n = rpm?.GetNumberOfRules(group) ?? 0;
             for (int i = 0; i < n && symbol == null; i++)
             {

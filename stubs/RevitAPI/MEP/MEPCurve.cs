@@ -177,7 +177,9 @@ namespace Autodesk.Revit.DB
         internal double DefaultWidth => LookupParameter("Default Width")?.AsDouble() ?? 400 / 304.8;
         internal double DefaultHeight => LookupParameter("Default Height")?.AsDouble() ?? 300 / 304.8;
 
-        public RoutingPreferenceManager RoutingPreferenceManager => _routing ??= new RoutingPreferenceManager(this);
+        /// <summary>Duct and pipe types route by preferences; conduit and cable tray types have none.</summary>
+        public RoutingPreferenceManager RoutingPreferenceManager =>
+            Fittings.DomainOf(this) == Domain.DomainCableTrayConduit ? null : _routing ??= new RoutingPreferenceManager(this);
 
         internal void ApplyDefaultSize(MEPCurve curve)
         {

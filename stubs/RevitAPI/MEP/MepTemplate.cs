@@ -66,6 +66,19 @@ namespace Autodesk.Revit.DB
                         LoadableFamily(doc, prefix + " " + kind, "Standard", cat, pt);
                     }
 
+                // Conduit and cable tray types name their fittings in type parameters.
+                foreach (var (curveType, prefix) in new (MEPCurveType, string)[] {
+                    (doc.AllElements.OfType<ConduitType>().First(), "Conduit"), (tray, "Cable Tray") })
+                    foreach (var (bip, kind) in new[] {
+                        (BuiltInParameter.RBS_CURVETYPE_DEFAULT_ELBOW_PARAM, "Elbow"), (BuiltInParameter.RBS_CURVETYPE_DEFAULT_BEND_PARAM, "Elbow"),
+                        (BuiltInParameter.RBS_CURVETYPE_DEFAULT_HORIZONTAL_BEND_PARAM, "Elbow"), (BuiltInParameter.RBS_CURVETYPE_DEFAULT_TEE_PARAM, "Tee"),
+                        (BuiltInParameter.RBS_CURVETYPE_DEFAULT_CROSS_PARAM, "Cross"), (BuiltInParameter.RBS_CURVETYPE_DEFAULT_TRANSITION_PARAM, "Transition"),
+                        (BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM, "Union") })
+                    {
+                        var symbol = doc.AllElements.OfType<FamilySymbol>().FirstOrDefault(x => x.FamilyName == prefix + " " + kind);
+                        if (symbol != null) curveType.SetParam(bip, symbol.Id);
+                    }
+
                 var diffuser = LoadableFamily(doc, "Supply Diffuser", "600x600", BuiltInCategory.OST_DuctTerminal, PartType.Normal);
                 diffuser.ConnectorDefs.Add(new FamilyConnectorDef { Domain = Domain.DomainHvac, Shape = ConnectorProfileType.Round,
                     Facing = XYZ.BasisZ, Origin = new XYZ(0, 0, 0), Radius = 125 * Mm, Classification = MEPSystemClassification.SupplyAir, Direction = FlowDirectionType.In });
