@@ -57,12 +57,13 @@ namespace Autodesk.Revit.DB
         internal static void AddTo(Document familyDoc, Family family)
         {
             bool first = true;
-            foreach (var def in family.ConnectorDefs)
-            {
-                var ce = new ConnectorElement { Def = def, IsPrimary = first };
-                first = false;
-                familyDoc.AddElement(ce);
-            }
+            using (familyDoc.Unchecked())
+                foreach (var def in family.ConnectorDefs)
+                {
+                    var ce = new ConnectorElement { Def = def, IsPrimary = first };
+                    first = false;
+                    familyDoc.AddElement(ce);
+                }
         }
     }
 }

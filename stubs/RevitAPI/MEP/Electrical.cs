@@ -115,7 +115,7 @@ namespace Autodesk.Revit.DB.Electrical
             var s = document.AllElements.OfType<ElectricalSetting>().FirstOrDefault();
             if (s != null) return s;
             s = new ElectricalSetting();
-            document.AddElement(s);
+            using (document.Unchecked()) document.AddElement(s);
             return s;
         }
 

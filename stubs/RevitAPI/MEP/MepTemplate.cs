@@ -44,6 +44,7 @@ namespace Autodesk.Revit.DB
                 Named<DuctLiningType>(doc, "Acoustic Lining", BuiltInCategory.OST_DuctLinings);
                 Named<PipeInsulationType>(doc, "Fiberglass", BuiltInCategory.OST_PipeInsulations);
                 Named<WireType>(doc, "THWN", BuiltInCategory.OST_Wire);
+                ElectricalSetting.GetElectricalSettings(doc);
                 var v120 = Named<VoltageType>(doc, "120", BuiltInCategory.OST_ElectricalCircuit);
                 v120.AddParam("Actual Voltage", StorageType.Double, UnitUtils.ConvertToInternalUnits(120, UnitTypeId.Volts), SpecTypeId.ElectricalPotential);
                 var v208 = Named<VoltageType>(doc, "208", BuiltInCategory.OST_ElectricalCircuit);
