@@ -59,7 +59,9 @@ namespace Autodesk.Revit.DB.Electrical
             ?? MemberInstances.Select(m => m.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE)?.AsDouble()).FirstOrDefault(v => v.HasValue) ?? 0;
         public double ApparentCurrent => Voltage > 0 ? ApparentLoad / Voltage : 0;
         public int PolesNumber => MemberInstances.Select(m => m.get_Parameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES)?.AsInteger()).FirstOrDefault(v => v.HasValue) ?? 1;
-        public string PanelName => BaseEquipment?.Name ?? "";
+        /// <summary>The panel's name: its own name, else its type's.</summary>
+        public string PanelName => BaseEquipment == null ? ""
+            : !string.IsNullOrEmpty(BaseEquipment.Name) ? BaseEquipment.Name : Document.GetElement(BaseEquipment.GetTypeId())?.Name ?? "";
         public string CircuitNumber => BaseEquipment == null ? "<unnamed>" : SlotIndex.Replace(";", ",");
         public string LoadName
         {
