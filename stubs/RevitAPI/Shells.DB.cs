@@ -384,6 +384,13 @@ namespace Autodesk.Revit.DB
         RBS_CURVETYPE_DEFAULT_CROSS_PARAM = -1005009,
         RBS_CURVETYPE_DEFAULT_TRANSITION_PARAM = -1005010,
         RBS_CURVETYPE_DEFAULT_UNION_PARAM = -1005011,
+        VIS_GRAPHICS_FILTERS = -1006964,
+        VIEW_SCALE_PULLDOWN_METRIC = -1009001,
+        VIEW_SCALE_PULLDOWN_IMPERIAL = -1009002,
+        VIEW_DISCIPLINE = -1009003,
+        VIEW_DETAIL_LEVEL = -1009004,
+        PLAN_VIEW_RANGE = -1009005,
+        VIEWPORT_SHEET_NUMBER = -1009006,
     }
 
     public enum StorageType
@@ -976,7 +983,7 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    public partial class ViewSchedule : View
+    public partial class ViewSchedule : TableView
     {
     }
 
@@ -990,22 +997,27 @@ namespace Autodesk.Revit.DB
 
     public enum ViewFamily
     {
+        Invalid = 0, ThreeDimensional = 102, Walkthrough = 103, ImageView = 104, Schedule = 106, CostReport = 107, Legend = 108, FloorPlan = 109, CeilingPlan = 110, AreaPlan = 111, Elevation = 112, Section = 113, Detail = 114, StructuralPlan = 115, Drafting = 116, Sheet = 117, PanelSchedule = 118
     }
 
     public enum ViewType
     {
+        Undefined = 0, FloorPlan = 1, EngineeringPlan = 115, AreaPlan = 116, CeilingPlan = 2, Elevation = 3, Section = 117, Detail = 118, ThreeD = 4, Schedule = 5, DrawingSheet = 6, ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, SystemBrowser = 12, CostReport = 13, LoadsReport = 14, PanelSchedule = 123, ColumnSchedule = 122, Walkthrough = 124, Rendering = 125, Internal = 214
     }
 
     public enum ViewDiscipline
     {
+        Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095
     }
 
     public enum ViewDetailLevel
     {
+        Undefined = 0, Coarse = 1, Medium = 2, Fine = 3
     }
 
     public enum ViewDuplicateOption
     {
+        Duplicate = 0, AsDependent = 1, WithDetailing = 2
     }
 
     public partial class PlanViewRange
@@ -1014,6 +1026,7 @@ namespace Autodesk.Revit.DB
 
     public enum PlanViewPlane
     {
+        TopClipPlane = 0, CutPlane = 1, BottomClipPlane = 2, UnderlayBottom = 3, ViewDepthPlane = 4
     }
 
     public partial class ViewOrientation3D
@@ -1022,10 +1035,12 @@ namespace Autodesk.Revit.DB
 
     public enum SectionType
     {
+        None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3
     }
 
     public enum TemporaryViewMode
     {
+        TemporaryHideIsolate = 0, TemporaryViewProperties = 1, RevealHiddenElements = 2
     }
 
     public partial class ElevationMarker : Element
@@ -1058,10 +1073,12 @@ namespace Autodesk.Revit.DB
 
     public enum ScheduleFieldType
     {
+        Instance = 0, ElementType = 1, Count = 2, ViewBased = 3, Formula = 4, Percentage = 5
     }
 
     public enum ScheduleFieldDisplayType
     {
+        Standard = 0, Totals = 1, MinMax = 2, Max = 3, Min = 4
     }
 
     public partial class ScheduleSortGroupField
@@ -1070,6 +1087,7 @@ namespace Autodesk.Revit.DB
 
     public enum ScheduleSortOrder
     {
+        Ascending = 0, Descending = 1
     }
 
     public partial class TableData
@@ -1106,10 +1124,15 @@ namespace Autodesk.Revit.DB
 
     public enum SunAndShadowType
     {
+        StillSun,
+        OneDayStudy,
+        MultiDayStudy,
+        Lighting,
     }
 
     public enum ZoomFitType
     {
+        FitToPage = 0, Zoom = 1
     }
 
     public partial class ViewCropRegionShapeManager
@@ -1142,10 +1165,12 @@ namespace Autodesk.Revit.DB
 
     public enum HorizontalTextAlignment
     {
+        Left = 0, Center = 1, Right = 2
     }
 
     public enum VerticalTextAlignment
     {
+        Top = 0, Middle = 1, Bottom = 2
     }
 
     public partial class Leader
@@ -1162,6 +1187,7 @@ namespace Autodesk.Revit.DB
 
     public enum DimensionStyleType
     {
+        Linear = 0, Angular = 1, Radial = 2, ArcLength = 3, SpotElevation = 4, SpotCoordinate = 5, SpotSlope = 6, Diameter = 7, LinearFixed = 8, DiameterLinked = 9, AlignmentStationLabel = 10
     }
 
     public partial class DimensionSegment
@@ -1178,10 +1204,12 @@ namespace Autodesk.Revit.DB
 
     public enum TagMode
     {
+        TM_ADDBY_CATEGORY = 0, TM_ADDBY_MULTICATEGORY = 1, TM_ADDBY_MATERIAL = 2
     }
 
     public enum TagOrientation
     {
+        Horizontal = 0, Vertical = 1, AnyModelDirection = 2
     }
 
     public partial class FilledRegion : Element
@@ -1230,18 +1258,22 @@ namespace Autodesk.Revit.DB
 
     public enum ImageFileType
     {
+        BMP = 0, JPEGLossless = 1, JPEGMedium = 2, JPEGSmallest = 3, PNG = 4, TARGA = 5, TIFF = 6
     }
 
     public enum ImageResolution
     {
+        DPI_72 = 0, DPI_150 = 1, DPI_300 = 2, DPI_600 = 3
     }
 
     public enum ExportRange
     {
+        CurrentView = 0, VisibleRegionOfCurrentView = 1, SetOfViews = 2
     }
 
     public enum FitDirectionType
     {
+        Horizontal = 0, Vertical = 1
     }
 
     public partial class PDFExportOptions
@@ -1258,6 +1290,7 @@ namespace Autodesk.Revit.DB
 
     public enum IFCVersion
     {
+        Default = 0, IFC2x2 = 1, IFC2x3 = 2, IFC2x3FM = 3, IFC4 = 4, IFC4DTV = 5, IFC4x3 = 6
     }
 
     public partial class DWGImportOptions
