@@ -411,18 +411,6 @@ namespace Autodesk.Revit.DB
         public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
     }
 
-    public partial class ModelCurveArray : IEnumerable<ModelCurve>
-    {
-        private readonly List<ModelCurve> _items = new List<ModelCurve>();
-        public ModelCurveArray() { }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(ModelCurve item) => _items.Add(item);
-        public ModelCurve get_Item(int index) => _items[index];
-        public IEnumerator<ModelCurve> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
     public partial class SketchPlane
     {
         internal SketchPlane() { SetCategory(BuiltInCategory.OST_SketchLines); }

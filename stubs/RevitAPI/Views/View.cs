@@ -432,8 +432,6 @@ namespace Autodesk.Revit.DB
             return AddView(document, v, ViewType.AreaPlan, t?.Id, level.Name + " Area Plan");
         }
 
-        internal ElementId AreaSchemeIdInternal { get; set; } = ElementId.InvalidElementId;
-
         public PlanViewRange GetViewRange() => new PlanViewRange(RangeInternal ?? PlanViewRange.Default(LevelId, ViewType == ViewType.CeilingPlan));
 
         public void SetViewRange(PlanViewRange newViewRange)
