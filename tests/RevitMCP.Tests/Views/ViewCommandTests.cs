@@ -1,0 +1,160 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.StandIn;
+using Newtonsoft.Json.Linq;
+using revit_mcp_plugin.Configuration;
+using revit_mcp_plugin.Core;
+using revit_mcp_plugin.Utils;
+using Xunit;
+
+namespace RevitMCP.Tests.Views
+{
+    /// <summary>
+    /// The view, sheet, schedule, annotation and export commands, called with JSON-RPC lines
+    /// through JsonRpcDispatch and CommandExecutor on a stand-in project while a thread plays Revit's idle loop.
+    /// </summary>
+    public class ViewCommandTests : IDisposable
+    {
+        readonly Document doc;
+        readonly CommandExecutor executor;
+        readonly Thread revit;
+        readonly string folder = Directory.CreateTempSubdirectory("views-").FullName;
+        volatile bool stop;
+
+        public ViewCommandTests()
+        {
+            var app = new Application();
+            doc = app.NewProjectDocument(null);
+            ViewsTemplate.Seed(doc);
+            var ui = new UIApplication(app);
+            Host.ActivateDocument(ui, doc);
+            string commands = Path.Combine(AppContext.BaseDirectory, "Commands");
+            string set = Path.Combine(commands, "RevitMCPCommandSet");
+            var entries = PayloadRegistry.FromCommandJson("RevitMCPCommandSet", File.ReadAllText(Path.Combine(set, "command.json")), "2025",
+                dll => File.Exists(Path.Combine(set, "2025", dll)), null, null);
+            var logger = new Logger();
+            var registry = new RevitCommandRegistry();
+            registry.ReplaceAll(new CommandManager(registry, logger, new ConfigurationManager(logger), ui).BuildCommandMap(commands, entries));
+            executor = new CommandExecutor(registry, logger);
+            revit = new Thread(() => { while (!stop) { Host.Tick(ui); Host.WaitForRaise(20); } }) { IsBackground = true };
+            revit.Start();
+        }
+
+        public void Dispose() { stop = true; revit.Join(); Directory.Delete(folder, true); }
+
+        JToken Call(string method, object parameters)
+        {
+            string line = new JObject { ["jsonrpc"] = "2.0", ["id"] = "1", ["method"] = method, ["params"] = JObject.FromObject(parameters) }.ToString();
+            var reply = JObject.Parse(JsonRpcDispatch.Process(line, executor, false, out _));
+            return reply["result"] ?? reply["error"];
+        }
+
+        T First<T>(Func<T, bool> where = null) where T : Element => new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>().First(where ?? (_ => true));
+
+        string Id(Element e) => e.Id.Value.ToString();
+
+        ViewSheet NewSheet()
+        {
+            using (var t = new Transaction(doc, "sheet"))
+            {
+                t.Start();
+                var sheet = ViewSheet.Create(doc, First<FamilySymbol>(s => s.Category.BuiltInCategory == BuiltInCategory.OST_TitleBlocks).Id);
+                t.Commit();
+                return sheet;
+            }
+        }
+
+        [Fact]
+        public void ViewsOpenByNameOrSheetAndMissingOnesAreRefused()
+        {
+            Assert.True((bool)Call("open_view", new { viewName = "Level 2" })["ok"]);
+            Assert.Equal("Level 2", doc.ActiveView.Name);
+            Assert.True((bool)Call("set_active_view", new { viewName = "level 1" })["success"]);
+            Assert.Equal("Level 1", doc.ActiveView.Name);
+            var sheet = NewSheet();
+            Assert.Equal(sheet.Id.Value, (long)Call("open_view", new { sheetNumber = sheet.SheetNumber })["viewId"]);
+
+            Assert.Equal("view_not_found", (string)Call("open_view", new { viewName = "Nowhere" })["refused"]);
+            Assert.Equal("View 'Nowhere' not found.", (string)Call("set_active_view", new { viewName = "Nowhere" })["message"]);
+            Assert.StartsWith("No sheet with number 'Z9'", (string)Call("open_view", new { sheetNumber = "Z9" })["error"]);
+            Assert.StartsWith("No sheet with number 'Z9'", (string)Call("place_viewport", new { sheetNumber = "Z9", viewId = Id(First<ViewPlan>()), center = new { x = 1, y = 1 } })["message"]);
+        }
+
+        [Fact]
+        public void ScheduleIsCreatedWithItsFieldsAndSortAndReturnsItsRows()
+        {
+            var made = Call("manage_schedule", new { action = "create", categoryName = "OST_Levels", name = "Levels", fields = new[] { "Elevation", "Mark" },
+                sortGroupFields = new[] { new { field = "Elevation", descending = true } } });
+            Assert.Equal(new[] { "Elevation", "Mark" }, made["schedule"]["fieldsAdded"].ToObject<string[]>());
+            Assert.Equal("Levels", First<ViewSchedule>().Name);
+            var data = Call("manage_schedule", new { action = "get_data", scheduleName = "Levels" });
+            Assert.Equal(new[] { "4000 mm", "0 mm" }, data["rows"].Select(r => (string)r[0]));
+        }
+
+        [Fact]
+        public void CategoryOverrideIsReadBackByASecondCall()
+        {
+            string view = Id(First<ViewPlan>());
+            Assert.True((bool)Call("manage_view_graphics", new { action = "override_category", viewId = view, categoryNames = new[] { "OST_Levels" }, lineColor = "#FF0000", halftone = true, lineWeight = 5 })["ok"]);
+            var read = Call("manage_view_graphics", new { action = "list_overrides", viewId = view, categoryNames = new[] { "OST_Levels" } })["categories"][0];
+            Assert.Equal(("#FF0000", true, 5), ((string)read["projectionLineColor"], (bool)read["halftone"], (int)read["projectionLineWeight"]));
+        }
+
+        [Fact]
+        public void ViewAndTextTableArePlacedOnASheet()
+        {
+            var sheet = NewSheet();
+            var plan = First<ViewPlan>();
+            Assert.True((bool)Call("place_viewport", new { sheetNumber = sheet.SheetNumber, viewId = Id(plan), center = new { x = 400, y = 300 } })["success"]);
+            var vp = First<Viewport>();
+            Assert.Equal((sheet.Id, plan.Id, 400.0), (vp.SheetId, vp.ViewId, Math.Round(vp.GetBoxCenter().X * 304.8, 6)));
+
+            var table = Call("place_text_table", new { sheetNumber = sheet.SheetNumber, title = "Options", columns = new[] { "Option", "Cost" },
+                rows = new[] { new[] { "A", "10" }, new[] { "B", "12" } }, currentOption = "A", assumptions = "Prices 2026" });
+            Assert.True((bool)table["ok"], table.ToString());
+            var drafting = (View)doc.GetElement(new ElementId((long)table["viewId"]));
+            Assert.Equal(8, new FilteredElementCollector(doc, drafting.Id).OfClass(typeof(TextNote)).Count());
+            Assert.Contains(drafting.Id, sheet.GetAllPlacedViews());
+        }
+
+        [Fact]
+        public void CapturesAndExportsWriteTheirFiles()
+        {
+            var shot = Call("capture_view_screenshot", new { });
+            string png = (string)shot["message"];
+            Assert.True((bool)shot["success"] && File.ReadAllBytes(png).Take(4).SequenceEqual(new byte[] { 0x89, 0x50, 0x4E, 0x47 }), png);
+            File.Delete(png);
+            Assert.True((bool)Call("export_document", new { format = "pdf", folderPath = folder, fileName = "set", approve = true })["success"]);
+            Assert.True(File.Exists(Path.Combine(folder, "set.pdf")));
+            Assert.Contains("approve:true", (string)Call("export_document", new { format = "ifc", folderPath = folder, fileName = "m" })["error"]);
+            // The image is re-encoded with WPF, which this machine does not have (README).
+            Assert.Contains("PresentationCore", Call("export_view_image", new { maxEdgePx = 500 }).ToString());
+        }
+
+        [Fact]
+        public void AnnotationCommandsAddTheirElements()
+        {
+            var level = First<Level>();
+            var loop = new[] { new { x = 0, y = 0, z = 0 }, new { x = 1000, y = 0, z = 0 }, new { x = 1000, y = 1000, z = 0 } };
+            Assert.True((bool)Call("create_filled_region", new { boundary = loop })["success"]);
+            Assert.True((bool)Call("create_masking_region", new { boundary = loop })["success"]);
+            Assert.Equal(new[] { false, true }, new FilteredElementCollector(doc).OfClass(typeof(FilledRegion)).Cast<FilledRegion>().Select(r => r.IsMasking));
+            Assert.True((bool)Call("create_reference_plane", new { bubbleEnd = new { x = 0, y = 0, z = 0 }, freeEnd = new { x = 0, y = 5000, z = 0 } })["success"]);
+            Assert.Equal(5000, Math.Round(First<ReferencePlane>().FreeEnd.Y * 304.8, 6));
+            Assert.Equal(0, (int)Call("create_scope_box", new { action = "list" })["response"]["count"]);
+            Assert.True((bool)Call("create_spot_elevation", new { elementId = level.Id.Value, origin = new { x = 0, y = 0, z = 0 } })["success"]);
+            Assert.True((bool)Call("create_keynote", new { elementId = level.Id.Value, location = new { x = 0, y = 0, z = 0 } })["success"]);
+            Assert.Contains(level.Id, First<IndependentTag>().GetTaggedLocalElementIds());
+            Assert.Equal("Standard", (string)Call("create_detail_component", new { familyName = "Detail Item", location = new { x = 0, y = 0, z = 0 } })["response"]["typeName"]);
+            long rev = (long)Call("manage_revisions", new { action = "Create", description = "Tender" })["response"]["revisionId"];
+            Call("manage_revisions", new { action = "Issue", revisionId = rev });
+            Assert.Equal(("Tender", true), (First<Revision>().Description, First<Revision>().Issued));
+            Assert.Equal("Revision not found", (string)Call("manage_revisions", new { action = "Issue", revisionId = 1 })["message"]);
+        }
+    }
+}
