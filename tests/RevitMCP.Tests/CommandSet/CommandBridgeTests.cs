@@ -77,8 +77,10 @@ namespace RevitMCP.Tests.CommandSet
             Assert.StartsWith("send_code_to_revit requires code", (string)Call("send_code_to_revit", new { mode = "auto" })["errorMessage"]);
             Assert.StartsWith("mode must be", (string)Call("send_code_to_revit", new { code = "return 1;", mode = "later" })["errorMessage"]);
 
-            // A nudging command whose handler refuses missing parameters answers with that refusal.
+            // A nudging command whose handler refuses missing parameters answers with that refusal;
+            // a command on the SDK base refuses empty data with its own error.
             Assert.Contains("sortBy is required", Call("renumber_elements", new { }).ToString());
+            Assert.Contains("Pin/Unpin element failed: AI parameters are empty", (string)Call("pin_unpin_element", new { data = (string)null })["message"]);
 
             // Revit not getting to the request in time gives the timeout answer, and the queued call
             // keeps new code out until it has run.
