@@ -12,6 +12,10 @@ using revit_mcp_plugin.Core;
 using revit_mcp_plugin.Utils;
 using Xunit;
 
+// Raised ExternalEvents wait in one process-wide queue, so two tests each playing Revit's idle loop
+// would run each other's handlers: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RevitMCP.Tests.CommandSet
 {
     /// <summary>
