@@ -12,6 +12,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The template applied as temporary view properties, or the invalid id.</summary>
         public ElementId GetTemporaryViewPropertiesId() => temporaryProperties;
 
+        /// <summary>The view's filters in the order they apply (the order they were added).</summary>
+        public IList<ElementId> GetOrderedFilters() => FilterIdsInternal.ToList();
+
         public bool CanEnableTemporaryViewPropertiesMode() => !(this is ViewSheet);
 
         public void EnableTemporaryViewPropertiesMode(ElementId templateId)
@@ -33,6 +36,12 @@ namespace Autodesk.Revit.DB
             Document.RecordUndo(() => temporaryProperties = before);
             Document.MarkModified(this);
         }
+    }
+
+    public partial class Element
+    {
+        /// <summary>Nothing hides single elements in a view here (only categories and filters), so never hidden.</summary>
+        public bool IsHidden(View view) => false;
     }
 
     public partial class ViewOrientation3D
