@@ -142,7 +142,7 @@ namespace Autodesk.Revit.DB
 
     public partial class FormattedText
     {
-        private readonly string _text;
+        private string _text;
         internal bool BoldInternal;
         public FormattedText() : this("") { }
         public FormattedText(string text) { _text = text ?? ""; }

@@ -1,0 +1,101 @@
+// Stand-in for Revit's API: what the add-in's annotation tools read and write on text notes, leaders and
+// dimensions, the default type of a group, compound-structure cores and project positions.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class TextNote
+    {
+        /// <summary>Notes here are never rotated: text runs along X, lines stack along Y.</summary>
+        public XYZ BaseDirection => XYZ.BasisX;
+        public XYZ UpDirection => XYZ.BasisY;
+
+        internal List<Leader> LeadersInternal = new List<Leader>();
+
+        public IList<Leader> GetLeaders() => LeadersInternal.ToList();
+    }
+
+    public partial class Leader
+    {
+        public XYZ Anchor { get; set; } = XYZ.Zero;
+    }
+
+    public partial class FormattedText
+    {
+        /// <summary>Italic is never set on text here.</summary>
+        public FormatStatus GetItalicStatus() => FormatStatus.None;
+
+        /// <summary>Replaces the characters of the range with the text.</summary>
+        public void SetPlainText(TextRange textRange, string plainText)
+        {
+            if (textRange.Start < 0 || textRange.End > _text.Length) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(textRange));
+            _text = _text.Substring(0, textRange.Start) + (plainText ?? "") + _text.Substring(textRange.End);
+        }
+    }
+
+    public partial class Dimension
+    {
+        /// <summary>True while every referenced element is still in the document.</summary>
+        public bool AreReferencesAvailable => Document != null && RefsInternal.All(r => Document.GetElement(r.ElementId) != null);
+
+        public string Below { get; set; } = "";
+    }
+
+    public partial class DimensionSegment
+    {
+        public XYZ Origin { get; internal set; } = XYZ.Zero;
+        public string Below { get; set; } = "";
+    }
+
+    public partial class Document
+    {
+        /// <summary>The group's first type in the document (for linear dimensions: the first linear style).</summary>
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId)
+        {
+            Element type = defaultTypeId == ElementTypeGroup.LinearDimensionType
+                ? AllElements.OfType<DimensionType>().FirstOrDefault(t => t.StyleType == DimensionStyleType.Linear)
+                : defaultTypeId == ElementTypeGroup.TextNoteType ? AllElements.OfType<TextNoteType>().FirstOrDefault() : null;
+            return type?.Id ?? ElementId.InvalidElementId;
+        }
+    }
+
+    public partial class CompoundStructure
+    {
+        /// <summary>Layers here run the full height of the host, so a structure is always vertically homogeneous.</summary>
+        public bool IsVerticallyHomogeneous() => true;
+
+        /// <summary>The core is the run of Structure layers; without one, the whole structure.</summary>
+        public int GetFirstCoreLayerIndex()
+        {
+            int i = _layers.FindIndex(l => l.Function == MaterialFunctionAssignment.Structure);
+            return i < 0 ? 0 : i;
+        }
+
+        public int GetLastCoreLayerIndex()
+        {
+            int i = _layers.FindLastIndex(l => l.Function == MaterialFunctionAssignment.Structure);
+            return i < 0 ? _layers.Count - 1 : i;
+        }
+    }
+
+    public partial class ProjectLocation
+    {
+        public ProjectPosition GetProjectPosition(XYZ point) => new ProjectPosition(OffsetInternal.X, OffsetInternal.Y, OffsetInternal.Z, AngleInternal);
+    }
+
+    public class ProjectPosition
+    {
+        public ProjectPosition(double eastWest, double northSouth, double elevation, double angle)
+        {
+            EastWest = eastWest; NorthSouth = northSouth; Elevation = elevation; Angle = angle;
+        }
+
+        public double EastWest { get; set; }
+        public double NorthSouth { get; set; }
+        public double Elevation { get; set; }
+        /// <summary>Angle from project north to true north, in radians.</summary>
+        public double Angle { get; set; }
+    }
+}
