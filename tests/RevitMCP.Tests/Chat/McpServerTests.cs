@@ -14,7 +14,12 @@ using Xunit;
 
 namespace RevitMCP.Tests.Chat
 {
+    /// <summary>Runs alone: the stand-in's raised ExternalEvents go to whichever idle loop ticks first.</summary>
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public sealed class RevitHostCollection { public const string Name = "Revit host (chat)"; }
+
     /// <summary>The MCP server stand-in (stubs/McpServer), started as the assistant's clients start it, on a running local MCP service.</summary>
+    [Collection(RevitHostCollection.Name)]
     public class McpServerTests : IClassFixture<McpServerTests.RevitSession>
     {
         /// <summary>Revit's part: an application with a new document, its idle loop, and the local MCP service started.</summary>
