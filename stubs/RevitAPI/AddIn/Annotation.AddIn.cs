@@ -49,18 +49,6 @@ namespace Autodesk.Revit.DB
         public string Below { get; set; } = "";
     }
 
-    public partial class Document
-    {
-        /// <summary>The group's first type in the document (for linear dimensions: the first linear style).</summary>
-        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId)
-        {
-            Element type = defaultTypeId == ElementTypeGroup.LinearDimensionType
-                ? AllElements.OfType<DimensionType>().FirstOrDefault(t => t.StyleType == DimensionStyleType.Linear)
-                : defaultTypeId == ElementTypeGroup.TextNoteType ? AllElements.OfType<TextNoteType>().FirstOrDefault() : null;
-            return type?.Id ?? ElementId.InvalidElementId;
-        }
-    }
-
     public partial class CompoundStructure
     {
         /// <summary>Layers here run the full height of the host, so a structure is always vertically homogeneous.</summary>

@@ -38,12 +38,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class Element
-    {
-        /// <summary>Nothing hides single elements in a view here (only categories and filters), so never hidden.</summary>
-        public bool IsHidden(View view) => false;
-    }
-
     public partial class ViewOrientation3D
     {
         public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)

@@ -16,24 +16,6 @@ namespace Autodesk.Revit.DB
             [ElementTypeGroup.TextNoteType] = "TextNoteType", [ElementTypeGroup.LinearDimensionType] = "DimensionType",
         };
 
-        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId)
-        {
-            if (DefaultTypesInternal.TryGetValue(defaultTypeId, out var id) && GetElement(id) != null) return id;
-            var cls = GroupClass.TryGetValue(defaultTypeId, out var c) ? c : defaultTypeId.ToString();
-            return AllElements.OfType<ElementType>().FirstOrDefault(e => e.GetType().Name == cls || e.ClassNameInternal == cls)?.Id ?? ElementId.InvalidElementId;
-        }
-
-        public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId)
-        {
-            CheckModifiable();
-            var had = DefaultTypesInternal.TryGetValue(defaultTypeId, out var old);
-            RecordUndo(() => { if (had) DefaultTypesInternal[defaultTypeId] = old; else DefaultTypesInternal.Remove(defaultTypeId); });
-            DefaultTypesInternal[defaultTypeId] = typeId;
-        }
-
-        public ElementId GetDefaultFamilyTypeId(ElementId familyCategoryId) =>
-            AllElements.OfType<ElementType>().FirstOrDefault(t => t.Category?.Id == familyCategoryId)?.Id ?? ElementId.InvalidElementId;
-
         /// <summary>Warnings left in the model after commits (failing elements still present).</summary>
         internal readonly List<FailureMessage> WarningsInternal = new List<FailureMessage>();
 

@@ -401,6 +401,18 @@ namespace Autodesk.Revit.DB
             Document.AllElements.OfType<GraphicsStyle>().Select(g => g.Id).ToList();
     }
 
+    public partial class ModelCurveArray : IEnumerable<ModelCurve>
+    {
+        private readonly List<ModelCurve> _items = new List<ModelCurve>();
+        public ModelCurveArray() { }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public void Append(ModelCurve item) => _items.Add(item);
+        public ModelCurve get_Item(int index) => _items[index];
+        public IEnumerator<ModelCurve> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     public partial class ModelCurve
     {
         public ModelCurve() { SetCategory(BuiltInCategory.OST_Lines); }

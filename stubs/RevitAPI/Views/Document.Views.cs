@@ -6,13 +6,12 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        private readonly Dictionary<ElementTypeGroup, ElementId> _defaultTypes = new Dictionary<ElementTypeGroup, ElementId>();
         private readonly Dictionary<long, ElementId> _defaultFamilyTypes = new Dictionary<long, ElementId>();
 
         /// <summary>The default type of a group: the one set, else the first type of that kind.</summary>
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId)
         {
-            if (_defaultTypes.TryGetValue(defaultTypeId, out var id) && GetElement(id) != null) return id;
+            if (DefaultTypesInternal.TryGetValue(defaultTypeId, out var id) && GetElement(id) != null) return id;
             Element first = null;
             switch (defaultTypeId)
             {
@@ -25,9 +24,9 @@ namespace Autodesk.Revit.DB
         public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId)
         {
             CheckModifiable();
-            bool had = _defaultTypes.TryGetValue(defaultTypeId, out var old);
-            RecordUndo(() => { if (had) _defaultTypes[defaultTypeId] = old; else _defaultTypes.Remove(defaultTypeId); });
-            _defaultTypes[defaultTypeId] = typeId;
+            bool had = DefaultTypesInternal.TryGetValue(defaultTypeId, out var old);
+            RecordUndo(() => { if (had) DefaultTypesInternal[defaultTypeId] = old; else DefaultTypesInternal.Remove(defaultTypeId); });
+            DefaultTypesInternal[defaultTypeId] = typeId;
         }
 
         /// <summary>The default family type of a category: the one set, else the first family symbol of that category.</summary>

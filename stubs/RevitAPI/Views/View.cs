@@ -432,6 +432,9 @@ namespace Autodesk.Revit.DB
             return AddView(document, v, ViewType.AreaPlan, t?.Id, level.Name + " Area Plan");
         }
 
+        /// <summary>For an area plan: the area scheme it shows.</summary>
+        internal ElementId AreaSchemeIdInternal { get; set; } = ElementId.InvalidElementId;
+
         public PlanViewRange GetViewRange() => new PlanViewRange(RangeInternal ?? PlanViewRange.Default(LevelId, ViewType == ViewType.CeilingPlan));
 
         public void SetViewRange(PlanViewRange newViewRange)

@@ -29,7 +29,7 @@ namespace RevitMCP.Tests.Services
 
         protected ServicesBridge()
         {
-            var app = new Application();
+            var app = new Autodesk.Revit.ApplicationServices.Application();
             Doc = app.NewProjectDocument(null);
             BuildingTemplate.Seed(Doc);
             var ui = new UIApplication(app);

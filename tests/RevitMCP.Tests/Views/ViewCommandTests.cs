@@ -28,7 +28,7 @@ namespace RevitMCP.Tests.Views
 
         public ViewCommandTests()
         {
-            var app = new Application();
+            var app = new Autodesk.Revit.ApplicationServices.Application();
             doc = app.NewProjectDocument(null);
             ViewsTemplate.Seed(doc);
             var ui = new UIApplication(app);
