@@ -44,6 +44,7 @@ namespace Autodesk.Revit.DB
                 Named<DuctLiningType>(doc, "Acoustic Lining", BuiltInCategory.OST_DuctLinings);
                 Named<PipeInsulationType>(doc, "Fiberglass", BuiltInCategory.OST_PipeInsulations);
                 Named<WireType>(doc, "THWN", BuiltInCategory.OST_Wire);
+                ElectricalSetting.GetElectricalSettings(doc);
                 var v120 = Named<VoltageType>(doc, "120", BuiltInCategory.OST_ElectricalCircuit);
                 v120.AddParam("Actual Voltage", StorageType.Double, UnitUtils.ConvertToInternalUnits(120, UnitTypeId.Volts), SpecTypeId.ElectricalPotential);
                 var v208 = Named<VoltageType>(doc, "208", BuiltInCategory.OST_ElectricalCircuit);
@@ -64,6 +65,19 @@ namespace Autodesk.Revit.DB
                     {
                         if (pt == PartType.TapAdjustable && domain != Domain.DomainHvac) continue;
                         LoadableFamily(doc, prefix + " " + kind, "Standard", cat, pt);
+                    }
+
+                // Conduit and cable tray types name their fittings in type parameters.
+                foreach (var (curveType, prefix) in new (MEPCurveType, string)[] {
+                    (doc.AllElements.OfType<ConduitType>().First(), "Conduit"), (tray, "Cable Tray") })
+                    foreach (var (bip, kind) in new[] {
+                        (BuiltInParameter.RBS_CURVETYPE_DEFAULT_ELBOW_PARAM, "Elbow"), (BuiltInParameter.RBS_CURVETYPE_DEFAULT_BEND_PARAM, "Elbow"),
+                        (BuiltInParameter.RBS_CURVETYPE_DEFAULT_HORIZONTAL_BEND_PARAM, "Elbow"), (BuiltInParameter.RBS_CURVETYPE_DEFAULT_TEE_PARAM, "Tee"),
+                        (BuiltInParameter.RBS_CURVETYPE_DEFAULT_CROSS_PARAM, "Cross"), (BuiltInParameter.RBS_CURVETYPE_DEFAULT_TRANSITION_PARAM, "Transition"),
+                        (BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM, "Union") })
+                    {
+                        var symbol = doc.AllElements.OfType<FamilySymbol>().FirstOrDefault(x => x.FamilyName == prefix + " " + kind);
+                        if (symbol != null) curveType.SetParam(bip, symbol.Id);
                     }
 
                 var diffuser = LoadableFamily(doc, "Supply Diffuser", "600x600", BuiltInCategory.OST_DuctTerminal, PartType.Normal);

@@ -142,7 +142,7 @@ namespace Autodesk.Revit.DB
 
     public partial class FormattedText
     {
-        private readonly string _text;
+        private string _text;
         internal bool BoldInternal;
         public FormattedText() : this("") { }
         public FormattedText(string text) { _text = text ?? ""; }
@@ -401,16 +401,6 @@ namespace Autodesk.Revit.DB
             Document.AllElements.OfType<GraphicsStyle>().Select(g => g.Id).ToList();
     }
 
-    public partial class ModelCurve
-    {
-        public ModelCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
-    public partial class DetailCurve
-    {
-        public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
     public partial class ModelCurveArray : IEnumerable<ModelCurve>
     {
         private readonly List<ModelCurve> _items = new List<ModelCurve>();
@@ -421,6 +411,16 @@ namespace Autodesk.Revit.DB
         public ModelCurve get_Item(int index) => _items[index];
         public IEnumerator<ModelCurve> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class ModelCurve
+    {
+        public ModelCurve() { SetCategory(BuiltInCategory.OST_Lines); }
+    }
+
+    public partial class DetailCurve
+    {
+        public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
     }
 
     public partial class SketchPlane
