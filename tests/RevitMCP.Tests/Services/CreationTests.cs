@@ -40,6 +40,11 @@ namespace RevitMCP.Tests.Services
             var solar = Ok("analyze_solar_exposure", new { elementIds = new[] { Id(south), Id(window) } })["response"]["elements"];
             Assert.All(solar, e => Assert.Equal("S", (string)e["facing"]));
             Assert.Contains("No placed room", Call("analyze_layout_design", new { roomIds = new[] { 999999 } })["message"].ToString());
+            foreach (var method in new[] { "check_building_code_compliance", "optimize_room_layout", "validate_spatial_relationships" })
+                Assert.Contains(Id(room).ToString(), Ok(method, new { roomIds = new[] { Id(room) } })["response"].ToString());
+            Assert.Contains("Office", Ok("run_energy_analysis", new { })["response"].ToString());
+            Assert.Contains(Id(window).ToString(), Ok("get_element_spatial_data", new { elementIds = new[] { Id(window) } }).ToString());
+            Assert.Contains(Id(south).ToString(), Ok("get_obstacles", new { categories = new[] { "OST_Walls" }, levelName = "Level 1" }).ToString());
         }
     }
 }

@@ -32,7 +32,11 @@ namespace RevitMCP.Tests.Services
 
             Ok("modify_element", new { action = "move", elementIds = new[] { Id(c).ToString() }, translationMm = new[] { 0.0, 500, 0 } });
             Assert.Equal(500 * Mm, ((LocationCurve)c.Location).Curve.GetEndPoint(0).Y, 6);
-            Ok("join_geometry", new { elementId1 = Id(a), elementId2 = Wall(2000, 3000, 4000, 3000).Id.Value });
+            var d = Wall(2000, 3000, 4000, 3000);
+            Ok("join_geometry", new { elementId1 = Id(a), elementId2 = Id(d) });
+            Assert.True(JoinGeometryUtils.AreElementsJoined(Doc, a, d));
+            Ok("unjoin_geometry", new { elementId1 = Id(a), elementId2 = Id(d) });
+            Assert.Equal("Elements are not joined.", (string)Call("unjoin_geometry", new { elementId1 = Id(a), elementId2 = Id(d) })["message"]);
             Assert.Contains("does not support direct scaling", (string)Call("scale_element", new { elementIds = new[] { Id(b) }, scale = 2 })["message"]);
 
             Assert.Equal(2, Ok("check_model_health", new { })["writeSafety"]["phases"].Count());
@@ -40,7 +44,8 @@ namespace RevitMCP.Tests.Services
             Assert.True((bool)Ok("get_element_relationships", new { elementIds = new[] { Id(a) } })["success"]);
             Assert.Contains("Desk", Ok("get_furniture_catalog", new { includeInactive = true }).ToString());
             Assert.True((double)Ok("calculate_carbon_footprint", new { elementIds = new[] { Id(a) } })["response"]["totalCarbonKgCo2e"] >= 0);
-            Ok("bind_shared_parameters", new { dryRun = true });
+            Ok("bind_shared_parameters", new { });
+            Assert.Contains("Default", Ok("get_routing_preferences", new { }).ToString());
         }
     }
 }
