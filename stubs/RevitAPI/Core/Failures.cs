@@ -159,8 +159,39 @@ namespace Autodesk.Revit.DB
     /// <summary>Runs the installed preprocessor on the failures posted during a transaction.</summary>
     internal static class FailureProcessing
     {
+        /// <summary>
+        /// The warnings Revit itself posts at commit for what the transaction changed: a Mark shared
+        /// with another element of the category, and two instances of one type at the same point.
+        /// </summary>
+        internal static void PostModelWarnings(Document doc, Transaction tx)
+        {
+            var touched = tx.Added.Concat(tx.Modified).Distinct().Select(doc.GetElement)
+                .Where(e => e != null && !(e is ElementType) && e.Category != null).ToList();
+            if (touched.Count == 0) return;
+            var all = doc.AllElements.Where(e => !(e is ElementType) && e.Category != null).ToList();
+            var seen = new HashSet<string>();
+            foreach (var e in touched)
+            {
+                var mark = e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
+                if (!string.IsNullOrEmpty(mark))
+                {
+                    var same = all.Where(o => o.Category.Id == e.Category.Id && o.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() == mark).Select(o => o.Id).ToList();
+                    if (same.Count > 1 && seen.Add("mark:" + e.Category.Id + ":" + mark))
+                        doc.PostFailure(new FailureMessage(BuiltInFailures.GeneralFailures.DuplicateValue).SetFailingElements(same));
+                }
+                if (e.Location is LocationPoint lp && lp.Point != null && e.GetTypeId() != ElementId.InvalidElementId)
+                {
+                    var twins = all.Where(o => o.GetTypeId() == e.GetTypeId() && o.Location is LocationPoint q && q.Point != null && q.Point.IsAlmostEqualTo(lp.Point, 1e-6))
+                        .Select(o => o.Id).ToList();
+                    if (twins.Count > 1 && seen.Add("twin:" + string.Join(",", twins.OrderBy(i => i.Value))))
+                        doc.PostFailure(new FailureMessage(BuiltInFailures.OverlapFailures.DuplicateInstances).SetFailingElements(twins));
+                }
+            }
+        }
+
         internal static FailureProcessingResult Process(Document doc, Transaction tx, FailureHandlingOptions options)
         {
+            PostModelWarnings(doc, tx);
             if (doc.PendingFailures.Count == 0) return FailureProcessingResult.Continue;
             var accessor = new FailuresAccessor(doc, tx, doc.PendingFailures.ToList(), options);
             doc.PendingFailures.Clear();
