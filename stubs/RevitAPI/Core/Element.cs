@@ -260,6 +260,19 @@ namespace Autodesk.Revit.DB
 
     public partial class ElementType : Element
     {
+        /// <summary>A type's name is unique among the types of its class, category and family.</summary>
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && (value ?? "") != base.Name && Document.AllElements.OfType<ElementType>().Any(t => !ReferenceEquals(t, this)
+                        && t.GetType() == GetType() && t.Category?.Id == Category?.Id && t.FamilyName == FamilyName && t.Name == value))
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The name \"" + value + "\" is already in use by another type of this family.");
+                base.Name = value;
+            }
+        }
+
         public virtual string FamilyName
         {
             get => FamilyNameInternal ?? Category?.Name ?? "";
@@ -274,7 +287,7 @@ namespace Autodesk.Revit.DB
         public virtual ElementType Duplicate(string name)
         {
             if (Document == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The type is not in a document.");
-            if (Document.AllElements.OfType<ElementType>().Any(t => t.GetType() == GetType() && t.Category?.Id == Category?.Id && t.Name == name))
+            if (Document.AllElements.OfType<ElementType>().Any(t => t.GetType() == GetType() && t.Category?.Id == Category?.Id && t.FamilyName == FamilyName && t.Name == name))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use: " + name);
             var copy = (ElementType)Document.CloneElement(this);
             copy.Name = name;
