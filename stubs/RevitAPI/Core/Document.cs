@@ -87,6 +87,7 @@ namespace Autodesk.Revit.DB
             _byUnique[e.UniqueId] = e;
             if (e.Location != null) e.Location.Owner = e;
             foreach (var p in e.ParamList) p.OwnerInternal = e;
+            if (IsWorkshared && ActiveWorksetIdInternal != null && e.WorksetId.IntegerValue == 0 && SuspendDepth == 0) e.WorksetId = ActiveWorksetIdInternal;
             var t = OpenTransaction;
             RecordUndo(() => Remove(e));
             t?.Added.Add(e.Id);

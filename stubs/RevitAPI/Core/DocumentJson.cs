@@ -247,6 +247,7 @@ namespace Autodesk.Revit.DB
             if (e.OwnerViewId != ElementId.InvalidElementId) o["ownerViewId"] = e.OwnerViewId.Value;
             if (e.HostIdInternal != ElementId.InvalidElementId) o["hostId"] = e.HostIdInternal.Value;
             if (e.Pinned) o["pinned"] = true;
+            if (e.WorksetId.IntegerValue != 0) o["worksetId"] = e.WorksetId.IntegerValue;
             if (e is ElementType et && et.FamilyNameInternal != null) o["familyName"] = et.FamilyNameInternal;
             var loc = LocationToJson(e.Location);
             if (loc != null) o["location"] = loc;
@@ -368,6 +369,7 @@ namespace Autodesk.Revit.DB
             e.OwnerViewId = new ElementId((long?)o["ownerViewId"] ?? -1);
             e.HostIdInternal = new ElementId((long?)o["hostId"] ?? -1);
             e.Pinned = (bool?)o["pinned"] ?? false;
+            e.WorksetId = new WorksetId((int?)o["worksetId"] ?? 0);
             if (e is ElementType et && o["familyName"] != null) et.FamilyNameInternal = (string)o["familyName"];
             var loc = LocationFromJson(o["location"]);
             if (loc != null) e.Location = loc;

@@ -181,6 +181,7 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         internal readonly List<Workset> WorksetsInternal = new List<Workset> { new Workset(0, "Workset1", WorksetKind.UserWorkset) };
+        internal WorksetId ActiveWorksetIdInternal { get; set; }
 
         public WorksetTable GetWorksetTable() => new WorksetTable(this);
 
@@ -198,7 +199,15 @@ namespace Autodesk.Revit.DB
         private readonly Document _doc;
         internal WorksetTable(Document doc) { _doc = doc; }
         public Workset GetWorkset(WorksetId id) => _doc.WorksetsInternal.FirstOrDefault(w => w.Id == id);
-        public WorksetId GetActiveWorksetId() => _doc.WorksetsInternal.First().Id;
+        public WorksetId GetActiveWorksetId() => _doc.ActiveWorksetIdInternal ?? _doc.WorksetsInternal.First().Id;
+
+        public void SetActiveWorksetId(WorksetId worksetId)
+        {
+            if (GetWorkset(worksetId) == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The workset is not in the document.");
+            _doc.ActiveWorksetIdInternal = worksetId;
+        }
+
+        public static bool IsWorksetNameUnique(Document document, string name) => Workset.IsWorksetNameUnique(document, name);
     }
 
     public partial class Phase : Element
