@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
             get
             {
                 var set = new ElementSet();
-                foreach (var e in Reachable().Where(IsMemberKind)) set.Insert(e);
+                foreach (var e in Reachable().Where(x => IsMemberKind(x) && x.Id != BaseEquipmentIdInternal)) set.Insert(e);
                 return set;
             }
         }

@@ -1,0 +1,163 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace RevitMCP.Tests.MEP
+{
+    /// <summary>The MEP commands that place, join, inspect or manage single elements, on a stand-in project.</summary>
+    [Collection(MepBridge.Collection)]
+    public class ElementCommandsTests : MepBridge
+    {
+        static object Pt(double x, double y, double z) => new { x, y, z };
+
+        /// <summary>Two rectangular ducts meeting at (3000, y) mm, not joined.</summary>
+        Duct[] TwoDucts(double y = 0) => Ok("build_duct_network", new
+        {
+            levelName = "Level 1", zOffsetMm = 2700, ductTypeName = "Rectangular Duct: Default", systemTypeName = "Supply Air", strict = true,
+            network = new { segments = LSegments(y, new { shape = "rect", widthMm = 400, heightMm = 300 }) }
+        })["byStage"]["ducts"].Select(Get<Duct>).ToArray();
+
+        FamilyInstance Place(string type, string category, double x, double z) =>
+            Get<FamilyInstance>(Ok("place_mep_equipment", new { familyTypeName = type, category, xyzPoint = Pt(x, 0, z), levelName = "Level 1", strict = true })["elementIds"][0]);
+
+        [Fact]
+        public void CreateAirTerminalPlacesTheTerminalWithItsFlow()
+        {
+            var r = Ok("create_air_terminal", new { familyTypeName = "Supply Diffuser: 600x600", levelName = "Level 1", xyzPoint = Pt(1000, 2000, 2400), flowLps = 120, strict = false });
+            var t = Get<FamilyInstance>(r["elementIds"][0]);
+            Assert.True(((LocationPoint)t.Location).Point.IsAlmostEqualTo(new XYZ(1000, 2000, 2400) * Mm));
+            Assert.Equal(120, UnitUtils.ConvertFromInternalUnits(t.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).AsDouble(), UnitTypeId.LitersPerSecond), 6);
+        }
+
+        [Fact]
+        public void CreateCableTrayDrawsATrayOfTheSize()
+        {
+            var r = Ok("create_cable_tray", new { startPoint = Pt(0, 0, 3000), endPoint = Pt(4000, 0, 3000), widthMm = 300, heightMm = 100, trayTypeName = "Cable Tray with Fittings: Default", levelName = "Level 1", strict = true });
+            var tray = Get<CableTray>(r["elementIds"][0]);
+            Assert.Equal((300.0, 100.0, 4000.0), (System.Math.Round(tray.Width / Mm, 6), System.Math.Round(tray.Height / Mm, 6), System.Math.Round(((LocationCurve)tray.Location).Curve.Length / Mm, 6)));
+        }
+
+        [Fact]
+        public void CreateDuctFittingJoinsTwoDucts()
+        {
+            var ducts = TwoDucts();
+            var r = Ok("create_duct_fitting", new { kind = "elbow", ductIds = ducts.Select(d => d.Id.Value.ToString()) });
+            var elbow = Get<FamilyInstance>(r["fittingId"][0]);
+            Assert.Equal(new[] { ducts[0].Id.Value, ducts[1].Id.Value }, Joined(elbow));
+            Assert.Equal(PartType.Elbow, ((MechanicalFitting)elbow.MEPModel).PartType);
+        }
+
+        [Fact]
+        public void CreatePipeFittingJoinsTwoPipes()
+        {
+            var pipes = Ok("build_pipe_network", new
+            {
+                levelName = "Level 1", zOffsetMm = 2500, pipeTypeName = "Pipe Types: Default", systemTypeName = "Domestic Cold Water", strict = true,
+                network = new { segments = LSegments(0, new { diameterMm = 50 }, true) }
+            })["elementIds"].Select(Get<Pipe>).ToArray();
+            var r = Ok("create_pipe_fitting", new { kind = "elbow", pipeIds = pipes.Select(p => p.Id.Value.ToString()) });
+            var elbow = Get<FamilyInstance>(r["elementIds"][0]);
+            Assert.Equal(new[] { pipes[0].Id.Value, pipes[1].Id.Value }, Joined(elbow));
+        }
+
+        [Fact]
+        public void CreateFlexDuctFollowsItsPoints()
+        {
+            var r = Ok("create_flex_duct", new { points = new[] { Pt(0, 0, 2700), Pt(1000, 500, 2700), Pt(2000, 0, 2700) }, shape = "round", diameterMm = 200, flexDuctTypeName = "Flex - Round", systemTypeName = "Supply Air", levelName = "Level 1", strict = true });
+            var flex = Get<FlexDuct>(r["elementIds"][0]);
+            Assert.Equal(3, flex.Points.Count);
+            Assert.Equal(200, flex.Diameter / Mm, 6);
+        }
+
+        [Fact]
+        public void PlaceMepEquipmentPlacesAUnitWithItsConnectors()
+        {
+            var unit = Place("Air Handling Unit: Standard", null, 10000, 0);
+            var ends = unit.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Select(c => c.Origin).ToArray();
+            Assert.True(ends[0].IsAlmostEqualTo(new XYZ(11000, 0, 500) * Mm));
+            Assert.True(ends[1].IsAlmostEqualTo(new XYZ(9000, 0, 500) * Mm));
+        }
+
+        [Fact]
+        public void InsertMepAccessoryCutsTheDuctAndJoinsTheDamper()
+        {
+            var ducts = TwoDucts();
+            var r = Ok("insert_mep_accessory", new { domain = "duct", hostDuctId = ducts[0].Id.Value.ToString(), stationMm = 1500, familyTypeName = "Volume Damper: Standard", strict = true });
+            var damper = Get<FamilyInstance>(r["accessoryId"]);
+            Assert.Equal(2, Joined(damper).Length);
+            Assert.Equal(3, new FilteredElementCollector(Doc).OfClass(typeof(Duct)).GetElementCount());
+        }
+
+        [Fact]
+        public void InspectFamilyAndInspectMepSystemReadConnectorsAndTheNetwork()
+        {
+            var family = Ok("inspect_family", new { familyTypeName = "Air Handling Unit: Standard" });
+            Assert.Equal(2, family["connectors"].Count());
+            var ducts = TwoDucts();
+            Ok("create_duct_fitting", new { kind = "elbow", ductIds = ducts.Select(d => d.Id.Value.ToString()) });
+            var walk = Ok("inspect_mep_system", new { rootElementId = ducts[0].Id.Value.ToString() });
+            Assert.Contains(ducts[1].Id.Value.ToString(), walk.ToString());
+        }
+
+        [Fact]
+        public void ManageMepInsulationAddsInsulationOfTheThickness()
+        {
+            var duct = TwoDucts()[0];
+            Ok("manage_mep_insulation", new { action = "add", elementIds = new[] { duct.Id.Value.ToString() }, kind = "insulation", thicknessMm = 25, typeName = "Fiberglass" });
+            var ins = Doc.GetElement(InsulationLiningBase.GetInsulationIds(Doc, duct.Id).Single()) as InsulationLiningBase;
+            Assert.Equal(25, ins.Thickness / Mm, 6);
+        }
+
+        [Fact]
+        public void ManageCircuitAddsALoadAndAssignsThePanel()
+        {
+            var panel = Place("Panelboard: 208V MLO", "electrical", 12000, 1200);
+            var a = Place("Receptacle: Duplex", "electrical_fixture", 14000, 300);
+            var b = Place("Receptacle: Duplex", "electrical_fixture", 16000, 300);
+            var circuit = Build(() => ElectricalSystem.Create(Doc, new[] { a.Id }, ElectricalSystemType.PowerCircuit));
+            Ok("manage_circuit", new { action = "add", circuitId = circuit.Id.Value.ToString(), elementIds = new[] { b.Id.Value.ToString() } });
+            Ok("manage_circuit", new { action = "assign_panel", circuitId = circuit.Id.Value.ToString(), panelId = panel.Id.Value.ToString() });
+            Assert.Equal(new[] { a.Id, b.Id }, circuit.Elements.Cast<Element>().Select(e => e.Id).OrderBy(i => i.Value));
+            Assert.Equal(panel.Id, circuit.BaseEquipment.Id);
+        }
+
+        [Fact]
+        public void CreateWireJoinsAFixtureToThePanelInAPlanView()
+        {
+            var panel = Place("Panelboard: 208V MLO", "electrical", 12000, 1200);
+            var fixture = Place("Receptacle: Duplex", "electrical_fixture", 14000, 300);
+            var level = new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().First(l => l.Name == "Level 1");
+            var vft = new FilteredElementCollector(Doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().FirstOrDefault(t => t.ViewFamily == ViewFamily.FloorPlan)
+                ?? Build(() => { var t = new ViewFamilyType { ViewFamily = ViewFamily.FloorPlan }; t.Name = "Floor Plan"; return Doc.AddElement(t); });
+            var plan = Build(() => ViewPlan.Create(Doc, vft.Id, level.Id));
+            var r = Ok("create_wire", new { viewId = plan.Id.Value.ToString(), wireTypeName = "THWN", wiringType = "Arc",
+                start = new { elementId = fixture.Id.Value.ToString(), connectorIndex = 0 }, end = new { elementId = panel.Id.Value.ToString(), connectorIndex = 0 } });
+            var wire = Get<Wire>(r["ElementIds"][0]);
+            Assert.Equal(new[] { panel.Id.Value, fixture.Id.Value }, Joined(wire));
+        }
+
+        [Fact]
+        public void ManageZoneGroupsSpacesIntoAZone()
+        {
+            var level = new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().First(l => l.Name == "Level 1");
+            var spaces = Build(() => new[] { Doc.Create.NewSpace(level, new UV(0, 0)), Doc.Create.NewSpace(level, new UV(20, 0)) });
+            var r = Ok("manage_zone", new { action = "create", name = "Zone A", levelId = level.Id.Value.ToString(), spaceIds = spaces.Select(s => s.Id.Value.ToString()) });
+            var zone = Get<Zone>(r["id"]);
+            Assert.Equal("Zone A", zone.Name);
+            Assert.Equal(spaces.Select(s => s.Id), zone.Spaces.Cast<Space>().Select(s => s.Id));
+            Assert.Contains("spaceIds is required", (string)Call("manage_zone", new { action = "add_spaces", zoneId = zone.Id.Value.ToString() })["error"]);
+        }
+
+        [Fact]
+        public void GetElectricalSettingsListsVoltagesAndDistributionSystems()
+        {
+            var r = Ok("get_electrical_settings", new { });
+            Assert.Contains("120/208 Wye", r.ToString());
+            Assert.Contains("208", r.ToString());
+        }
+    }
+}

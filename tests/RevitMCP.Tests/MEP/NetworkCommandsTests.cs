@@ -1,0 +1,105 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace RevitMCP.Tests.MEP
+{
+    /// <summary>The build_*_network commands and build_from_mep_ir, through the command set on a stand-in project.</summary>
+    [Collection(MepBridge.Collection)]
+    public class NetworkCommandsTests : MepBridge
+    {
+        static object DuctNet(object size, string systemType = "Supply Air") => new
+        {
+            levelName = "Level 1", zOffsetMm = 2700, ductTypeName = "Rectangular Duct: Default", systemTypeName = systemType, strict = true,
+            network = new
+            {
+                segments = LSegments(0, size), fittings = new[] { Elbow(3000, 0) },
+                terminals = new[] { new { atXyMm = new[] { 3000.0, 2000 }, familyTypeName = "Sidewall Grille: 400x200", connectToSegmentId = "B", flowLps = 150 } }
+            }
+        };
+
+        [Fact]
+        public void BuildDuctNetworkJoinsTwoDuctsByAnElbowAndEndsInATerminal()
+        {
+            var r = Ok("build_duct_network", DuctNet(new { shape = "rect", widthMm = 400, heightMm = 300 }));
+            var ducts = r["byStage"]["ducts"].Select(Get<Duct>).ToArray();
+            var elbow = Get<FamilyInstance>(r["byStage"]["fittings"][0]);
+            var grille = Get<FamilyInstance>(r["byStage"]["terminals"][0]);
+            Assert.All(ducts, d => Assert.Equal((400.0, 300.0), (System.Math.Round(d.Width / Mm, 6), System.Math.Round(d.Height / Mm, 6))));
+            Assert.Equal(PartType.Elbow, ((MechanicalFitting)elbow.MEPModel).PartType);
+            Assert.Equal(new[] { elbow.Id.Value }, Joined(ducts[0]));
+            Assert.Equal(new[] { elbow.Id.Value, grille.Id.Value }, Joined(ducts[1]));
+            Assert.Equal(150, UnitUtils.ConvertFromInternalUnits(grille.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).AsDouble(), UnitTypeId.LitersPerSecond), 6);
+            Assert.Equal("Supply Air 1", ducts[1].MEPSystem.Name);
+            Assert.All(r["fidelity"], row => Assert.True((bool)row["ok"], row.ToString()));
+
+            // Refused with the handler's own words, and nothing is added.
+            var noWidth = Call("build_duct_network", DuctNet(new { shape = "rect", heightMm = 300 }));
+            Assert.Contains("width_mm (wire: widthMm) is required when shape is \"rect\"", (string)noWidth["error"]);
+            var badSystem = Call("build_duct_network", DuctNet(new { shape = "rect", widthMm = 400, heightMm = 300 }, "Chilled Beam Air"));
+            Assert.StartsWith("No MechanicalSystemType named 'Chilled Beam Air'.", (string)badSystem["error"]);
+            Assert.Equal(2, new FilteredElementCollector(Doc).OfClass(typeof(Duct)).GetElementCount());
+        }
+
+        [Fact]
+        public void BuildPipeNetworkJoinsPipesByAnElbow()
+        {
+            var r = Ok("build_pipe_network", new
+            {
+                levelName = "Level 1", zOffsetMm = 2500, pipeTypeName = "Pipe Types: Default", systemTypeName = "Domestic Cold Water", strict = true,
+                network = new { segments = LSegments(0, new { diameterMm = 50 }, true), fittings = new[] { Elbow(3000, 0) } }
+            });
+            var pipes = new FilteredElementCollector(Doc).OfClass(typeof(Pipe)).Cast<Pipe>().ToArray();
+            Assert.Equal(2, pipes.Length);
+            Assert.All(pipes, p => Assert.Equal(50, p.Diameter / Mm, 6));
+            Assert.Single(Joined(pipes[0]).Intersect(Joined(pipes[1])));
+        }
+
+        [Fact]
+        public void BuildConduitAndCableTrayNetworksJoinByTheirTypesBends()
+        {
+            Ok("build_conduit_network", new
+            {
+                levelName = "Level 1", zOffsetMm = 3000, conduitTypeName = "Conduit with Fittings: Default", strict = true,
+                network = new { segments = LSegments(0, new { diameterMm = 25 }, true), fittings = new[] { Elbow(3000, 0) } }
+            });
+            Ok("build_cable_tray_network", new
+            {
+                levelName = "Level 1", zOffsetMm = 3200, trayTypeName = "Cable Tray with Fittings: Default", strict = true,
+                network = new { segments = LSegments(5000, new { widthMm = 300, heightMm = 100 }, true), fittings = new[] { Elbow(3000, 5000) } }
+            });
+            var conduits = new FilteredElementCollector(Doc).OfClass(typeof(Conduit)).ToElements();
+            var trays = new FilteredElementCollector(Doc).OfClass(typeof(CableTray)).Cast<CableTray>().ToArray();
+            Assert.Single(Joined(conduits[0]).Intersect(Joined(conduits[1])));
+            Assert.Single(Joined(trays[0]).Intersect(Joined(trays[1])));
+            Assert.Equal(300, trays[0].Width / Mm, 6);
+        }
+
+        [Fact]
+        public void BuildFromMepIrRunsItsStepsAsOneRun()
+        {
+            var r = Ok("build_from_mep_ir", new
+            {
+                steps = new object[]
+                {
+                    new { step = 1, tool = "create_level", irRefs = new[] { "L3" }, @params = new { data = new[] { new { name = "Level 3", elevation = 8000 } } } },
+                    new { step = 2, tool = "build_duct_network", irRefs = new[] { "N1" }, @params = new
+                    {
+                        levelName = "Level 3", zOffsetMm = 2700, ductTypeName = "Round Duct: Default", systemTypeName = "Supply Air", strict = true,
+                        network = new { segments = new[] { new { id = "S1", fromXyMm = new[] { 0.0, 0 }, toXyMm = new[] { 4000.0, 0 }, shape = "round", diameterMm = 250 } } }
+                    } }
+                }
+            });
+            var level = new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().Single(l => l.Name == "Level 3");
+            Assert.Equal(8000, level.Elevation / Mm, 6);
+            var duct = new FilteredElementCollector(Doc).OfClass(typeof(Duct)).Cast<Duct>().Single();
+            Assert.Equal(level.Id, duct.LevelId);
+            Assert.Equal(250, duct.Diameter / Mm, 6);
+            Assert.Contains(duct.Id.Value.ToString(), r["committedIds"].Values<string>());
+        }
+    }
+}
