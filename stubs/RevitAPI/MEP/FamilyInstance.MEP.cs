@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         {
             get
             {
-#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
                 // A copied instance (memberwise clone) gets connectors of its own.
                 if (_mepModel != null && ReferenceEquals(_mepModel.Owner, this)) return _mepModel;
                 var family = Symbol?.Family;
@@ -47,9 +46,6 @@ namespace Autodesk.Revit.DB
                 }
                 return _mepModel;
 
-#else
-                return _mepModel;
-#endif
             }
         }
 
@@ -57,7 +53,6 @@ namespace Autodesk.Revit.DB
         /// An instance of a family with connectors carries the MEP instance parameters its
         /// category has: an air terminal its flow, an electrical device its voltage and poles.
         /// </summary>
-#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
         internal override void EnsureDerivedParameters()
         {
             base.EnsureDerivedParameters();
@@ -78,7 +73,6 @@ namespace Autodesk.Revit.DB
                 Ensure(BuiltInParameter.ELEC_APPARENT_LOAD, 180.0);
             }
         }
-#endif
 
         /// <summary>Gives a fitting the model its creation built.</summary>
         internal void SetMepModel(MEPModel model) => _mepModel = model;
@@ -112,11 +106,7 @@ namespace Autodesk.Revit.DB
 
         internal PartType? PartTypeOverride;
 
-#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
         public PartType PartType => PartTypeOverride ?? Owner?.Symbol?.Family?.PartTypeInternal ?? PartType.Undefined;
-#else
-        public PartType PartType => PartTypeOverride ?? PartType.Undefined;
-#endif
 
     }
 
@@ -167,7 +157,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-#if BUILDING_STANDIN_READY // the family data hooks arrive with the building stand-in
         partial void OnReadData(JObject data) => ReadMepData(data);
 
         partial void OnWriteData(JObject data)
@@ -178,7 +167,6 @@ namespace Autodesk.Revit.DB
         }
 
         partial void OnFillFamilyDocument(Document familyDocument) => ConnectorElement.AddTo(familyDocument, this);
-#endif
 
         /// <summary>Writes the MEP part back in the form <see cref="ReadMepData"/> reads.</summary>
         internal JObject WriteMepData()

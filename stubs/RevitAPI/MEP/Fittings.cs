@@ -71,11 +71,7 @@ namespace Autodesk.Revit.Creation
             Doc.AddElement(space);
             space.SetCategory(BuiltInCategory.OST_MEPSpaces);
             space.LevelId = level.Id;
-#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
             space.Location = new LocationPoint(new XYZ(point?.U ?? 0, point?.V ?? 0, level.Elevation));
-#else
-            space.Location = new LocationPoint(new XYZ(point?.U ?? 0, point?.V ?? 0, 0));
-#endif
 
             int n = Doc.AllElements.OfType<Space>().Count();
             space.SetParam(BuiltInParameter.ROOM_NUMBER, n.ToString());
@@ -127,13 +123,9 @@ namespace Autodesk.Revit.DB
         {
             var d = DomainOf(type);
             var cat = FittingCategory(d, type);
-#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
             return doc.AllElements.OfType<FamilySymbol>()
                 .Where(s => s.Family != null && GroupTakes(group, s.Family.PartTypeInternal)
                     && (s.Category == null || s.Category.BuiltInCategory == cat));
-#else
-            return Enumerable.Empty<FamilySymbol>();
-#endif
 
         }
 
@@ -151,7 +143,6 @@ namespace Autodesk.Revit.DB
                 ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("failed to insert " + what + ": no MEP curve among the connectors.");
             var type = doc.GetElement(curve.GetTypeId()) as MEPCurveType;
             var rpm = type?.RoutingPreferenceManager;
-#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
             FamilySymbol symbol = null;
             // A conduit or cable tray type names its fittings in type parameters.
             var slot = part == PartType.Elbow ? BuiltInParameter.RBS_CURVETYPE_DEFAULT_HORIZONTAL_BEND_PARAM
@@ -194,9 +185,6 @@ namespace Autodesk.Revit.DB
             }
             return fi;
 
-#else
-            throw new Autodesk.Revit.Exceptions.InvalidOperationException("failed to insert " + what + ": no fitting families.");
-#endif
         }
     }
 }

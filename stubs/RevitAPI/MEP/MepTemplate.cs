@@ -161,10 +161,7 @@ namespace Autodesk.Revit.DB
             var f = Named<Family>(doc, family, cat);
             f.PartTypeInternal = part;
             var s = Named<FamilySymbol>(doc, type, cat);
-#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
             s.FamilyIdInternal = f.Id;
-#else
-#endif
 
             return f;
         }

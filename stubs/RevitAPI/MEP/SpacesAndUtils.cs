@@ -125,11 +125,7 @@ namespace Autodesk.Revit.DB.Mechanical
             }
         }
 
-#if BUILDING_STANDIN_READY // needs the building stand-in (families, levels, spaces)
         public double Area => Spaces.Items.Sum(s => s.Area);
-#else
-        public double Area => 0;
-#endif
 
 
         public bool AddSpaces(SpaceSet spaces)

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.StandIn;
@@ -14,7 +13,7 @@ using revit_mcp_plugin.Utils;
 namespace RevitMCP.Tests.MEP
 {
     /// <summary>
-    /// A stand-in project with the MEP content of a new project, the command set loaded the way the
+    /// A new stand-in project (its template holds the MEP content), the command set loaded the way the
     /// add-in loads it (command.json and the laid-out DLL), JSON-RPC lines through JsonRpcDispatch and
     /// CommandExecutor, and a thread playing Revit's idle loop.
     /// </summary>
@@ -31,9 +30,8 @@ namespace RevitMCP.Tests.MEP
 
         protected MepBridge()
         {
-            var app = new Application();
+            var app = new Autodesk.Revit.ApplicationServices.Application();
             Doc = app.NewProjectDocument(null);
-            MepTemplate.Seed(Doc);
             var ui = new UIApplication(app);
             Host.ActivateDocument(ui, Doc);
             string commands = Path.Combine(AppContext.BaseDirectory, "Commands"), set = Path.Combine(commands, "RevitMCPCommandSet");
