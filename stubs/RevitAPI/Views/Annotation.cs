@@ -411,6 +411,18 @@ namespace Autodesk.Revit.DB
         public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
     }
 
+    public partial class ModelCurveArray : IEnumerable<ModelCurve>
+    {
+        private readonly List<ModelCurve> _items = new List<ModelCurve>();
+        public ModelCurveArray() { }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public void Append(ModelCurve item) => _items.Add(item);
+        public ModelCurve get_Item(int index) => _items[index];
+        public IEnumerator<ModelCurve> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     public partial class SketchPlane
     {
         internal SketchPlane() { SetCategory(BuiltInCategory.OST_SketchLines); }
@@ -463,6 +475,14 @@ namespace Autodesk.Revit.DB
         public int NumberOfSegments => RefsInternal.Count > 2 ? RefsInternal.Count - 1 : 0;
 
         public DimensionType DimensionType => Document?.GetElement(GetTypeId()) as DimensionType;
+
+        /// <summary>In a family document: the family parameter that labels (drives) this dimension.</summary>
+        public FamilyParameter FamilyLabel
+        {
+            get => _label;
+            set { Document?.CheckModifiable(); Change(() => _label, v => _label = v, value); }
+        }
+        private FamilyParameter _label;
 
         /// <summary>The distance between the first and last reference along the line (feet).</summary>
         public double? Value => RefsInternal.Count == 2 ? Along(1) - Along(0) : (double?)null;
