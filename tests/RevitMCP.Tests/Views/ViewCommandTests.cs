@@ -12,6 +12,9 @@ using revit_mcp_plugin.Core;
 using revit_mcp_plugin.Utils;
 using Xunit;
 
+// The stand-in host's active document and idle loop are process-wide, so test classes that drive it must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RevitMCP.Tests.Views
 {
     /// <summary>
@@ -90,6 +93,7 @@ namespace RevitMCP.Tests.Views
         {
             var made = Call("manage_schedule", new { action = "create", categoryName = "OST_Levels", name = "Levels", fields = new[] { "Elevation", "Mark" },
                 sortGroupFields = new[] { new { field = "Elevation", descending = true } } });
+            Assert.True((bool)made["ok"], made.ToString());
             Assert.Equal(new[] { "Elevation", "Mark" }, made["schedule"]["fieldsAdded"].ToObject<string[]>());
             Assert.Equal("Levels", First<ViewSchedule>().Name);
             var data = Call("manage_schedule", new { action = "get_data", scheduleName = "Levels" });
