@@ -119,7 +119,7 @@ namespace Autodesk.Revit.DB
             return n;
         }
 
-        public Leader AddLeader(TextNoteLeaderTypes leaderType) => new Leader();
+        public Leader AddLeader(TextNoteLeaderTypes leaderType) => AddLeader(leaderType, null);
     }
 
     public enum TextNoteLeaderTypes { TNLT_STRAIGHT_L, TNLT_STRAIGHT_R, TNLT_ARC_L, TNLT_ARC_R }
@@ -146,7 +146,7 @@ namespace Autodesk.Revit.DB
         internal bool BoldInternal;
         public FormattedText() : this("") { }
         public FormattedText(string text) { _text = text ?? ""; }
-        public string GetPlainText() => _text;
+        public string GetPlainText() => _edited ?? _text;
         public TextRange AsTextRange() => new TextRange(0, _text.Length);
         public void SetBoldStatus(bool isBold) { BoldInternal = isBold; }
         public void SetBoldStatus(TextRange textRange, bool isBold) { BoldInternal = isBold; }
@@ -489,13 +489,23 @@ namespace Autodesk.Revit.DB
 
         public string ValueString => Value.HasValue ? Math.Round(Value.Value * 304.8).ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
 
+        private List<DimensionSegment> _segments;
+
+        /// <summary>One segment between each pair of neighbouring references (kept, so their texts stay set).</summary>
         public DimensionSegmentArray Segments
         {
             get
             {
+                if (_segments == null)
+                {
+                    _segments = new List<DimensionSegment>();
+                    if (RefsInternal.Count > 2)
+                        for (int i = 0; i + 1 < RefsInternal.Count; i++)
+                            _segments.Add(new DimensionSegment(Along(i + 1) - Along(i),
+                                LineInternal.GetEndPoint(0) + LineInternal.Direction * ((Along(i) + Along(i + 1)) / 2)));
+                }
                 var a = new DimensionSegmentArray();
-                if (RefsInternal.Count > 2)
-                    for (int i = 0; i + 1 < RefsInternal.Count; i++) a.Append(new DimensionSegment(Along(i + 1) - Along(i)));
+                foreach (var seg in _segments) a.Append(seg);
                 return a;
             }
         }
@@ -538,8 +548,9 @@ namespace Autodesk.Revit.DB
 
     public partial class DimensionSegment
     {
-        internal DimensionSegment(double value) { Value = value; }
+        internal DimensionSegment(double value, XYZ origin) { Value = value; Origin = origin; }
         public double? Value { get; }
+        public XYZ Origin { get; }
         public string ValueString => Value.HasValue ? Math.Round(Value.Value * 304.8).ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
     }
 
