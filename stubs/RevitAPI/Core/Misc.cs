@@ -194,7 +194,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class WorksetTable
+    public partial class WorksetTable
     {
         private readonly Document _doc;
         internal WorksetTable(Document doc) { _doc = doc; }
