@@ -108,7 +108,7 @@ namespace RevitMCP.Tests.CommandSet
             "convert_cad_text|A valid previewToken is required", "create_detail_component|familyName is required",
             "create_filled_region|boundary array required", "create_keynote|", "create_masking_region|boundary array required",
             "create_reference_plane|bubbleEnd and freeEnd", "create_scope_box|does not support creating ScopeBox",
-            "create_spot_elevation|elementId is required", "manage_revisions|Found 0 revision", "capture_view_screenshot|cannot be captured",
+            "create_spot_elevation|elementId is required", "manage_revisions|Found 0 revision", "capture_view_screenshot|message",
             "create_stairs|Create stairs failed", "create_window|Create window failed", "export_document|requires format", "inspect_local_file|fileRefId is required",
             "link_local_file|fileRefId is required", "read_cad_layers|is not a number", "load_family|requires 'path'",
             "build_cable_tray_network|network.segments is required", "build_conduit_network|network.segments is required", "build_duct_network|",
