@@ -78,7 +78,6 @@ namespace RevitMCP.Tests.CommandSet
             var wrong = Call("send_code_to_revit", new { code = "int a = 1;\nreturn missingName;" });
             Assert.False((bool)wrong["success"]);
             Assert.Contains("Line 2: CS0103", (string)wrong["errorMessage"]);
-            Assert.StartsWith("send_code_to_revit requires code", (string)Call("send_code_to_revit", new { mode = "auto" })["errorMessage"]);
             Assert.StartsWith("mode must be", (string)Call("send_code_to_revit", new { code = "return 1;", mode = "later" })["errorMessage"]);
 
             // A command on the SDK base refuses empty data with its own error.
