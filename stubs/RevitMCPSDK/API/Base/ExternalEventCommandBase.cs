@@ -14,7 +14,6 @@ namespace RevitMCPSDK.API.Base
         protected ExternalEventCommandBase(IWaitableExternalEventHandler handler, UIApplication uiApp)
         {
             Handler = handler;
-            UiApp = uiApp;
             Event = ExternalEvent.Create(handler);
         }
 
@@ -31,8 +30,6 @@ namespace RevitMCPSDK.API.Base
         /// The event bound to Handler.
         /// </summary>
         protected ExternalEvent Event { get; }
-
-        protected UIApplication UiApp { get; }
 
         /// <summary>
         /// Raises the event and waits up to the timeout for the handler; false when Revit refuses
