@@ -10,9 +10,11 @@ namespace Autodesk.Revit.UI.StandIn
 {
     public static class Host
     {
+        private static readonly object TickGate = new object();
+
         /// <summary>The UIControlledApplication Revit hands an add-in's OnStartup.</summary>
-        public static UIControlledApplication CreateControlledApplication(UIApplication app, ControlledApplication controlledApplication)
-            => new UIControlledApplication(app, controlledApplication);
+        public static UIControlledApplication CreateControlledApplication(UIApplication app)
+            => new UIControlledApplication(app, new ControlledApplication(app.Application));
 
         /// <summary>Makes the document the active one and shows its active view (ViewActivated).</summary>
         public static void ActivateDocument(UIApplication app, Document doc)
@@ -23,6 +25,19 @@ namespace Autodesk.Revit.UI.StandIn
                 if (!s.Documents.Contains(doc)) s.Documents.Add(doc);
                 s.ActiveDocument = doc;
             }
+            ActivateView(app, doc, new UIDocument(doc).ActiveView);
+        }
+
+        internal static void ActivateView(UIApplication app, Document doc, View view)
+        {
+            var s = app.Session;
+            View previous;
+            lock (s.Gate)
+            {
+                previous = doc.ActiveView;
+                if (view != null) doc.ActiveView = view;
+            }
+            Raise(app, s.ViewActivated, new ViewActivatedEventArgs(doc, previous, view));
         }
 
         internal static void Raise<T>(UIApplication app, EventHandler<T> handlers, T args)
@@ -36,22 +51,26 @@ namespace Autodesk.Revit.UI.StandIn
         }
 
         /// <summary>
-        /// One idle tick on Revit's thread: the posted view changes take effect, Idling is raised
-        /// (sender: the UIApplication), then every raised ExternalEvent runs. A handler that throws
+        /// One idle tick on Revit's thread: Idling is raised (sender: the UIApplication), then
+        /// every raised ExternalEvent runs. A handler that throws
         /// is reported to <paramref name="failed"/> and the tick goes on.
         /// </summary>
         public static int Tick(UIApplication app, Action<string, Exception> failed = null)
         {
-            var s = app.Session;
-            EventHandler<IdlingEventArgs> idling;
-            lock (s.Gate) idling = s.Idling;
-            if (idling != null)
-                foreach (EventHandler<IdlingEventArgs> h in idling.GetInvocationList().Cast<EventHandler<IdlingEventArgs>>())
-                {
-                    try { h(app, new IdlingEventArgs()); }
-                    catch (Exception ex) { failed?.Invoke("Idling", ex); }
-                }
-            return ExternalEvent.RunPending(app, failed);
+            // Revit has one main thread: two loops of the host never tick at once.
+            lock (TickGate)
+            {
+                var s = app.Session;
+                EventHandler<IdlingEventArgs> idling;
+                lock (s.Gate) idling = s.Idling;
+                if (idling != null)
+                    foreach (EventHandler<IdlingEventArgs> h in idling.GetInvocationList().Cast<EventHandler<IdlingEventArgs>>())
+                    {
+                        try { h(app, new IdlingEventArgs()); }
+                        catch (Exception ex) { failed?.Invoke("Idling", ex); }
+                    }
+                return ExternalEvent.RunPending(app, failed);
+            }
         }
 
         /// <summary>Waits up to the given time for an ExternalEvent to be raised.</summary>

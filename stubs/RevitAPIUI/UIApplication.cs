@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Events;
@@ -10,20 +9,19 @@ using Autodesk.Revit.UI.Events;
 namespace Autodesk.Revit.UI
 {
     /// <summary>
-    /// What one running session holds for its UI: the open and active documents, the UI events,
-    /// the ribbon and the dockable panes. Every UIApplication made over the same Application
-    /// shares it, as every wrapper Revit hands out shares the one session.
+    /// What the running Revit session holds for its UI: the open and active documents, the UI
+    /// events, the ribbon. One process is one Revit session, so every UIApplication shares it,
+    /// as every wrapper Revit hands out shares the one session.
     /// </summary>
     internal sealed class UiSession
     {
-        private static readonly ConditionalWeakTable<Application, UiSession> All = new ConditionalWeakTable<Application, UiSession>();
+        private static readonly UiSession Current = new UiSession();
 
-        internal static UiSession For(Application app) => All.GetValue(app, a => new UiSession());
+        internal static UiSession For(Application app) => Current;
 
         internal readonly object Gate = new object();
         internal Document ActiveDocument;
         internal readonly List<Document> Documents = new List<Document>();
-        internal readonly Dictionary<Document, View> RequestedViews = new Dictionary<Document, View>();
         internal readonly Dictionary<Document, List<ElementId>> Selections = new Dictionary<Document, List<ElementId>>();
         internal EventHandler<IdlingEventArgs> Idling;
         internal EventHandler<ViewActivatedEventArgs> ViewActivated;

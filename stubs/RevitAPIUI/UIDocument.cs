@@ -1,5 +1,9 @@
 // Stand-in for Revit's API: UIDocument, a document as the UI shows it (active view, selection).
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Selection;
 
 namespace Autodesk.Revit.UI
 {
@@ -11,5 +15,47 @@ namespace Autodesk.Revit.UI
         }
 
         public Document Document { get; }
+
+        public UIApplication Application => new UIApplication(Document.Application);
+
+        internal UiSession Session => UiSession.For(Document.Application);
+
+        /// <summary>
+        /// The view shown for this document. Setting it switches at once, as Revit does when no
+        /// transaction is open, and raises ViewActivated.
+        /// </summary>
+        public View ActiveView
+        {
+            get => Document.ActiveView;
+            set
+            {
+                CheckOpenable(value);
+                if (Document.IsModifiable)
+                    throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active view cannot be changed while a transaction is open.");
+                StandIn.Host.ActivateView(Application, Document, value);
+            }
+        }
+
+        /// <summary>Asks for the view to become active once the current command ends; the stand-in switches at once.</summary>
+        public void RequestViewChange(View view)
+        {
+            CheckOpenable(view);
+            StandIn.Host.ActivateView(Application, Document, view);
+        }
+
+        private void CheckOpenable(View view)
+        {
+            if (view == null || view.Document != Document || view.IsTemplate)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The view is not a view of this document that can be opened.");
+        }
+
+        public Selection.Selection Selection => new Selection.Selection(this);
+
+        /// <summary>Zooms to the elements: nothing to draw here, so it only checks they exist.</summary>
+        public void ShowElements(ICollection<ElementId> elementIds)
+        {
+            if (elementIds == null || elementIds.Count == 0 || elementIds.Any(id => Document.GetElement(id) == null))
+                throw new Autodesk.Revit.Exceptions.ArgumentException();
+        }
     }
 }

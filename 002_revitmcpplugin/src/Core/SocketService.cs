@@ -29,6 +29,7 @@ namespace revit_mcp_plugin.Core
 
         private readonly object _gate = new object();
         private readonly List<TcpClient> _clients = new List<TcpClient>();
+        private readonly HashSet<Autodesk.Revit.ApplicationServices.Application> _fed = new HashSet<Autodesk.Revit.ApplicationServices.Application>();
         private TcpListener _listener;
         private Thread _acceptThread;
         private volatile bool _running;
@@ -72,8 +73,12 @@ namespace revit_mcp_plugin.Core
                 if (Executor != null) return;
                 _logger = new Logger();
                 DocumentState.Track(uiApp.ActiveUIDocument?.Document);
-                uiApp.Application.DocumentChanged += (s, e) => DocumentState.OnDocumentChanged(e.GetDocument());
-                uiApp.ViewActivated += (s, e) => DocumentState.OnViewActivated(e.Document);
+                Feed(uiApp.Application);
+                uiApp.ViewActivated += (s, e) =>
+                {
+                    if (e.Document != null) Feed(e.Document.Application);
+                    DocumentState.OnViewActivated(e.Document);
+                };
 
                 PayloadRegistry.SyncAtStartup(uiApp.Application.VersionNumber, _logger);
                 var config = new ConfigurationManager(_logger);
@@ -83,6 +88,14 @@ namespace revit_mcp_plugin.Core
                 Registry = registry;
                 Executor = new CommandExecutor(registry, _logger);
             }
+        }
+
+        /// <summary>The document changes of every application whose documents get activated move meta/state's rev.</summary>
+        private void Feed(Autodesk.Revit.ApplicationServices.Application app)
+        {
+            lock (_fed)
+                if (!_fed.Add(app)) return;
+            app.DocumentChanged += (s, e) => DocumentState.OnDocumentChanged(e.GetDocument());
         }
 
         /// <summary>Opens the loopback listener on a free port; a second call does nothing.</summary>
