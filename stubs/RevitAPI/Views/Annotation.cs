@@ -142,7 +142,7 @@ namespace Autodesk.Revit.DB
 
     public partial class FormattedText
     {
-        private readonly string _text;
+        private string _text;
         internal bool BoldInternal;
         public FormattedText() : this("") { }
         public FormattedText(string text) { _text = text ?? ""; }
@@ -409,18 +409,6 @@ namespace Autodesk.Revit.DB
     public partial class DetailCurve
     {
         public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
-    public partial class ModelCurveArray : IEnumerable<ModelCurve>
-    {
-        private readonly List<ModelCurve> _items = new List<ModelCurve>();
-        public ModelCurveArray() { }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(ModelCurve item) => _items.Add(item);
-        public ModelCurve get_Item(int index) => _items[index];
-        public IEnumerator<ModelCurve> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class SketchPlane
