@@ -33,6 +33,7 @@ namespace Autodesk.Revit.UI.Selection
         }
 
         /// <summary>No user is here to pick: the pick is cancelled, as when the user presses Esc.</summary>
-        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException("No one is here to pick: the pick was cancelled.");
     }
 }
