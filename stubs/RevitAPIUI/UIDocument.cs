@@ -1,9 +1,5 @@
-// Stand-in for Revit's API: UIDocument, a document as the UI shows it (active view, selection).
-using System.Collections.Generic;
-using System.Linq;
-using Autodesk.Revit.ApplicationServices;
+// Stand-in for Revit's API: UIDocument, a document as the UI shows it (its active view).
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI.Selection;
 
 namespace Autodesk.Revit.UI
 {
@@ -47,15 +43,6 @@ namespace Autodesk.Revit.UI
         {
             if (view == null || view.Document != Document || view.IsTemplate)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The view is not a view of this document that can be opened.");
-        }
-
-        public Selection.Selection Selection => new Selection.Selection(this);
-
-        /// <summary>Zooms to the elements: nothing to draw here, so it only checks they exist.</summary>
-        public void ShowElements(ICollection<ElementId> elementIds)
-        {
-            if (elementIds == null || elementIds.Count == 0 || elementIds.Any(id => Document.GetElement(id) == null))
-                throw new Autodesk.Revit.Exceptions.ArgumentException();
         }
     }
 }

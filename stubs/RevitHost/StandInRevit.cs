@@ -9,6 +9,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.StandIn;
 using revit_mcp_plugin.Core;
+using Application = Autodesk.Revit.ApplicationServices.Application;
 
 namespace RevitHost
 {
