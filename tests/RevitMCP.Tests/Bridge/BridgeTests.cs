@@ -25,23 +25,30 @@ namespace RevitMCP.Tests.Bridge
         [Fact]
         public void CommandChangesTheModelAndTheChangeReadsBack()
         {
-            using var f = BridgeFixture.Start();
-            using var client = f.Connect();
-            JObject context = client.Call("get_project_context");
-            Assert.Null(context["error"]);
-            long rev = (long)client.Call("meta/state")["result"]["rev"];
+            string model = Path.Combine(Path.GetTempPath(), "bridge-" + System.Guid.NewGuid().ToString("N") + ".json");
+            long id;
+            using (var f = BridgeFixture.Start())
+            using (var client = f.Connect())
+            {
+                Assert.Null(client.Call("get_project_context")["error"]);
+                long rev = (long)client.Call("meta/state")["result"]["rev"];
 
-            JObject created = client.Call("create_reference_plane", JObject.Parse(
-                "{'name':'Bridge RP','bubbleEnd':{'x':0,'y':0,'z':0},'freeEnd':{'x':10,'y':0,'z':0}}"));
-            Assert.Null(created["error"]);
-            long id = (long)created.SelectToken("$..referencePlaneId");
-            Assert.Equal("Bridge RP", f.Document.GetElement(new Autodesk.Revit.DB.ElementId(id)).Name);
-
-            JObject details = client.Call("get_element_details", new JObject { ["elementIds"] = new JArray(id) });
-            Assert.Contains("Bridge RP", details["result"].ToString());
-            JObject state = client.Call("meta/state");
-            Assert.True((long)state["result"]["rev"] > rev);
-            Assert.False(string.IsNullOrEmpty((string)state["result"]["doc"]));
+                JObject created = client.Call("create_reference_plane", JObject.Parse(
+                    "{'name':'Bridge RP','bubbleEnd':{'x':0,'y':0,'z':0},'freeEnd':{'x':10,'y':0,'z':0}}"));
+                id = (long)created.SelectToken("$..referencePlaneId");
+                Assert.Equal("Bridge RP", f.Document.GetElement(new Autodesk.Revit.DB.ElementId(id)).Name);
+                JObject state = client.Call("meta/state");
+                Assert.True((long)state["result"]["rev"] > rev);
+                Assert.False(string.IsNullOrEmpty((string)state["result"]["doc"]));
+                f.Document.SaveAs(model);
+            }
+            // The saved model, opened again, answers the read-back over the socket.
+            using (var f = BridgeFixture.Start(model))
+            {
+                JObject details = f.Call("get_element_details", new JObject { ["elementIds"] = new JArray(id) });
+                Assert.Contains("Bridge RP", details["result"].ToString());
+            }
+            File.Delete(model);
         }
 
         [Fact]
