@@ -152,6 +152,11 @@ namespace revit_mcp_plugin.Core
             {
                 // The client went away or the service stopped.
             }
+            catch (Exception ex)
+            {
+                // A connection's failure ends that connection, never Revit.
+                _logger?.Error("Local MCP connection failed: {0}", ex.Message);
+            }
             finally
             {
                 lock (_gate) _clients.Remove(client);
