@@ -10,16 +10,12 @@ namespace Autodesk.Revit.UI.Events
 
     public partial class ViewActivatedEventArgs : EventArgs
     {
-        internal ViewActivatedEventArgs(Document document, View previous, View current)
+        internal ViewActivatedEventArgs(Document document)
         {
             Document = document;
-            PreviousActiveView = previous;
-            CurrentActiveView = current;
         }
 
         public Document Document { get; }
-        public View PreviousActiveView { get; }
-        public View CurrentActiveView { get; }
     }
 
     public class SelectionChangedEventArgs : EventArgs

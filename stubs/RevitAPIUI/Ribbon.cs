@@ -81,21 +81,13 @@ namespace Autodesk.Revit.UI
         internal RibbonButton(ButtonData data) : base(data)
         {
             ItemText = data.Text;
-            ClassName = data.ClassName;
-            AssemblyName = data.AssemblyName;
         }
-
-        public string ClassName { get; }
-        public string AssemblyName { get; }
     }
 
     public partial class PushButton
     {
         internal PushButton(PushButtonData data) : base(data)
         {
-            AvailabilityClassName = data.AvailabilityClassName;
         }
-
-        public string AvailabilityClassName { get; set; }
     }
 }

@@ -31,13 +31,13 @@ namespace Autodesk.Revit.UI.StandIn
         internal static void ActivateView(UIApplication app, Document doc, View view)
         {
             var s = app.Session;
-            View previous;
+            EventHandler<ViewActivatedEventArgs> handlers;
             lock (s.Gate)
             {
-                previous = doc.ActiveView;
                 if (view != null) doc.ActiveView = view;
+                handlers = s.ViewActivated;
             }
-            Raise(app, s.ViewActivated, new ViewActivatedEventArgs(doc, previous, view));
+            Raise(app, handlers, new ViewActivatedEventArgs(doc));
         }
 
         internal static void Raise<T>(UIApplication app, EventHandler<T> handlers, T args)

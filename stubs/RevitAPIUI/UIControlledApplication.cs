@@ -1,6 +1,5 @@
 // Stand-in for Revit's API: UIControlledApplication, what an IExternalApplication gets at start-up.
 using System;
-using System.Collections.Generic;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI.Events;
 
@@ -43,12 +42,6 @@ namespace Autodesk.Revit.UI
             add { _app.ThemeChanged += value; }
             remove { _app.ThemeChanged -= value; }
         }
-
-        public void CreateRibbonTab(string tabName) => _app.CreateRibbonTab(tabName);
-
-        public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => _app.CreateRibbonPanel(tabName, panelName);
-
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => _app.GetRibbonPanels(tabName);
 
         /// <summary>
         /// Registers the pane once: its provider is asked for its content and initial state, as
