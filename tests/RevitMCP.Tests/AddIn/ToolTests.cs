@@ -16,13 +16,15 @@ namespace RevitMCP.Tests.AddIn
         {
             var doc = Document.NewFromTemplate();
             ViewFamilyType type;
-            using (doc.Unchecked()) type = doc.AddElement(new ViewFamilyType { ViewFamily = ViewFamily.FloorPlan });
+            Phase phase;
+            using (doc.Unchecked()) { type = doc.AddElement(new ViewFamilyType { ViewFamily = ViewFamily.FloorPlan }); phase = doc.AddElement(new Phase()); }
             var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).First();
             using var t = new Transaction(doc, "views");
             t.Start();
             var a = ViewPlan.Create(doc, type.Id, level.Id);
             var b = ViewPlan.Create(doc, type.Id, level.Id);
             t.Commit();
+            using (doc.Unchecked()) { a.SetParam(BuiltInParameter.VIEW_PHASE, phase.Id); b.SetParam(BuiltInParameter.VIEW_PHASE, phase.Id); }
             return (doc, a, b);
         }
 
@@ -33,7 +35,7 @@ namespace RevitMCP.Tests.AddIn
             Autodesk.Revit.UI.StandIn.Host.ActivateDocument(app, Plans().Doc);
             var data = (ExternalCommandData)typeof(ExternalCommandData).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0].Invoke(new object[] { app });
             string message = null;
-            foreach (IExternalCommand tool in new IExternalCommand[] { new CopyFiltersCommand() })
+            foreach (IExternalCommand tool in new IExternalCommand[] { new Grids2DCommand(), new CopyFiltersCommand(), new CleanViewCommand() })
             {
                 int shown = TaskDialog.Shown.Count;
                 Assert.Equal(Result.Cancelled, tool.Execute(data, ref message, new ElementSet()));
@@ -78,6 +80,41 @@ namespace RevitMCP.Tests.AddIn
             Assert.Equal(ElementId.InvalidElementId, view.GetTemporaryViewPropertiesId());
             Assert.True(ThinLinesOptions.AreThinLinesEnabled);
             Assert.Equal(views, new FilteredElementCollector(doc).OfClass(typeof(View)).GetElementCount());
+        }
+    
+        [Fact]
+        public void Grids2DSwitchesBothEndsOfTheSelectedGridsAndGrids3DRestoresThem()
+        {
+            var (doc, view, _) = Plans();
+            Grid a, b;
+            using (var t = new Transaction(doc, "grids"))
+            {
+                t.Start();
+                a = Grid.Create(doc, Line.CreateBound(XYZ.Zero, new XYZ(0, 30, 0)));
+                b = Grid.Create(doc, Line.CreateBound(new XYZ(20, 0, 0), new XYZ(20, 30, 0)));
+                t.Commit();
+            }
+            var uidoc = new UIDocument(doc) { ActiveView = view };
+            uidoc.Selection.SetElementIds(new List<ElementId> { a.Id });
+            Grids2DCommand.Switch(uidoc, DatumExtentType.ViewSpecific);
+            foreach (DatumEnds end in new[] { DatumEnds.End0, DatumEnds.End1 })
+            {
+                Assert.Equal(DatumExtentType.ViewSpecific, a.GetDatumExtentTypeInView(end, view));
+                Assert.Equal(DatumExtentType.Model, b.GetDatumExtentTypeInView(end, view));
+            }
+            uidoc.Selection.SetElementIds(new List<ElementId>());
+            Assert.StartsWith("1 grid(s) switched to 3D (model) extents", Grids2DCommand.Switch(uidoc, DatumExtentType.Model));
+            Assert.Equal(DatumExtentType.Model, a.GetDatumExtentTypeInView(DatumEnds.End1, view));
+        }
+
+        [Fact]
+        public void ToolsWithNothingToWorkOnEndWithTheirOwnMessage()
+        {
+            var (doc, view, _) = Plans();
+            var uidoc = new UIDocument(doc) { ActiveView = view };
+            Assert.StartsWith("No grids are selected or visible", Assert.Throws<System.InvalidOperationException>(() => Grids2DCommand.Switch(uidoc, DatumExtentType.ViewSpecific)).Message);
+            using (doc.Unchecked()) doc.AddElement(new DimensionType());
+            Assert.StartsWith("Need straight walls in both view directions", Assert.Throws<System.ArgumentException>(() => DimensionPlanCommand.Create(doc, view, 3, 1000, 1300, true, _ => true)).Message);
         }
     }
 }

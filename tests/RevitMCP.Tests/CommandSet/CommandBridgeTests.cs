@@ -28,7 +28,7 @@ namespace RevitMCP.Tests.CommandSet
 
         public CommandBridgeTests()
         {
-            var app = new Application();
+            var app = new Autodesk.Revit.ApplicationServices.Application();
             doc = app.NewProjectDocument(null);
             var ui = new UIApplication(app);
             Host.ActivateDocument(ui, doc);
