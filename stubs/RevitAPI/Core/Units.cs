@@ -271,7 +271,10 @@ namespace Autodesk.Revit.DB
         }
 
         public static bool IsModifiableSpec(ForgeTypeId specTypeId) => UnitUtils.IsMeasurableSpec(specTypeId);
+
     }
+
+
 
     public partial class FormatOptions
     {
@@ -284,6 +287,10 @@ namespace Autodesk.Revit.DB
         public bool UseDefault { get; set; }
         public double Accuracy { get; set; } = 1;
         public bool SuppressTrailingZeros { get; set; }
+        public bool SuppressLeadingZeros { get; set; }
+        public bool SuppressSpaces { get; set; }
+        public bool UseDigitGrouping { get; set; }
+        public bool UsePlusPrefix { get; set; }
         public ForgeTypeId SymbolTypeId { get; private set; }
 
         public ForgeTypeId GetUnitTypeId() => _unit;
