@@ -116,5 +116,25 @@ namespace RevitMCP.Tests.AddIn
             using (doc.Unchecked()) doc.AddElement(new DimensionType());
             Assert.StartsWith("Need straight walls in both view directions", Assert.Throws<System.ArgumentException>(() => DimensionPlanCommand.Create(doc, view, 3, 1000, 1300, true, _ => true)).Message);
         }
+    
+        [Fact]
+        public void DimensionPlanAddsDimensionStringsAlongTheWalls()
+        {
+            var (doc, view, _) = Plans();
+            using (doc.Unchecked()) doc.AddElement(new DimensionType());
+            var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).First();
+            var corners = new[] { XYZ.Zero, new XYZ(40, 0, 0), new XYZ(40, 30, 0), new XYZ(0, 30, 0) };
+            using (var t = new Transaction(doc, "walls"))
+            {
+                t.Start();
+                for (int i = 0; i < 4; i++) Wall.Create(doc, Line.CreateBound(corners[i], corners[(i + 1) % 4]), level.Id, false);
+                t.Commit();
+            }
+            string result = DimensionPlanCommand.Create(doc, view, 3, 1000, 1300, true, _ => true);
+            Assert.StartsWith("Created 4 dimension strings", result);
+            var strings = new FilteredElementCollector(doc).OfClass(typeof(Dimension)).Cast<Dimension>().ToList();
+            Assert.Equal(4, strings.Count);
+            Assert.All(strings, d => Assert.InRange(d.Value.Value, 30, 41));
+        }
     }
 }
