@@ -45,7 +45,6 @@ namespace Autodesk.Revit.DB
 
     public partial class DimensionSegment
     {
-        public XYZ Origin { get; internal set; } = XYZ.Zero;
         public string Below { get; set; } = "";
     }
 

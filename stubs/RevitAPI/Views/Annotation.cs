@@ -119,7 +119,13 @@ namespace Autodesk.Revit.DB
             return n;
         }
 
-        public Leader AddLeader(TextNoteLeaderTypes leaderType) => AddLeader(leaderType, null);
+        public Leader AddLeader(TextNoteLeaderTypes leaderType)
+        {
+            var l = new Leader { Anchor = Coord, Elbow = Coord, End = Coord };
+            LeadersInternal.Add(l);
+            Document?.RecordUndo(() => LeadersInternal.Remove(l));
+            return l;
+        }
     }
 
     public enum TextNoteLeaderTypes { TNLT_STRAIGHT_L, TNLT_STRAIGHT_R, TNLT_ARC_L, TNLT_ARC_R }
@@ -146,7 +152,7 @@ namespace Autodesk.Revit.DB
         internal bool BoldInternal;
         public FormattedText() : this("") { }
         public FormattedText(string text) { _text = text ?? ""; }
-        public string GetPlainText() => _edited ?? _text;
+        public string GetPlainText() => _text;
         public TextRange AsTextRange() => new TextRange(0, _text.Length);
         public void SetBoldStatus(bool isBold) { BoldInternal = isBold; }
         public void SetBoldStatus(TextRange textRange, bool isBold) { BoldInternal = isBold; }
@@ -399,28 +405,6 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> GetLineStyleIds() =>
             Document.AllElements.OfType<GraphicsStyle>().Select(g => g.Id).ToList();
-    }
-
-    public partial class ModelCurveArray : IEnumerable<ModelCurve>
-    {
-        private readonly List<ModelCurve> _items = new List<ModelCurve>();
-        public ModelCurveArray() { }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(ModelCurve item) => _items.Add(item);
-        public ModelCurve get_Item(int index) => _items[index];
-        public IEnumerator<ModelCurve> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class ModelCurve
-    {
-        public ModelCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
-    public partial class DetailCurve
-    {
-        public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
     }
 
     public partial class ModelCurveArray : IEnumerable<ModelCurve>

@@ -91,23 +91,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class FillPatternElement
-    {
-        internal override void WriteExtra(JObject extra)
-        {
-            base.WriteExtra(extra);
-            extra["pattern"] = new JObject { ["target"] = PatternInternal.Target.ToString(), ["solid"] = PatternInternal.IsSolidFill, ["angle"] = PatternInternal.Angle, ["spacing"] = PatternInternal.Spacing };
-        }
-
-        internal override void ReadExtra(JObject extra)
-        {
-            base.ReadExtra(extra);
-            if (!(extra["pattern"] is JObject p)) return;
-            PatternInternal = new FillPattern(Name, Enum.TryParse<FillPatternTarget>((string)p["target"], out var t) ? t : FillPatternTarget.Drafting,
-                FillPatternHostOrientation.ToView, (double?)p["angle"] ?? 0, (double?)p["spacing"] ?? 0) { IsSolidFill = (bool?)p["solid"] ?? false };
-        }
-    }
-
     public partial class FilledRegion
     {
         internal override void WriteExtra(JObject extra)

@@ -13,7 +13,6 @@ using revit_mcp_plugin.Utils;
 using Xunit;
 
 // The stand-in host's active document and idle loop are process-wide, so test classes that drive it must not run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RevitMCP.Tests.Views
 {
