@@ -31,8 +31,6 @@ namespace RevitMCP.Tests.Services
         {
             var app = new Autodesk.Revit.ApplicationServices.Application();
             Doc = app.NewProjectDocument(null);
-            BuildingTemplate.Seed(Doc);
-            MepTemplate.Seed(Doc);
             var ui = new UIApplication(app);
             Host.ActivateDocument(ui, Doc);
             string commands = Path.Combine(AppContext.BaseDirectory, "Commands"), set = Path.Combine(commands, "RevitMCPCommandSet");
