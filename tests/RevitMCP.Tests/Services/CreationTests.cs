@@ -33,6 +33,12 @@ namespace RevitMCP.Tests.Services
             var curtain = Ok("create_curtain_wall", new { p0 = new { x = 0, y = 9000, z = 0 }, p1 = new { x = 5000, y = 9000, z = 0 }, levelId = Id(Level("Level 1")), height = 3500 });
             Assert.Equal(WallKind.Curtain, ((Wall)Doc.GetElement(new ElementId((long)curtain["response"]))).WallType.Kind);
 
+            var scheme = new FilteredElementCollector(Doc).OfClass(typeof(AreaScheme)).FirstElementId();
+            var plan = Build(() => ViewPlan.CreateAreaPlan(Doc, scheme, Level("Level 1").Id));
+            var area = (Area)Doc.GetElement(new ElementId((long)Ok("create_area", new { viewId = Id(plan), point = new { x = 3000, y = 2000 } })["response"]));
+            Assert.Equal(room.Area, area.Area, 6);
+            Assert.Contains("Walls", Ok("create_quantity_takeoff", new { categoryId = (long)BuiltInCategory.OST_Walls, scheduleName = "Wall takeoff" }).ToString());
+
             var daylight = Ok("calculate_daylighting", new { roomIds = new[] { Id(room) } })["response"]["rooms"][0];
             Assert.Equal(1, (int)daylight["windowCount"]);
             var layout = Ok("analyze_layout_design", new { roomIds = new[] { Id(room) } })["response"]["rooms"][0];
