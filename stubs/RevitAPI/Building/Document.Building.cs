@@ -125,7 +125,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public ProjectLocationSet ProjectLocations => new ProjectLocationSet(AllElements.OfType<ProjectLocation>());
     }
 
     public class ProjectLocationSet : System.Collections.Generic.IEnumerable<ProjectLocation>
@@ -213,32 +212,6 @@ namespace Autodesk.Revit.DB
                 if (Enum.TryParse(kv.Key, out BuiltInParameter bip) && bip != BuiltInParameter.INVALID) e.SetParam(bip, value);
                 else e.AddParam(kv.Key, Parameter.StorageOf(value), value);
             }
-        }
-
-        /// <summary>The family's data in the form <see cref="FromData"/> reads.</summary>
-        internal JObject ToData()
-        {
-            var data = new JObject
-            {
-                ["name"] = Name,
-                ["category"] = Category?.BuiltInCategory.ToString(),
-                ["placement"] = PlacementInternal.ToString(),
-                ["inPlace"] = IsInPlace,
-                ["adaptivePoints"] = AdaptivePointCountInternal,
-                ["instanceParameters"] = new JObject(InstanceParameterNamesInternal.Select(kv => new JProperty(kv.Key, kv.Value.ToString()))),
-                ["types"] = new JArray(GetFamilySymbolIds().Select(Document.GetElement).OfType<FamilySymbol>().OrderBy(s => s.Id.Value)
-                    .Select(s => new JObject
-                    {
-                        ["name"] = s.Name,
-                        ["parameters"] = new JObject(s.Parameters.Where(p => p.HasValue)
-                            .Select(p => new JProperty(p.Definition is InternalDefinition d && d.BuiltInParameter != BuiltInParameter.INVALID ? d.BuiltInParameter.ToString() : p.Definition.Name,
-                                p.StorageType == StorageType.Double ? (JToken)p.AsDouble()
-                                : p.StorageType == StorageType.Integer ? p.AsInteger()
-                                : p.StorageType == StorageType.String ? (JToken)p.AsString() : null)))
-                    }))
-            };
-            OnWriteData(data);
-            return data;
         }
     }
 }

@@ -144,8 +144,6 @@ namespace Autodesk.Revit.DB
             Link(document, secondElement, firstElement.Id, false);
         }
 
-        public static ICollection<ElementId> GetJoinedElements(Document document, Element element) => element.JoinedIdsInternal.ToList();
-
         private static void Link(Document document, Element e, ElementId other, bool add)
         {
             var old = e.JoinedIdsInternal;

@@ -43,9 +43,6 @@ namespace Autodesk.Revit.DB
             return e != null && !(e is ElementType) && (e.Location is LocationPoint || e.Location is LocationCurve || e.get_BoundingBox(null) != null);
         }
 
-        public static bool CanMirrorElements(Document document, ICollection<ElementId> elementIds) =>
-            elementIds != null && elementIds.Count > 0 && elementIds.All(id => CanMirrorElement(document, id));
-
         public static void MirrorElement(Document document, ElementId elementToMirror, Plane plane) =>
             MirrorElements(document, new List<ElementId> { elementToMirror }, plane, false);
 

@@ -68,8 +68,6 @@ namespace Autodesk.Revit.DB
     {
         internal ElementId NamingCategoryIdInternal { get; set; } = ElementId.InvalidElementId;
 
-        public ElementId NamingCategoryId => NamingCategoryIdInternal;
-
         public ICollection<ElementId> GetMemberIds() =>
             Document?.AllElements.Where(e => e.AssemblyInstanceId == Id).Select(e => e.Id).ToList() ?? new List<ElementId>();
 
@@ -135,46 +133,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class DirectShape
-    {
-        internal readonly List<GeometryObject> ShapeInternal = new List<GeometryObject>();
-
-        public string ApplicationId { get; set; } = "";
-
-        public string ApplicationDataId { get; set; } = "";
-
-        public static DirectShape CreateElement(Document document, ElementId categoryId)
-        {
-            document.CheckModifiable();
-            var ds = new DirectShape();
-            ds.SetCategory((BuiltInCategory)(int)categoryId.Value);
-            return document.AddElement(ds);
-        }
-
-        public void SetShape(IList<GeometryObject> shape)
-        {
-            Document?.CheckModifiable();
-            ShapeInternal.Clear();
-            ShapeInternal.AddRange(shape);
-            var solids = shape.OfType<Solid>().Select(s => s.GetBoundingBox()).Where(b => b != null).ToList();
-            if (solids.Count > 0)
-                BoxInternal = new BoundingBoxXYZ
-                {
-                    Min = new XYZ(solids.Min(b => b.Min.X), solids.Min(b => b.Min.Y), solids.Min(b => b.Min.Z)),
-                    Max = new XYZ(solids.Max(b => b.Max.X), solids.Max(b => b.Max.Y), solids.Max(b => b.Max.Z))
-                };
-        }
-    }
-
     public partial class LinearArray
     {
         internal List<ElementId> CopiesInternal = new List<ElementId>();
 
-        public int NumMembers { get; internal set; }
-
         public ICollection<ElementId> GetCopiedMemberIds() => CopiesInternal.ToList();
-
-        public ICollection<ElementId> GetOriginalMemberIds() => OriginalsInternal.ToList();
 
         internal List<ElementId> OriginalsInternal = new List<ElementId>();
 
@@ -197,7 +160,7 @@ namespace Autodesk.Revit.DB
         public static LinearArray Create(Document document, View dBView, ICollection<ElementId> ids, int count, XYZ translationToAnchorMember, ArrayAnchorMember anchorMember)
         {
             var copies = ArrayElementsWithoutAssociation(document, dBView, ids, count, translationToAnchorMember, anchorMember);
-            var array = new LinearArray { CopiesInternal = copies.ToList(), OriginalsInternal = ids.ToList(), NumMembers = count };
+            var array = new LinearArray { CopiesInternal = copies.ToList(), OriginalsInternal = ids.ToList() };
             array.SetCategory(BuiltInCategory.OST_IOSModelGroups);
             return document.AddElement(array);
         }

@@ -29,11 +29,10 @@ namespace Autodesk.Revit.DB
 
     public partial class RevitLinkOptions
     {
-        public RevitLinkOptions(bool relative) { IsRelative = relative; }
+        public RevitLinkOptions(bool relative) { }
 
         public RevitLinkOptions(bool relative, WorksetConfiguration config) : this(relative) { }
 
-        public bool IsRelative { get; }
     }
 
     public interface ISaveSharedCoordinatesCallback
@@ -49,19 +48,8 @@ namespace Autodesk.Revit.DB
 
         public ModelPath GetAbsolutePath() => ModelPathUtils.ConvertUserVisiblePathToModelPath(_path);
 
-        public ModelPath GetPath() => GetAbsolutePath();
-
         public LinkedFileStatus GetLinkedFileStatus() => _status();
 
-        public ExternalFileReferenceType ExternalFileReferenceType { get; internal set; } = ExternalFileReferenceType.RevitLink;
-    }
-
-    public enum ExternalFileReferenceType
-    {
-        RevitLink,
-        CADLink,
-        DecalReference,
-        KeynoteTable,
     }
 
     public partial class Element
@@ -76,8 +64,7 @@ namespace Autodesk.Revit.DB
             if (!IsExternalFileReference()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The element is not an external file reference.");
             var self = this;
             return new ExternalFileReference(ExternalPathInternal, () =>
-                self is RevitLinkType rt ? rt.GetLinkedFileStatus() : File.Exists(self.ExternalPathInternal) ? LinkedFileStatus.Loaded : LinkedFileStatus.NotFound)
-            { ExternalFileReferenceType = this is CADLinkType ? ExternalFileReferenceType.CADLink : ExternalFileReferenceType.RevitLink };
+                self is RevitLinkType rt ? rt.GetLinkedFileStatus() : File.Exists(self.ExternalPathInternal) ? LinkedFileStatus.Loaded : LinkedFileStatus.NotFound);
         }
     }
 
@@ -86,8 +73,6 @@ namespace Autodesk.Revit.DB
         public static ExternalFileReference GetExternalFileReference(Document document, ElementId elementId) =>
             document.GetElement(elementId)?.GetExternalFileReference();
 
-        public static ICollection<ElementId> GetAllExternalFileReferences(Document document) =>
-            document.AllElements.Where(e => e.IsExternalFileReference()).Select(e => e.Id).ToList();
     }
 
     public partial class RevitLinkType
@@ -97,13 +82,8 @@ namespace Autodesk.Revit.DB
         /// <summary>For a link made from an IFC file: the IFC it was converted from.</summary>
         internal string IfcSourceInternal { get; set; }
 
-        public bool IsNestedLink => false;
-
         public LinkedFileStatus GetLinkedFileStatus() =>
             !File.Exists(ExternalPathInternal ?? "") ? LinkedFileStatus.NotFound : _loaded ? LinkedFileStatus.Loaded : LinkedFileStatus.Unloaded;
-
-        public static bool IsLoaded(Document document, ElementId typeId) =>
-            document.GetElement(typeId) is RevitLinkType t && t.GetLinkedFileStatus() == LinkedFileStatus.Loaded;
 
         public static LinkLoadResult Create(Document document, ModelPath path, RevitLinkOptions options)
         {
@@ -223,10 +203,6 @@ namespace Autodesk.Revit.DB
         public bool ThisViewOnly { get; set; }
 
         public ImportUnit Unit { get; set; } = ImportUnit.Default;
-
-        public bool OrientToView { get; set; } = true;
-
-        public bool AutoCorrectAlmostVHLines { get; set; } = true;
 
         public ElementId ReferencePoint { get; set; }
     }

@@ -51,7 +51,6 @@ namespace Autodesk.Revit.DB
             e.PaintMaterialIdsInternal = old.Concat(new[] { materialId }).Distinct().ToList();
         }
 
-        public bool IsPainted(ElementId elementId, Face face) => GetElement(elementId)?.PaintMaterialIdsInternal.Count > 0;
     }
 
     public partial class Element

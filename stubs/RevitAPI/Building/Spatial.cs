@@ -140,21 +140,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class SpatialElementBoundaryOptions
-    {
-        public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-
-        public bool StoreFreeBoundaryFaces { get; set; }
-    }
-
-    public enum SpatialElementBoundaryLocation
-    {
-        Finish,
-        Center,
-        CoreBoundary,
-        CoreCenter,
-    }
-
     public partial class BoundarySegment
     {
         private readonly Curve _curve;
@@ -167,8 +152,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId ElementId { get; }
 
-        public ElementId LinkElementId => ElementId.InvalidElementId;
-
         public Curve GetCurve() => _curve;
     }
 
@@ -179,7 +162,6 @@ namespace Autodesk.Revit.DB
         public AreaScheme AreaScheme => Document?.GetElement(AreaSchemeIdInternal) as AreaScheme
                                          ?? Document?.AllElements.OfType<AreaScheme>().FirstOrDefault();
 
-        public bool IsGrossInterior => AreaScheme?.IsGrossBuildingArea ?? false;
     }
 
     public partial class AreaScheme
