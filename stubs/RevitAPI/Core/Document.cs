@@ -115,7 +115,7 @@ namespace Autodesk.Revit.DB
             copy.Id = ElementId.InvalidElementId;
             copy.UniqueId = "";
             copy.Document = null;
-            foreach (var p in source.ParamList)
+            foreach (var p in source.ParamList.Where(x => !x.DerivedInternal))
             {
                 var np = new Parameter(copy, p.Definition, p.StorageType, p.IsReadOnly) { GuidInternal = p.GuidInternal };
                 np.SetRaw(p.Value);

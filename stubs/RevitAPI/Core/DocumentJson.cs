@@ -256,6 +256,7 @@ namespace Autodesk.Revit.DB
             var ps = new JObject();
             foreach (var p in e.ParamList)
             {
+                if (p.DerivedInternal) continue;
                 var key = p.Definition.Name;
                 while (ps.ContainsKey(key)) key += "'";
                 var po = new JObject { ["storage"] = p.StorageType.ToString() };

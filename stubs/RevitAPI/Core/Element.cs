@@ -92,9 +92,9 @@ namespace Autodesk.Revit.DB
             return Location?.BoxInternal();
         }
 
-        public ParameterSet Parameters => new ParameterSet(ParamList);
+        public ParameterSet Parameters { get { EnsureDerivedParameters(); return new ParameterSet(ParamList); } }
 
-        public IList<Parameter> GetOrderedParameters() => ParamList.ToList();
+        public IList<Parameter> GetOrderedParameters() { EnsureDerivedParameters(); return ParamList.ToList(); }
 
         public Parameter get_Parameter(BuiltInParameter parameter)
         {
@@ -179,8 +179,38 @@ namespace Autodesk.Revit.DB
             st == StorageType.Double ? SpecTypeId.Number : st == StorageType.Integer ? SpecTypeId.Int.Integer
             : st == StorageType.String ? SpecTypeId.String.Text : st == StorageType.ElementId ? SpecTypeId.Reference.Material : new ForgeTypeId("");
 
-        /// <summary>Hook for derived parameters (type name, level...), refreshed before a lookup.</summary>
-        internal virtual void EnsureDerivedParameters() { }
+        /// <summary>
+        /// Derived parameters (type name, family name, type), refreshed before a lookup; other areas
+        /// override it for their own and call the base.
+        /// </summary>
+        internal virtual void EnsureDerivedParameters()
+        {
+            if (this is ElementType et)
+            {
+                Derived(BuiltInParameter.SYMBOL_NAME_PARAM, Name);
+                Derived(BuiltInParameter.ALL_MODEL_TYPE_NAME, Name);
+                Derived(BuiltInParameter.ALL_MODEL_FAMILY_NAME, et.FamilyName);
+            }
+            else if (_typeId != ElementId.InvalidElementId && Document?.GetElement(_typeId) is ElementType)
+            {
+                Derived(BuiltInParameter.ELEM_TYPE_PARAM, _typeId, false);
+                Derived(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, _typeId, false);
+            }
+        }
+
+        /// <summary>Creates or refreshes a derived built-in parameter without recording a change.</summary>
+        internal void Derived(BuiltInParameter bip, object value, bool readOnly = true)
+        {
+            var p = ParamList.FirstOrDefault(x => x.BuiltIn == bip);
+            if (p == null)
+            {
+                var st = Parameter.StorageOf(value);
+                var info = ParameterCatalog.Info(bip);
+                p = new Parameter(this, new InternalDefinition(info.Name ?? ParameterCatalog.NameOf(bip), bip, info.Spec ?? SpecOf(st), st), st, readOnly) { DerivedInternal = true };
+                ParamList.Add(p);
+            }
+            if (p.DerivedInternal) p.SetDerived(value);
+        }
 
         /// <summary>Ids of elements this one depends on: deleting any of them deletes this.</summary>
         internal virtual IEnumerable<ElementId> DependsOnInternal()
@@ -266,8 +296,8 @@ namespace Autodesk.Revit.DB
             get => base.Name;
             set
             {
-                if (Document != null && (value ?? "") != base.Name && Document.AllElements.OfType<ElementType>().Any(t => !ReferenceEquals(t, this)
-                        && t.GetType() == GetType() && t.Category?.Id == Category?.Id && t.FamilyName == FamilyName && t.Name == value))
+                if (Document != null && FamilyNameInternal != null && (value ?? "") != base.Name && Document.AllElements.OfType<ElementType>().Any(t => !ReferenceEquals(t, this)
+                        && t.GetType() == GetType() && t.Category?.Id == Category?.Id && t.FamilyNameInternal == FamilyNameInternal && t.Name == value))
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The name \"" + value + "\" is already in use by another type of this family.");
                 base.Name = value;
             }

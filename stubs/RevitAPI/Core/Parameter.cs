@@ -51,6 +51,11 @@ namespace Autodesk.Revit.DB
             _hasValue = value != null;
         }
 
+        /// <summary>A value computed from the element (type name...), kept out of saves and undo.</summary>
+        internal bool DerivedInternal { get; set; }
+
+        internal void SetDerived(object value) { _value = Convert(value); _hasValue = value != null; }
+
         private object Convert(object v)
         {
             if (v == null) return null;
@@ -69,6 +74,14 @@ namespace Autodesk.Revit.DB
             if (StorageType != expected) return false;
             if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
             Element?.Document?.CheckModifiable();
+            if (BuiltIn == BuiltInParameter.ELEM_TYPE_PARAM || BuiltIn == BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM)
+            {
+                var typeId = value as ElementId;
+                if (!(Element?.Document?.GetElement(typeId) is ElementType)) return false;
+                Element.ChangeTypeId(typeId);
+                SetDerived(typeId);
+                return true;
+            }
             SetRaw(value);
             Element?.OnParameterSet(this);
             return true;
