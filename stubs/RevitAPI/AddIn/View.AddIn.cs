@@ -12,6 +12,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The template applied as temporary view properties, or the invalid id.</summary>
         public ElementId GetTemporaryViewPropertiesId() => temporaryProperties;
 
+        /// <summary>The view's filters in the order they apply (the order they were added).</summary>
+        public IList<ElementId> GetOrderedFilters() => FilterIdsInternal.ToList();
+
         public bool CanEnableTemporaryViewPropertiesMode() => !(this is ViewSheet);
 
         public void EnableTemporaryViewPropertiesMode(ElementId templateId)

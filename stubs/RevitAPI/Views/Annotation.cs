@@ -119,7 +119,13 @@ namespace Autodesk.Revit.DB
             return n;
         }
 
-        public Leader AddLeader(TextNoteLeaderTypes leaderType) => AddLeader(leaderType, null);
+        public Leader AddLeader(TextNoteLeaderTypes leaderType)
+        {
+            var l = new Leader { Anchor = Coord, Elbow = Coord, End = Coord };
+            LeadersInternal.Add(l);
+            Document?.RecordUndo(() => LeadersInternal.Remove(l));
+            return l;
+        }
     }
 
     public enum TextNoteLeaderTypes { TNLT_STRAIGHT_L, TNLT_STRAIGHT_R, TNLT_ARC_L, TNLT_ARC_R }
@@ -142,11 +148,11 @@ namespace Autodesk.Revit.DB
 
     public partial class FormattedText
     {
-        private readonly string _text;
+        private string _text;
         internal bool BoldInternal;
         public FormattedText() : this("") { }
         public FormattedText(string text) { _text = text ?? ""; }
-        public string GetPlainText() => _edited ?? _text;
+        public string GetPlainText() => _text;
         public TextRange AsTextRange() => new TextRange(0, _text.Length);
         public void SetBoldStatus(bool isBold) { BoldInternal = isBold; }
         public void SetBoldStatus(TextRange textRange, bool isBold) { BoldInternal = isBold; }
@@ -401,16 +407,6 @@ namespace Autodesk.Revit.DB
             Document.AllElements.OfType<GraphicsStyle>().Select(g => g.Id).ToList();
     }
 
-    public partial class ModelCurve
-    {
-        public ModelCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
-    public partial class DetailCurve
-    {
-        public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
     public partial class ModelCurveArray : IEnumerable<ModelCurve>
     {
         private readonly List<ModelCurve> _items = new List<ModelCurve>();
@@ -421,6 +417,16 @@ namespace Autodesk.Revit.DB
         public ModelCurve get_Item(int index) => _items[index];
         public IEnumerator<ModelCurve> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class ModelCurve
+    {
+        public ModelCurve() { SetCategory(BuiltInCategory.OST_Lines); }
+    }
+
+    public partial class DetailCurve
+    {
+        public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
     }
 
     public partial class SketchPlane
@@ -475,14 +481,6 @@ namespace Autodesk.Revit.DB
         public int NumberOfSegments => RefsInternal.Count > 2 ? RefsInternal.Count - 1 : 0;
 
         public DimensionType DimensionType => Document?.GetElement(GetTypeId()) as DimensionType;
-
-        /// <summary>In a family document: the family parameter that labels (drives) this dimension.</summary>
-        public FamilyParameter FamilyLabel
-        {
-            get => _label;
-            set { Document?.CheckModifiable(); Change(() => _label, v => _label = v, value); }
-        }
-        private FamilyParameter _label;
 
         /// <summary>The distance between the first and last reference along the line (feet).</summary>
         public double? Value => RefsInternal.Count == 2 ? Along(1) - Along(0) : (double?)null;
@@ -550,7 +548,6 @@ namespace Autodesk.Revit.DB
     {
         internal DimensionSegment(double value, XYZ origin) { Value = value; Origin = origin; }
         public double? Value { get; }
-        public XYZ Origin { get; }
         public string ValueString => Value.HasValue ? Math.Round(Value.Value * 304.8).ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
     }
 
