@@ -256,7 +256,7 @@ namespace Autodesk.Revit.DB
 
         internal FilledRegion() { }
 
-        public bool IsMasking => (Document?.GetElement(GetTypeId()) as FilledRegionType)?.IsMaskingInternal ?? false;
+        public bool IsMasking => (Document?.GetElement(GetTypeId()) as FilledRegionType)?.IsMasking ?? false;
 
         public IList<CurveLoop> GetBoundaries() => _boundaries.ToList();
 
@@ -269,7 +269,7 @@ namespace Autodesk.Revit.DB
             if (boundaries == null || boundaries.Count == 0 || boundaries.Any(b => b == null || b.IsOpen()))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The boundaries must be closed loops.");
             var r = new FilledRegion { _boundaries = boundaries.ToList() };
-            r.SetCategory(type.IsMaskingInternal ? BuiltInCategory.OST_MaskingRegion : BuiltInCategory.OST_DetailComponents);
+            r.SetCategory(type.IsMasking ? BuiltInCategory.OST_MaskingRegion : BuiltInCategory.OST_DetailComponents);
             r.TypeIdInternal = typeId;
             r.OwnerViewId = viewId;
             var pts = boundaries.SelectMany(b => b).SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }).ToList();
@@ -299,7 +299,7 @@ namespace Autodesk.Revit.DB
         public FilledRegionType() { SetCategory(BuiltInCategory.OST_DetailComponents); }
         public Color ForegroundPatternColor { get; set; } = new Color(0, 0, 0);
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public bool IsMasking => IsMaskingInternal;
+        public bool IsMasking => IsMaskingInternal || Category?.BuiltInCategory == BuiltInCategory.OST_MaskingRegion;
     }
 
     public partial class ReferencePlane

@@ -77,7 +77,13 @@ namespace Autodesk.Revit.DB
     public partial class DimensionType
     {
         internal override void WriteExtra(JObject extra) { base.WriteExtra(extra); extra["styleType"] = StyleType.ToString(); }
-        internal override void ReadExtra(JObject extra) { base.ReadExtra(extra); if (Enum.TryParse<DimensionStyleType>((string)extra["styleType"], out var s)) StyleType = s; }
+        internal override void ReadExtra(JObject extra)
+        {
+            base.ReadExtra(extra);
+            if (Enum.TryParse<DimensionStyleType>((string)extra["styleType"], out var s)) StyleType = s;
+            else if (Category?.BuiltInCategory == BuiltInCategory.OST_SpotElevations) StyleType = DimensionStyleType.SpotElevation;
+            else if ((FamilyName ?? "").StartsWith("Angular")) StyleType = DimensionStyleType.Angular;
+        }
     }
 
     public partial class FilledRegionType

@@ -12,9 +12,6 @@ using revit_mcp_plugin.Core;
 using revit_mcp_plugin.Utils;
 using Xunit;
 
-// The stand-in host's active document and idle loop are process-wide, so test classes that drive it must not run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace RevitMCP.Tests.Views
 {
     /// <summary>
@@ -75,8 +72,10 @@ namespace RevitMCP.Tests.Views
         [Fact]
         public void ViewsOpenByNameOrSheetAndMissingOnesAreRefused()
         {
-            Assert.True((bool)Call("open_view", new { viewName = "Level 2" })["ok"]);
-            Assert.Equal("Level 2", doc.ActiveView.Name);
+            var plan2 = First<ViewPlan>(v => v.Name == "Level 2" && v.ViewType == ViewType.FloorPlan);
+            Assert.True((bool)Call("open_view", new { viewId = Id(plan2) })["ok"]);
+            Assert.Equal(plan2.Id, doc.ActiveView.Id);
+            Assert.Equal("view_ambiguous", (string)Call("open_view", new { viewName = "Level 2" })["refused"]);
             Assert.True((bool)Call("set_active_view", new { viewName = "level 1" })["success"]);
             Assert.Equal("Level 1", doc.ActiveView.Name);
             var sheet = NewSheet();
@@ -154,7 +153,7 @@ namespace RevitMCP.Tests.Views
             Assert.True((bool)Call("create_spot_elevation", new { elementId = level.Id.Value, origin = new { x = 0, y = 0, z = 0 } })["success"]);
             Assert.True((bool)Call("create_keynote", new { elementId = level.Id.Value, location = new { x = 0, y = 0, z = 0 } })["success"]);
             Assert.Contains(level.Id, First<IndependentTag>().GetTaggedLocalElementIds());
-            Assert.Equal("Standard", (string)Call("create_detail_component", new { familyName = "Detail Item", location = new { x = 0, y = 0, z = 0 } })["response"]["typeName"]);
+            Assert.Equal("Break Line", (string)Call("create_detail_component", new { familyName = "M_Break Line", location = new { x = 0, y = 0, z = 0 } })["response"]["typeName"]);
             long rev = (long)Call("manage_revisions", new { action = "Create", description = "Tender" })["response"]["revisionId"];
             Call("manage_revisions", new { action = "Issue", revisionId = rev });
             Assert.Equal(("Tender", true), (First<Revision>().Description, First<Revision>().Issued));
