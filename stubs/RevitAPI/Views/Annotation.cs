@@ -419,16 +419,6 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial class ModelCurve
-    {
-        public ModelCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
-    public partial class DetailCurve
-    {
-        public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
     public partial class SketchPlane
     {
         internal SketchPlane() { SetCategory(BuiltInCategory.OST_SketchLines); }
@@ -481,6 +471,14 @@ namespace Autodesk.Revit.DB
         public int NumberOfSegments => RefsInternal.Count > 2 ? RefsInternal.Count - 1 : 0;
 
         public DimensionType DimensionType => Document?.GetElement(GetTypeId()) as DimensionType;
+
+        /// <summary>In a family document: the family parameter that labels (drives) this dimension.</summary>
+        public FamilyParameter FamilyLabel
+        {
+            get => _label;
+            set { Document?.CheckModifiable(); Change(() => _label, v => _label = v, value); }
+        }
+        private FamilyParameter _label;
 
         /// <summary>The distance between the first and last reference along the line (feet).</summary>
         public double? Value => RefsInternal.Count == 2 ? Along(1) - Along(0) : (double?)null;
@@ -548,6 +546,7 @@ namespace Autodesk.Revit.DB
     {
         internal DimensionSegment(double value, XYZ origin) { Value = value; Origin = origin; }
         public double? Value { get; }
+        public XYZ Origin { get; }
         public string ValueString => Value.HasValue ? Math.Round(Value.Value * 304.8).ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
     }
 
