@@ -28,6 +28,7 @@ namespace Autodesk.Revit.Creation
             if (view == null || view is View3D || view.IsTemplate || view is TableView) throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot hold detail curves.");
             if (geometryCurve == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("geometryCurve");
             var c = new DetailCurve { OwnerViewId = view.Id, Location = new LocationCurve(geometryCurve) };
+            c.SetCategory(BuiltInCategory.OST_Lines);
             return Doc.AddElement(c);
         }
 
@@ -41,6 +42,7 @@ namespace Autodesk.Revit.Creation
                 if (System.Math.Abs((p - pl.Origin).DotProduct(pl.Normal)) > 1e-6)
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The curve does not lie in the sketch plane.");
             var c = new ModelCurve { Location = new LocationCurve(geometryCurve), SketchPlaneIdInternal = sketchPlane.Id, LevelId = sketchPlane.LevelId };
+            c.SetCategory(BuiltInCategory.OST_Lines);
             return Doc.AddElement(c);
         }
 
