@@ -1,15 +1,9 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Threading;
-using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.StandIn;
 using Newtonsoft.Json.Linq;
-using revit_mcp_plugin.Configuration;
 using revit_mcp_plugin.Core;
-using revit_mcp_plugin.Utils;
+using RevitMCP.Tests.Support;
 using Xunit;
 
 // Raised ExternalEvents wait in one process-wide queue, so two tests each playing Revit's idle loop
@@ -19,52 +13,29 @@ using Xunit;
 namespace RevitMCP.Tests.CommandSet
 {
     /// <summary>
-    /// The command set as the add-in loads it (command.json and the laid-out DLL), called with
-    /// JSON-RPC lines through JsonRpcDispatch and CommandExecutor while a thread plays Revit's idle loop.
+    /// The command set as the add-in loads it at start-up (command.json and the laid-out DLL),
+    /// called with JSON-RPC lines over the local MCP socket of the stand-in Revit.
     /// </summary>
     public class CommandBridgeTests : IDisposable
     {
-        readonly Document doc;
-        readonly CommandExecutor executor;
-        readonly RevitCommandRegistry registry = new RevitCommandRegistry();
-        readonly Thread revit;
-        volatile bool stop, paused;
+        readonly BridgeFixture f = BridgeFixture.Start();
 
-        public CommandBridgeTests()
-        {
-            var app = new Autodesk.Revit.ApplicationServices.Application();
-            doc = app.NewProjectDocument(null);
-            var ui = new UIApplication(app);
-            Host.ActivateDocument(ui, doc);
-            string commands = Path.Combine(AppContext.BaseDirectory, "Commands");
-            string set = Path.Combine(commands, "RevitMCPCommandSet");
-            var entries = PayloadRegistry.FromCommandJson("RevitMCPCommandSet", File.ReadAllText(Path.Combine(set, "command.json")), "2025",
-                dll => File.Exists(Path.Combine(set, "2025", dll)), null, null);
-            Assert.Equal(86, entries.Select(e => e.CommandName).Distinct().Count());
-            var logger = new Logger();
-            registry.ReplaceAll(new CommandManager(registry, logger, new ConfigurationManager(logger), ui).BuildCommandMap(commands, entries));
-            executor = new CommandExecutor(registry, logger);
-            revit = new Thread(() => { while (!stop) { if (!paused) Host.Tick(ui); Host.WaitForRaise(20); } }) { IsBackground = true };
-            revit.Start();
-        }
-
-        public void Dispose() { stop = true; revit.Join(); }
+        public void Dispose() => f.Dispose();
 
         JToken Call(string method, object parameters)
         {
-            string line = new JObject { ["jsonrpc"] = "2.0", ["id"] = "1", ["method"] = method, ["params"] = JObject.FromObject(parameters) }.ToString();
-            var reply = JObject.Parse(JsonRpcDispatch.Process(line, executor, false, out _));
+            var reply = f.Call(method, JObject.FromObject(parameters));
             return reply["result"] ?? reply["error"];
         }
 
         const string Level2 = "var l = new FilteredElementCollector(document).OfClass(typeof(Level)).First(e => e.Name == \"Level 2\" || e.Name == \"From code\"); ";
 
-        bool HasLevel(string name) => new FilteredElementCollector(doc).OfClass(typeof(Level)).Any(l => l.Name == name);
+        bool HasLevel(string name) => new FilteredElementCollector(f.Document).OfClass(typeof(Level)).Any(l => l.Name == name);
 
         [Fact]
         public void CodeRunsInOneTransactionAndFailuresAnswerWithTheirOwnMessage()
         {
-            Assert.Contains("send_code_to_revit", registry.GetRegisteredCommands());
+            Assert.Contains("send_code_to_revit", SocketService.Instance.Registry.GetRegisteredCommands());
 
             var ran = Call("send_code_to_revit", new { code = Level2 + "l.Name = \"From code\"; return new { id = l.Id.Value, n = parameters.Length };", parameters = new[] { 1, 2 } });
             Assert.True((bool)ran["success"], (string)ran["errorMessage"]);
@@ -84,12 +55,13 @@ namespace RevitMCP.Tests.CommandSet
             Assert.Contains("Pin/Unpin element failed: AI parameters are empty", (string)Call("pin_unpin_element", new { data = (string)null })["message"]);
 
             // Revit not getting to the request in time gives the timeout answer, and the queued call
-            // keeps new code out until it has run.
-            paused = true;
+            // keeps new code out until Revit has run it.
+            BridgeFixture.Revit.Paused = true;
             var late = Call("send_code_to_revit", new { code = "return 1;", timeout_seconds = 1 });
             Assert.True((bool)late["timed_out"]);
             Assert.Contains("still queued", (string)Call("send_code_to_revit", new { code = "return 2;" })["errorMessage"]);
-            paused = false;
+            BridgeFixture.Revit.Paused = false;
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => (bool)Call("send_code_to_revit", new { code = "return 3;" })["success"], 5000));
         }
 
         // What each command answers to empty parameters: its handler's (or its own) refusal, or for
@@ -128,7 +100,8 @@ namespace RevitMCP.Tests.CommandSet
         [Fact]
         public void EveryCommandAnswersEmptyParametersItself()
         {
-            var registered = registry.GetRegisteredCommands().ToList();
+            var registered = SocketService.Instance.Registry.GetRegisteredCommands().ToList();
+            Assert.Equal(86, registered.Count);
             foreach (string[] row in EmptyAnswers.Select(r => r.Split('|')).Where(r => registered.Contains(r[0])))
             {
                 string answer = Call(row[0], new { }).ToString();
