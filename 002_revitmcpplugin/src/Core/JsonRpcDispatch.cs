@@ -65,9 +65,10 @@ namespace revit_mcp_plugin.Core
 
             if (requireSessionToken)
             {
-                // The token is read from the raw object, beside the JSON-RPC fields. It is checked
-                // before any method runs, meta/state included.
-                string token = obj["token"] != null ? obj["token"].Value<string>() : null;
+                // The token is read from the raw object, beside the JSON-RPC fields; a token that is
+                // not a string counts as missing. It is checked before any method runs, meta/state
+                // included.
+                string token = obj["token"]?.Type == JTokenType.String ? (string)obj["token"] : null;
                 if (!SessionToken.Matches(token))
                 {
                     // Tells the transport to close after replying, so a caller with a wrong token

@@ -64,11 +64,12 @@ namespace RevitMCP.Tests.Bridge
                 Assert.Contains("Unauthorized", (string)refused["error"]["message"]);
                 Assert.Null(client.ReadLine());
             }
-            using (var client = f.Connect())
-            {
-                Assert.Equal(-32600, (int)JObject.Parse(client.Send("{\"jsonrpc\":\"2.0\",\"id\":\"1\",\"method\":\"meta/state\"}"))["error"]["code"]);
-                Assert.Null(client.ReadLine());
-            }
+            foreach (string noToken in new[] { "", ",\"token\":{\"a\":1}" })
+                using (var client = f.Connect())
+                {
+                    Assert.Equal(-32600, (int)JObject.Parse(client.Send("{\"jsonrpc\":\"2.0\",\"id\":\"1\",\"method\":\"meta/state\"" + noToken + "}"))["error"]["code"]);
+                    Assert.Null(client.ReadLine());
+                }
         }
 
         [Fact]
