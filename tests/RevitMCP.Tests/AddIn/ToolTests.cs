@@ -136,5 +136,28 @@ namespace RevitMCP.Tests.AddIn
             Assert.Equal(4, strings.Count);
             Assert.All(strings, d => Assert.InRange(d.Value.Value, 30, 41));
         }
+    
+        [Fact]
+        public void CreateTemplateAnalysisFindsEquivalentFamilyTypes()
+        {
+            var doc = new Document(new Application());
+            var symbols = new List<FamilySymbol>();
+            using (doc.Unchecked())
+            {
+                doc.AddElement(new ProjectInfo());
+                var family = doc.AddElement(new Family());
+                family.Name = "Chair";
+                foreach (var (name, width) in new[] { ("A", 2.0), ("B", 2.0), ("C", 3.0) })
+                {
+                    var symbol = doc.AddElement(new FamilySymbol { FamilyIdInternal = family.Id });
+                    symbol.Name = name;
+                    symbol.AddParam("Width", StorageType.Double, width);
+                    symbols.Add(symbol);
+                }
+            }
+            var plan = TemplateBuilder.Analyze(doc, new TemplateOptions { Merge = true }, (_, _, _, _, _) => { });
+            Assert.Equal(new[] { symbols[1].Id.Value }, plan.Duplicates);
+            Assert.Empty(plan.SkippedComparisons);
+        }
     }
 }
