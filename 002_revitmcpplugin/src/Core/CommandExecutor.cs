@@ -89,7 +89,7 @@ namespace revit_mcp_plugin.Core
 
         /// <summary>
         /// A guarded command (one with IsCancelled / CanAutoApprove hooks) fails closed until they
-        /// are set; they are set per request. Its licence check is left as it is.
+        /// are set; they are set per request. Its licence check goes through LicenseAccess.
         /// </summary>
         private static void SetHooks(IRevitCommand command, JObject parameters)
         {
@@ -97,6 +97,7 @@ namespace revit_mcp_plugin.Core
             Set(command, "IsCancelled", cancelled);
             Set(command, "CanAutoApprove", new Func<bool>(() => _automaticApproval));
             Set(command, "RequestSummary", parameters.ToString());
+            Set(command, "EnsureLicensed", new Action<Autodesk.Revit.UI.UIApplication>(Licensing.LicenseAccess.Require));
         }
 
         private static void Set(object target, string name, object value)

@@ -24,6 +24,12 @@ namespace revit_mcp_plugin.Licensing
         }
 
         /// <summary>
+        /// The licence hook of the command set's guarded commands: without a verified lease for the
+        /// Revit account it throws with the client's own message.
+        /// </summary>
+        internal static void Require(UIApplication app) => LicenseClient.Shared.Require(Subject(app));
+
+        /// <summary>
         /// True only while a verified lease for the Revit account is held. Otherwise the client's
         /// own message is shown and the tool stops.
         /// </summary>

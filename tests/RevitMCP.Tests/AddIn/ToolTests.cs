@@ -41,6 +41,8 @@ namespace RevitMCP.Tests.AddIn
                 Assert.Equal(Result.Cancelled, tool.Execute(data, ref message, new ElementSet()));
                 Assert.Equal(LicenseClient.Shared.Settings.Error, TaskDialog.Shown.Skip(shown).Single().MainInstruction);
             }
+            // The command set's guarded commands take the same refusal through their licence hook.
+            Assert.Equal(LicenseClient.Shared.Settings.Error, Assert.Throws<System.UnauthorizedAccessException>(() => LicenseAccess.Require(app)).Message);
         }
 
         [Fact]
