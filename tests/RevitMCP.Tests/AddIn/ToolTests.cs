@@ -39,7 +39,7 @@ namespace RevitMCP.Tests.AddIn
             {
                 int shown = TaskDialog.Shown.Count;
                 Assert.Equal(Result.Cancelled, tool.Execute(data, ref message, new ElementSet()));
-                Assert.Equal(LicenseClient.Shared.Settings.Error, TaskDialog.Shown.Skip(shown).Single().MainInstruction);
+                Assert.Contains(TaskDialog.Shown.Skip(shown), d => d.Title.EndsWith("Account & License") && d.MainInstruction == LicenseClient.Shared.Settings.Error);
             }
             // The command set's guarded commands take the same refusal through their licence hook.
             Assert.Equal(LicenseClient.Shared.Settings.Error, Assert.Throws<System.UnauthorizedAccessException>(() => LicenseAccess.Require(app)).Message);
