@@ -51,7 +51,8 @@ namespace Autodesk.Revit.UI.StandIn
         }
 
         /// <summary>
-        /// One idle tick on Revit's thread: Idling is raised (sender: the UIApplication), then
+        /// One idle tick on Revit's thread: panes registered since the last tick are set up (the UI
+        /// initializing), Idling is raised (sender: the UIApplication), then
         /// every raised ExternalEvent runs. A handler that throws
         /// is reported to <paramref name="failed"/> and the tick goes on.
         /// </summary>
@@ -61,6 +62,13 @@ namespace Autodesk.Revit.UI.StandIn
             lock (TickGate)
             {
                 var s = app.Session;
+                IDockablePaneProvider[] panes;
+                lock (s.Gate) { panes = s.PanesToSetUp.ToArray(); s.PanesToSetUp.Clear(); }
+                foreach (var pane in panes)
+                {
+                    try { pane.SetupDockablePane(new DockablePaneProviderData()); }
+                    catch (Exception ex) { failed?.Invoke("SetupDockablePane", ex); }
+                }
                 EventHandler<IdlingEventArgs> idling;
                 lock (s.Gate) idling = s.Idling;
                 if (idling != null)

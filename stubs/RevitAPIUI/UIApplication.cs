@@ -29,6 +29,7 @@ namespace Autodesk.Revit.UI
         internal EventHandler<ThemeChangedEventArgs> ThemeChanged;
         internal readonly Dictionary<string, List<RibbonPanel>> Tabs = new Dictionary<string, List<RibbonPanel>>(StringComparer.Ordinal);
         internal readonly List<RevitCommandId> PostedCommands = new List<RevitCommandId>();
+        internal readonly List<IDockablePaneProvider> PanesToSetUp = new List<IDockablePaneProvider>();
     }
 
     public partial class UIApplication

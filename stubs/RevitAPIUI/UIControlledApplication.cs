@@ -51,8 +51,8 @@ namespace Autodesk.Revit.UI
         {
             if (id == null || provider == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException();
             if (!DockablePane.Register(id, title)) throw new Autodesk.Revit.Exceptions.InvalidOperationException();
-            var data = new DockablePaneProviderData();
-            provider.SetupDockablePane(data);
+            // Revit asks the provider for its pane when its UI initializes, after OnStartup.
+            lock (_app.Session.Gate) _app.Session.PanesToSetUp.Add(provider);
         }
     }
 }
