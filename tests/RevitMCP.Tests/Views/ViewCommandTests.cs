@@ -153,7 +153,7 @@ namespace RevitMCP.Tests.Views
             Assert.True((bool)Call("create_spot_elevation", new { elementId = level.Id.Value, origin = new { x = 0, y = 0, z = 0 } })["success"]);
             Assert.True((bool)Call("create_keynote", new { elementId = level.Id.Value, location = new { x = 0, y = 0, z = 0 } })["success"]);
             Assert.Contains(level.Id, First<IndependentTag>().GetTaggedLocalElementIds());
-            Assert.Equal("Break Line", (string)Call("create_detail_component", new { familyName = "M_Break Line", location = new { x = 0, y = 0, z = 0 } })["response"]["typeName"]);
+            Assert.Equal("Standard", (string)Call("create_detail_component", new { familyName = "Detail Item", location = new { x = 0, y = 0, z = 0 } })["response"]["typeName"]);
             long rev = (long)Call("manage_revisions", new { action = "Create", description = "Tender" })["response"]["revisionId"];
             Call("manage_revisions", new { action = "Issue", revisionId = rev });
             Assert.Equal(("Tender", true), (First<Revision>().Description, First<Revision>().Issued));
