@@ -6,7 +6,6 @@ using Xunit;
 
 namespace RevitMCP.Tests.Services
 {
-    [Collection("Revit host")]
     public class CreationTests : ServicesBridge
     {
         [Fact]

@@ -7,7 +7,6 @@ using Xunit;
 
 namespace RevitMCP.Tests.Services
 {
-    [Collection("Revit host")]
     public class FilesTests : ServicesBridge
     {
         readonly string dir = Directory.CreateTempSubdirectory("services-files").FullName;

@@ -5,7 +5,6 @@ using Xunit;
 
 namespace RevitMCP.Tests.Services
 {
-    [Collection("Revit host")]
     public class ModifyCommandsTests : ServicesBridge
     {
         static double[] Mm3(JToken p) => new[] { (double)p["x"], (double)p["y"], (double)p["z"] };

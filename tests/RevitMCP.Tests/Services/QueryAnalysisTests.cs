@@ -6,7 +6,6 @@ using Xunit;
 
 namespace RevitMCP.Tests.Services
 {
-    [Collection("Revit host")]
     public class QueryAnalysisTests : ServicesBridge
     {
         [Fact]

@@ -1,56 +1,30 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Threading;
-using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.StandIn;
 using Newtonsoft.Json.Linq;
-using revit_mcp_plugin.Configuration;
-using revit_mcp_plugin.Core;
-using revit_mcp_plugin.Utils;
+using RevitMCP.Tests.Support;
 
 namespace RevitMCP.Tests.Services
 {
     /// <summary>
-    /// A stand-in project with the building content, the command set loaded the way the add-in loads
-    /// it (command.json and the laid-out DLL), JSON-RPC lines through JsonRpcDispatch and
-    /// CommandExecutor, and a thread playing Revit's idle loop.
+    /// The stand-in Revit with a new project from the template, the add-in's local MCP socket, and
+    /// the model helpers the services' tests build their cases with.
     /// </summary>
     public abstract class ServicesBridge : IDisposable
     {
         protected const double Mm = 1 / 304.8;
         protected readonly Document Doc;
-        readonly CommandExecutor executor;
-        readonly Thread revit;
-        volatile bool stop;
+        readonly BridgeFixture fixture = BridgeFixture.Start();
 
-        protected ServicesBridge()
-        {
-            var app = new Autodesk.Revit.ApplicationServices.Application();
-            Doc = app.NewProjectDocument(null);
-            var ui = new UIApplication(app);
-            Host.ActivateDocument(ui, Doc);
-            string commands = Path.Combine(AppContext.BaseDirectory, "Commands"), set = Path.Combine(commands, "RevitMCPCommandSet");
-            var entries = PayloadRegistry.FromCommandJson("RevitMCPCommandSet", File.ReadAllText(Path.Combine(set, "command.json")), "2025",
-                dll => File.Exists(Path.Combine(set, "2025", dll)), null, null);
-            var logger = new Logger();
-            var registry = new RevitCommandRegistry();
-            registry.ReplaceAll(new CommandManager(registry, logger, new ConfigurationManager(logger), ui).BuildCommandMap(commands, entries));
-            executor = new CommandExecutor(registry, logger);
-            revit = new Thread(() => { while (!stop) { Host.Tick(ui); Host.WaitForRaise(20); } }) { IsBackground = true };
-            revit.Start();
-        }
+        protected ServicesBridge() { Doc = fixture.Document; }
 
-        public void Dispose() { stop = true; revit.Join(); }
+        public void Dispose() => fixture.Dispose();
 
-        /// <summary>One JSON-RPC call; the result, or the error object.</summary>
+        /// <summary>One JSON-RPC call over the socket; the result, or the error object.</summary>
         protected JToken Call(string method, object parameters)
         {
-            string line = new JObject { ["jsonrpc"] = "2.0", ["id"] = "1", ["method"] = method, ["params"] = JToken.FromObject(parameters) }.ToString();
-            var reply = JObject.Parse(JsonRpcDispatch.Process(line, executor, false, out _));
+            var reply = fixture.Call(method, JObject.FromObject(parameters));
             return reply["result"] ?? reply["error"];
         }
 
