@@ -65,9 +65,7 @@ namespace RevitMCP.Tests.CommandSet
         }
 
         // What each command answers to empty parameters: its handler's (or its own) refusal, or for
-        // the read-only ones its report. "" accepts any answer of the command. Left out: export_view_image
-        // (WPF imaging) and the commands whose handlers (Services/Modify, Services/Creation) clear their
-        // completion signal inside WaitForCompletion, so a run finished before the wait is missed.
+        // the read-only ones its report. export_view_image (WPF imaging, which does not run here) is left out.
         static readonly string[] EmptyAnswers =
         {
             "get_element_relationships|elementIds array is required", "get_element_spatial_data|elementIds array is required",
@@ -77,24 +75,28 @@ namespace RevitMCP.Tests.CommandSet
             "measure_distance|Provide elementIds", "optimize_room_layout|Layout optimization", "run_energy_analysis|Energy analysis complete",
             "validate_spatial_relationships|Spatial validation", "preview_cad_text|importId must be a positive integer",
             "convert_cad_text|A valid previewToken is required", "create_detail_component|familyName is required",
-            "create_filled_region|boundary array required", "create_keynote|", "create_masking_region|boundary array required",
+            "create_filled_region|boundary array required", "create_keynote|elementId is required", "create_masking_region|boundary array required",
             "create_reference_plane|bubbleEnd and freeEnd", "create_scope_box|does not support creating ScopeBox",
             "create_spot_elevation|elementId is required", "manage_revisions|Found 0 revision", "capture_view_screenshot|message",
             "create_stairs|Create stairs failed", "create_window|Create window failed", "export_document|requires format", "inspect_local_file|fileRefId is required",
             "link_local_file|fileRefId is required", "read_cad_layers|is not a number", "load_family|requires 'path'",
-            "build_cable_tray_network|network.segments is required", "build_conduit_network|network.segments is required", "build_duct_network|",
-            "build_from_mep_ir|", "build_pipe_network|network.segments is required", "create_air_terminal|",
+            "build_cable_tray_network|network.segments is required", "build_conduit_network|network.segments is required", "build_duct_network|network.segments is required",
+            "build_from_mep_ir|the plan has no steps", "build_pipe_network|network.segments is required", "create_air_terminal|requires familyTypeId or familyTypeName",
             "create_cable_tray|requires trayTypeId or trayTypeName", "create_duct_fitting|requires kind", "create_flex_duct|requires at least two points",
-            "create_pipe_fitting|requires kind", "create_wire|requires both start and end", "get_electrical_settings|", "insert_mep_accessory|",
-            "inspect_family|", "inspect_mep_system|", "manage_circuit|is not recognised", "manage_mep_insulation|Unknown action",
-            "manage_zone|Unknown action", "place_mep_equipment|", "manage_phases_worksets|", "match_element_properties|sourceId is required",
-            "modify_element|",
+            "create_pipe_fitting|requires kind", "create_wire|requires both start and end", "get_electrical_settings|\"ok\": true", "insert_mep_accessory|domain must be",
+            "inspect_family|requires familyTypeId or familyTypeName", "inspect_mep_system|One of rootElementId / systemName is required", "manage_circuit|is not recognised", "manage_mep_insulation|Unknown action",
+            "manage_zone|Unknown action", "place_mep_equipment|requires familyTypeId or familyTypeName", "manage_phases_worksets|Unknown action", "match_element_properties|sourceId is required",
+            "modify_element|Unknown action",
             "bind_shared_parameters|MCP:bind_shared_parameters", "check_model_health|documentTitle", "clash_detection|categoryB is required",
             "get_element_details|requires at least one id", "get_linked_elements|requires a non-empty 'categories'", "get_obstacles|zBandMm",
-            "get_project_context|levels", "get_routing_preferences|", "manage_links|Unknown action", "renumber_elements|sortBy is required",
-            "set_active_view|Missing required parameter: 'viewName'", "place_viewport|requires center", "manage_schedule|",
-            "manage_view_graphics|Unknown action", "open_view|exactly one of viewId, viewName, sheetNumber", "place_text_table|",
-            "send_code_to_revit|requires code",
+            "get_project_context|levels", "get_routing_preferences|ductTypeCount", "manage_links|Unknown action", "renumber_elements|sortBy is required",
+            "set_active_view|Missing required parameter: 'viewName'", "place_viewport|requires center", "manage_schedule|Unknown action",
+            "manage_view_graphics|Unknown action", "open_view|exactly one of viewId, viewName, sheetNumber", "place_text_table|columns must hold",
+            "send_code_to_revit|requires code", "create_area|must refer to an Area Plan", "create_curtain_wall|Points p0 and p1 must be provided",
+            "array_element|No element IDs provided", "copy_element|No element IDs provided", "edit_element_parameters|updated 0 parameters",
+            "join_geometry|One or both elements not found", "mirror_element|No element IDs provided", "move_element|No element IDs provided",
+            "offset_element|No element IDs provided", "pin_unpin_element|modified 0 elements", "rotate_element|No element IDs provided",
+            "scale_element|No element IDs provided", "unjoin_geometry|One or both elements not found",
         };
 
         [Fact]
@@ -102,7 +104,8 @@ namespace RevitMCP.Tests.CommandSet
         {
             var registered = SocketService.Instance.Registry.GetRegisteredCommands().ToList();
             Assert.Equal(86, registered.Count);
-            foreach (string[] row in EmptyAnswers.Select(r => r.Split('|')).Where(r => registered.Contains(r[0])))
+            Assert.Equal(registered.Where(n => n != "export_view_image").OrderBy(n => n), EmptyAnswers.Select(r => r.Split('|')[0]).OrderBy(n => n));
+            foreach (string[] row in EmptyAnswers.Select(r => r.Split('|')))
             {
                 string answer = Call(row[0], new { }).ToString();
                 Assert.DoesNotContain("Method not found", answer);
