@@ -2,9 +2,9 @@
  * Runs send_code_to_revit, the assistant's execute_revit_code tool. The C# code is compiled here,
  * off Revit's thread (a compile never touches the document), against the loaded assemblies that
  * CompilationAssemblySelector picks; the compiled method then runs in Revit through the handler.
- * Auto mode wraps the run in one transaction, manual mode leaves transactions to the code. The
- * answer is always an ExecutionResultInfo, so a compile error or a bad parameter is reported with
- * success false and its message.
+ * Auto mode wraps the run in one transaction, manual mode leaves transactions to the code. Apart
+ * from a timeout, the answer is an ExecutionResultInfo, so a compile error or a bad parameter is
+ * reported with success false and its message.
  */
 using System;
 using System.Collections.Concurrent;
