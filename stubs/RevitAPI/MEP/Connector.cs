@@ -44,7 +44,7 @@ namespace Autodesk.Revit.DB
         public ConnectorType ConnectorType { get; internal set; }
         internal ConnectorProfileType ShapeInternal;
         public ConnectorProfileType Shape => ShapeInternal;
-        public MEPSystemClassification SystemClassificationInternal { get; internal set; }
+        internal MEPSystemClassification SystemClassificationInternal { get; set; }
         public FlowDirectionType Direction { get; internal set; } = FlowDirectionType.Bidirectional;
         public FlowDirectionType AssignedFlowDirection { get; set; } = FlowDirectionType.Bidirectional;
         public double AssignedFlow { get; set; }
@@ -238,8 +238,6 @@ namespace Autodesk.Revit.DB
         internal readonly Connector Connector;
         internal MEPConnectorInfo(Connector connector) { Connector = connector; }
         public bool IsPrimary => Connector.Id == 0;
-        public bool IsSecondary => !IsPrimary;
-        public ElementId LinkedConnectorId => ElementId.InvalidElementId;
     }
 
     /// <summary>The connectors of one element.</summary>
@@ -257,16 +255,6 @@ namespace Autodesk.Revit.DB
             {
                 var set = new ConnectorSet();
                 foreach (var c in List) set.Insert(c);
-                return set;
-            }
-        }
-
-        public ConnectorSet UnusedConnectors
-        {
-            get
-            {
-                var set = new ConnectorSet();
-                foreach (var c in List.Where(c => !c.IsConnected)) set.Insert(c);
                 return set;
             }
         }
@@ -291,9 +279,7 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public bool Erase(Connector connector) => Items.Remove(connector);
         public bool Contains(Connector connector) => Items.Contains(connector);
-        public void Clear() => Items.Clear();
 
         public ConnectorSetIterator ForwardIterator() => new ConnectorSetIterator(Items);
         public IEnumerator GetEnumerator() => Items.GetEnumerator();

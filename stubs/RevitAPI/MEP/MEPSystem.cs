@@ -216,7 +216,7 @@ namespace Autodesk.Revit.DB
     public partial class MEPSystemType
     {
         public MEPSystemClassification SystemClassification { get; internal set; }
-        public string Abbreviation { get; set; }
+        internal string Abbreviation { get; set; }
     }
 }
 

@@ -13,14 +13,12 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// The fittings and segments an MEP curve type routes with, rule by rule per group. Until a
-    /// rule is added, a group offers every loaded fitting of the matching part type and domain.
+    /// The fittings and segments an MEP curve type routes with, rule by rule per group: every
+    /// loaded fitting of the group's part type and the type's domain.
     /// </summary>
     public partial class RoutingPreferenceManager
     {
         private readonly MEPCurveType _owner;
-        private readonly Dictionary<RoutingPreferenceRuleGroupType, List<RoutingPreferenceRule>> _set =
-            new Dictionary<RoutingPreferenceRuleGroupType, List<RoutingPreferenceRule>>();
 
         internal RoutingPreferenceManager(MEPCurveType owner) { _owner = owner; }
 
@@ -35,23 +33,8 @@ namespace Autodesk.Revit.DB
             return rules[index];
         }
 
-        public void AddRule(RoutingPreferenceRuleGroupType groupType, RoutingPreferenceRule rule)
-        {
-            var rules = Rules(groupType).ToList();
-            rules.Add(rule);
-            _set[groupType] = rules;
-        }
-
-        public void RemoveRule(RoutingPreferenceRuleGroupType groupType, int index)
-        {
-            var rules = Rules(groupType).ToList();
-            rules.RemoveAt(index);
-            _set[groupType] = rules;
-        }
-
         private List<RoutingPreferenceRule> Rules(RoutingPreferenceRuleGroupType group)
         {
-            if (_set.TryGetValue(group, out var set)) return set;
             var doc = _owner?.Document;
             if (doc == null) return new List<RoutingPreferenceRule>();
             if (group == RoutingPreferenceRuleGroupType.Segments)
@@ -77,7 +60,6 @@ namespace Autodesk.Revit.DB
         public string Description { get; set; }
         public int NumberOfCriteria => _criteria.Count;
         public RoutingCriterionBase GetCriterion(int index) => _criteria[index];
-        public void AddCriterion(RoutingCriterionBase criterion) => _criteria.Add(criterion);
     }
 
     /// <summary>A criterion of a routing rule.</summary>
@@ -112,7 +94,6 @@ namespace Autodesk.Revit.DB
 
         public ICollection<MEPSize> GetSizes() => Sizes.ToList();
         public ElementId MaterialId { get; internal set; } = ElementId.InvalidElementId;
-        public double Roughness { get; set; }
     }
 
     /// <summary>One size of a segment (feet).</summary>

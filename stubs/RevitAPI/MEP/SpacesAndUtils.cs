@@ -145,13 +145,6 @@ namespace Autodesk.Revit.DB.Mechanical
             return any;
         }
 
-        public bool RemoveSpaces(SpaceSet spaces)
-        {
-            bool any = false;
-            foreach (Space s in spaces ?? new SpaceSet()) any |= RemoveSpaceId(s.Id);
-            return any;
-        }
-
         private bool RemoveSpaceId(ElementId id)
         {
             if (!SpaceIds.Remove(id)) return false;
