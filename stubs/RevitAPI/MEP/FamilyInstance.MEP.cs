@@ -44,6 +44,9 @@ namespace Autodesk.Revit.DB
                     c.InitSize(def.Radius, def.Width, def.Height);
                     _mepModel.ConnectorManager.List.Add(c);
                 }
+                // A fitting read from a saved document gets its connectors back from the curves joined to it.
+                if (fitting && defs.Count == 0 && Document != null)
+                    foreach (var curve in Document.AllElements.OfType<MEPCurve>()) _ = curve.ConnectorManager;
                 return _mepModel;
 
             }

@@ -29,7 +29,10 @@ namespace Autodesk.Revit.DB
                 _pendingLinks = links.OfType<JArray>().Select(l => ((int)l[0], (long)l[1], (int)l[2])).ToList();
         }
 
-        /// <summary>Makes the saved joins whose other element is a curve (fittings are rebuilt by their own joins).</summary>
+        /// <summary>
+        /// Makes the saved joins. A fitting's connectors are not in its family's data: each is
+        /// rebuilt facing the curve connector it was joined to, with its size.
+        /// </summary>
         private void ResolvePendingLinks()
         {
             if (_pendingLinks == null || Document == null) return;
@@ -38,7 +41,20 @@ namespace Autodesk.Revit.DB
             foreach (var (mine, otherId, other) in pending)
             {
                 var a = _manager.Lookup(mine);
-                var b = (Document.GetElement(new ElementId(otherId)) as MEPCurve)?.ConnectorManager.Lookup(other);
+                var owner = Document.GetElement(new ElementId(otherId));
+                var b = (owner as MEPCurve)?.ConnectorManager.Lookup(other)
+                    ?? (owner as FamilyInstance)?.MEPModel?.ConnectorManager.Lookup(other);
+                if (a != null && b == null && owner is FamilyInstance fi && fi.MEPModel is MechanicalFitting fitting)
+                {
+                    b = new Connector(fi, other, a.Domain, a.Shape)
+                    {
+                        Origin = a.Origin, Facing = a.Facing.Negate(), SystemClassificationInternal = a.SystemClassificationInternal
+                    };
+                    b.InitSize(a.Shape == ConnectorProfileType.Round ? a.Radius : 0, a.Shape != ConnectorProfileType.Round ? a.Width : 0,
+                        a.Shape != ConnectorProfileType.Round ? a.Height : 0);
+                    var list = fitting.ConnectorManager.List;
+                    list.Insert(list.Count(c => c.Id < other), b);
+                }
                 if (a != null && b != null && !a.IsConnectedTo(b)) Connector.Link(a, b);
             }
         }

@@ -36,6 +36,11 @@ namespace RevitMCP.Tests.MEP
             Assert.Equal(150, UnitUtils.ConvertFromInternalUnits(grille.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).AsDouble(), UnitTypeId.LitersPerSecond), 6);
             Assert.Equal("Supply Air 1", ducts[1].MEPSystem.Name);
             Assert.All(r["fidelity"], row => Assert.True((bool)row["ok"], row.ToString()));
+            // Saved and opened again, the joins hold.
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mep-" + System.Guid.NewGuid() + ".json");
+            Doc.SaveAs(path);
+            Assert.Equal(Joined(ducts[1]), Joined(Document.Open(path).GetElement(ducts[1].Id)));
+            System.IO.File.Delete(path);
 
             // Refused with the handler's own words, and nothing is added.
             var noWidth = Call("build_duct_network", DuctNet(new { shape = "rect", heightMm = 300 }));
