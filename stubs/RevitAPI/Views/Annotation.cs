@@ -119,7 +119,13 @@ namespace Autodesk.Revit.DB
             return n;
         }
 
-        public Leader AddLeader(TextNoteLeaderTypes leaderType) => new Leader();
+        public Leader AddLeader(TextNoteLeaderTypes leaderType)
+        {
+            var l = new Leader { Anchor = Coord, Elbow = Coord, End = Coord };
+            LeadersInternal.Add(l);
+            Document?.RecordUndo(() => LeadersInternal.Remove(l));
+            return l;
+        }
     }
 
     public enum TextNoteLeaderTypes { TNLT_STRAIGHT_L, TNLT_STRAIGHT_R, TNLT_ARC_L, TNLT_ARC_R }
@@ -413,16 +419,6 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial class ModelCurve
-    {
-        public ModelCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
-    public partial class DetailCurve
-    {
-        public DetailCurve() { SetCategory(BuiltInCategory.OST_Lines); }
-    }
-
     public partial class SketchPlane
     {
         internal SketchPlane() { SetCategory(BuiltInCategory.OST_SketchLines); }
@@ -476,18 +472,36 @@ namespace Autodesk.Revit.DB
 
         public DimensionType DimensionType => Document?.GetElement(GetTypeId()) as DimensionType;
 
+        /// <summary>In a family document: the family parameter that labels (drives) this dimension.</summary>
+        public FamilyParameter FamilyLabel
+        {
+            get => _label;
+            set { Document?.CheckModifiable(); Change(() => _label, v => _label = v, value); }
+        }
+        private FamilyParameter _label;
+
         /// <summary>The distance between the first and last reference along the line (feet).</summary>
         public double? Value => RefsInternal.Count == 2 ? Along(1) - Along(0) : (double?)null;
 
         public string ValueString => Value.HasValue ? Math.Round(Value.Value * 304.8).ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
 
+        private List<DimensionSegment> _segments;
+
+        /// <summary>One segment between each pair of neighbouring references (kept, so their texts stay set).</summary>
         public DimensionSegmentArray Segments
         {
             get
             {
+                if (_segments == null)
+                {
+                    _segments = new List<DimensionSegment>();
+                    if (RefsInternal.Count > 2)
+                        for (int i = 0; i + 1 < RefsInternal.Count; i++)
+                            _segments.Add(new DimensionSegment(Along(i + 1) - Along(i),
+                                LineInternal.GetEndPoint(0) + LineInternal.Direction * ((Along(i) + Along(i + 1)) / 2)));
+                }
                 var a = new DimensionSegmentArray();
-                if (RefsInternal.Count > 2)
-                    for (int i = 0; i + 1 < RefsInternal.Count; i++) a.Append(new DimensionSegment(Along(i + 1) - Along(i)));
+                foreach (var seg in _segments) a.Append(seg);
                 return a;
             }
         }
@@ -530,8 +544,9 @@ namespace Autodesk.Revit.DB
 
     public partial class DimensionSegment
     {
-        internal DimensionSegment(double value) { Value = value; }
+        internal DimensionSegment(double value, XYZ origin) { Value = value; Origin = origin; }
         public double? Value { get; }
+        public XYZ Origin { get; }
         public string ValueString => Value.HasValue ? Math.Round(Value.Value * 304.8).ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
     }
 
