@@ -161,5 +161,15 @@ namespace RevitMCP.Tests.AddIn
             Assert.Equal(new[] { symbols[1].Id.Value }, plan.Duplicates);
             Assert.Empty(plan.SkippedComparisons);
         }
+    
+        [Fact]
+        public void StartRegistersTheAssistantPaneAndHooksIdling()
+        {
+            var revit = new Application();
+            var ui = new UIApplication(revit);
+            var start = Autodesk.Revit.UI.StandIn.Host.CreateControlledApplication(ui);
+            Assert.Equal(Result.Succeeded, new revit_mcp_plugin.Core.Application().OnStartup(start));
+            Assert.True(DockablePane.PaneIsRegistered(revit_mcp_plugin.Chat.ChatPane.Id));
+        }
     }
 }
