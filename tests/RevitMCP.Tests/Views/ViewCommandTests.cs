@@ -30,7 +30,6 @@ namespace RevitMCP.Tests.Views
         {
             var app = new Autodesk.Revit.ApplicationServices.Application();
             doc = app.NewProjectDocument(null);
-            ViewsTemplate.Seed(doc);
             var ui = new UIApplication(app);
             Host.ActivateDocument(ui, doc);
             string commands = Path.Combine(AppContext.BaseDirectory, "Commands");
