@@ -1098,10 +1098,6 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    public enum SectionTypeTable
-    {
-    }
-
     public partial class ViewScheduleExportOptions
     {
     }

@@ -12,8 +12,4 @@ namespace Autodesk.Revit.UI.Selection
     public partial class Selection
     {
     }
-
-    public partial interface ISelectionFilter
-    {
-    }
 }

@@ -126,8 +126,4 @@ namespace Autodesk.Revit.UI
     public partial interface IDockablePaneProvider
     {
     }
-
-    public partial class UIView
-    {
-    }
 }

@@ -17,10 +17,6 @@ namespace Autodesk.Revit.DB
 
         internal Document DocumentInternal { get; }
 
-        internal List<FamilyType> TypeList => _types;
-
-        internal List<FamilyParameter> ParameterList => _parameters;
-
         public FamilyTypeSet Types => new FamilyTypeSet(_types);
 
         public FamilyParameterSet Parameters => new FamilyParameterSet(_parameters);

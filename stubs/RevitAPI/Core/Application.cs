@@ -18,9 +18,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; internal set; } = "2025";
         public string VersionName => "Autodesk Revit " + VersionNumber;
         public string VersionBuild { get; internal set; } = "25.0.0.0";
-        public string SubVersionNumber => VersionNumber + ".0";
         public string Username { get; internal set; } = Environment.UserName;
-        public string Language => "English_USA";
         public bool IsValidObject => true;
 
         public string SharedParametersFilename { get; set; } = "";
@@ -41,7 +39,6 @@ namespace Autodesk.Revit.ApplicationServices
         }
 
         public IDictionary<string, string> GetLibraryPaths() => new Dictionary<string, string>(LibraryPathsInternal);
-        public void SetLibraryPaths(IDictionary<string, string> paths) { LibraryPathsInternal.Clear(); foreach (var kv in paths) LibraryPathsInternal[kv.Key] = kv.Value; }
         internal readonly Dictionary<string, string> LibraryPathsInternal = new Dictionary<string, string>();
 
         public Document OpenDocumentFile(string fileName)
@@ -72,7 +69,6 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void RaiseDocumentOpened(Document doc) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc));
         internal void RaiseDocumentClosed(Document doc) => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(doc));
-        internal void RaiseSynchronizing(Document doc, string comment) => DocumentSynchronizingWithCentral?.Invoke(this, new DocumentSynchronizingWithCentralEventArgs(doc, comment));
     }
 
     public partial class ControlledApplication
@@ -113,8 +109,6 @@ namespace Autodesk.Revit.Creation
         public InstanceBinding NewInstanceBinding() => new InstanceBinding(new CategorySet());
         public TypeBinding NewTypeBinding(CategorySet categories) => new TypeBinding(categories);
         public TypeBinding NewTypeBinding() => new TypeBinding(new CategorySet());
-        public XYZ NewXYZ(double x, double y, double z) => new XYZ(x, y, z);
-        public ElementSet NewElementSet() => new ElementSet();
     }
 
     public partial class Document
@@ -145,14 +139,9 @@ namespace Autodesk.Revit.DB.Events
         public Document GetDocument() => _doc;
         public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
         public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
-        public ICollection<ElementId> GetDeletedElementIds() => _deleted.ToList();
         public ICollection<ElementId> GetAddedElementIds(ElementFilter filter) => _added.Where(i => filter.PassesFilter(_doc, i)).ToList();
         public ICollection<ElementId> GetModifiedElementIds(ElementFilter filter) => _modified.Where(i => filter.PassesFilter(_doc, i)).ToList();
-        public IList<string> GetTransactionNames() => new List<string> { _name };
-        public UndoOperation Operation => UndoOperation.TransactionCommitted;
     }
-
-    public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone, TransactionGroupRolledBack }
 
     public partial class DocumentOpenedEventArgs : EventArgs
     {
@@ -173,7 +162,6 @@ namespace Autodesk.Revit.DB.Events
         internal DocumentSynchronizingWithCentralEventArgs(Document doc, string comments) { Document = doc; Comments = comments; }
         public Document Document { get; }
         public string Comments { get; }
-        public bool Cancellable => true;
         public bool IsCancelled() => Cancelled;
         internal bool Cancelled;
         public void Cancel() => Cancelled = true;

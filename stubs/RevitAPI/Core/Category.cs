@@ -23,12 +23,8 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; }
         public Category Parent { get; }
-        public bool IsCuttable => CategoryType == CategoryType.Model;
-        public bool IsTagCategory => BuiltInCategory.ToString().EndsWith("Tags");
         public bool AllowsBoundParameters => CategoryType == CategoryType.Model || BuiltInCategory == BuiltInCategory.OST_Sheets
             || BuiltInCategory == BuiltInCategory.OST_ProjectInformation || BuiltInCategory == BuiltInCategory.OST_Views;
-        public bool CanAddSubcategory => CategoryType != CategoryType.Internal;
-        public bool HasMaterialQuantities => CategoryType == CategoryType.Model;
         public Color LineColor { get; set; } = new Color(0, 0, 0);
         public Material Material { get; set; }
         public CategoryNameMap SubCategories => new CategoryNameMap(_subs);
@@ -38,8 +34,6 @@ namespace Autodesk.Revit.DB
             var existing = _subs.FirstOrDefault(s => s.Name == name);
             return existing ?? new Category(name, id, BuiltInCategory.INVALID, CategoryType, this);
         }
-
-        internal void RemoveSub(Category c) => _subs.Remove(c);
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => Get(categoryId);
 
@@ -112,8 +106,6 @@ namespace Autodesk.Revit.DB
             return CategoryType.Model;
         }
 
-        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => null;
-
         public override string ToString() => Name;
     }
 
@@ -155,12 +147,6 @@ namespace Autodesk.Revit.DB
 
         internal Category Find(ElementId id) =>
             All.FirstOrDefault(c => c.Id == id) ?? All.SelectMany(c => c.SubCategories).FirstOrDefault(c => c.Id == id);
-
-        public Category NewSubcategory(Category parentCategory, string name)
-        {
-            if (parentCategory.SubCategories.Contains(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use: " + name);
-            return parentCategory.AddSub(name, _doc.NewIdInternal());
-        }
 
         public IEnumerator<Category> GetEnumerator() => All.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -65,25 +65,11 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector WhereElementIsNotElementType() => Add(e => !(e is ElementType));
 
-        public FilteredElementCollector WhereElementIsViewIndependent() => Add(e => e.OwnerViewId == ElementId.InvalidElementId);
-
-        public FilteredElementCollector WhereElementIsCurveDriven() => Add(e => e.Location is LocationCurve);
-
         public FilteredElementCollector WherePasses(ElementFilter filter)
         {
             if (filter == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("filter");
             return Add(e => filter.Passes(e));
         }
-
-        public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
-        {
-            var set = new HashSet<ElementId>(idsToExclude ?? new List<ElementId>());
-            return Add(e => !set.Contains(e.Id));
-        }
-
-        public FilteredElementCollector OwnedByView(ElementId viewId) => Add(e => e.OwnerViewId == viewId);
-
-        public FilteredElementCollector ContainedInDesignOption(ElementId designOptionId) => Add(e => e.DesignOptionId == designOptionId);
 
         public FilteredElementCollector UnionWith(FilteredElementCollector other)
         {
@@ -92,12 +78,6 @@ namespace Autodesk.Revit.DB
             var set = new HashSet<ElementId>(mine.Concat(theirs));
             _tests.Clear();
             return Add(e => set.Contains(e.Id));
-        }
-
-        public FilteredElementCollector IntersectWith(FilteredElementCollector other)
-        {
-            var theirs = new HashSet<ElementId>(other.Run().Select(e => e.Id));
-            return Add(e => theirs.Contains(e.Id));
         }
 
         public IList<Element> ToElements() => Run().ToList();
@@ -109,8 +89,6 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<Element> GetEnumerator() => Run().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public FilteredElementIterator GetElementIterator() => new FilteredElementIterator(Run().ToList());
-        public FilteredElementIdIterator GetElementIdIterator() => new FilteredElementIdIterator(Run().Select(e => e.Id).ToList());
 
         public void Dispose() { }
     }
@@ -124,8 +102,6 @@ namespace Autodesk.Revit.DB
         public bool MoveNext() => ++_i < _items.Count;
         public void Reset() => _i = -1;
         public void Dispose() { }
-        public Element GetCurrent() => Current;
-        public bool IsDone() => _i >= _items.Count;
     }
 
     public class FilteredElementIdIterator : IEnumerator<ElementId>
@@ -165,7 +141,6 @@ namespace Autodesk.Revit.DB
         private readonly Type _type;
         public ElementClassFilter(Type type) : this(type, false) { }
         public ElementClassFilter(Type type, bool inverted) { _type = type; Inverted = inverted; }
-        public Type ElementClass => _type;
         internal override bool Test(Element e) => _type.IsInstanceOfType(e);
     }
 
@@ -187,7 +162,6 @@ namespace Autodesk.Revit.DB
         public ElementMulticategoryFilter(ICollection<ElementId> categoryIds) : this(categoryIds, false) { }
         public ElementMulticategoryFilter(ICollection<ElementId> categoryIds, bool inverted) { _ids = new HashSet<ElementId>(categoryIds); Inverted = inverted; }
         public ICollection<BuiltInCategory> GetCategories() => _ids.Select(i => (BuiltInCategory)(int)i.Value).ToList();
-        public ICollection<ElementId> GetCategoryIds() => _ids.ToList();
         internal override bool Test(Element e) => e.Category != null && _ids.Contains(e.Category.Id);
     }
 
@@ -195,7 +169,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly HashSet<ElementId> _ids;
         public ElementIdSetFilter(ICollection<ElementId> ids) { _ids = new HashSet<ElementId>(ids); }
-        public ICollection<ElementId> GetIdsToInclude() => _ids.ToList();
         internal override bool Test(Element e) => _ids.Contains(e.Id);
     }
 
@@ -224,7 +197,6 @@ namespace Autodesk.Revit.DB
         public ElementParameterFilter(FilterRule rule, bool inverted) { _rules = new List<FilterRule> { rule }; Inverted = inverted; }
         public ElementParameterFilter(IList<FilterRule> rules) : this(rules, false) { }
         public ElementParameterFilter(IList<FilterRule> rules, bool inverted) { _rules = rules.ToList(); Inverted = inverted; }
-        public IList<FilterRule> GetRules() => _rules.ToList();
         internal override bool Test(Element e) => _rules.All(r => r.ElementPasses(e));
     }
 
@@ -259,7 +231,6 @@ namespace Autodesk.Revit.DB
         private readonly Element _element;
         public ElementIntersectsElementFilter(Element element) : this(element, false) { }
         public ElementIntersectsElementFilter(Element element, bool inverted) { _element = element; Inverted = inverted; }
-        public ElementId GetElementId() => _element.Id;
         internal override bool Test(Element e)
         {
             if (e.Id == _element.Id && ReferenceEquals(e.Document, _element.Document)) return false;
@@ -273,7 +244,6 @@ namespace Autodesk.Revit.DB
         private readonly Solid _solid;
         public ElementIntersectsSolidFilter(Solid solid) : this(solid, false) { }
         public ElementIntersectsSolidFilter(Solid solid, bool inverted) { _solid = solid; Inverted = inverted; }
-        public Solid GetSolid() => _solid;
         internal override bool Test(Element e)
         {
             var a = _solid?.GetBoundingBox(); var b = e.get_BoundingBox(null);
@@ -288,7 +258,6 @@ namespace Autodesk.Revit.DB
         private readonly ElementId _id;
         public ElementDesignOptionFilter(ElementId designOptionId) : this(designOptionId, false) { }
         public ElementDesignOptionFilter(ElementId designOptionId, bool inverted) { _id = designOptionId; Inverted = inverted; }
-        public ElementId GetDesignOptionId() => _id;
         internal override bool Test(Element e) => e.DesignOptionId == _id;
     }
 
@@ -310,7 +279,6 @@ namespace Autodesk.Revit.DB
             _test = e => { var p = FindParameter(e, parameterId); return p != null && test(p); };
         }
         internal ElementId ParameterIdInternal { get; }
-        public ElementId GetRuleParameter() => ParameterIdInternal;
         public bool IsValidObject => true;
         public bool ElementPasses(Element element) => element != null && _test(element);
         public void Dispose() { }
@@ -350,14 +318,10 @@ namespace Autodesk.Revit.DB
         public static FilterRule CreateNotEqualsRule(ElementId parameter, double value, double epsilon) => new FilterRule(parameter, p => !Near(p, value, epsilon));
         public static FilterRule CreateGreaterRule(ElementId parameter, int value) => new FilterRule(parameter, p => Cmp(p, value) > 0 && Cmp(p, value) != int.MinValue);
         public static FilterRule CreateGreaterRule(ElementId parameter, double value, double epsilon) => new FilterRule(parameter, p => p.StorageType == StorageType.Double && p.AsDouble() > value + epsilon);
-        public static FilterRule CreateGreaterOrEqualRule(ElementId parameter, double value, double epsilon) => new FilterRule(parameter, p => p.StorageType == StorageType.Double && p.AsDouble() >= value - epsilon);
         public static FilterRule CreateLessRule(ElementId parameter, int value) => new FilterRule(parameter, p => Cmp(p, value) < 0 && Cmp(p, value) != int.MinValue);
         public static FilterRule CreateLessRule(ElementId parameter, double value, double epsilon) => new FilterRule(parameter, p => p.StorageType == StorageType.Double && p.AsDouble() < value - epsilon);
-        public static FilterRule CreateLessOrEqualRule(ElementId parameter, double value, double epsilon) => new FilterRule(parameter, p => p.StorageType == StorageType.Double && p.AsDouble() <= value + epsilon);
         public static FilterRule CreateContainsRule(ElementId parameter, string value) => new FilterRule(parameter, p => (p.AsString() ?? "").IndexOf(value ?? "", StringComparison.OrdinalIgnoreCase) >= 0);
         public static FilterRule CreateContainsRule(ElementId parameter, string value, bool caseSensitive) => new FilterRule(parameter, p => (p.AsString() ?? "").IndexOf(value ?? "", caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase) >= 0);
-        public static FilterRule CreateBeginsWithRule(ElementId parameter, string value) => new FilterRule(parameter, p => (p.AsString() ?? "").StartsWith(value ?? "", StringComparison.OrdinalIgnoreCase));
-        public static FilterRule CreateHasValueParameterRule(ElementId parameter) => new FilterRule(parameter, p => p.HasValue);
     }
 
     public static partial class ParameterFilterUtilities
@@ -365,11 +329,6 @@ namespace Autodesk.Revit.DB
         public static ICollection<ElementId> GetAllFilterableCategories() =>
             Category.AllBuiltIn().Where(c => c.CategoryType == CategoryType.Model).Select(c => c.Id).ToList();
 
-        public static ICollection<ElementId> GetFilterableParametersInCommon(Document document, ICollection<ElementId> categories) =>
-            document.AllElements.Where(e => e.Category != null && categories.Contains(e.Category.Id))
-                .SelectMany(e => e.ParamList).Select(p => p.Id).Where(i => i != ElementId.InvalidElementId).Distinct().ToList();
-
-        public static bool IsParameterApplicable(Element element, ElementId parameter) => FilterRule.FindParameter(element, parameter) != null;
     }
 
     public partial class ParameterValue

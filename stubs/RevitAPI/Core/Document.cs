@@ -58,7 +58,6 @@ namespace Autodesk.Revit.DB
 
         public UnitSystem DisplayUnitSystem => _units.UnitSystem;
         public Units GetUnits() => _units;
-        public void SetUnits(Units units) { CheckModifiable(); var old = _units; RecordUndo(() => _units = old); _units = units; }
 
         public ProjectInfo ProjectInformation => AllElements.OfType<ProjectInfo>().FirstOrDefault();
 
@@ -177,8 +176,6 @@ namespace Autodesk.Revit.DB
         }
 
         public void Regenerate() { }
-
-        public void AutoJoinElements() { }
 
         public override string ToString() => Title;
 

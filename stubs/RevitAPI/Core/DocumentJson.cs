@@ -145,8 +145,6 @@ namespace Autodesk.Revit.DB
 
         internal string CentralPathInternal { get; set; } = "";
 
-        public ModelPath GetWorksharingCentralModelPath() => IsWorkshared ? new ModelPath(CentralPathInternal) : null;
-
         // ---- JSON ----
 
         internal static JArray P(XYZ p) => p == null ? null : new JArray(p.X, p.Y, p.Z);

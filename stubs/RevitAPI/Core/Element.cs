@@ -22,7 +22,6 @@ namespace Autodesk.Revit.DB
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; } = "";
-        public Guid VersionGuid { get; internal set; } = Guid.NewGuid();
 
         public virtual string Name
         {
@@ -94,8 +93,6 @@ namespace Autodesk.Revit.DB
 
         public ParameterSet Parameters { get { EnsureDerivedParameters(); return new ParameterSet(ParamList); } }
 
-        public IList<Parameter> GetOrderedParameters() { EnsureDerivedParameters(); return ParamList.ToList(); }
-
         public Parameter get_Parameter(BuiltInParameter parameter)
         {
             if (parameter == BuiltInParameter.INVALID) return null;
@@ -154,19 +151,6 @@ namespace Autodesk.Revit.DB
                 Document?.RecordUndo(() => ParamList.Remove(p));
             }
             p.SetRaw(value);
-            return p;
-        }
-
-        /// <summary>Adds a shared parameter (by GUID) bound to this element.</summary>
-        internal Parameter AddSharedParam(Definition definition, Guid guid, object value = null)
-        {
-            var p = get_Parameter(guid);
-            if (p != null) return p;
-            var st = definition.StorageTypeInternal;
-            p = new Parameter(this, definition, st, false) { GuidInternal = guid };
-            ParamList.Add(p);
-            Document?.RecordUndo(() => ParamList.Remove(p));
-            if (value != null) p.SetRaw(value);
             return p;
         }
 
@@ -272,8 +256,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsHidden(View view) => view != null && HiddenInViewIdsInternal.Contains(view.Id);
 
-        public virtual bool CanBeLocked() => false;
-
         public void Dispose() { }
 
         /// <summary>Records an undo of a field write when a transaction is open, then writes.</summary>
@@ -312,8 +294,6 @@ namespace Autodesk.Revit.DB
 
         public virtual bool CanBeDeleted => true;
 
-        public virtual bool CanBeRenamed => true;
-
         public virtual ElementType Duplicate(string name)
         {
             if (Document == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The type is not in a document.");
@@ -327,7 +307,6 @@ namespace Autodesk.Revit.DB
         public virtual ICollection<ElementId> GetSimilarTypes() =>
             Document?.AllElements.Where(e => e.GetType() == GetType() && e.Category?.Id == Category?.Id).Select(e => e.Id).ToList() ?? new List<ElementId>();
 
-        public virtual bool IsSimilarType(ElementId typeId) => GetSimilarTypes().Contains(typeId);
     }
 
     /// <summary>The parameters of an element.</summary>

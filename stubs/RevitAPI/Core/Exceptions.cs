@@ -8,7 +8,6 @@ namespace Autodesk.Revit.Exceptions
         public ApplicationException() { }
         public ApplicationException(string message) : base(message) { }
         public ApplicationException(string message, System.Exception inner) : base(message, inner) { }
-        public string FunctionId => TargetSite?.Name ?? "";
     }
 
     public partial class InvalidOperationException : ApplicationException

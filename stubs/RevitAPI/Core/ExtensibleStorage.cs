@@ -25,7 +25,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public bool WriteAccessGranted() => true;
 
         public static Schema Lookup(Guid guid) { lock (All) return All.TryGetValue(guid, out var s) ? s : null; }
-        public static IList<Schema> ListSchemas() { lock (All) return All.Values.ToList(); }
         internal static void Add(Schema s) { lock (All) All[s.GUID] = s; }
 
         public Field GetField(string name) => FieldList.FirstOrDefault(f => f.FieldName == name);
@@ -62,8 +61,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public ContainerType ContainerType { get; }
         public Type KeyType { get; internal set; }
         public string Documentation { get; internal set; } = "";
-        public ForgeTypeId SpecInternal { get; internal set; }
-        public ForgeTypeId GetSpecTypeId() => SpecInternal ?? new ForgeTypeId("");
         public bool IsValidObject => true;
     }
 
@@ -72,8 +69,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal readonly Field Field;
         internal FieldBuilder(Field f) { Field = f; }
         public FieldBuilder SetDocumentation(string doc) { Field.Documentation = doc; return this; }
-        public FieldBuilder SetSpec(ForgeTypeId spec) { Field.SpecInternal = spec; return this; }
-        public bool NeedsUnits() => Field.ValueType == typeof(double) || Field.ValueType == typeof(XYZ);
     }
 
     public partial class SchemaBuilder
@@ -110,8 +105,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
 
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => Add(fieldName, fieldType, ContainerType.Simple);
-        public FieldBuilder AddArrayField(string fieldName, Type fieldType) => Add(fieldName, fieldType, ContainerType.Array);
-        public FieldBuilder AddMapField(string fieldName, Type keyType, Type valueType) => Add(fieldName, valueType, ContainerType.Map, keyType);
 
         public Schema Finish()
         {
@@ -133,7 +126,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Entity(Entity other) { Schema = other.Schema; foreach (var kv in other.Values) Values[kv.Key] = kv.Value; }
 
         public Schema Schema { get; }
-        public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
         public bool IsValid() => Schema != null;
         public bool IsValidObject => true;
         public bool ReadAccessGranted() => true;
@@ -247,15 +239,6 @@ namespace Autodesk.Revit.DB
             Document?.RecordUndo(() => { if (had) Entities[guid] = old; else Entities.Remove(guid); });
             Entities[guid] = new Entity(entity);
             Document?.MarkModified(this);
-        }
-
-        public bool DeleteEntity(Schema schema)
-        {
-            if (schema == null || !Entities.TryGetValue(schema.GUID, out var old)) return false;
-            Document?.CheckModifiable();
-            Entities.Remove(schema.GUID);
-            Document?.RecordUndo(() => Entities[schema.GUID] = old);
-            return true;
         }
 
         public IList<Guid> GetEntitySchemaGuids() => Entities.Keys.ToList();

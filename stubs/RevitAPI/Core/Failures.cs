@@ -15,16 +15,10 @@ namespace Autodesk.Revit.DB
         internal IFailuresPreprocessor Preprocessor;
         public bool ClearAfterRollback { get; private set; }
         public bool ForcedModalHandling { get; private set; } = true;
-        public bool DelayedMiniWarnings { get; private set; }
 
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public IFailuresPreprocessor GetFailuresPreprocessor() => Preprocessor;
         public FailureHandlingOptions SetClearAfterRollback(bool clear) { ClearAfterRollback = clear; return this; }
-        public bool GetClearAfterRollback() => ClearAfterRollback;
         public FailureHandlingOptions SetForcedModalHandling(bool forced) { ForcedModalHandling = forced; return this; }
-        public bool GetForcedModalHandling() => ForcedModalHandling;
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool delayed) { DelayedMiniWarnings = delayed; return this; }
-        public bool GetDelayedMiniWarnings() => DelayedMiniWarnings;
     }
 
     public partial class FailureDefinitionId : IEquatable<FailureDefinitionId>
@@ -61,11 +55,6 @@ namespace Autodesk.Revit.DB
         {
             public static FailureDefinitionId DuplicateInstances { get; } = D("6f1e8e0a-0000-4000-8000-000000000004", FailureSeverity.Warning, "There are identical instances in the same place.");
         }
-
-        public static class JoinElementsFailures
-        {
-            public static FailureDefinitionId CannotJoinElementsError { get; } = D("6f1e8e0a-0000-4000-8000-000000000005", FailureSeverity.Error, "Can't keep elements joined.");
-        }
     }
 
     public partial class FailureMessage
@@ -80,11 +69,7 @@ namespace Autodesk.Revit.DB
         public FailureDefinitionId GetFailureDefinitionId() => FailureDefinitionId;
         public FailureSeverity GetSeverity() => FailureDefinitionId?.Severity ?? FailureSeverity.Warning;
         public string GetDescriptionText() => _text ?? FailureDefinitionId?.Text ?? "";
-        public FailureMessage SetDescriptionText(string text) { _text = text; return this; }
-        public FailureMessage SetFailingElement(ElementId id) { _failing.Add(id); return this; }
         public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _failing.AddRange(ids); return this; }
-        public FailureMessage SetAdditionalElement(ElementId id) { _additional.Add(id); return this; }
-        public FailureMessage SetAdditionalElements(ICollection<ElementId> ids) { _additional.AddRange(ids); return this; }
         public ICollection<ElementId> GetFailingElements() => _failing.ToList();
         public ICollection<ElementId> GetAdditionalElements() => _additional.ToList();
         public bool HasResolutions() => GetSeverity() == FailureSeverity.Error;
@@ -102,8 +87,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetFailingElementIds() => Message.GetFailingElements();
         public ICollection<ElementId> GetAdditionalElementIds() => Message.GetAdditionalElements();
         public bool HasResolutions() => Message.HasResolutions();
-        public string GetDefaultResolutionCaption() => HasResolutions() ? "Delete element(s)" : "";
-        public FailureMessage CloneFailureMessage() => Message;
     }
 
     public partial class FailuresAccessor
@@ -122,8 +105,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsValidObject => true;
         public Document GetDocument() => _doc;
-        public string GetTransactionName() => _tx?.Name ?? "";
-        public bool IsTransactionBeingCommitted() => true;
         public bool IsPending() => true;
 
         public IList<FailureMessageAccessor> GetFailureMessages() => Items.ToList();
@@ -149,11 +130,8 @@ namespace Autodesk.Revit.DB
             Items.Remove(failure);
         }
 
-        public void ResolveFailures(IList<FailureMessageAccessor> failures) { foreach (var f in failures.ToList()) ResolveFailure(f); }
-
         public FailureHandlingOptions GetFailureHandlingOptions() => Options;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => Options = options;
-        public TransactionStatus RollBackPendingTransaction() { RollBackAsked = true; return TransactionStatus.RolledBack; }
     }
 
     /// <summary>Runs the installed preprocessor on the failures posted during a transaction.</summary>

@@ -12,8 +12,6 @@ namespace Autodesk.Revit.DB
         internal ModelPath(string path) { PathInternal = path ?? ""; }
         internal string PathInternal { get; }
         public bool Empty => PathInternal.Length == 0;
-        public bool ServerPath => false;
-        public bool CloudPath => false;
         public override string ToString() => PathInternal;
     }
 
@@ -26,7 +24,6 @@ namespace Autodesk.Revit.DB
     {
         public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new ModelPath(path);
         public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.PathInternal ?? "";
-        public static bool IsCloudPath(ModelPath path) => false;
     }
 
     public partial class BasicFileInfo
@@ -36,13 +33,10 @@ namespace Autodesk.Revit.DB
         public bool IsWorkshared { get; private set; }
         public bool IsCentral { get; private set; }
         public bool IsLocal { get; private set; }
-        public bool IsCreatedLocal => IsLocal;
         public string CentralPath { get; private set; } = "";
         public string Username { get; private set; } = "";
         public bool IsSavedInCurrentVersion => Format == "2025";
         public bool IsSavedInLaterVersion => string.CompareOrdinal(Format, "2025") > 0;
-        public string LanguageWhenSaved => "English_USA";
-        public bool AllLocalChangesSavedToCentral => true;
 
         /// <summary>Reads the header of a document file saved by this stand-in.</summary>
         public static BasicFileInfo Extract(string file)
@@ -72,10 +66,7 @@ namespace Autodesk.Revit.DB
     {
         public OpenOptions() { }
         public DetachFromCentralOption DetachFromCentralOption { get; set; } = DetachFromCentralOption.DoNotDetach;
-        public bool Audit { get; set; }
-        public bool AllowOpeningLocalByWrongUser { get; set; }
         public bool IsValidObject => true;
-        public void SetOpenWorksetsConfiguration(WorksetConfiguration config) { }
     }
 
     public class WorksetConfiguration
@@ -92,16 +83,12 @@ namespace Autodesk.Revit.DB
         public bool OverwriteExistingFile { get; set; }
         public bool Compact { get; set; }
         public int MaximumBackups { get; set; } = 3;
-        public ElementId PreviewViewId { get; set; } = ElementId.InvalidElementId;
-        public WorksharingSaveAsOptions GetWorksharingOptions() => Worksharing;
-        public void SetWorksharingOptions(WorksharingSaveAsOptions options) => Worksharing = options;
         internal WorksharingSaveAsOptions Worksharing;
     }
 
     public class WorksharingSaveAsOptions
     {
         public bool SaveAsCentral { get; set; }
-        public bool ClearTransmitted { get; set; }
     }
 
     public partial class WorksetId : IEquatable<WorksetId>
@@ -125,7 +112,6 @@ namespace Autodesk.Revit.DB
         public WorksetKind Kind { get; }
         public bool IsOpen => true;
         public bool IsEditable => true;
-        public bool IsVisibleByDefault { get; internal set; } = true;
         public string Owner { get; internal set; } = "";
         public Guid UniqueId { get; } = Guid.NewGuid();
         public bool IsValidObject => true;
@@ -152,8 +138,6 @@ namespace Autodesk.Revit.DB
         public FilteredWorksetCollector(Document document) { _doc = document; }
         public FilteredWorksetCollector OfKind(WorksetKind kind) { _kind = kind; return this; }
         public IList<Workset> ToWorksets() => _doc.WorksetsInternal.Where(w => _kind == null || w.Kind == _kind).ToList();
-        public IList<WorksetId> ToWorksetIds() => ToWorksets().Select(w => w.Id).ToList();
-        public Workset FirstWorkset() => ToWorksets().FirstOrDefault();
         public IEnumerator<Workset> GetEnumerator() => ToWorksets().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -185,13 +169,6 @@ namespace Autodesk.Revit.DB
 
         public WorksetTable GetWorksetTable() => new WorksetTable(this);
 
-        public void EnableWorksharing(string worksetNameGridLevel, string worksetName)
-        {
-            IsWorkshared = true;
-            WorksetsInternal.Clear();
-            WorksetsInternal.Add(new Workset(0, worksetNameGridLevel, WorksetKind.UserWorkset));
-            WorksetsInternal.Add(new Workset(1, worksetName, WorksetKind.UserWorkset));
-        }
     }
 
     public partial class WorksetTable
@@ -217,7 +194,6 @@ namespace Autodesk.Revit.DB
     public partial class DesignOption : Element
     {
         public bool IsPrimary { get; internal set; }
-        public static ElementId GetActiveDesignOptionId(Document document) => ElementId.InvalidElementId;
     }
 
     public partial class ProjectInfo : Element
@@ -227,7 +203,6 @@ namespace Autodesk.Revit.DB
         public string ClientName { get => P(BuiltInParameter.CLIENT_NAME); set => SetParam(BuiltInParameter.CLIENT_NAME, value); }
         public string Address { get => P(BuiltInParameter.PROJECT_ADDRESS); set => SetParam(BuiltInParameter.PROJECT_ADDRESS, value); }
         public string Status { get => P(BuiltInParameter.PROJECT_STATUS); set => SetParam(BuiltInParameter.PROJECT_STATUS, value); }
-        public string IssueDate { get => P(BuiltInParameter.PROJECT_ISSUE_DATE); set => SetParam(BuiltInParameter.PROJECT_ISSUE_DATE, value); }
     }
 
     public partial class Color
@@ -249,17 +224,11 @@ namespace Autodesk.Revit.DB
         public Color Color { get => ColorInternal; set => Change(() => ColorInternal, v => ColorInternal = v, value); }
         internal Color ColorInternal = new Color(128, 128, 128);
         public int Transparency { get; set; }
-        public int Shininess { get; set; }
-        public int Smoothness { get; set; } = 50;
         public string MaterialClass { get; set; } = "";
-        public string MaterialCategory { get; set; } = "";
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color SurfaceForegroundPatternColor { get; set; } = new Color(0, 0, 0);
         public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
-        public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
-        public ElementId ThermalAssetId { get; set; } = ElementId.InvalidElementId;
 
         public static ElementId Create(Document document, string name)
         {
@@ -291,7 +260,6 @@ namespace Autodesk.Revit.DB
         public bool IsSolidFill { get; internal set; }
         public double Angle { get; internal set; }
         public double Spacing { get; internal set; }
-        public int GridCount => IsSolidFill ? 0 : 1;
     }
 
     public enum FillPatternHostOrientation { ToView, ToHost, AsText }
@@ -300,7 +268,6 @@ namespace Autodesk.Revit.DB
     {
         internal FillPattern PatternInternal { get; set; } = new FillPattern();
         public FillPattern GetFillPattern() => PatternInternal;
-        public void SetFillPattern(FillPattern pattern) { PatternInternal = pattern; Name = pattern.Name; }
 
         public static FillPatternElement Create(Document document, FillPattern fillPattern)
         {
@@ -309,17 +276,10 @@ namespace Autodesk.Revit.DB
             return document.AddElement(e);
         }
 
-        public static FillPatternElement GetFillPatternElementByName(Document document, FillPatternTarget target, string name) =>
-            document.AllElements.OfType<FillPatternElement>().FirstOrDefault(f => f.Name == name && f.PatternInternal.Target == target);
-
-        public static FillPatternElement GetFillPatternElement(Document document, FillPatternTarget target, string name) => GetFillPatternElementByName(document, target, name);
     }
 
     public partial class LinePatternElement : Element
     {
-        public static ElementId GetSolidPatternId() => new ElementId(-3000010L);
-        public static LinePatternElement GetLinePatternElementByName(Document document, string name) =>
-            document.AllElements.OfType<LinePatternElement>().FirstOrDefault(l => l.Name == name);
     }
 
     public partial class GraphicsStyle : Element

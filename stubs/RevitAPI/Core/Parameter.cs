@@ -148,12 +148,6 @@ namespace Autodesk.Revit.DB
             return UnitUtils.ConvertFromInternalUnits(AsDouble(), options.GetUnitTypeId()).ToString("0.###", CultureInfo.InvariantCulture);
         }
 
-        public bool ClearValue()
-        {
-            SetRaw(null);
-            return true;
-        }
-
         public override string ToString() => Definition?.Name ?? base.ToString();
     }
 
@@ -196,7 +190,6 @@ namespace Autodesk.Revit.DB
         internal ElementId IdInternal { get; set; }
         public bool VariesAcrossGroups { get; internal set; }
         public bool Visible { get; internal set; } = true;
-        public bool SetAllowVaryBetweenGroups(Document doc, bool allow) { VariesAcrossGroups = allow; return true; }
     }
 
     /// <summary>Display names, specs and read-only flags of the built-in parameters that have them.</summary>

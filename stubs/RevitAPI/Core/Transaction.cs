@@ -157,7 +157,6 @@ namespace Autodesk.Revit.DB
         public string GetName() => Name;
         public void SetName(string name) => Name = name ?? "";
         public bool IsValidObject => true;
-        public bool IsFailureHandlingForcedModal { get; set; }
 
         public TransactionStatus Start(string name) { SetName(name); return Start(); }
 

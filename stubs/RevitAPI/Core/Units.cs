@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => Key.GetHashCode();
         public override string ToString() => TypeId;
-        public bool SameTypeIdAs(ForgeTypeId other) => Equals(other);
         public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
     }
@@ -112,7 +111,6 @@ namespace Autodesk.Revit.DB
         public static class Reference
         {
             public static ForgeTypeId Material { get; } = new ForgeTypeId("autodesk.spec.reference:material-2.0.0");
-            public static ForgeTypeId LoadClassification { get; } = new ForgeTypeId("autodesk.spec.reference:loadClassification-2.0.0");
         }
     }
 
@@ -121,15 +119,12 @@ namespace Autodesk.Revit.DB
         internal static ForgeTypeId G(string n) => new ForgeTypeId("autodesk.parameter.group:" + n + "-1.0.0");
         public static ForgeTypeId General { get; } = G("general");
         public static ForgeTypeId IdentityData { get; } = G("identityData");
-        public static ForgeTypeId Constraints { get; } = G("constraints");
         public static ForgeTypeId Geometry { get; } = G("geometry");
         public static ForgeTypeId Mechanical { get; } = G("mechanical");
-        public static ForgeTypeId MechanicalAirflow { get; } = G("mechanicalAirflow");
         public static ForgeTypeId Plumbing { get; } = G("plumbing");
         public static ForgeTypeId Electrical { get; } = G("electrical");
         public static ForgeTypeId Text { get; } = G("text");
         public static ForgeTypeId Data { get; } = G("data");
-        public static ForgeTypeId Phasing { get; } = G("phasing");
         public static ForgeTypeId Materials { get; } = G("materials");
         public static ForgeTypeId Graphics { get; } = G("graphics");
         public static ForgeTypeId Dimensions { get; } = G("dimensions");
@@ -202,15 +197,10 @@ namespace Autodesk.Revit.DB
             ConvertFromInternalUnits(ConvertToInternalUnits(value, currentUnit), desiredUnit);
 
         public static bool IsUnit(ForgeTypeId typeId) => typeId != null && Info.ContainsKey(typeId);
-        public static bool IsSpec(ForgeTypeId typeId) => typeId != null && SpecUnits.ContainsKey(typeId);
         public static bool IsMeasurableSpec(ForgeTypeId specTypeId) => specTypeId != null && SpecUnits.ContainsKey(specTypeId) && specTypeId != SpecTypeId.Number;
         public static bool IsValidUnit(ForgeTypeId specTypeId, ForgeTypeId unitTypeId) =>
             specTypeId != null && unitTypeId != null && SpecUnits.TryGetValue(specTypeId, out var us) && us.Contains(unitTypeId);
-        public static IList<ForgeTypeId> GetValidUnits(ForgeTypeId specTypeId) =>
-            specTypeId != null && SpecUnits.TryGetValue(specTypeId, out var us) ? us.ToList() : new List<ForgeTypeId>();
         public static IList<ForgeTypeId> GetAllMeasurableSpecs() => SpecUnits.Keys.Where(IsMeasurableSpec).ToList();
-        public static IList<ForgeTypeId> GetAllUnits() => Info.Keys.ToList();
-        public static string GetTypeCatalogStringForUnit(ForgeTypeId unitTypeId) => Get(unitTypeId).Symbol;
 
         internal static string SymbolOf(ForgeTypeId unit) => unit != null && Info.TryGetValue(unit, out var i) ? i.Symbol : "";
         internal static string LabelOf(ForgeTypeId unit) => unit != null && Info.TryGetValue(unit, out var i) ? i.Label : unit?.TypeId ?? "";
@@ -219,8 +209,6 @@ namespace Autodesk.Revit.DB
     public static partial class LabelUtils
     {
         public static string GetLabelForUnit(ForgeTypeId unitTypeId) => UnitUtils.LabelOf(unitTypeId);
-        public static string GetLabelForSpec(ForgeTypeId specTypeId) => specTypeId?.Key.Split(':').Last() ?? "";
-        public static string GetLabelForGroup(ForgeTypeId groupTypeId) => groupTypeId?.Key.Split(':').Last() ?? "";
         public static string GetLabelFor(BuiltInParameter parameter) => ParameterCatalog.Info(parameter).Name ?? ParameterCatalog.NameOf(parameter);
         public static string GetLabelFor(BuiltInCategory category) => Category.NameOf(category);
     }
@@ -264,14 +252,6 @@ namespace Autodesk.Revit.DB
         public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) =>
             specTypeId != null && _options.TryGetValue(specTypeId, out var f) ? f : new FormatOptions(UnitTypeId.General);
 
-        public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options)
-        {
-            if (!UnitUtils.IsValidUnit(specTypeId, options?.GetUnitTypeId())) throw new Autodesk.Revit.Exceptions.ArgumentException("The unit is not valid for the spec.");
-            _options[specTypeId] = options;
-        }
-
-        public static bool IsModifiableSpec(ForgeTypeId specTypeId) => UnitUtils.IsMeasurableSpec(specTypeId);
-
     }
 
 
@@ -294,8 +274,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId SymbolTypeId { get; private set; }
 
         public ForgeTypeId GetUnitTypeId() => _unit;
-        public void SetUnitTypeId(ForgeTypeId unitTypeId) { _unit = unitTypeId; }
         public ForgeTypeId GetSymbolTypeId() => SymbolTypeId ?? new ForgeTypeId("");
-        public void SetSymbolTypeId(ForgeTypeId symbolTypeId) { SymbolTypeId = symbolTypeId; }
     }
 }

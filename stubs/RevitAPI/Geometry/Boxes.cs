@@ -15,15 +15,8 @@ namespace Autodesk.Revit.DB
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
         public bool Enabled { get; set; } = true;
-        public bool IsSet => true;
         public bool IsValidObject => true;
 
-        public bool get_MinEnabled(int dim) => Enabled;
-        public void set_MinEnabled(int dim, bool v) { }
-        public bool get_MaxEnabled(int dim) => Enabled;
-        public void set_MaxEnabled(int dim, bool v) { }
-        public XYZ get_Bounds(int index) => index == 0 ? Min : Max;
-        public void set_Bounds(int index, XYZ v) { if (index == 0) Min = v; else Max = v; }
 
         internal BoundingBoxXYZ Copy() => new BoundingBoxXYZ(Min, Max) { Transform = new Transform(Transform), Enabled = Enabled };
 
@@ -60,18 +53,10 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => true;
         public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
 
-        public void AddPoint(XYZ p)
-        {
-            MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, p.X), Math.Min(MinimumPoint.Y, p.Y), Math.Min(MinimumPoint.Z, p.Z));
-            MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, p.X), Math.Max(MaximumPoint.Y, p.Y), Math.Max(MaximumPoint.Z, p.Z));
-        }
-
         public bool Contains(XYZ p, double tolerance) =>
             p.X >= MinimumPoint.X - tolerance && p.X <= MaximumPoint.X + tolerance
             && p.Y >= MinimumPoint.Y - tolerance && p.Y <= MaximumPoint.Y + tolerance
             && p.Z >= MinimumPoint.Z - tolerance && p.Z <= MaximumPoint.Z + tolerance;
-
-        public bool ContainsOtherOutline(Outline o, double tolerance) => Contains(o.MinimumPoint, tolerance) && Contains(o.MaximumPoint, tolerance);
 
         public bool Intersects(Outline o, double tolerance) =>
             MinimumPoint.X <= o.MaximumPoint.X + tolerance && o.MinimumPoint.X <= MaximumPoint.X + tolerance
@@ -87,7 +72,6 @@ namespace Autodesk.Revit.DB
                 && MinimumPoint.Z < o.MaximumPoint.Z - e && o.MinimumPoint.Z < MaximumPoint.Z - e;
         }
 
-        public double GetDiagonalLength() => MinimumPoint.DistanceTo(MaximumPoint);
         public void Scale(double factor)
         {
             var c = (MinimumPoint + MaximumPoint) / 2; var h = (MaximumPoint - MinimumPoint) / 2 * factor;
@@ -203,22 +187,13 @@ namespace Autodesk.Revit.DB
         internal override void RestoreFrom(Location other) => _curve = ((LocationCurve)other)._curve;
         internal override void ApplyInternal(Transform t) => _curve = _curve.CreateTransformed(t);
 
-        /// <summary>Joined neighbours at an end (other areas fill the join hook).</summary>
-        public ElementArray get_ElementsAtJoin(int end) => new ElementArray(Owner?.JoinedAtEndInternal(end) ?? Enumerable.Empty<Element>());
-
-        public JoinType get_JoinType(int end) => JoinType.Abut;
-        public void set_JoinType(int end, JoinType type) { }
     }
-
-    public enum JoinType { Abut, Miter, SquareOff }
 
     public partial class Element
     {
         /// <summary>Hook for the other areas: called after LocationCurve.Curve was set.</summary>
         internal virtual void OnCurveChangedInternal() { }
 
-        /// <summary>Hook for the other areas: the elements joined at an end of a curve-driven element.</summary>
-        internal virtual IEnumerable<Element> JoinedAtEndInternal(int end) => Enumerable.Empty<Element>();
     }
 
     public class ElementArray : IEnumerable<Element>
@@ -270,8 +245,6 @@ namespace Autodesk.Revit.DB
             return new Reference(e.Id, type) { StableInternal = representation };
         }
 
-        public bool EqualTo(Reference other) => other != null && other.ElementId == ElementId && other.ElementReferenceType == ElementReferenceType
-            && ReferenceEquals(other.GeometryObjectInternal, GeometryObjectInternal);
     }
 
     public enum ElementReferenceType
@@ -306,8 +279,6 @@ namespace Autodesk.Revit.DB
         public UV UVPoint { get; internal set; }
         public double Parameter { get; internal set; }
         public double Distance { get; internal set; }
-        public Edge EdgeObject { get; internal set; }
-        public double EdgeParameter { get; internal set; }
     }
 
     public partial class IntersectionResultArray : IEnumerable<IntersectionResult>

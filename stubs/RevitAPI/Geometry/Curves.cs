@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
         internal GeometryObject() { }
         public bool IsValidObject => true;
         public ElementId GraphicsStyleId { get; internal set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry => true;
         public Visibility Visibility => Visibility.Visible;
         public virtual void Dispose() { }
     }
@@ -47,13 +46,10 @@ namespace Autodesk.Revit.DB
 
         public double GetEndParameter(int index) => index == 0 ? P0 : P1;
 
-        public Reference GetEndPointReference(int index) => Reference;
-
         public virtual double Length => Bound ? Math.Abs(P1 - P0) * D1(P0).GetLength() : double.PositiveInfinity;
         public double ApproximateLength => Length;
 
         public double ComputeRawParameter(double normalized) => P0 + normalized * (P1 - P0);
-        public double ComputeNormalizedParameter(double raw) => (raw - P0) / (P1 - P0);
 
         public XYZ Evaluate(double parameter, bool normalized) => At(normalized ? ComputeRawParameter(parameter) : parameter);
 
@@ -99,14 +95,6 @@ namespace Autodesk.Revit.DB
             }
             throw new NotSupportedException();
         }
-
-        public void MakeBound(double startParameter, double endParameter)
-        {
-            if (endParameter <= startParameter) throw new Autodesk.Revit.Exceptions.ArgumentException("The end parameter must be greater than the start parameter.");
-            P0 = startParameter; P1 = endParameter; Bound = true;
-        }
-
-        public void MakeUnbound() => Bound = false;
 
         public IList<XYZ> Tessellate()
         {
@@ -279,10 +267,6 @@ namespace Autodesk.Revit.DB
             return loop;
         }
 
-        public static CurveLoop CreateViaCopy(CurveLoop original) => Create(original._curves.Select(c => c.Clone()).ToList());
-
-        public static CurveLoop CreateViaTransform(CurveLoop loop, Transform transform) => Create(loop._curves.Select(c => c.CreateTransformed(transform)).ToList());
-
         public void Append(Curve curve)
         {
             if (_curves.Count > 0 && !_curves[_curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(curve.GetEndPoint(0), 1e-6))
@@ -290,12 +274,8 @@ namespace Autodesk.Revit.DB
             _curves.Add(curve);
         }
 
-        public int NumberOfCurves() => _curves.Count;
         public bool IsOpen() => _curves.Count == 0 || !_curves[0].GetEndPoint(0).IsAlmostEqualTo(_curves[_curves.Count - 1].GetEndPoint(1), 1e-6);
-        public double GetExactLength() => _curves.Sum(c => c.Length);
         public bool IsValidObject => true;
-
-        public bool HasPlane() => !IsOpen();
 
         public Plane GetPlane()
         {
@@ -304,8 +284,6 @@ namespace Autodesk.Revit.DB
             if (n.IsZeroLength()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The loop is not planar.");
             return Plane.CreateByNormalAndOrigin(n.Normalize(), pts[0]);
         }
-
-        public bool IsCounterclockwise(XYZ normal) => NewellNormal(_curves.SelectMany(c => c.Tessellate()).ToList()).DotProduct(normal) > 0;
 
         public void Flip()
         {
@@ -317,26 +295,6 @@ namespace Autodesk.Revit.DB
         {
             var t = _curves.Select(c => c.CreateTransformed(transform)).ToList();
             _curves.Clear(); _curves.AddRange(t);
-        }
-
-        public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal)
-        {
-            var pts = original._curves.Select(c => c.GetEndPoint(0)).ToList();
-            var n = pts.Count;
-            var ccw = original.IsCounterclockwise(normal);
-            var result = new List<XYZ>();
-            for (int i = 0; i < n; i++)
-            {
-                var prev = pts[(i - 1 + n) % n]; var cur = pts[i]; var next = pts[(i + 1) % n];
-                var d0 = (cur - prev).Normalize(); var d1 = (next - cur).Normalize();
-                var o0 = d0.CrossProduct(normal) * (ccw ? 1 : -1); var o1 = d1.CrossProduct(normal) * (ccw ? 1 : -1);
-                var bis = (o0 + o1).Normalize();
-                var cos = bis.DotProduct(o0);
-                result.Add(cur + bis * (offsetDist / (Math.Abs(cos) < 1e-9 ? 1 : cos)));
-            }
-            var loop = new CurveLoop();
-            for (int i = 0; i < n; i++) loop.Append(Line.CreateBound(result[i], result[(i + 1) % n]));
-            return loop;
         }
 
         internal static XYZ NewellNormal(IList<XYZ> pts)
@@ -352,7 +310,6 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _curves.GetEnumerator();
-        public CurveLoopIterator GetCurveLoopIterator() => new CurveLoopIterator(_curves);
     }
 
     public class CurveLoopIterator : IEnumerator<Curve>
@@ -406,10 +363,6 @@ namespace Autodesk.Revit.DB
             return new Plane(origin, x, n.CrossProduct(x).Normalize());
         }
 
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) => new Plane(origin, basisX.Normalize(), basisY.Normalize());
-
-        public static Plane CreateByThreePoints(XYZ p1, XYZ p2, XYZ p3) => CreateByNormalAndOrigin((p2 - p1).CrossProduct(p3 - p1), p1);
-
         public void Project(XYZ point, out UV uv, out double distance)
         {
             var v = point - Origin;
@@ -417,6 +370,5 @@ namespace Autodesk.Revit.DB
             distance = Math.Abs(v.DotProduct(Normal));
         }
 
-        internal XYZ ProjectPoint(XYZ p) => p - Normal * (p - Origin).DotProduct(Normal);
     }
 }

@@ -42,7 +42,6 @@ namespace Autodesk.Revit.DB
             return l < 1e-12 ? new XYZ(0, 0, 0) : new XYZ(X / l, Y / l, Z / l);
         }
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) => o != null && Math.Abs(X - o.X) <= tolerance && Math.Abs(Y - o.Y) <= tolerance && Math.Abs(Z - o.Z) <= tolerance;
 
@@ -53,18 +52,6 @@ namespace Autodesk.Revit.DB
             if (l < 1e-18) return 0;
             return Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(o) / l)));
         }
-
-        /// <summary>The angle to another vector measured counter-clockwise around a normal, 0..2pi.</summary>
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            var n = normal.Normalize();
-            var a = Subtract(n.Multiply(DotProduct(n)));
-            var b = right.Subtract(n.Multiply(right.DotProduct(n)));
-            var ang = Math.Atan2(n.DotProduct(a.CrossProduct(b)), a.DotProduct(b));
-            return ang < 0 ? ang + 2 * Math.PI : ang;
-        }
-
-        public static bool IsWithinLengthLimits(XYZ point) => point != null && Math.Abs(point.X) < 1e6 && Math.Abs(point.Y) < 1e6 && Math.Abs(point.Z) < 1e6;
 
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
@@ -84,8 +71,6 @@ namespace Autodesk.Revit.DB
         public double U { get; }
         public double V { get; }
         public static UV Zero { get; } = new UV(0, 0);
-        public static UV BasisU { get; } = new UV(1, 0);
-        public static UV BasisV { get; } = new UV(0, 1);
         public UV Add(UV o) => new UV(U + o.U, V + o.V);
         public UV Subtract(UV o) => new UV(U - o.U, V - o.V);
         public UV Multiply(double s) => new UV(U * s, V * s);
@@ -121,8 +106,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
         public bool IsValidObject => true;
 
-        public XYZ get_Basis(int i) => i == 0 ? BasisX : i == 1 ? BasisY : BasisZ;
-        public void set_Basis(int i, XYZ v) { if (i == 0) BasisX = v; else if (i == 1) BasisY = v; else BasisZ = v; }
 
         public static Transform Identity => new Transform(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
@@ -161,8 +144,6 @@ namespace Autodesk.Revit.DB
         public double Scale => BasisX.GetLength();
         public bool HasReflection => Determinant < 0;
         public bool IsConformal => Math.Abs(BasisX.DotProduct(BasisY)) < 1e-9 && Math.Abs(BasisY.DotProduct(BasisZ)) < 1e-9 && Math.Abs(BasisX.DotProduct(BasisZ)) < 1e-9;
-        public bool IsIdentity => Origin.IsAlmostEqualTo(XYZ.Zero) && IsTranslation;
-        public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
         public Transform Inverse
         {
@@ -183,10 +164,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public Transform ScaleBasis(double scale) => new Transform(Origin, BasisX.Multiply(scale), BasisY.Multiply(scale), BasisZ.Multiply(scale));
-        public Transform ScaleBasisAndOrigin(double scale) => new Transform(Origin.Multiply(scale), BasisX.Multiply(scale), BasisY.Multiply(scale), BasisZ.Multiply(scale));
-
-        public bool AlmostEqual(Transform o) => Origin.IsAlmostEqualTo(o.Origin) && BasisX.IsAlmostEqualTo(o.BasisX) && BasisY.IsAlmostEqualTo(o.BasisY) && BasisZ.IsAlmostEqualTo(o.BasisZ);
 
         public void Dispose() { }
     }

@@ -27,10 +27,6 @@ namespace Autodesk.Revit.DB
             document.AllElements.OfType<InsulationLiningBase>()
                 .Where(i => i.HostElementId == hostElementId && !(i is Mechanical.DuctLining)).Select(i => i.Id).ToList();
 
-        /// <summary>The lining elements on the host.</summary>
-        public static ICollection<ElementId> GetLiningIds(Document document, ElementId hostElementId) =>
-            document.AllElements.OfType<Mechanical.DuctLining>().Where(i => i.HostElementId == hostElementId).Select(i => i.Id).ToList();
-
         internal static T Make<T>(Document document, ElementId hostId, ElementId typeId, double thickness, BuiltInCategory cat)
             where T : InsulationLiningBase, new()
         {

@@ -119,16 +119,7 @@ namespace Autodesk.Revit.DB
             return n;
         }
 
-        public Leader AddLeader(TextNoteLeaderTypes leaderType)
-        {
-            var l = new Leader { Anchor = Coord, Elbow = Coord, End = Coord };
-            LeadersInternal.Add(l);
-            Document?.RecordUndo(() => LeadersInternal.Remove(l));
-            return l;
-        }
     }
-
-    public enum TextNoteLeaderTypes { TNLT_STRAIGHT_L, TNLT_STRAIGHT_R, TNLT_ARC_L, TNLT_ARC_R }
 
     public partial class TextNoteType
     {
@@ -153,7 +144,6 @@ namespace Autodesk.Revit.DB
         public FormattedText() : this("") { }
         public FormattedText(string text) { _text = text ?? ""; }
         public string GetPlainText() => _text;
-        public TextRange AsTextRange() => new TextRange(0, _text.Length);
         public void SetBoldStatus(bool isBold) { BoldInternal = isBold; }
         public void SetBoldStatus(TextRange textRange, bool isBold) { BoldInternal = isBold; }
         public FormatStatus GetBoldStatus() => BoldInternal ? FormatStatus.All : FormatStatus.None;
@@ -258,8 +248,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsMasking => (Document?.GetElement(GetTypeId()) as FilledRegionType)?.IsMasking ?? false;
 
-        public IList<CurveLoop> GetBoundaries() => _boundaries.ToList();
-
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
         {
             document.CheckModifiable();
@@ -297,7 +285,6 @@ namespace Autodesk.Revit.DB
     {
         internal bool IsMaskingInternal { get; set; }
         public FilledRegionType() { SetCategory(BuiltInCategory.OST_DetailComponents); }
-        public Color ForegroundPatternColor { get; set; } = new Color(0, 0, 0);
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public bool IsMasking => IsMaskingInternal || Category?.BuiltInCategory == BuiltInCategory.OST_MaskingRegion;
     }
@@ -338,7 +325,6 @@ namespace Autodesk.Revit.DB
         }
 
         public int SequenceNumber { get; private set; }
-        public string RevisionNumber => SequenceNumber.ToString();
         public string RevisionDate { get => _date; set => SetText(ref _date, value, v => _date = v); }
         public string Description { get => _description; set => SetText(ref _description, value, v => _description = v); }
         public string IssuedTo { get => _issuedTo; set => SetText(ref _issuedTo, value, v => _issuedTo = v); }
@@ -369,8 +355,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId RevisionId { get; set; } = ElementId.InvalidElementId;
         internal List<Curve> CurvesInternal = new List<Curve>();
-
-        public IList<Curve> GetSketchCurves() => CurvesInternal.ToList();
 
         public static RevisionCloud Create(Document document, View view, ElementId revisionId, IList<Curve> curves)
         {
@@ -403,8 +387,6 @@ namespace Autodesk.Revit.DB
         }
         internal ElementId LineStyleIdInternal { get; set; } = ElementId.InvalidElementId;
 
-        public ICollection<ElementId> GetLineStyleIds() =>
-            Document.AllElements.OfType<GraphicsStyle>().Select(g => g.Id).ToList();
     }
 
     public partial class ModelCurveArray : IEnumerable<ModelCurve>

@@ -73,7 +73,5 @@ namespace Autodesk.Revit.Creation
             return Doc.AddElement(rp);
         }
 
-        public ReferencePlane NewReferencePlane2(XYZ bubbleEnd, XYZ freeEnd, XYZ thirdPnt, View pView) =>
-            NewReferencePlane(bubbleEnd, freeEnd, thirdPnt - bubbleEnd, pView);
     }
 }

@@ -21,14 +21,6 @@ namespace Autodesk.Revit.DB
             return first?.Id ?? ElementId.InvalidElementId;
         }
 
-        public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId)
-        {
-            CheckModifiable();
-            bool had = DefaultTypesInternal.TryGetValue(defaultTypeId, out var old);
-            RecordUndo(() => { if (had) DefaultTypesInternal[defaultTypeId] = old; else DefaultTypesInternal.Remove(defaultTypeId); });
-            DefaultTypesInternal[defaultTypeId] = typeId;
-        }
-
         /// <summary>The default family type of a category: the one set, else the first family symbol of that category.</summary>
         public ElementId GetDefaultFamilyTypeId(ElementId familyCategoryId)
         {
@@ -36,14 +28,6 @@ namespace Autodesk.Revit.DB
             return AllElements.OfType<FamilySymbol>().FirstOrDefault(s => s.Category != null && s.Category.Id == familyCategoryId)?.Id ?? ElementId.InvalidElementId;
         }
 
-        public void SetDefaultFamilyTypeId(ElementId familyCategoryId, ElementId familyTypeId)
-        {
-            CheckModifiable();
-            long key = familyCategoryId.Value;
-            bool had = _defaultFamilyTypes.TryGetValue(key, out var old);
-            RecordUndo(() => { if (had) _defaultFamilyTypes[key] = old; else _defaultFamilyTypes.Remove(key); });
-            _defaultFamilyTypes[key] = familyTypeId;
-        }
     }
 }
 

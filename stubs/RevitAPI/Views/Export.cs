@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public ImageResolution ImageResolution { get; set; } = ImageResolution.DPI_72;
         public ImageFileType HLRandWFViewsFileType { get; set; } = ImageFileType.PNG;
         public ImageFileType ShadowViewsFileType { get; set; } = ImageFileType.PNG;
-        public bool ShouldCreateWebSite { get; set; }
         public ElementId ViewName { get; set; }
 
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { _views = viewsAndSheets?.ToList() ?? new List<ElementId>(); }
@@ -35,7 +34,6 @@ namespace Autodesk.Revit.DB
             return v == null ? "" : v.ViewType + " - " + v.Name;
         }
 
-        public static bool IsValidFileName(string fileName) => !string.IsNullOrWhiteSpace(fileName) && fileName.IndexOfAny(Path.GetInvalidPathChars()) < 0;
     }
 
     public partial class PDFExportOptions
@@ -43,24 +41,13 @@ namespace Autodesk.Revit.DB
         public PDFExportOptions() { }
         public string FileName { get; set; } = "";
         public bool Combine { get; set; }
-        public bool HideCropBoundaries { get; set; } = true;
-        public bool HideScopeBoxes { get; set; } = true;
-        public bool HideReferencePlane { get; set; } = true;
-        public bool HideUnreferencedViewTags { get; set; } = true;
-        public ExportPaperFormat PaperFormat { get; set; } = ExportPaperFormat.Default;
-        public PDFExportQualityType ExportQuality { get; set; } = PDFExportQualityType.DPI300;
-        public bool ZoomToFit { get; set; }
     }
 
-    public enum ExportPaperFormat { Default, ISO_A0, ISO_A1, ISO_A2, ISO_A3, ISO_A4 }
-    public enum PDFExportQualityType { DPI72, DPI150, DPI300, DPI600, DPI1200, DPI2400, DPI4000 }
 
     public partial class DWGExportOptions
     {
         public DWGExportOptions() { }
         public bool MergedViews { get; set; }
-        public string LayerMapping { get; set; } = "";
-        public bool SharedCoords { get; set; }
     }
 
     public partial class IFCExportOptions
@@ -70,9 +57,7 @@ namespace Autodesk.Revit.DB
         public bool ExportBaseQuantities { get; set; }
         public bool WallAndColumnSplitting { get; set; }
         public ElementId FilterViewId { get; set; } = ElementId.InvalidElementId;
-        public int SpaceBoundaryLevel { get; set; }
         private readonly Dictionary<string, string> _options = new Dictionary<string, string>();
-        public void AddOption(string name, string value) => _options[name] = value;
     }
 
     public partial class Document

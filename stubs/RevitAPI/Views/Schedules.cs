@@ -140,7 +140,6 @@ namespace Autodesk.Revit.DB
         public bool IsItemized { get; set; } = true;
         public bool ShowGrandTotal { get; set; }
         public bool ShowHeaders { get; set; } = true;
-        public bool ShowTitle { get; set; } = true;
 
         /// <summary>The parameters the category's elements carry, plus Count.</summary>
         public IList<SchedulableField> GetSchedulableFields()
@@ -172,7 +171,6 @@ namespace Autodesk.Revit.DB
         public ScheduleField GetField(int index) => Fields[index];
         public ScheduleField GetField(ScheduleFieldId fieldId) => Fields.First(f => f.FieldId == fieldId);
         public IList<ScheduleFieldId> GetFieldOrder() => Fields.Select(f => f.FieldId).ToList();
-        public int GetFieldIndex(ScheduleFieldId fieldId) => Fields.FindIndex(f => f.FieldId == fieldId);
 
         public ScheduleField AddField(SchedulableField schedulableField)
         {
@@ -190,16 +188,6 @@ namespace Autodesk.Revit.DB
             var sf = GetSchedulableFields().FirstOrDefault(s => s.FieldType == fieldType && s.ParameterId == parameterId)
                 ?? new SchedulableField(fieldType, parameterId, fieldType == ScheduleFieldType.Count ? "Count" : ParameterCatalog.NameOf((BuiltInParameter)(int)parameterId.Value));
             return AddField(sf);
-        }
-
-        public void RemoveField(ScheduleFieldId fieldId)
-        {
-            Doc?.CheckModifiable();
-            int i = GetFieldIndex(fieldId);
-            if (i < 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in this schedule.");
-            var f = Fields[i];
-            Fields.RemoveAt(i);
-            Doc?.RecordUndo(() => Fields.Insert(i, f));
         }
 
         public bool CanSortByField(ScheduleFieldId fieldId)
@@ -221,10 +209,6 @@ namespace Autodesk.Revit.DB
             Doc?.RecordUndo(() => _sortGroup.Remove(s));
         }
 
-        public void ClearSortGroupFields() { Doc?.CheckModifiable(); var old = _sortGroup.ToList(); _sortGroup.Clear(); Doc?.RecordUndo(() => { _sortGroup.Clear(); _sortGroup.AddRange(old); }); }
-
-        public int GetFilterCount() => _filters.Count;
-        public ScheduleFilter GetFilter(int index) => _filters[index];
         public void AddFilter(ScheduleFilter filter) { Doc?.CheckModifiable(); _filters.Add(filter); Doc?.RecordUndo(() => _filters.Remove(filter)); }
     }
 
@@ -270,10 +254,7 @@ namespace Autodesk.Revit.DB
         public string ColumnHeading { get; set; }
         public bool IsHidden { get; set; }
         public ScheduleFieldDisplayType DisplayType { get; set; } = ScheduleFieldDisplayType.Standard;
-        public int FieldIndex => _def.GetFieldIndex(FieldId);
         public string GetName() => _source.NameInternal;
-        public SchedulableField GetSchedulableField() => _source;
-        public bool IsCalculatedField => false;
 
         public bool CanTotal()
         {
@@ -345,7 +326,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly ViewSchedule _schedule;
         internal TableData(ViewSchedule schedule) { _schedule = schedule; }
-        public int NumberOfSections => 2;
         public TableSectionData GetSectionData(SectionType sectionType) => new TableSectionData(_schedule, sectionType);
         public TableSectionData GetSectionData(int section) => GetSectionData((SectionType)section);
     }
@@ -363,10 +343,6 @@ namespace Autodesk.Revit.DB
 
         public int NumberOfRows => _rows.Count;
         public int NumberOfColumns => _rows.Count == 0 ? 0 : _rows.Max(r => r.Count);
-        public int FirstRowNumber => 0;
-        public int LastRowNumber => _rows.Count - 1;
-        public int FirstColumnNumber => 0;
-        public int LastColumnNumber => NumberOfColumns - 1;
 
         public string GetCellText(int row, int column)
         {
@@ -377,15 +353,12 @@ namespace Autodesk.Revit.DB
     }
 
     public enum ExportTextQualifier { None, Quote, DoubleQuote }
-    public enum ExportColumnHeaders { None, OneRow, MultipleRows }
 
     public partial class ViewScheduleExportOptions
     {
         public ViewScheduleExportOptions() { }
         public string FieldDelimiter { get; set; } = "\t";
         public ExportTextQualifier TextQualifier { get; set; } = ExportTextQualifier.DoubleQuote;
-        public ExportColumnHeaders ColumnHeaders { get; set; } = ExportColumnHeaders.OneRow;
-        public bool HeadersFootersBlanks { get; set; } = true;
         public bool Title { get; set; } = true;
     }
 
@@ -421,21 +394,6 @@ namespace Autodesk.Revit.DB
         }
 
         public XYZ GetBoxCenter() => _center;
-
-        public void SetBoxCenter(XYZ newCenterPoint)
-        {
-            Document?.CheckModifiable();
-            Change(() => _center, v => _center = v, newCenterPoint);
-        }
-
-        public Outline GetBoxOutline()
-        {
-            var v = Document?.GetElement(ViewId) as View;
-            var b = v?.CropBox;
-            double s = v == null || v.Scale <= 0 ? 100 : v.Scale;
-            double hw = b == null ? 0.5 : (b.Max.X - b.Min.X) / s / 2, hh = b == null ? 0.5 : (b.Max.Y - b.Min.Y) / s / 2;
-            return new Outline(new XYZ(_center.X - hw, _center.Y - hh, 0), new XYZ(_center.X + hw, _center.Y + hh, 0));
-        }
 
         public ICollection<ElementId> GetValidTypes() =>
             Document.AllElements.OfType<ElementType>().Where(t => t.FamilyName == "Viewport").Select(t => t.Id).ToList();

@@ -190,14 +190,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetNonControlledTemplateParameterIds() =>
             IsTemplate ? NonControlledInternal.Select(v => new ElementId(v)).ToList() : new List<ElementId>();
 
-        public void SetNonControlledTemplateParameterIds(ICollection<ElementId> newSet)
-        {
-            Document?.CheckModifiable();
-            var old = NonControlledInternal;
-            Document?.RecordUndo(() => NonControlledInternal = old);
-            NonControlledInternal = new HashSet<long>(newSet.Select(i => i.Value));
-        }
-
         public bool AreGraphicsOverridesAllowed() => !(this is ViewSheet) && !(this is TableView);
 
         // ---- visibility / graphics ----
@@ -222,9 +214,6 @@ namespace Autodesk.Revit.DB
             if (!AreGraphicsOverridesAllowed()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("This view does not allow graphic overrides.");
             SetIn(CategoryOverridesInternal, categoryId, overrideGraphicSettings);
         }
-
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
-            ElementOverridesInternal.TryGetValue(elementId.Value, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) =>
             SetIn(ElementOverridesInternal, elementId, overrideGraphicSettings);
@@ -301,9 +290,6 @@ namespace Autodesk.Revit.DB
         public bool CanApplyColorFillScheme(ElementId categoryId, ElementId schemeId) =>
             Document?.GetElement(schemeId) is ColorFillScheme s && s.CategoryId == categoryId && (this is ViewPlan || this is ViewSection);
 
-        public ElementId GetColorFillSchemeId(ElementId categoryId) =>
-            ColorSchemesInternal.TryGetValue(categoryId.Value, out var id) ? id : ElementId.InvalidElementId;
-
         public void SetColorFillSchemeId(ElementId categoryId, ElementId schemeId)
         {
             Document?.CheckModifiable();
@@ -369,7 +355,6 @@ namespace Autodesk.Revit.DB
             return view;
         }
 
-        internal void SetPrimaryInternal(ElementId id) => _primaryViewId = id;
     }
 
     public partial class ViewFamilyType
@@ -470,10 +455,6 @@ namespace Autodesk.Revit.DB
 
     public partial class PlanViewRange
     {
-        /// <summary>Levels that stand for "unlimited" and "the level above", as Revit names them.</summary>
-        public static ElementId Unlimited => new ElementId(-4L);
-        public static ElementId LevelAbove => new ElementId(-3L);
-        public static ElementId LevelBelow => new ElementId(-2L);
         public static ElementId Current => new ElementId(-1L);
 
         private readonly Dictionary<PlanViewPlane, ElementId> _levels = new Dictionary<PlanViewPlane, ElementId>();
@@ -537,12 +518,6 @@ namespace Autodesk.Revit.DB
             return v;
         }
 
-        public static ViewSection CreateDetail(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
-        {
-            var v = CreateSection(document, viewFamilyTypeId, sectionBox);
-            v.ViewType = ViewType.Detail;
-            return v;
-        }
     }
 
     public partial class View3D
@@ -559,26 +534,10 @@ namespace Autodesk.Revit.DB
             return AddView(document, new View3D(), ViewType.ThreeD, viewFamilyTypeId, "{3D}");
         }
 
-        public static View3D CreatePerspective(Document document, ElementId viewFamilyTypeId)
-        {
-            var v = CreateIsometric(document, viewFamilyTypeId);
-            v._perspective = true;
-            return v;
-        }
-
         public bool IsSectionBoxActive
         {
             get => _sectionBoxActive;
             set { Document?.CheckModifiable(); Change(() => _sectionBoxActive, x => _sectionBoxActive = x, value); }
-        }
-
-        public BoundingBoxXYZ GetSectionBox() => _sectionBox == null ? new BoundingBoxXYZ(new XYZ(-50, -50, -50), new XYZ(50, 50, 50)) : new BoundingBoxXYZ(_sectionBox.Min, _sectionBox.Max) { Transform = _sectionBox.Transform };
-
-        public void SetSectionBox(BoundingBoxXYZ boundingBoxXYZ)
-        {
-            Document?.CheckModifiable();
-            Change(() => _sectionBox, x => _sectionBox = x, boundingBoxXYZ == null ? null : new BoundingBoxXYZ(boundingBoxXYZ.Min, boundingBoxXYZ.Max) { Transform = boundingBoxXYZ.Transform });
-            Change(() => _sectionBoxActive, x => _sectionBoxActive = x, boundingBoxXYZ != null);
         }
 
         internal override void CloneKindInternal(View source)
@@ -648,22 +607,10 @@ namespace Autodesk.Revit.DB
             return sheet;
         }
 
-        public static ViewSheet CreatePlaceholder(Document document)
-        {
-            var s = Create(document, ElementId.InvalidElementId);
-            s.IsPlaceholder = true;
-            return s;
-        }
-
         public ISet<ElementId> GetAllPlacedViews() =>
             new HashSet<ElementId>(Document.AllElements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
 
-        public ICollection<ElementId> GetAllViewports() =>
-            Document.AllElements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
-
         public ISet<ElementId> GetAllRevisionIds() => new HashSet<ElementId>(AdditionalRevisionIdsInternal);
-
-        public ICollection<ElementId> GetAdditionalRevisionIds() => AdditionalRevisionIdsInternal.ToList();
 
         public void SetAdditionalRevisionIds(ICollection<ElementId> revisionIds)
         {
@@ -686,8 +633,6 @@ namespace Autodesk.Revit.DB
         internal List<CurveLoop> ShapeInternal;
 
         public bool ShapeSet => _view.CropShapeInternal != null;
-        public bool CanHaveShape => _view is ViewPlan || _view is ViewSection;
-        public bool CanHaveAnnotationCrop => CanHaveShape;
 
         public IList<CurveLoop> GetCropShape()
         {
@@ -701,21 +646,6 @@ namespace Autodesk.Revit.DB
             return new List<CurveLoop> { loop };
         }
 
-        public void SetCropShape(CurveLoop boundary)
-        {
-            _view.Document?.CheckModifiable();
-            var old = _view.CropShapeInternal;
-            _view.Document?.RecordUndo(() => _view.CropShapeInternal = old);
-            _view.CropShapeInternal = new List<CurveLoop> { boundary };
-        }
-
-        public void RemoveCropRegionShape()
-        {
-            _view.Document?.CheckModifiable();
-            var old = _view.CropShapeInternal;
-            _view.Document?.RecordUndo(() => _view.CropShapeInternal = old);
-            _view.CropShapeInternal = null;
-        }
     }
 
     public partial class View
@@ -762,15 +692,9 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId ?? ElementId.InvalidElementId; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color ?? Color.InvalidColorValue; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId fillPatternId) { CutForegroundPatternId = fillPatternId ?? ElementId.InvalidElementId; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { SurfaceBackgroundPatternColor = color ?? Color.InvalidColorValue; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId fillPatternId) { SurfaceBackgroundPatternId = fillPatternId ?? ElementId.InvalidElementId; return this; }
-        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId linePatternId) { ProjectionLinePatternId = linePatternId ?? ElementId.InvalidElementId; return this; }
         public OverrideGraphicSettings SetProjectionLineWeight(int lineWeight) { ProjectionLineWeight = CheckWeight(lineWeight); return this; }
         public OverrideGraphicSettings SetCutLineWeight(int lineWeight) { CutLineWeight = CheckWeight(lineWeight); return this; }
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
-        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel detailLevel) { DetailLevel = detailLevel; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { IsSurfaceForegroundPatternVisible = visible; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternVisible(bool visible) { IsCutForegroundPatternVisible = visible; return this; }
 
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency)
         {
@@ -821,14 +745,6 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> GetCategories() => _categories.ToList();
 
-        public void SetCategories(ICollection<ElementId> categories)
-        {
-            Document?.CheckModifiable();
-            Change(() => _categories, v => _categories = v, categories.ToList());
-        }
-
-        public ElementFilter GetElementFilter() => _filter;
-
         public bool SetElementFilter(ElementFilter elementFilter)
         {
             Document?.CheckModifiable();
@@ -846,7 +762,6 @@ namespace Autodesk.Revit.DB
     public partial class ColorFillScheme
     {
         public ElementId CategoryId { get; internal set; } = ElementId.InvalidElementId;
-        public ElementId AreaSchemeId { get; internal set; } = ElementId.InvalidElementId;
         public string Title { get; set; } = "";
 
         public ElementId Duplicate(string name)
@@ -865,8 +780,6 @@ namespace Autodesk.Revit.DB
         internal ElevationMarker() { SetCategory(BuiltInCategory.OST_Elev); }
 
         public int MaximumViewCount => 4;
-        public int CurrentViewCount => _views.Count(v => v != ElementId.InvalidElementId && Document?.GetElement(v) != null);
-        public bool HasElevations() => CurrentViewCount > 0;
         public bool IsAvailableIndex(int index) => index >= 0 && index < 4 && (_views[index] == ElementId.InvalidElementId || Document?.GetElement(_views[index]) == null);
         public ElementId GetViewId(int index) => index >= 0 && index < 4 ? _views[index] : ElementId.InvalidElementId;
 

@@ -28,9 +28,5 @@ namespace Autodesk.Revit.UI
             lock (Shown) Shown.Add(_id.Guid);
         }
 
-        public bool IsShown()
-        {
-            lock (Shown) return Shown.Contains(_id.Guid);
-        }
     }
 }
