@@ -13,7 +13,7 @@ namespace RevitMCPCommandSet.Services
     ///
     /// OVERWRITE GUARD: loading a family that is already in the project reloads it and can
     /// overwrite parameter values on instances already placed. It is therefore refused
-    /// unless the caller sends overwrite_existing:true.
+    /// unless the caller sends overwriteExisting:true.
     /// </summary>
     public class LoadFamilyEventHandler : IExternalEventHandler, RevitMCPSDK.API.Interfaces.IWaitableExternalEventHandler, ICompletionReset
     {
@@ -85,7 +85,7 @@ namespace RevitMCPCommandSet.Services
                         placed_instances = placedInstances,
                         detail = "'" + requestedName + "' is already in this project with " + placedInstances + " placed instance(s). "
                                + "Loading over it can change geometry and parameters on elements the user has ALREADY positioned, "
-                               + "so this was refused. Resend with overwrite_existing:true only if that is intended.",
+                               + "so this was refused. Resend with overwriteExisting:true only if that is intended.",
                         symbols = SymbolsOf(doc, existing)
                     };
                     return;

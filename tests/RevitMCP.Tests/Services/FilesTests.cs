@@ -50,7 +50,12 @@ namespace RevitMCP.Tests.Services
             File.WriteAllText(rfa, "{\"family\":{\"category\":\"OST_Furniture\",\"types\":[{\"name\":\"1800mm\"},{\"name\":\"2400mm\"}]}}");
             var loaded = Ok("load_family", new { path = rfa });
             Assert.Equal(2, loaded["symbols"].Count());
-            Assert.Equal("family_already_present", (string)Call("load_family", new { path = rfa })["reason"]);
+            var refused = Call("load_family", new { path = rfa });
+            Assert.Equal("family_already_present", (string)refused["reason"]);
+            // Following the refusal's advice loads over the family, leaving one of that name.
+            Assert.Contains("Resend with overwriteExisting:true", (string)refused["detail"]);
+            Assert.True((bool)Ok("load_family", new { path = rfa, overwriteExisting = true })["overwrote_existing"]);
+            Assert.Single(new FilteredElementCollector(Doc).OfClass(typeof(Family)), f => f.Name == "Bench");
             Assert.Contains("Unknown fileRefId", Call("inspect_local_file", new { fileRefId = "f_000000000000" }).ToString());
         }
     }

@@ -21,6 +21,9 @@ namespace RevitMCP.Tests.Services
             Assert.Contains(Id(beam).ToString(), pair.ToString());
             var detect = Ok("detect_clashes", new { elementIds1 = new[] { Id(duct) }, elementIds2 = new[] { Id(beam) } })["response"];
             Assert.Equal(1, (int)detect["count"]);
+            // A built-in category (negative id) filters the whole-model check; none given means all.
+            Assert.Equal(0, (int)Ok("detect_clashes", new { categoryId = (long)BuiltInCategory.OST_DuctCurves })["response"]["count"]);
+            Assert.Equal(1, (int)Ok("detect_clashes", new { })["response"]["count"]);
             Assert.Contains("categoryA is required", Call("clash_detection", new { categoryB = "OST_Walls" }).ToString());
 
             // Costs: 45 per square foot of a wall's surface.

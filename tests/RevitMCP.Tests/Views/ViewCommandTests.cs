@@ -112,6 +112,9 @@ namespace RevitMCP.Tests.Views
         {
             var sheet = NewSheet();
             var plan = First<ViewPlan>();
+            // The dry run previews the centre in mm, as asked, and places nothing.
+            var preview = Call("place_viewport", new { sheetNumber = sheet.SheetNumber, viewId = Id(plan), center = new { x = 400, y = 300 }, dryRun = true })["preview"]["center"];
+            Assert.Equal((400.0, 300.0, 0), ((double)preview["x"], (double)preview["y"], new FilteredElementCollector(doc).OfClass(typeof(Viewport)).GetElementCount()));
             Assert.True((bool)Call("place_viewport", new { sheetNumber = sheet.SheetNumber, viewId = Id(plan), center = new { x = 400, y = 300 } })["success"]);
             var vp = First<Viewport>();
             Assert.Equal((sheet.Id, plan.Id, 400.0), (vp.SheetId, vp.ViewId, Math.Round(vp.GetBoxCenter().X * 304.8, 6)));
@@ -149,6 +152,10 @@ namespace RevitMCP.Tests.Views
             Assert.True((bool)Call("create_reference_plane", new { bubbleEnd = new { x = 0, y = 0, z = 0 }, freeEnd = new { x = 0, y = 5000, z = 0 } })["success"]);
             Assert.Equal(5000, Math.Round(First<ReferencePlane>().FreeEnd.Y * 304.8, 6));
             Assert.Equal(0, (int)Call("create_scope_box", new { action = "list" })["response"]["count"]);
+            // A scope box 30 x 20 x 10 ft (made as Revit's UI would) is listed in mm.
+            using (doc.Unchecked()) { var sb = doc.AddElement(new Element()); sb.SetCategory(BuiltInCategory.OST_VolumeOfInterest); sb.BoxInternal = new BoundingBoxXYZ { Max = new XYZ(30, 20, 10) }; }
+            var listed = Call("create_scope_box", new { action = "list" })["response"]["scopeBoxes"].Single();
+            Assert.Equal((9144.0, 6096.0, 3048.0), (Math.Round((double)listed["maxX_mm"], 6), Math.Round((double)listed["maxY_mm"], 6), Math.Round((double)listed["maxZ_mm"], 6)));
             Assert.True((bool)Call("create_spot_elevation", new { elementId = level.Id.Value, origin = new { x = 0, y = 0, z = 0 } })["success"]);
             Assert.True((bool)Call("create_keynote", new { elementId = level.Id.Value, location = new { x = 0, y = 0, z = 0 } })["success"]);
             Assert.Contains(level.Id, First<IndependentTag>().GetTaggedLocalElementIds());

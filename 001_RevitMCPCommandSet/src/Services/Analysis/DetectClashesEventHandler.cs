@@ -47,7 +47,7 @@ namespace RevitMCPCommandSet.Services.Analysis
                 if (useCategoryMode)
                 {
                     var collector = new FilteredElementCollector(doc).WhereElementIsNotElementType();
-                    if (categoryId.HasValue && categoryId.Value > 0)
+                    if (categoryId.HasValue && categoryId.Value != 0 && categoryId.Value != ElementId.InvalidElementId.Value)
                     {
                         var categoryFilter = new ElementCategoryFilter(CreateElementId(categoryId.Value));
                         collector = collector.WherePasses(categoryFilter);

@@ -33,12 +33,12 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                         {
                             elementId = GetElementIdValue(e),
                             name = e.Name,
-                            minX_mm = bb?.Min?.X,
-                            minY_mm = bb?.Min?.Y,
-                            minZ_mm = bb?.Min?.Z,
-                            maxX_mm = bb?.Max?.X,
-                            maxY_mm = bb?.Max?.Y,
-                            maxZ_mm = bb?.Max?.Z
+                            minX_mm = bb?.Min?.X * 304.8,
+                            minY_mm = bb?.Min?.Y * 304.8,
+                            minZ_mm = bb?.Min?.Z * 304.8,
+                            maxX_mm = bb?.Max?.X * 304.8,
+                            maxY_mm = bb?.Max?.Y * 304.8,
+                            maxZ_mm = bb?.Max?.Z * 304.8
                         };
                     })
                     .ToList();

@@ -145,7 +145,7 @@ namespace RevitMCPCommandSet.Services.Views
                             kind,
                             sheetId = sheetId.GetValue().ToString(),
                             viewId = viewId.GetValue().ToString(),
-                            center = new { x = mmCenter.X, y = mmCenter.Y, z = mmCenter.Z }
+                            center = new { x = data.Center.X, y = data.Center.Y, z = data.Center.Z }
                         }
                     };
                     return;
