@@ -8,9 +8,16 @@ namespace Autodesk.Revit.DB
 {
     public partial class TextNote
     {
-        /// <summary>Notes here are never rotated: text runs along X, lines stack along Y.</summary>
-        public XYZ BaseDirection => XYZ.BasisX;
-        public XYZ UpDirection => XYZ.BasisY;
+        /// <summary>Text runs along the note's rotation in its view's plane; lines stack at right angles to it.</summary>
+        public XYZ BaseDirection => InViewPlane(0);
+        public XYZ UpDirection => InViewPlane(Math.PI / 2);
+
+        private XYZ InViewPlane(double turn)
+        {
+            var view = Document?.GetElement(OwnerViewId) as View;
+            double a = ((Location as LocationPoint)?.Rotation ?? 0) + turn;
+            return (view?.RightDirection ?? XYZ.BasisX) * Math.Cos(a) + (view?.UpDirection ?? XYZ.BasisY) * Math.Sin(a);
+        }
 
         internal List<Leader> LeadersInternal = new List<Leader>();
 

@@ -237,7 +237,13 @@ namespace Autodesk.Revit.DB
             var box = get_BoundingBox(null);
             if (box == null) return null;
             var g = new GeometryElement();
-            g.Items.Add(Solid.Box(box.Min, box.Max));
+            var solid = Solid.Box(box.Min, box.Max);
+            if (options?.ComputeReferences == true)
+            {
+                foreach (var f in solid.FaceList) f.Reference = new Reference(Id, ElementReferenceType.REFERENCE_TYPE_SURFACE, null, f);
+                foreach (var e in solid.EdgeList) e.Reference = new Reference(Id, ElementReferenceType.REFERENCE_TYPE_LINEAR, null, e);
+            }
+            g.Items.Add(solid);
             return g;
         }
 

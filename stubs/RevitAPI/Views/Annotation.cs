@@ -12,6 +12,8 @@ namespace Autodesk.Revit.DB
         private XYZ _coord = XYZ.Zero;
         private double _width = -1;
         internal bool BoldInternal;
+        internal HorizontalTextAlignment HAlignInternal = HorizontalTextAlignment.Left;
+        internal VerticalTextAlignment VAlignInternal = VerticalTextAlignment.Top;
 
         public string Text
         {
@@ -76,7 +78,7 @@ namespace Autodesk.Revit.DB
         internal override void OnClonedInternal(Element source)
         {
             base.OnClonedInternal(source);
-            if (source is TextElement t) { _text = t._text; _coord = t._coord; _width = t._width; BoldInternal = t.BoldInternal; }
+            if (source is TextElement t) { _text = t._text; _coord = t._coord; _width = t._width; BoldInternal = t.BoldInternal; HAlignInternal = t.HAlignInternal; VAlignInternal = t.VAlignInternal; }
         }
     }
 
@@ -87,19 +89,21 @@ namespace Autodesk.Revit.DB
         public TextNoteType TextNoteType => Document?.GetElement(GetTypeId()) as TextNoteType;
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
-            Make(document, viewId, position, -1, text, typeId);
+            Make(document, viewId, position, -1, text, new TextNoteOptions(typeId));
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, ElementId typeId) =>
-            Make(document, viewId, position, width, text, typeId);
+            Make(document, viewId, position, width, text, new TextNoteOptions(typeId));
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, TextNoteOptions options) =>
-            Make(document, viewId, position, -1, text, options?.TypeId);
+            Make(document, viewId, position, -1, text, options ?? new TextNoteOptions());
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, TextNoteOptions options) =>
-            Make(document, viewId, position, width, text, options?.TypeId);
+            Make(document, viewId, position, width, text, options ?? new TextNoteOptions());
 
-        private static TextNote Make(Document document, ElementId viewId, XYZ position, double width, string text, ElementId typeId)
+        /// <summary>The note's point is its text box's anchor: the box lies along the options' rotation, placed by their alignment.</summary>
+        private static TextNote Make(Document document, ElementId viewId, XYZ position, double width, string text, TextNoteOptions options)
         {
+            var typeId = options.TypeId;
             document.CheckModifiable();
             if (!(document.GetElement(viewId) is View view) || view.IsTemplate || view is View3D || view is TableView)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view that can hold text notes.");
@@ -108,7 +112,9 @@ namespace Autodesk.Revit.DB
             var n = new TextNote();
             n.TypeIdInternal = typeId;
             n.OwnerViewId = viewId;
-            n.Location = new LocationPoint(position ?? XYZ.Zero);
+            n.Location = new LocationPoint(position ?? XYZ.Zero, options.Rotation);
+            n.HAlignInternal = options.HorizontalAlignment;
+            n.VAlignInternal = options.VerticalAlignment;
             document.AddElement(n);
             using (document.Unchecked())
             {
@@ -119,6 +125,17 @@ namespace Autodesk.Revit.DB
             return n;
         }
 
+        /// <summary>The text box in model units (paper size times the view's scale) around its anchor.</summary>
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            var owner = Document?.GetElement(OwnerViewId) as View;
+            if (owner == null) return base.get_BoundingBox(view);
+            double s = owner is ViewSheet ? 1 : owner.Scale, w = Width * s, h = Height * s;
+            double x0 = HAlignInternal == HorizontalTextAlignment.Left ? 0 : HAlignInternal == HorizontalTextAlignment.Center ? -w / 2 : -w;
+            double y0 = VAlignInternal == VerticalTextAlignment.Top ? -h : VAlignInternal == VerticalTextAlignment.Middle ? -h / 2 : 0;
+            XYZ b = BaseDirection, u = UpDirection;
+            return BoundingBoxXYZ.Of(new[] { (x0, y0), (x0 + w, y0), (x0, y0 + h), (x0 + w, y0 + h) }.Select(p => Coord + b * p.Item1 + u * p.Item2));
+        }
     }
 
     public partial class TextNoteType

@@ -86,7 +86,7 @@ namespace Autodesk.Revit.DB
             int edge = Math.Max(16, Math.Min(options.PixelSize, 15000));
             foreach (var v in views)
             {
-                string path = views.Count == 1 ? stem + ext : stem + " - " + v.ViewType + " - " + v.Name + ext;
+                string path = views.Count == 1 ? stem + ext : stem + " - " + ExportNameOf(v) + ext;
                 int w = options.FitDirection == FitDirectionType.Horizontal ? edge : edge * 4 / 3;
                 int h = options.FitDirection == FitDirectionType.Horizontal ? edge * 3 / 4 : edge;
                 if (ext == ".png") File.WriteAllBytes(path, PlaceholderPng(w, h));
@@ -102,7 +102,7 @@ namespace Autodesk.Revit.DB
             if (options == null || options.Combine || views.Count == 1)
                 WritePlaceholder(Path.Combine(folder, name + ".pdf"), "PDF", views);
             else
-                foreach (var v in views) WritePlaceholder(Path.Combine(folder, name + " - " + v.Name + ".pdf"), "PDF", new List<View> { v });
+                foreach (var v in views) WritePlaceholder(Path.Combine(folder, name + " - " + ExportNameOf(v) + ".pdf"), "PDF", new List<View> { v });
             return true;
         }
 
@@ -110,9 +110,13 @@ namespace Autodesk.Revit.DB
         {
             var vs = ExportViews(folder, views?.ToList());
             if (vs.Count == 1 || (options?.MergedViews ?? false)) WritePlaceholder(Path.Combine(folder, name + ".dwg"), "DWG", vs);
-            else foreach (var v in vs) WritePlaceholder(Path.Combine(folder, name + " - " + v.Name + ".dwg"), "DWG", new List<View> { v });
+            else foreach (var v in vs) WritePlaceholder(Path.Combine(folder, name + " - " + ExportNameOf(v) + ".dwg"), "DWG", new List<View> { v });
             return true;
         }
+
+        /// <summary>One exported file of a view set is named by the view's type and name (a sheet's by its number and name), so no two views share a file.</summary>
+        private static string ExportNameOf(View v) =>
+            v is ViewSheet s ? "Sheet - " + s.SheetNumber + " - " + s.Name : v.ViewType + " - " + v.Name;
 
         public bool Export(string folder, string name, IFCExportOptions options)
         {

@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
     public partial class ScheduleSheetInstance
     {
         internal override void WriteExtra(JObject extra) { base.WriteExtra(extra); extra["scheduleId"] = ScheduleId.Value; extra["point"] = Document.P(Point); }
-        internal override void ReadExtra(JObject extra) { base.ReadExtra(extra); ScheduleId = new ElementId((long?)extra["scheduleId"] ?? -1); Point = Document.P(extra["point"]) ?? XYZ.Zero; }
+        internal override void ReadExtra(JObject extra) { base.ReadExtra(extra); ScheduleId = new ElementId((long?)extra["scheduleId"] ?? -1); _point = Document.P(extra["point"]) ?? XYZ.Zero; }
     }
 
     public partial class TextElement
@@ -64,6 +64,8 @@ namespace Autodesk.Revit.DB
             extra["text"] = Text; extra["coord"] = Document.P(Coord);
             if (_width > 0) extra["width"] = _width;
             if (BoldInternal) extra["bold"] = true;
+            if (HAlignInternal != HorizontalTextAlignment.Left) extra["horizontalAlignment"] = HAlignInternal.ToString();
+            if (VAlignInternal != VerticalTextAlignment.Top) extra["verticalAlignment"] = VAlignInternal.ToString();
         }
 
         internal override void ReadExtra(JObject extra)
@@ -71,6 +73,8 @@ namespace Autodesk.Revit.DB
             base.ReadExtra(extra);
             _text = (string)extra["text"] ?? ""; _coord = Document.P(extra["coord"]) ?? XYZ.Zero;
             _width = (double?)extra["width"] ?? -1; BoldInternal = (bool?)extra["bold"] ?? false;
+            if (Enum.TryParse<HorizontalTextAlignment>((string)extra["horizontalAlignment"], out var h)) HAlignInternal = h;
+            if (Enum.TryParse<VerticalTextAlignment>((string)extra["verticalAlignment"], out var v)) VAlignInternal = v;
         }
     }
 

@@ -91,21 +91,38 @@ namespace Autodesk.Revit.DB
             var rows = new List<List<string>>();
             if (def.ShowHeaders) rows.Add(fields.Select(f => f.ColumnHeading).ToList());
             var elements = def.ElementsInternal().ToList();
-            var data = elements.Select(e => fields.Select(f => f.TextOf(e)).ToList()).ToList();
             foreach (var sg in Enumerable.Range(0, def.GetSortGroupFieldCount()).Select(def.GetSortGroupField).Reverse())
             {
-                int idx = fields.FindIndex(f => f.FieldId == sg.FieldId);
-                if (idx < 0) continue;
-                data = (sg.SortOrder == ScheduleSortOrder.Descending
-                    ? data.OrderByDescending(r => r[idx], StringComparer.OrdinalIgnoreCase)
-                    : data.OrderBy(r => r[idx], StringComparer.OrdinalIgnoreCase)).ToList();
+                var f = def.Fields.FirstOrDefault(x => x.FieldId == sg.FieldId);
+                if (f == null) continue;
+                elements = (sg.SortOrder == ScheduleSortOrder.Descending
+                    ? elements.OrderByDescending(f.SortKeyOf, ScheduleField.SortOrderOfKeys)
+                    : elements.OrderBy(f.SortKeyOf, ScheduleField.SortOrderOfKeys)).ToList();
             }
+            var data = elements.Select(e => fields.Select(f => f.TextOf(e)).ToList()).ToList();
             if (!def.IsItemized)
                 data = data.GroupBy(r => string.Join("\u0001", r)).Select(g => g.First()).ToList();
             rows.AddRange(data);
             if (def.ShowGrandTotal)
-                rows.Add(fields.Select((f, i) => i == 0 ? "Grand total: " + elements.Count : "").ToList());
+                rows.Add(fields.Select((f, i) => f.DisplayType == ScheduleFieldDisplayType.Totals ? f.TotalOf(elements)
+                    : i == 0 ? "Grand total: " + elements.Count : "").ToList());
             return rows;
+        }
+
+        /// <summary>
+        /// The box of the schedule placed at a sheet point (its top left corner): a title row and the body's rows high, its
+        /// columns wide, each column as wide as its longest text, in the default text type's size.
+        /// </summary>
+        internal BoundingBoxXYZ SheetBoxInternal(XYZ point)
+        {
+            var type = Document?.GetElement(Document.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType));
+            double size = type?.get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble() ?? 2.5 / 304.8, charW = size * 0.65, rowH = size * 1.6;
+            var body = GetTableData().GetSectionData(SectionType.Body);
+            double width = Enumerable.Range(0, body.NumberOfColumns)
+                .Sum(c => (Enumerable.Range(0, body.NumberOfRows).Max(r => body.GetCellText(r, c).Length) + 2) * charW);
+            width = Math.Max(width, (Name.Length + 2) * charW);
+            double height = (1 + body.NumberOfRows) * rowH;
+            return new BoundingBoxXYZ(new XYZ(point.X, point.Y - height, point.Z), new XYZ(point.X + width, point.Y, point.Z));
         }
     }
 
@@ -275,6 +292,32 @@ namespace Autodesk.Revit.DB
             return owner.LookupParameter(_source.NameInternal);
         }
 
+        /// <summary>What a sort compares: the number of a numeric parameter, else the cell text.</summary>
+        internal object SortKeyOf(Element e)
+        {
+            var p = FieldType == ScheduleFieldType.Count ? null : ParamOf(e);
+            if (p != null && p.HasValue && p.StorageType == StorageType.Double) return p.AsDouble();
+            if (p != null && p.HasValue && p.StorageType == StorageType.Integer) return (double)p.AsInteger();
+            return TextOf(e);
+        }
+
+        /// <summary>Numbers by value, anything else by its text.</summary>
+        internal static readonly IComparer<object> SortOrderOfKeys = Comparer<object>.Create((a, b) =>
+            a is double x && b is double y ? x.CompareTo(y) : StringComparer.OrdinalIgnoreCase.Compare(Convert.ToString(a), Convert.ToString(b)));
+
+        /// <summary>The column's total over the elements, shown as its values are.</summary>
+        internal string TotalOf(List<Element> elements)
+        {
+            if (FieldType == ScheduleFieldType.Count) return elements.Count.ToString();
+            var values = elements.Select(ParamOf).Where(p => p != null && p.HasValue && p.StorageType == StorageType.Double).ToList();
+            if (values.Count == 0) return "";
+            var unit = values[0].DisplayUnit();
+            double sum = values.Sum(p => p.AsDouble());
+            if (unit == null) return sum.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+            string sym = UnitUtils.SymbolOf(unit);
+            return UnitUtils.ConvertFromInternalUnits(sum, unit).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + (sym.Length > 0 ? " " + sym : "");
+        }
+
         internal string TextOf(Element e)
         {
             if (FieldType == ScheduleFieldType.Count) return "1";
@@ -418,7 +461,22 @@ namespace Autodesk.Revit.DB
         internal ScheduleSheetInstance() { SetCategory(BuiltInCategory.OST_ScheduleGraphics); }
 
         public ElementId ScheduleId { get; private set; } = ElementId.InvalidElementId;
-        public XYZ Point { get; set; } = XYZ.Zero;
+        private XYZ _point = XYZ.Zero;
+
+        /// <summary>The schedule's top left corner on the sheet.</summary>
+        public XYZ Point
+        {
+            get => _point;
+            set { Document?.CheckModifiable(); Change(() => _point, v => _point = v, value ?? XYZ.Zero); }
+        }
+
+        public override BoundingBoxXYZ get_BoundingBox(View view) => (Document?.GetElement(ScheduleId) as ViewSchedule)?.SheetBoxInternal(_point);
+
+        internal override void OnLocationChangedInternal(Transform t)
+        {
+            base.OnLocationChangedInternal(t);
+            Point = t.OfPoint(_point);
+        }
         public bool IsTitleblockRevisionSchedule => (Document?.GetElement(ScheduleId) as ViewSchedule)?.IsTitleblockRevisionSchedule ?? false;
 
         public static ScheduleSheetInstance Create(Document document, ElementId viewSheetId, ElementId scheduleId, XYZ origin)
@@ -426,7 +484,7 @@ namespace Autodesk.Revit.DB
             document.CheckModifiable();
             if (!(document.GetElement(viewSheetId) is ViewSheet)) throw new Autodesk.Revit.Exceptions.ArgumentException("viewSheetId is not a sheet.");
             if (!(document.GetElement(scheduleId) is ViewSchedule s)) throw new Autodesk.Revit.Exceptions.ArgumentException("scheduleId is not a schedule.");
-            var i = new ScheduleSheetInstance { ScheduleId = scheduleId, Point = origin ?? XYZ.Zero };
+            var i = new ScheduleSheetInstance { ScheduleId = scheduleId, _point = origin ?? XYZ.Zero };
             i.OwnerViewId = viewSheetId;
             i.Name = s.Name;
             return document.AddElement(i);

@@ -90,9 +90,20 @@ namespace Autodesk.Revit.DB
 
         // ---- crop ----
 
+        /// <summary>The view's own crop box, or the one its scope box gives (a plan keeps its own depth).</summary>
         public BoundingBoxXYZ CropBox
         {
-            get => new BoundingBoxXYZ(_cropBox.Min, _cropBox.Max) { Transform = _cropBox.Transform };
+            get
+            {
+                var scopeId = ParamList.FirstOrDefault(p => p.BuiltIn == BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP)?.AsElementId();
+                var scope = scopeId == null || scopeId == ElementId.InvalidElementId ? null : Document?.GetElement(scopeId)?.get_BoundingBox(null);
+                if (scope == null) return new BoundingBoxXYZ(_cropBox.Min, _cropBox.Max) { Transform = _cropBox.Transform };
+                var toView = _cropBox.Transform.Inverse;
+                var b = BoundingBoxXYZ.Of(new[] { scope.Min.X, scope.Max.X }.SelectMany(x => new[] { scope.Min.Y, scope.Max.Y }
+                    .SelectMany(y => new[] { scope.Min.Z, scope.Max.Z }.Select(z => toView.OfPoint(new XYZ(x, y, z))))));
+                if (this is ViewPlan) b = new BoundingBoxXYZ(new XYZ(b.Min.X, b.Min.Y, _cropBox.Min.Z), new XYZ(b.Max.X, b.Max.Y, _cropBox.Max.Z));
+                return new BoundingBoxXYZ(b.Min, b.Max) { Transform = _cropBox.Transform };
+            }
             set
             {
                 Document?.CheckModifiable();
@@ -115,6 +126,16 @@ namespace Autodesk.Revit.DB
         }
 
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
+
+        /// <summary>Plans, sections and 3D views carry the Scope Box parameter, none assigned until it is set.</summary>
+        internal override void EnsureDerivedParameters()
+        {
+            base.EnsureDerivedParameters();
+            if (!(this is ViewPlan || this is View3D || ViewType == ViewType.Section) || ParamList.Any(p => p.BuiltIn == BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP)) return;
+            var scope = new Parameter(this, new InternalDefinition("Scope Box", BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP, SpecOf(StorageType.ElementId), StorageType.ElementId), StorageType.ElementId, false);
+            scope.SetDerived(ElementId.InvalidElementId);
+            ParamList.Add(scope);
+        }
 
         public XYZ ViewDirection => this is ViewPlan ? -XYZ.BasisZ : _cropBox.Transform.BasisZ;
         public XYZ UpDirection => this is ViewPlan ? XYZ.BasisY : _cropBox.Transform.BasisY;

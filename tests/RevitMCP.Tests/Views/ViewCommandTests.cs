@@ -96,6 +96,19 @@ namespace RevitMCP.Tests.Views
             Assert.Equal("Levels", First<ViewSchedule>().Name);
             var data = Call("manage_schedule", new { action = "get_data", scheduleName = "Levels" });
             Assert.Equal(new[] { "4000 mm", "0 mm" }, data["rows"].Select(r => (string)r[0]));
+
+            // Lengths sort as numbers, the grand total sums the totalled column; the schedule placed on a sheet has its box.
+            using (var t = new Transaction(doc, "walls")) { t.Start(); foreach (var ft in new[] { 20.0, 15, 40 }) Wall.Create(doc, Line.CreateBound(XYZ.Zero, new XYZ(ft, 0, 0)), First<Level>().Id, false); t.Commit(); }
+            Assert.True((bool)Call("manage_schedule", new { action = "create", categoryName = "OST_Walls", name = "Walls", fields = new[] { "Type", "Length" },
+                sortGroupFields = new[] { new { field = "Length", descending = true } }, showGrandTotal = true, totalFields = new[] { "Length" } })["ok"]);
+            var walls = Call("manage_schedule", new { action = "get_data", scheduleName = "Walls" })["rows"];
+            Assert.Equal(new[] { "12192 mm", "6096 mm", "4572 mm", "22860 mm" }, walls.Select(r => (string)r[1]));
+            Assert.Equal("Grand total: 3", (string)walls.Last()[0]);
+            var sheet = NewSheet();
+            var placed = Call("place_viewport", new { sheetNumber = sheet.SheetNumber, viewId = Id(First<ViewSchedule>(v => v.Name == "Walls")), center = new { x = 300, y = 200 } });
+            Assert.Equal("schedule_instance", (string)placed["kind"]);
+            var box = First<ScheduleSheetInstance>().get_BoundingBox(sheet);
+            Assert.Equal((300.0, 200.0), (Math.Round((box.Min.X + box.Max.X) / 2 * 304.8, 6), Math.Round((box.Min.Y + box.Max.Y) / 2 * 304.8, 6)));
         }
 
         [Fact]
@@ -105,6 +118,14 @@ namespace RevitMCP.Tests.Views
             Assert.True((bool)Call("manage_view_graphics", new { action = "override_category", viewId = view, categoryNames = new[] { "OST_Levels" }, lineColor = "#FF0000", halftone = true, lineWeight = 5 })["ok"]);
             var read = Call("manage_view_graphics", new { action = "list_overrides", viewId = view, categoryNames = new[] { "OST_Levels" } })["categories"][0];
             Assert.Equal(("#FF0000", true, 5), ((string)read["projectionLineColor"], (bool)read["halftone"], (int)read["projectionLineWeight"]));
+
+            // A plan takes the model's scope box, and its crop follows the box.
+            var scope = new Element { BoxInternal = new BoundingBoxXYZ(new XYZ(0, 0, 0), new XYZ(30, 20, 40)) };
+            scope.SetCategory(BuiltInCategory.OST_VolumeOfInterest);
+            using (doc.Unchecked()) { doc.AddElement(scope); scope.Name = "Scope Box 1"; }
+            var extents = Call("manage_view_graphics", new { action = "set_view_extents", viewId = view, scopeBoxName = "Scope Box 1" });
+            Assert.Equal(Id(scope), (string)extents["readback"]["scope_box_id"]);
+            Assert.Equal((30.0, 20.0), (First<ViewPlan>().CropBox.Max.X, First<ViewPlan>().CropBox.Max.Y));
         }
 
         [Fact]
@@ -133,6 +154,10 @@ namespace RevitMCP.Tests.Views
             File.Delete(png);
             Assert.True((bool)Call("export_document", new { format = "pdf", folderPath = folder, fileName = "set", approve = true })["success"]);
             Assert.True(File.Exists(Path.Combine(folder, "set.pdf")));
+            // The floor and ceiling plans of one name export to two files.
+            var level1 = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Where(v => v.Name == "Level 1").Select(Id).ToArray();
+            Assert.True((bool)Call("export_document", new { format = "dwg", folderPath = folder, fileName = "plans", viewIds = level1, approve = true })["success"]);
+            Assert.Equal(2, Directory.GetFiles(folder, "plans - *.dwg").Length);
             Assert.Contains("approve:true", (string)Call("export_document", new { format = "ifc", folderPath = folder, fileName = "m" })["error"]);
             // The image is re-encoded with WPF, which this machine does not have (README).
             Assert.Contains("PresentationCore", Call("export_view_image", new { maxEdgePx = 500 }).ToString());
@@ -152,6 +177,16 @@ namespace RevitMCP.Tests.Views
             Assert.True((bool)Call("create_spot_elevation", new { elementId = level.Id.Value, origin = new { x = 0, y = 0, z = 0 } })["success"]);
             Assert.True((bool)Call("create_keynote", new { elementId = level.Id.Value, location = new { x = 0, y = 0, z = 0 } })["success"]);
             Assert.Contains(level.Id, First<IndependentTag>().GetTaggedLocalElementIds());
+            Wall wall;
+            using (var t = new Transaction(doc, "wall")) { t.Start(); wall = Wall.Create(doc, Line.CreateBound(XYZ.Zero, new XYZ(20, 0, 0)), level.Id, false); t.Commit(); }
+            Assert.True((bool)Call("create_keynote", new { elementId = wall.Id.Value, location = new { x = 1000, y = 500, z = 0 } })["success"]);
+            Assert.Contains(wall.Id, First<IndependentTag>(g => g.GetTaggedLocalElementIds().Contains(wall.Id)).GetTaggedLocalElementIds());
+            // A note made at 90 degrees, centred: its box runs along Y, centred on its point.
+            var note = Call("send_code_to_revit", new { code = "var o = new TextNoteOptions(document.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType)) { Rotation = Math.PI / 2, "
+                + "HorizontalAlignment = HorizontalTextAlignment.Center }; return TextNote.Create(document, document.ActiveView.Id, new XYZ(10, 10, 0), \"Room 101\", o).Id.Value;" });
+            var noteBox = Call("get_element_details", new { elementIds = new[] { (long)note["result"] } })["elements"][0]["boundingBoxMm"];
+            Assert.Equal((3048.0, 1300.0), ((double)noteBox["min"]["x"], (double)noteBox["max"]["y"] - (double)noteBox["min"]["y"]));
+            Assert.Equal(3048.0, ((double)noteBox["min"]["y"] + (double)noteBox["max"]["y"]) / 2, 6);
             Assert.Equal("Standard", (string)Call("create_detail_component", new { familyName = "Detail Item", location = new { x = 0, y = 0, z = 0 } })["response"]["typeName"]);
             long rev = (long)Call("manage_revisions", new { action = "Create", description = "Tender" })["response"]["revisionId"];
             Call("manage_revisions", new { action = "Issue", revisionId = rev });
