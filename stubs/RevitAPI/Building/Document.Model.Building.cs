@@ -88,18 +88,22 @@ namespace Autodesk.Revit.DB
             return type.GetType() == own.GetType() && type.Category?.Id == own.Category?.Id;
         }
 
-        /// <summary>The volume of the element given to the material: the element's box when the material is its material (or its type's).</summary>
-        public double GetMaterialVolume(ElementId materialId)
+        /// <summary>The volume of the element given to the material, when the material is its material (or its type's).</summary>
+        public double GetMaterialVolume(ElementId materialId) => UsesMaterial(materialId) ? MaterialVolumeInternal(materialId) : 0;
+
+        /// <summary>The area given to the material, when the material is its material (or its type's).</summary>
+        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial) => UsesMaterial(materialId) ? MaterialAreaInternal(materialId) : 0;
+
+        /// <summary>The volume of a material the element uses: here its box; hosts and family instances compute their own.</summary>
+        internal virtual double MaterialVolumeInternal(ElementId materialId)
         {
-            if (!UsesMaterial(materialId)) return 0;
             var b = get_BoundingBox(null);
             return b == null ? 0 : Math.Max(0, b.Max.X - b.Min.X) * Math.Max(0, b.Max.Y - b.Min.Y) * Math.Max(0, b.Max.Z - b.Min.Z);
         }
 
-        /// <summary>The area painted or given to the material: the element box's largest face.</summary>
-        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial)
+        /// <summary>The area of a material the element uses: here its box's largest face.</summary>
+        internal virtual double MaterialAreaInternal(ElementId materialId)
         {
-            if (!UsesMaterial(materialId)) return 0;
             var b = get_BoundingBox(null);
             if (b == null) return 0;
             double dx = Math.Max(0, b.Max.X - b.Min.X), dy = Math.Max(0, b.Max.Y - b.Min.Y), dz = Math.Max(0, b.Max.Z - b.Min.Z);

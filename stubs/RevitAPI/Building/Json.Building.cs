@@ -91,6 +91,23 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public partial class HostObjAttributes
+    {
+        internal override void WriteExtra(JObject extra)
+        {
+            base.WriteExtra(extra);
+            if (_structure != null) extra["layers"] = new JArray(_structure.GetLayers().Select(l => new JArray(l.Width, l.Function.ToString(), l.MaterialId.Value)));
+        }
+
+        internal override void ReadExtra(JObject extra)
+        {
+            base.ReadExtra(extra);
+            if (extra["layers"] is JArray layers)
+                _structure = new CompoundStructure(layers.OfType<JArray>().Select(l => new CompoundStructureLayer((double)l[0],
+                    Enum.TryParse((string)l[1], out MaterialFunctionAssignment f) ? f : MaterialFunctionAssignment.Structure, BuildingJson.Id(l[2]))));
+        }
+    }
+
     public partial class WallType
     {
         internal override void WriteExtra(JObject extra)

@@ -266,6 +266,42 @@ namespace Autodesk.Revit.DB
             var pts = LinesInternal.SelectMany(l => new[] { l.Item1, l.Item2 }).Select(t.OfPoint).ToList();
             return new BoundingBoxXYZ(new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)), new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z) + 1e-3));
         }
+
+        /// <summary>Saves the import category with its layers (subcategory and line style ids) and the lines.</summary>
+        internal override void WriteExtra(Newtonsoft.Json.Linq.JObject extra)
+        {
+            base.WriteExtra(extra);
+            if (IsLinked) extra["linked"] = true;
+            if (Category == null || Category.BuiltInCategory != BuiltInCategory.INVALID) return;
+            var styles = Document?.AllElements.OfType<GraphicsStyle>().ToList() ?? new List<GraphicsStyle>();
+            extra["importCategory"] = new Newtonsoft.Json.Linq.JObject
+            {
+                ["id"] = Category.Id.Value, ["name"] = Category.Name,
+                ["layers"] = new Newtonsoft.Json.Linq.JArray(Category.SubCategories.Select(c => new Newtonsoft.Json.Linq.JArray(c.Id.Value, c.Name,
+                    styles.FirstOrDefault(g => g.Category == c)?.Id.Value ?? -1))),
+            };
+            extra["lines"] = new Newtonsoft.Json.Linq.JArray(LinesInternal.Select(l => new Newtonsoft.Json.Linq.JArray(BuildingJson.P(l.Item1), BuildingJson.P(l.Item2), l.Item3.Value)));
+        }
+
+        /// <summary>Rebuilds the import category (for this instance, its type and the layers' line styles) and the lines.</summary>
+        internal override void ReadExtra(Newtonsoft.Json.Linq.JObject extra)
+        {
+            base.ReadExtra(extra);
+            IsLinked = (bool?)extra["linked"] ?? false;
+            if (!(extra["importCategory"] is Newtonsoft.Json.Linq.JObject c)) return;
+            var category = Document.Settings.Categories.Find(new ElementId((long)c["id"]));
+            if (category == null)
+            {
+                category = new Category((string)c["name"], new ElementId((long)c["id"]), BuiltInCategory.INVALID, CategoryType.Model);
+                Document.Settings.Categories.Custom.Add(category);
+            }
+            foreach (var l in c["layers"].OfType<Newtonsoft.Json.Linq.JArray>())
+                Document.GetElement(BuildingJson.Id(l[2]))?.SetCategory(category.AddSub((string)l[1], new ElementId((long)l[0])));
+            SetCategory(category);
+            Document.GetElement(GetTypeId())?.SetCategory(category);
+            if (extra["lines"] is Newtonsoft.Json.Linq.JArray lines)
+                LinesInternal = lines.OfType<Newtonsoft.Json.Linq.JArray>().Select(l => Tuple.Create(BuildingJson.P(l[0]), BuildingJson.P(l[1]), BuildingJson.Id(l[2]))).ToList();
+        }
     }
 
     public partial class Document
@@ -300,7 +336,12 @@ namespace Autodesk.Revit.DB
             var type = link ? (ElementType)new CADLinkType { ExternalPathInternal = Path.GetFullPath(file) } : new ElementType();
             type.Name = name;
             var category = new Category(name, NewIdInternal(), BuiltInCategory.INVALID, CategoryType.Model);
+            Settings.Categories.Custom.Add(category);
+            RecordUndo(() => Settings.Categories.Custom.Remove(category));
             type.SetCategory(category);
+            double unit = UnitUtils.ConvertToInternalUnits(1, UnitOf(options.Unit));
+            type.SetParam(BuiltInParameter.LINEAR_UNIT, LabelUtils.GetLabelForUnit(UnitOf(options.Unit)));
+            type.SetParam(BuiltInParameter.IMPORT_BASE_FACTOR, 1.0);
             AddElement(type);
 
             var inst = new ImportInstance { IsLinked = link };
@@ -322,7 +363,7 @@ namespace Autodesk.Revit.DB
                 return styles[layer] = style.Id;
             }
             List<string> layers = null;
-            var lines = Path.GetExtension(file).Equals(".dxf", StringComparison.OrdinalIgnoreCase) ? DxfLines(file, out layers) : null;
+            var lines = Path.GetExtension(file).Equals(".dxf", StringComparison.OrdinalIgnoreCase) ? DxfLines(file, unit, out layers) : null;
             if (lines != null)
             {
                 foreach (var l in layers) StyleOf(l);
@@ -341,14 +382,18 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        /// <summary>The layer table and the LINE / LWPOLYLINE segments of an ASCII DXF, in feet (drawing units taken as millimetres).</summary>
-        private static List<Tuple<XYZ, XYZ, string>> DxfLines(string file, out List<string> layers)
+        /// <summary>The unit an import option names; by default the drawing is read in millimetres.</summary>
+        private static ForgeTypeId UnitOf(ImportUnit unit) =>
+            unit == ImportUnit.Foot ? UnitTypeId.Feet : unit == ImportUnit.Inch ? UnitTypeId.Inches : unit == ImportUnit.Meter ? UnitTypeId.Meters
+            : unit == ImportUnit.Decimeter ? UnitTypeId.Decimeters : unit == ImportUnit.Centimeter ? UnitTypeId.Centimeters : UnitTypeId.Millimeters;
+
+        /// <summary>The layer table and the LINE / LWPOLYLINE segments (a closed polyline back to its start) of an ASCII DXF, in feet (toFeet: feet per drawing unit).</summary>
+        private static List<Tuple<XYZ, XYZ, string>> DxfLines(string file, double toFeet, out List<string> layers)
         {
             layers = new List<string>();
             var result = new List<Tuple<XYZ, XYZ, string>>();
             string[] rows;
             try { rows = File.ReadAllLines(file); } catch (IOException) { return null; }
-            const double mm = 1 / 304.8;
             string section = null, entity = null, layer = "0";
             var codes = new Dictionary<int, double>();
             var poly = new List<XYZ>();
@@ -356,10 +401,13 @@ namespace Autodesk.Revit.DB
             {
                 if (section != "ENTITIES") return;
                 if (entity == "LINE" && codes.ContainsKey(10) && codes.ContainsKey(11))
-                    result.Add(Tuple.Create(new XYZ(codes[10] * mm, codes.GetValueOrDefault(20) * mm, codes.GetValueOrDefault(30) * mm),
-                                            new XYZ(codes[11] * mm, codes.GetValueOrDefault(21) * mm, codes.GetValueOrDefault(31) * mm), layer));
+                    result.Add(Tuple.Create(new XYZ(codes[10] * toFeet, codes.GetValueOrDefault(20) * toFeet, codes.GetValueOrDefault(30) * toFeet),
+                                            new XYZ(codes[11] * toFeet, codes.GetValueOrDefault(21) * toFeet, codes.GetValueOrDefault(31) * toFeet), layer));
                 if (entity == "LWPOLYLINE")
+                {
                     for (int i = 0; i + 1 < poly.Count; i++) result.Add(Tuple.Create(poly[i], poly[i + 1], layer));
+                    if (((int)codes.GetValueOrDefault(70) & 1) != 0 && poly.Count > 2) result.Add(Tuple.Create(poly[poly.Count - 1], poly[0], layer));
+                }
             }
             for (int i = 0; i + 1 < rows.Length; i += 2)
             {
@@ -377,8 +425,8 @@ namespace Autodesk.Revit.DB
                 if (code == 8) { layer = value; if (!layers.Contains(value)) layers.Add(value); continue; }
                 if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d))
                 {
-                    if (entity == "LWPOLYLINE" && code == 10) poly.Add(new XYZ(d * mm, 0, 0));
-                    else if (entity == "LWPOLYLINE" && code == 20 && poly.Count > 0) poly[poly.Count - 1] = new XYZ(poly[poly.Count - 1].X, d * mm, 0);
+                    if (entity == "LWPOLYLINE" && code == 10) poly.Add(new XYZ(d * toFeet, 0, 0));
+                    else if (entity == "LWPOLYLINE" && code == 20 && poly.Count > 0) poly[poly.Count - 1] = new XYZ(poly[poly.Count - 1].X, d * toFeet, 0);
                     else codes[code] = d;
                 }
             }

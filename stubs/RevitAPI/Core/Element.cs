@@ -164,7 +164,7 @@ namespace Autodesk.Revit.DB
             : st == StorageType.String ? SpecTypeId.String.Text : st == StorageType.ElementId ? SpecTypeId.Reference.Material : new ForgeTypeId("");
 
         /// <summary>
-        /// Derived parameters (type name, family name, type), refreshed before a lookup; other areas
+        /// Derived parameters (type name, family name, type; workset when workshared), refreshed before a lookup; other areas
         /// override it for their own and call the base.
         /// </summary>
         internal virtual void EnsureDerivedParameters()
@@ -180,6 +180,7 @@ namespace Autodesk.Revit.DB
                 Derived(BuiltInParameter.ELEM_TYPE_PARAM, _typeId, false);
                 Derived(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, _typeId, false);
             }
+            if (!(this is ElementType) && Document?.IsWorkshared == true) Derived(BuiltInParameter.ELEM_PARTITION_PARAM, WorksetId.IntegerValue, false);
         }
 
         /// <summary>Creates or refreshes a derived built-in parameter without recording a change.</summary>

@@ -82,6 +82,14 @@ namespace Autodesk.Revit.DB
                 SetDerived(typeId);
                 return true;
             }
+            if (BuiltIn == BuiltInParameter.ELEM_PARTITION_PARAM)
+            {
+                var ws = new WorksetId((int)value);
+                if (Element?.Document?.GetWorksetTable().GetWorkset(ws)?.Kind != WorksetKind.UserWorkset) return false;
+                Element.Change(() => Element.WorksetId, v => Element.WorksetId = v, ws);
+                SetDerived(ws.IntegerValue);
+                return true;
+            }
             SetRaw(value);
             Element?.OnParameterSet(this);
             return true;
@@ -127,6 +135,7 @@ namespace Autodesk.Revit.DB
                 case StorageType.String: return (string)_value;
                 case StorageType.Integer:
                     if (Definition.GetDataType() == SpecTypeId.Boolean.YesNo) return AsInteger() != 0 ? "Yes" : "No";
+                    if (BuiltIn == BuiltInParameter.ELEM_PARTITION_PARAM) return Element?.Document?.GetWorksetTable().GetWorkset(new WorksetId(AsInteger()))?.Name;
                     return AsInteger().ToString(CultureInfo.InvariantCulture);
                 case StorageType.ElementId:
                     var id = AsElementId();
@@ -257,6 +266,10 @@ namespace Autodesk.Revit.DB
             A(BuiltInParameter.INSTANCE_ELEVATION_PARAM, "Elevation from Level", SpecTypeId.Length);
             A(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM, "Offset from Host", SpecTypeId.Length);
             A(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM, "Sill Height", SpecTypeId.Length);
+            A(BuiltInParameter.FAMILY_WIDTH_PARAM, "Width", SpecTypeId.Length);
+            A(BuiltInParameter.FAMILY_HEIGHT_PARAM, "Height", SpecTypeId.Length);
+            A(BuiltInParameter.LINEAR_UNIT, "Import Units", SpecTypeId.String.Text, true);
+            A(BuiltInParameter.IMPORT_BASE_FACTOR, "Import Scale", SpecTypeId.Number, true);
             A(BuiltInParameter.PHASE_CREATED, "Phase Created", null);
             A(BuiltInParameter.PHASE_DEMOLISHED, "Phase Demolished", null);
             A(BuiltInParameter.VIEW_NAME, "View Name", SpecTypeId.String.Text);

@@ -47,8 +47,31 @@ namespace RevitMCP.Tests.Services
             Assert.Contains("No placed room", Call("analyze_layout_design", new { roomIds = new[] { 999999 } })["message"].ToString());
             foreach (var method in new[] { "check_building_code_compliance", "optimize_room_layout", "validate_spatial_relationships" })
                 Assert.Contains(Id(room).ToString(), Ok(method, new { roomIds = new[] { Id(room) } })["response"].ToString());
+            // A 700 mm door is below the egress width, the 915 mm one is not.
+            var (narrow, wide) = Build(() =>
+            {
+                var s = Symbol(BuiltInCategory.OST_Doors);
+                var n = (FamilySymbol)s.Duplicate("0700 x 2134mm");
+                n.LookupParameter("Width").Set(700 * Mm);
+                n.Activate(); s.Activate();
+                return (Doc.Create.NewFamilyInstance(new XYZ(1500 * Mm, 0, 0), n, south, Level("Level 1"), Autodesk.Revit.DB.Structure.StructuralType.NonStructural),
+                        Doc.Create.NewFamilyInstance(new XYZ(4500 * Mm, 0, 0), s, south, Level("Level 1"), Autodesk.Revit.DB.Structure.StructuralType.NonStructural));
+            });
+            var violations = Ok("check_building_code_compliance", new { roomIds = new[] { Id(room) } })["response"]["violations"];
+            Assert.Contains(violations, v => (long)v["elementId"] == Id(narrow));
+            Assert.DoesNotContain(violations, v => (long)v["elementId"] == Id(wide));
             Assert.Contains("Office", Ok("run_energy_analysis", new { })["response"].ToString());
-            Assert.Contains(Id(window).ToString(), Ok("get_element_spatial_data", new { elementIds = new[] { Id(window) } }).ToString());
+            // A desk's box is its type's width by depth (1525 x 762 mm).
+            var desk = Build(() =>
+            {
+                var s = new FilteredElementCollector(Doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().First(t => t.Name == "1525 x 762mm");
+                s.Activate();
+                return Doc.Create.NewFamilyInstance(new XYZ(3000 * Mm, 12000 * Mm, 0), s, Level("Level 1"), Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            });
+            var spatial = Ok("get_element_spatial_data", new { elementIds = new[] { Id(window), Id(desk) } });
+            Assert.Contains(Id(window).ToString(), spatial.ToString());
+            var size = spatial["response"]["data"].Single(e => (long)e["elementId"] == Id(desk))["boundingBox"]["dimensions"];
+            Assert.Equal((1525.0, 762.0), (System.Math.Round((double)size["width"]), System.Math.Round((double)size["depth"])));
             Assert.Contains(Id(south).ToString(), Ok("get_obstacles", new { categories = new[] { "OST_Walls" }, levelName = "Level 1" }).ToString());
         }
     }

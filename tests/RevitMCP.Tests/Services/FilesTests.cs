@@ -26,7 +26,8 @@ namespace RevitMCP.Tests.Services
         public void LocalFilesAreInspectedLinkedAndLoaded()
         {
             string dxf = Attach("plan.dxf", "0\nSECTION\n2\nTABLES\n0\nTABLE\n2\nLAYER\n0\nLAYER\n2\nWalls\n0\nENDTAB\n0\nENDSEC\n0\nSECTION\n2\nENTITIES\n"
-                + "0\nLINE\n8\nWalls\n10\n0\n20\n0\n11\n5000\n21\n0\n0\nTEXT\n8\nNotes\n10\n0\n20\n0\n1\nKitchen\n0\nENDSEC\n0\nEOF\n");
+                + "0\nLINE\n8\nWalls\n10\n0\n20\n0\n11\n5000\n21\n0\n0\nTEXT\n8\nNotes\n10\n0\n20\n0\n1\nKitchen\n"
+                + "0\nLWPOLYLINE\n8\nRooms\n90\n3\n70\n1\n10\n0\n20\n0\n10\n3000\n20\n0\n10\n0\n20\n4000\n0\nENDSEC\n0\nEOF\n");
             var inspected = Ok("inspect_local_file", new { fileRefId = dxf });
             Assert.Equal("dxf", (string)inspected["kind"]);
             Assert.Contains("Kitchen", (string)inspected["summary"]);
@@ -34,6 +35,7 @@ namespace RevitMCP.Tests.Services
             var linked = Ok("link_local_file", new { fileRefId = dxf, mode = "link" });
             var layers = Ok("read_cad_layers", new { elementId = (long)linked["instanceId"] })["layers"];
             Assert.Equal(1, (long)layers.Single(l => (string)l["name"] == "Walls")["objects"]);
+            Assert.Equal(3, (long)layers.Single(l => (string)l["name"] == "Rooms")["objects"]);
 
             // A stand-in model file linked as a Revit link, then listed and read.
             var other = new Autodesk.Revit.ApplicationServices.Application().NewProjectDocument(null);
@@ -52,6 +54,13 @@ namespace RevitMCP.Tests.Services
             Assert.Equal(2, loaded["symbols"].Count());
             Assert.Equal("family_already_present", (string)Call("load_family", new { path = rfa })["reason"]);
             Assert.Contains("Unknown fileRefId", Call("inspect_local_file", new { fileRefId = "f_000000000000" }).ToString());
+
+            // Saved and reopened, the CAD link keeps its layers and lines.
+            Doc.SaveAs(Path.Combine(dir, "model.rvt"));
+            File.Copy(Path.Combine(dir, "model.rvt"), Path.Combine(dir, "reopened.rvt"));
+            RevitMCP.Tests.Support.BridgeFixture.Revit.OpenDocument(Path.Combine(dir, "reopened.rvt"));
+            var reread = Ok("read_cad_layers", new { elementId = (long)linked["instanceId"] });
+            Assert.Equal(("cad_link", 3), ((string)reread["kind"], (int)reread["layers"].Single(l => (string)l["name"] == "Rooms")["objects"]));
         }
     }
 }

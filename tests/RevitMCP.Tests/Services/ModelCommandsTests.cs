@@ -42,9 +42,18 @@ namespace RevitMCP.Tests.Services
             Assert.Contains("Level 1", Ok("get_project_context", new { }).ToString());
             Assert.True((bool)Ok("get_element_relationships", new { elementIds = new[] { Id(a) } })["success"]);
             Assert.Contains("Desk", Ok("get_furniture_catalog", new { includeInactive = true }).ToString());
-            Assert.True((double)Ok("calculate_carbon_footprint", new { elementIds = new[] { Id(a) } })["response"]["totalCarbonKgCo2e"] >= 0);
+            // The wall type's 200 mm concrete layer over 3 m by 3 m: 1.8 m³ at 159 kg CO2e per m³.
+            var carbon = Ok("calculate_carbon_footprint", new { elementIds = new[] { Id(a) } })["response"];
+            Assert.Equal(3 * 3 * 0.2 * 159, (double)carbon["totalCarbonKgCo2e"], 1);
+            Assert.Contains("Concrete", carbon["breakdownByMaterial"].ToString());
             Ok("bind_shared_parameters", new { });
             Assert.Contains("Default", Ok("get_routing_preferences", new { }).ToString());
+
+            // Workshared, an element moves to another workset through its Workset parameter.
+            Doc.IsWorkshared = true;
+            Ok("manage_phases_worksets", new { action = "create_workset", worksetName = "Structure" });
+            Ok("manage_phases_worksets", new { action = "set_element_workset", elementIds = new[] { Id(b).ToString() }, worksetName = "Structure" });
+            Assert.Equal("Structure", b.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM).AsValueString());
         }
     }
 }
