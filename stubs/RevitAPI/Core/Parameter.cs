@@ -237,6 +237,14 @@ namespace Autodesk.Revit.DB
             A(BuiltInParameter.RBS_VELOCITY, "Velocity", SpecTypeId.HvacVelocity, true);
             A(BuiltInParameter.RBS_PIPE_VELOCITY_PARAM, "Velocity", SpecTypeId.PipingVelocity, true);
             A(BuiltInParameter.RBS_PRESSURE_DROP, "Pressure Drop", SpecTypeId.HvacPressure, true);
+            A(ConnectorElement.FlowDirectionParam, "Flow Direction", SpecTypeId.Int.Integer);
+            A(BuiltInParameter.RBS_PIPE_INNER_DIAM_PARAM, "Inner Diameter", SpecTypeId.PipeSize, true);
+            A(BuiltInParameter.ELEC_APPARENT_LOAD, "Apparent Load", SpecTypeId.ApparentPower);
+            A(BuiltInParameter.RBS_ELEC_PANEL_BRANCH_CIRCUIT_APPARENT_LOAD_PHASEA, "Apparent Load Phase A", SpecTypeId.ApparentPower, true);
+            A(BuiltInParameter.RBS_ELEC_PANEL_BRANCH_CIRCUIT_APPARENT_LOAD_PHASEB, "Apparent Load Phase B", SpecTypeId.ApparentPower, true);
+            A(BuiltInParameter.RBS_ELEC_PANEL_BRANCH_CIRCUIT_APPARENT_LOAD_PHASEC, "Apparent Load Phase C", SpecTypeId.ApparentPower, true);
+            A(BuiltInParameter.ROOM_DESIGN_SUPPLY_AIRFLOW_PARAM, "Specified Supply Airflow", SpecTypeId.AirFlow);
+            A(BuiltInParameter.ROOM_ACTUAL_SUPPLY_AIRFLOW_PARAM, "Actual Supply Airflow", SpecTypeId.AirFlow, true);
             A(BuiltInParameter.WALL_USER_HEIGHT_PARAM, "Unconnected Height", SpecTypeId.Length);
             A(BuiltInParameter.WALL_BASE_CONSTRAINT, "Base Constraint", null);
             A(BuiltInParameter.WALL_HEIGHT_TYPE, "Top Constraint", null);

@@ -48,7 +48,21 @@ namespace Autodesk.Revit.DB
         public FlowDirectionType Direction { get; internal set; } = FlowDirectionType.Bidirectional;
         public FlowDirectionType AssignedFlowDirection { get; set; } = FlowDirectionType.Bidirectional;
         public double AssignedFlow { get; set; }
-        public double Flow { get; internal set; }
+        /// <summary>
+        /// The air through the connector (HVAC): a terminal's or duct's flow, else that of the duct
+        /// joined to it, else what it serves.
+        /// </summary>
+        public double Flow
+        {
+            get
+            {
+                if (Domain != Domain.DomainHvac || Owner == null) return 0;
+                var carrier = Owner is MEPCurve || Owner.Category?.BuiltInCategory == BuiltInCategory.OST_DuctTerminal ? Owner
+                    : LiveRefs.Select(r => r.Owner).FirstOrDefault(o => o is MEPCurve);
+                return carrier != null ? carrier.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM)?.AsDouble() ?? 0
+                    : MEPCurve.ServedFlow(Owner, new[] { this });
+            }
+        }
         public double AssignedFixtureUnits { get; set; }
         public string Description { get; set; } = "";
 

@@ -20,6 +20,9 @@ namespace Autodesk.Revit.DB
         public FlowDirectionType Direction => Def.Direction;
         public bool IsPrimary { get; internal set; }
 
+        /// <summary>The connector's Flow Direction parameter (0 bidirectional, 1 in, 2 out), by the id its callers read.</summary>
+        internal const BuiltInParameter FlowDirectionParam = (BuiltInParameter)(-1140219);
+
         public double Radius
         {
             get => Def.Shape == ConnectorProfileType.Round ? Def.Radius : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connector is not round.");
@@ -63,6 +66,7 @@ namespace Autodesk.Revit.DB
                     var ce = new ConnectorElement { Def = def, IsPrimary = first };
                     first = false;
                     familyDoc.AddElement(ce);
+                    ce.SetParam(FlowDirectionParam, (int)def.Direction);
                 }
         }
     }

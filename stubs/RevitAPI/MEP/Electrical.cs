@@ -76,8 +76,25 @@ namespace Autodesk.Revit.DB.Electrical
         public int Ways => PolesNumber;
         public double Length => MemberInstances.Select(m => (m.Location as LocationPoint)?.Point).Where(p => p != null && BaseEquipment?.Location is LocationPoint)
             .Sum(p => p.DistanceTo(((LocationPoint)BaseEquipment.Location).Point));
-        public double VoltageDrop => 0;
-        public string WireSizeString => "";
+        /// <summary>Voltage drop and wire size come from the wire type's conductor data, which no wire type here holds: they are unset.</summary>
+        public double VoltageDrop => throw NoWireData("voltage drop");
+        public string WireSizeString => throw NoWireData("wire size");
+
+        private Autodesk.Revit.Exceptions.InvalidOperationException NoWireData(string what) =>
+            new Autodesk.Revit.Exceptions.InvalidOperationException("The circuit's " + what + " is not computed: its wire type holds no conductor sizes or material.");
+
+        /// <summary>
+        /// A panel's apparent load on phases A, B and C: each circuit's load shared over the slots it
+        /// takes, slot n on phase (n - 1) mod the panel's number of phases.
+        /// </summary>
+        internal static double[] PhaseLoads(FamilyInstance panel, int phases)
+        {
+            var loads = new double[3];
+            phases = Math.Max(1, Math.Min(3, phases));
+            foreach (var c in panel.Document.AllElements.OfType<ElectricalSystem>().Where(s => s.BaseEquipmentIdInternal == panel.Id))
+                for (int k = 0; k < c.PolesNumber; k++) loads[(c.StartSlot + k - 1) % phases] += c.ApparentLoad / c.PolesNumber;
+            return loads;
+        }
 
         /// <summary>Attaches the circuit to a panel.</summary>
         public void SelectPanel(FamilyInstance panel)

@@ -54,7 +54,8 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// An instance of a family with connectors carries the MEP instance parameters its
-        /// category has: an air terminal its flow, an electrical device its voltage and poles.
+        /// category has: an air terminal its flow, an electrical device its voltage, poles and
+        /// apparent load (from its family's connector), a panel its circuits' load per phase.
         /// </summary>
         internal override void EnsureDerivedParameters()
         {
@@ -73,7 +74,12 @@ namespace Autodesk.Revit.DB
                 if (power == null) return;
                 Ensure(BuiltInParameter.RBS_ELEC_VOLTAGE, power.Params.TryGetValue(BuiltInParameter.RBS_ELEC_VOLTAGE, out var v) ? Convert.ToDouble(v) : 0.0);
                 Ensure(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, power.Params.TryGetValue(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, out var n) ? Convert.ToInt32(n) : 1);
-                Ensure(BuiltInParameter.ELEC_APPARENT_LOAD, 180.0);
+                Ensure(BuiltInParameter.ELEC_APPARENT_LOAD, power.Params.TryGetValue(BuiltInParameter.ELEC_APPARENT_LOAD, out var va) ? Convert.ToDouble(va) : 0.0);
+                if (cat != BuiltInCategory.OST_ElectricalEquipment) return;
+                var phases = ElectricalSystem.PhaseLoads(this, power.Params.TryGetValue(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, out var np) ? Convert.ToInt32(np) : 1);
+                Derived(BuiltInParameter.RBS_ELEC_PANEL_BRANCH_CIRCUIT_APPARENT_LOAD_PHASEA, phases[0]);
+                Derived(BuiltInParameter.RBS_ELEC_PANEL_BRANCH_CIRCUIT_APPARENT_LOAD_PHASEB, phases[1]);
+                Derived(BuiltInParameter.RBS_ELEC_PANEL_BRANCH_CIRCUIT_APPARENT_LOAD_PHASEC, phases[2]);
             }
         }
 

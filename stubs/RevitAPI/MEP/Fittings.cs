@@ -37,8 +37,12 @@ namespace Autodesk.Revit.Creation
             var trunkSide = new Connector(curve, curve.ConnectorManager.List.Count, connector.Domain, connector.Shape, ConnectorType.Curve)
             {
                 Origin = at,
-                Facing = (connector.Origin - at).IsZeroLength() ? XYZ.BasisZ : (connector.Origin - at).Normalize()
+                Facing = (connector.Origin - at).IsZeroLength() ? XYZ.BasisZ : (connector.Origin - at).Normalize(),
+                SystemClassificationInternal = connector.SystemClassificationInternal
             };
+            // The tap's opening on the trunk is the branch's size.
+            trunkSide.InitSize(connector.Shape == ConnectorProfileType.Round ? connector.Radius : 0,
+                connector.Shape != ConnectorProfileType.Round ? connector.Width : 0, connector.Shape != ConnectorProfileType.Round ? connector.Height : 0);
             var list = curve.ConnectorManager.List;
             list.Add(trunkSide);
             curve.Document?.RecordUndo(() => list.Remove(trunkSide));

@@ -90,13 +90,16 @@ namespace Autodesk.Revit.DB
         public double Height => get_Parameter(HeightParam)?.AsDouble()
             ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("This curve has no height.");
 
-        /// <summary>Length, size text and system name follow the curve and its size.</summary>
+        /// <summary>
+        /// Length (along the path), size text, system name, a pipe's inner diameter and a duct's
+        /// flow follow the curve, its size and the network.
+        /// </summary>
         internal override void EnsureDerivedParameters()
         {
             base.EnsureDerivedParameters();
             var c = CurveInternal;
             if (c == null) return;
-            SetDerived(BuiltInParameter.CURVE_ELEM_LENGTH, c.Length);
+            SetDerived(BuiltInParameter.CURVE_ELEM_LENGTH, PathLength);
             var d = Raw(DiameterParam);
             var w = Raw(WidthParam);
             var h = Raw(HeightParam);
@@ -104,6 +107,43 @@ namespace Autodesk.Revit.DB
                 : w != null && h != null ? Math.Round(w.AsDouble() * 304.8) + "x" + Math.Round(h.AsDouble() * 304.8) : null;
             if (size != null) SetDerived(BuiltInParameter.RBS_CALCULATED_SIZE, size);
             SetDerived(BuiltInParameter.RBS_SYSTEM_NAME_PARAM, MEPSystem?.Name ?? "");
+            if (this is Pipe pipe && d != null) SetDerived(BuiltInParameter.RBS_PIPE_INNER_DIAM_PARAM, pipe.InnerDiameterOf(d.AsDouble()));
+            if (CurveDomain == Domain.DomainHvac) Derived(BuiltInParameter.RBS_DUCT_FLOW_PARAM, ServedFlow(this, ConnectorManager.List));
+        }
+
+        /// <summary>The length along the curve's path (a flex's points, a wire's vertices).</summary>
+        internal virtual double PathLength => CurveInternal.Length;
+
+        internal static double Polyline(IList<XYZ> pts) =>
+            Enumerable.Range(1, Math.Max(0, pts.Count - 1)).Sum(i => pts[i - 1].DistanceTo(pts[i]));
+
+        /// <summary>
+        /// The air an element passes on through the given connectors: the flow of the air terminals
+        /// reached through them along ducts, fittings and accessories, on every side that does not
+        /// lead to equipment (the side the air comes from).
+        /// </summary>
+        internal static double ServedFlow(Element from, IEnumerable<Connector> sides)
+        {
+            double total = 0;
+            foreach (var side in sides)
+            {
+                double flow = 0;
+                bool source = false;
+                var seen = new HashSet<ElementId> { from.Id };
+                var queue = new Queue<Connector>(new[] { side });
+                while (queue.Count > 0)
+                    foreach (Connector r in queue.Dequeue().AllRefs)
+                    {
+                        var o = r.Owner;
+                        if (!seen.Add(o.Id)) continue;
+                        var cat = o.Category?.BuiltInCategory;
+                        if (cat == BuiltInCategory.OST_DuctTerminal) flow += o.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM)?.AsDouble() ?? 0;
+                        else if (cat == BuiltInCategory.OST_MechanicalEquipment) source = true;
+                        else foreach (var c in MEPSystem.ConnectorsOf(o).Where(x => x != r && x.Domain == Domain.DomainHvac)) queue.Enqueue(c);
+                    }
+                if (!source) total += flow;
+            }
+            return total;
         }
 
         private Parameter Raw(BuiltInParameter bip) => ParamList.FirstOrDefault(x => x.BuiltIn == bip);
@@ -230,6 +270,7 @@ namespace Autodesk.Revit.DB.Mechanical
 
         internal List<XYZ> PointsInternal = new List<XYZ>();
         public IList<XYZ> Points => PointsInternal;
+        internal override double PathLength => PointsInternal.Count > 1 ? Polyline(PointsInternal) : base.PathLength;
         public FlexDuctType FlexDuctType => Document?.GetElement(GetTypeId()) as FlexDuctType;
     }
 }
@@ -247,9 +288,23 @@ namespace Autodesk.Revit.DB.Plumbing
         {
             if (systemTypeId != null && systemTypeId != ElementId.InvalidElementId && !(document.GetElement(systemTypeId) is PipingSystemType))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The system type id is not a piping system type.");
-            var pipe = Make<Pipe>(document, pipeTypeId, levelId, startPoint, endPoint, systemTypeId, BuiltInCategory.OST_PipeCurves);
-            pipe.SetParam(BuiltInParameter.RBS_PIPE_INNER_DIAM_PARAM, pipe.Diameter * 0.9);
-            return pipe;
+            return Make<Pipe>(document, pipeTypeId, levelId, startPoint, endPoint, systemTypeId, BuiltInCategory.OST_PipeCurves);
+        }
+
+        /// <summary>
+        /// The inner diameter of a pipe of this nominal diameter: the size's in the segment the
+        /// type's routing preferences use, else the diameter less a wall of 1 mm + 4 % of it.
+        /// </summary>
+        internal double InnerDiameterOf(double diameter)
+        {
+            var rpm = PipeType?.RoutingPreferenceManager;
+            for (int i = 0; i < (rpm?.GetNumberOfRules(RoutingPreferenceRuleGroupType.Segments) ?? 0); i++)
+            {
+                var size = (Document.GetElement(rpm.GetRule(RoutingPreferenceRuleGroupType.Segments, i).MEPPartId) as Segment)?
+                    .GetSizes().FirstOrDefault(x => Math.Abs(x.NominalDiameter - diameter) < 1e-6);
+                if (size != null) return size.InnerDiameter;
+            }
+            return diameter - 2 * (1 / 304.8 + 0.04 * diameter);
         }
 
         public PipeType PipeType
@@ -299,6 +354,11 @@ namespace Autodesk.Revit.DB.Electrical
 
         internal List<XYZ> VerticesInternal = new List<XYZ>();
         public int NumberOfVertices => VerticesInternal.Count;
+        /// <summary>Through its vertices: an arc wire of three vertices is the arc through them.</summary>
+        internal override double PathLength => WiringType == WiringType.Arc && VerticesInternal.Count == 3
+            && (VerticesInternal[1] - VerticesInternal[0]).CrossProduct(VerticesInternal[2] - VerticesInternal[0]).GetLength() > 1e-9
+            ? Arc.Create(VerticesInternal[0], VerticesInternal[2], VerticesInternal[1]).Length
+            : VerticesInternal.Count > 1 ? Polyline(VerticesInternal) : base.PathLength;
         public XYZ GetVertex(int index) => VerticesInternal[index];
         public WiringType WiringType { get; internal set; }
 

@@ -101,6 +101,7 @@ namespace Autodesk.Revit.DB.Plumbing
     {
         internal List<XYZ> PointsInternal = new List<XYZ>();
         public IList<XYZ> Points => PointsInternal;
+        internal override double PathLength => PointsInternal.Count > 1 ? Polyline(PointsInternal) : base.PathLength;
     }
 }
 

@@ -21,18 +21,25 @@ namespace Autodesk.Revit.DB
         /// <summary>The system type element.</summary>
         internal MEPSystemType SystemTypeElement => Document?.GetElement(GetTypeId()) as MEPSystemType;
 
-        /// <summary>The terminals and equipment of the system (not the base equipment, not the network).</summary>
+        /// <summary>
+        /// The terminals and equipment of the system (not the base equipment, not the network); a
+        /// circuit's are the loads on it, not what its wires reach.
+        /// </summary>
         public ElementSet Elements
         {
             get
             {
                 var set = new ElementSet();
-                foreach (var e in Reachable().Where(x => IsMemberKind(x) && x.Id != BaseEquipmentIdInternal)) set.Insert(e);
+                foreach (var e in Loads().Where(x => x.Id != BaseEquipmentIdInternal)) set.Insert(e);
                 return set;
             }
         }
 
-        public bool IsEmpty => !Reachable().Any(IsMemberKind);
+        public bool IsEmpty => !Loads().Any();
+
+        private IEnumerable<Element> Loads() => this is ElectricalSystem
+            ? MemberIds.Select(id => Document?.GetElement(id)).Where(e => e != null)
+            : Reachable().Where(IsMemberKind);
 
         public FamilyInstance BaseEquipment => Document?.GetElement(BaseEquipmentIdInternal) as FamilyInstance;
 

@@ -101,6 +101,29 @@ namespace Autodesk.Revit.DB.Mechanical
         public double ActualLightingLoad => LookupParameter("Actual Lighting Load")?.AsDouble() ?? 0;
         public double ActualPowerLoad => LookupParameter("Actual Power Load")?.AsDouble() ?? 0;
         public Zone Zone => Document?.AllElements.OfType<Zone>().FirstOrDefault(z => z.SpaceIds.Contains(Id));
+
+        /// <summary>
+        /// A space carries its specified supply airflow (entered, 0 until set) and its actual one:
+        /// the flow of the supply air terminals of its level inside its boundary.
+        /// </summary>
+        internal override void EnsureDerivedParameters()
+        {
+            base.EnsureDerivedParameters();
+            if (DerivingInternal || Document == null) return;
+            DerivingInternal = true;
+            try
+            {
+                if (!ParamList.Any(p => p.BuiltIn == BuiltInParameter.ROOM_DESIGN_SUPPLY_AIRFLOW_PARAM))
+                    SetParam(BuiltInParameter.ROOM_DESIGN_SUPPLY_AIRFLOW_PARAM, 0.0);
+                var b = Boundary()?.Select(x => x.Start).ToList();
+                Derived(BuiltInParameter.ROOM_ACTUAL_SUPPLY_AIRFLOW_PARAM, b == null ? 0.0 : Document.AllElements.OfType<FamilyInstance>()
+                    .Where(t => t.Category?.BuiltInCategory == BuiltInCategory.OST_DuctTerminal && t.LevelId == LevelId
+                        && t.Location is LocationPoint lp && Polygon.Contains(b, lp.Point.X, lp.Point.Y)
+                        && t.MEPModel?.ConnectorManager?.List.Any(c => c.Domain == Domain.DomainHvac && c.DuctSystemType == DuctSystemType.SupplyAir) == true)
+                    .Sum(t => t.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM)?.AsDouble() ?? 0));
+            }
+            finally { DerivingInternal = false; }
+        }
     }
 
     /// <summary>An HVAC zone: its spaces, on one level and phase.</summary>

@@ -49,6 +49,17 @@ namespace RevitMCP.Tests.MEP
             var elbow = Get<FamilyInstance>(r["fittingId"][0]);
             Assert.Equal(new[] { ducts[0].Id.Value, ducts[1].Id.Value }, Joined(elbow));
             Assert.Equal(PartType.Elbow, ((MechanicalFitting)elbow.MEPModel).PartType);
+
+            // A tap: its opening on the trunk is the branch's size.
+            var tb = Ok("build_duct_network", new
+            {
+                levelName = "Level 1", zOffsetMm = 2700, ductTypeName = "Rectangular Duct: Default", systemTypeName = "Supply Air", strict = false,
+                network = new { segments = new[] {
+                    new { id = "T", fromXyMm = new[] { 0.0, 9000 }, toXyMm = new[] { 6000.0, 9000 }, shape = "rect", widthMm = 400, heightMm = 300 },
+                    new { id = "Br", fromXyMm = new[] { 3000.0, 9000 }, toXyMm = new[] { 3000.0, 11000 }, shape = "rect", widthMm = 300, heightMm = 200 } } }
+            })["byStage"]["ducts"].Select(Get<Duct>).ToArray();
+            var tap = Get<FamilyInstance>(Ok("create_duct_fitting", new { kind = "tap", ductIds = new[] { tb[1].Id.Value.ToString(), tb[0].Id.Value.ToString() } })["fittingId"][0]);
+            Assert.All(tap.MEPModel.ConnectorManager.Connectors.Cast<Connector>(), c => Assert.Equal((300.0, 200.0), (System.Math.Round(c.Width / Mm, 6), System.Math.Round(c.Height / Mm, 6))));
         }
 
         [Fact]
@@ -71,6 +82,7 @@ namespace RevitMCP.Tests.MEP
             var flex = Get<FlexDuct>(r["elementIds"][0]);
             Assert.Equal(3, flex.Points.Count);
             Assert.Equal(200, flex.Diameter / Mm, 6);
+            Assert.Equal(2 * System.Math.Sqrt(1000 * 1000 + 500 * 500), flex.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH).AsDouble() / Mm, 6);
         }
 
         [Fact]
@@ -96,7 +108,7 @@ namespace RevitMCP.Tests.MEP
         public void InspectFamilyAndInspectMepSystemReadConnectorsAndTheNetwork()
         {
             var family = Ok("inspect_family", new { familyTypeName = "Air Handling Unit: Standard" });
-            Assert.Equal(2, family["connectors"].Count());
+            Assert.Equal(new[] { "Out", "In" }, family["connectors"].Select(c => (string)c["flowDirection"]));
             var ducts = TwoDucts();
             Ok("create_duct_fitting", new { kind = "elbow", ductIds = ducts.Select(d => d.Id.Value.ToString()) });
             var walk = Ok("inspect_mep_system", new { rootElementId = ducts[0].Id.Value.ToString() });
@@ -118,11 +130,21 @@ namespace RevitMCP.Tests.MEP
             var panel = Place("Panelboard: 208V MLO", "electrical", 12000, 1200);
             var a = Place("Receptacle: Duplex", "electrical_fixture", 14000, 300);
             var b = Place("Receptacle: Duplex", "electrical_fixture", 16000, 300);
+            var other = Place("Receptacle: Duplex", "electrical_fixture", 18000, 300);
             var circuit = Build(() => ElectricalSystem.Create(Doc, new[] { a.Id }, ElectricalSystemType.PowerCircuit));
+            // Wires from the panel to a load of this circuit and to one on no circuit.
+            var view = new FilteredElementCollector(Doc).OfClass(typeof(ViewPlan)).First().Id;
+            var wireType = new FilteredElementCollector(Doc).OfClass(typeof(WireType)).First().Id;
+            Build(() => new[] { a, other }.Select(f => Wire.Create(Doc, wireType, view, WiringType.Chamfer, null,
+                f.MEPModel.ConnectorManager.Lookup(0), panel.MEPModel.ConnectorManager.Lookup(0))).ToList());
             Ok("manage_circuit", new { action = "add", circuitId = circuit.Id.Value.ToString(), elementIds = new[] { b.Id.Value.ToString() } });
-            Ok("manage_circuit", new { action = "assign_panel", circuitId = circuit.Id.Value.ToString(), panelId = panel.Id.Value.ToString() });
+            var assigned = Ok("manage_circuit", new { action = "assign_panel", circuitId = circuit.Id.Value.ToString(), panelId = panel.Id.Value.ToString() });
+            Assert.Equal(2, (int)assigned["details"]["element_count"]);
             Assert.Equal(new[] { a.Id, b.Id }, circuit.Elements.Cast<Element>().Select(e => e.Id).OrderBy(i => i.Value));
             Assert.Equal(panel.Id, circuit.BaseEquipment.Id);
+            // Its load is its receptacles' (180 VA each); without wire data no voltage drop or wire size is given.
+            var read = Ok("inspect_mep_system", new { rootElementId = circuit.Id.Value.ToString() })["electrical"];
+            Assert.Equal((360.0, JTokenType.Null, JTokenType.Null), (System.Math.Round((double)read["apparentLoadVA"], 6), read["voltageDropV"].Type, read["wireSize"].Type));
         }
 
         [Fact]
@@ -134,10 +156,12 @@ namespace RevitMCP.Tests.MEP
             var vft = new FilteredElementCollector(Doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().FirstOrDefault(t => t.ViewFamily == ViewFamily.FloorPlan)
                 ?? Build(() => { var t = new ViewFamilyType { ViewFamily = ViewFamily.FloorPlan }; t.Name = "Floor Plan"; return Doc.AddElement(t); });
             var plan = Build(() => ViewPlan.Create(Doc, vft.Id, level.Id));
-            var r = Ok("create_wire", new { viewId = plan.Id.Value.ToString(), wireTypeName = "THWN", wiringType = "Arc",
+            var r = Ok("create_wire", new { viewId = plan.Id.Value.ToString(), wireTypeName = "THWN", wiringType = "Chamfer", vertexPointsMm = new[] { new[] { 14000.0, 3000 } },
                 start = new { elementId = fixture.Id.Value.ToString(), connectorIndex = 0 }, end = new { elementId = panel.Id.Value.ToString(), connectorIndex = 0 } });
             var wire = Get<Wire>(r["ElementIds"][0]);
             Assert.Equal(new[] { panel.Id.Value, fixture.Id.Value }, Joined(wire));
+            // Its length runs through the vertex (on the level): (14000, 0, 300) - (14000, 3000, 0) - (12000, 0, 1200).
+            Assert.Equal(System.Math.Sqrt(3000 * 3000 + 300 * 300) + 3800, wire.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH).AsDouble() / Mm, 6);
         }
 
         [Fact]

@@ -34,6 +34,9 @@ namespace RevitMCP.Tests.MEP
             Assert.Equal(new[] { elbow.Id.Value }, Joined(ducts[0]));
             Assert.Equal(new[] { elbow.Id.Value, grille.Id.Value }, Joined(ducts[1]));
             Assert.Equal(150, UnitUtils.ConvertFromInternalUnits(grille.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).AsDouble(), UnitTypeId.LitersPerSecond), 6);
+            // Both ducts carry the grille's air, and so do their connectors.
+            Assert.All(ducts, d => Assert.Equal(150, UnitUtils.ConvertFromInternalUnits(d.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).AsDouble(), UnitTypeId.LitersPerSecond), 6));
+            Assert.Equal(150, UnitUtils.ConvertFromInternalUnits(ducts[0].ConnectorManager.Lookup(1).Flow, UnitTypeId.LitersPerSecond), 6);
             Assert.Equal("Supply Air 1", ducts[1].MEPSystem.Name);
             Assert.All(r["fidelity"], row => Assert.True((bool)row["ok"], row.ToString()));
             // Saved and opened again, the joins hold.
@@ -61,6 +64,8 @@ namespace RevitMCP.Tests.MEP
             var pipes = new FilteredElementCollector(Doc).OfClass(typeof(Pipe)).Cast<Pipe>().ToArray();
             Assert.Equal(2, pipes.Length);
             Assert.All(pipes, p => Assert.Equal(50, p.Diameter / Mm, 6));
+            // The inner diameter follows the 50 mm size (a 1 mm + 4 % wall), not the type's default.
+            Assert.All(pipes, p => Assert.Equal(44, p.get_Parameter(BuiltInParameter.RBS_PIPE_INNER_DIAM_PARAM).AsDouble() / Mm, 6));
             Assert.Single(Joined(pipes[0]).Intersect(Joined(pipes[1])));
         }
 

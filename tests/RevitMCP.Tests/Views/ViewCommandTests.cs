@@ -96,6 +96,37 @@ namespace RevitMCP.Tests.Views
             Assert.Equal("Levels", First<ViewSchedule>().Name);
             var data = Call("manage_schedule", new { action = "get_data", scheduleName = "Levels" });
             Assert.Equal(new[] { "4000 mm", "0 mm" }, data["rows"].Select(r => (string)r[0]));
+
+            // airflow_balance: a walled space asking 500 CFM, one 100 L/s diffuser in it.
+            var level = First<Level>(l => l.Name == "Level 1");
+            Autodesk.Revit.DB.Mechanical.Space space;
+            using (var t = new Transaction(doc, "space"))
+            {
+                t.Start();
+                var p = new[] { new XYZ(0, 0, 0), new XYZ(30, 0, 0), new XYZ(30, 20, 0), new XYZ(0, 20, 0) };
+                for (int i = 0; i < 4; i++) Wall.Create(doc, Line.CreateBound(p[i], p[(i + 1) % 4]), level.Id, false);
+                space = doc.Create.NewSpace(level, new UV(15, 10));
+                space.get_Parameter(BuiltInParameter.ROOM_DESIGN_SUPPLY_AIRFLOW_PARAM).Set(UnitUtils.ConvertToInternalUnits(500, UnitTypeId.CubicFeetPerMinute));
+                t.Commit();
+            }
+            Assert.True((bool)Call("create_air_terminal", new { familyTypeName = "Supply Diffuser: 600x600", levelName = "Level 1", xyzPoint = new { x = 3000, y = 3000, z = 2400 }, flowLps = 100, strict = false })["ok"]);
+            var balance = Call("manage_schedule", new { action = "airflow_balance", name = "Airflow" });
+            Assert.Equal((500.0, 211.888), (System.Math.Round((double)balance["balance"][0]["specifiedCfm"], 6), System.Math.Round((double)balance["balance"][0]["actualCfm"], 3)));
+            Assert.Equal(4, (int)Call("manage_schedule", new { action = "get_data", scheduleName = "Airflow" })["columnCount"]);
+
+            // panel_schedule: a circuit of two 180 VA receptacles on slot 1 loads phase A.
+            string Place(string type, string category) => (string)Call("place_mep_equipment", new { familyTypeName = type, category, xyzPoint = new { x = 0, y = 0, z = 300 }, levelName = "Level 1", strict = true })["elementIds"][0];
+            var panel = Place("Panelboard: 208V MLO", "electrical");
+            var loads = new[] { Place("Receptacle: Duplex", "electrical_fixture"), Place("Receptacle: Duplex", "electrical_fixture") };
+            using (var t = new Transaction(doc, "circuit"))
+            {
+                t.Start();
+                Autodesk.Revit.DB.Electrical.ElectricalSystem.Create(doc, loads.Select(i => new ElementId(long.Parse(i))).ToList(), Autodesk.Revit.DB.Electrical.ElectricalSystemType.PowerCircuit)
+                    .SelectPanel((FamilyInstance)doc.GetElement(new ElementId(long.Parse(panel))));
+                t.Commit();
+            }
+            var phases = Call("manage_schedule", new { action = "panel_schedule", panelId = panel })["schedule"]["loads"];
+            Assert.Equal(new[] { "360 VA", "0 VA", "0 VA" }, phases.Select(l => (string)l["valueFormatted"]));
         }
 
         [Fact]
