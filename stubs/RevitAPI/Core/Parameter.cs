@@ -253,6 +253,7 @@ namespace Autodesk.Revit.DB
             A(BuiltInParameter.ROOM_UPPER_OFFSET, "Limit Offset", SpecTypeId.Length);
             A(BuiltInParameter.ROOM_UPPER_LEVEL, "Upper Limit", null);
             A(BuiltInParameter.FAMILY_LEVEL_PARAM, "Level", null);
+            A(BuiltInParameter.FAMILY_CONTENT_PART_TYPE, "Part Type", SpecTypeId.Int.Integer, true);
             A(BuiltInParameter.SCHEDULE_LEVEL_PARAM, "Level", null);
             A(BuiltInParameter.INSTANCE_ELEVATION_PARAM, "Elevation from Level", SpecTypeId.Length);
             A(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM, "Offset from Host", SpecTypeId.Length);

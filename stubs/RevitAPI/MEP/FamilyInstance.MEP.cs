@@ -27,7 +27,10 @@ namespace Autodesk.Revit.DB
                 var defs = family.ConnectorDefs;
                 bool fitting = family.IsFittingPartType;
                 if (defs.Count == 0 && !fitting) return null;
-                _mepModel = fitting ? new MechanicalFitting(this) : new MEPModel(this);
+                var cat = Category?.BuiltInCategory;
+                // Fittings and duct or pipe accessories carry their part type.
+                _mepModel = fitting || cat == BuiltInCategory.OST_DuctAccessory || cat == BuiltInCategory.OST_PipeAccessory
+                    ? new MechanicalFitting(this) : new MEPModel(this);
                 for (int i = 0; i < defs.Count; i++)
                 {
                     var def = defs[i];
@@ -120,6 +123,13 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The family's part type (elbow, tee, ...), for fittings and accessories.</summary>
         internal PartType PartTypeInternal = PartType.Undefined;
+
+        /// <summary>The family's part type reads as its Part Type parameter.</summary>
+        internal override void EnsureDerivedParameters()
+        {
+            base.EnsureDerivedParameters();
+            if (PartTypeInternal != PartType.Undefined) Derived(BuiltInParameter.FAMILY_CONTENT_PART_TYPE, (int)PartTypeInternal);
+        }
 
         internal bool IsFittingPartType =>
             PartTypeInternal == PartType.Elbow || PartTypeInternal == PartType.Tee || PartTypeInternal == PartType.Cross

@@ -34,7 +34,7 @@ namespace Autodesk.Revit.Creation
             var line = curve.CurveInternal as Line
                 ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The trunk has no straight location.");
             XYZ at = line.Project(connector.Origin)?.XYZPoint ?? connector.Origin;
-            var trunkSide = new Connector(curve, curve.ConnectorManager.List.Count, connector.Domain, connector.Shape, ConnectorType.Curve)
+            var trunkSide = new Connector(curve, curve.ConnectorManager.List.Max(c => c.Id) + 1, connector.Domain, connector.Shape, ConnectorType.Curve)
             {
                 Origin = at,
                 Facing = (connector.Origin - at).IsZeroLength() ? XYZ.BasisZ : (connector.Origin - at).Normalize()

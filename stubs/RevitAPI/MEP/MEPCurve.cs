@@ -115,7 +115,7 @@ namespace Autodesk.Revit.DB
             if (p == null || !Equals(p.Value, value)) SetParam(bip, value);
         }
 
-        /// <summary>Creates the curve's element: type, level, line, system type and the type's default size.</summary>
+        /// <summary>Creates the curve's element: type, level, line, system type (and its system) and the type's default size.</summary>
         internal static T Make<T>(Document doc, ElementId typeId, ElementId levelId, XYZ start, XYZ end,
             ElementId systemTypeId, BuiltInCategory category) where T : MEPCurve, new()
         {
@@ -137,6 +137,7 @@ namespace Autodesk.Revit.DB
             if (systemTypeId != null && systemTypeId != ElementId.InvalidElementId)
                 curve.SetParam(curve.SystemTypeParam, systemTypeId);
             type.ApplyDefaultSize(curve);
+            MEPSystem.Form(curve);
             return curve;
         }
 

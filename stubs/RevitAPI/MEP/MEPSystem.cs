@@ -147,7 +147,7 @@ namespace Autodesk.Revit.DB
         /// <summary>
         /// What Revit does when elements join: a curve that carries a system type and is on no
         /// system forms one of that type over everything connected to it; two systems of one
-        /// type that become connected merge into the first.
+        /// type that become connected merge into the older one.
         /// </summary>
         internal static void FormOnJoin(Connector a, Connector b)
         {
@@ -155,6 +155,7 @@ namespace Autodesk.Revit.DB
             if (doc == null || doc.OpenTransaction == null || a.Domain == Domain.DomainElectrical) return;
             var sa = SystemOf(a.Owner, a.Domain);
             var sb = SystemOf(b.Owner, b.Domain);
+            if (sa != null && sb != null && sb.Id.Value < sa.Id.Value) (sa, sb) = (sb, sa);
             if (sa != null && sb != null && sa != sb && sa.GetTypeId() == sb.GetTypeId() && sb.IsValidObject)
             {
                 foreach (var id in sb.MemberIds.ToList()) sa.AddMember(doc.GetElement(id));
@@ -163,8 +164,15 @@ namespace Autodesk.Revit.DB
                 return;
             }
             if (sa != null || sb != null) return;
-            var curve = (a.Owner as MEPCurve) ?? (b.Owner as MEPCurve);
-            var typeId = curve?.get_Parameter(curve.SystemTypeParam)?.AsElementId();
+            Form((a.Owner as MEPCurve) ?? (b.Owner as MEPCurve));
+        }
+
+        /// <summary>A duct or pipe with a system type that is on no system forms one of that type (as when it is drawn).</summary>
+        internal static void Form(MEPCurve curve)
+        {
+            var doc = curve?.Document;
+            if (doc == null || SystemOf(curve, curve.CurveDomain) != null) return;
+            var typeId = curve.get_Parameter(curve.SystemTypeParam)?.AsElementId();
             if (!(doc.GetElement(typeId ?? ElementId.InvalidElementId) is MEPSystemType type)) return;
             if (type is Mechanical.MechanicalSystemType)
                 Make<Mechanical.MechanicalSystem>(doc, type, Domain.DomainHvac, null, new[] { curve });

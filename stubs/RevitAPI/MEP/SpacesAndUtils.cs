@@ -192,6 +192,19 @@ namespace Autodesk.Revit.DB
             var piece = curve.CloneForBreak();
             ((LocationCurve)piece.Location).Curve = Line.CreateBound(p, e);
             foreach (var j in joined) Connector.Link(piece.ConnectorManager.List[1], j);
+            // Side connectors (taps) beyond the break go to the new piece with their joins.
+            var list = curve.ConnectorManager.List;
+            foreach (var side in list.Skip(2).Where(c => (c.Origin - s).DotProduct(line.Direction) > p.DistanceTo(s)).ToList())
+            {
+                var moved = new Connector(piece, piece.ConnectorManager.List.Count, side.Domain, side.Shape, side.ConnectorType) { Origin = side.Origin, Facing = side.Facing };
+                var refs = side.AllRefs.Items.ToList();
+                foreach (var j in refs) Connector.Unlink(side, j);
+                int index = list.IndexOf(side);
+                list.RemoveAt(index);
+                document.RecordUndo(() => list.Insert(index, side));
+                piece.ConnectorManager.List.Add(moved);
+                foreach (var j in refs) Connector.Link(moved, j);
+            }
             return piece.Id;
         }
     }

@@ -21,8 +21,10 @@ namespace RevitMCP.Tests.MEP
             network = new { segments = LSegments(y, new { shape = "rect", widthMm = 400, heightMm = 300 }) }
         })["byStage"]["ducts"].Select(Get<Duct>).ToArray();
 
-        FamilyInstance Place(string type, string category, double x, double z) =>
-            Get<FamilyInstance>(Ok("place_mep_equipment", new { familyTypeName = type, category, xyzPoint = Pt(x, 0, z), levelName = "Level 1", strict = true })["elementIds"][0]);
+        FamilyInstance Place(string type, string category, double x, double z, string level = "Level 1") =>
+            Get<FamilyInstance>(Ok("place_mep_equipment", new { familyTypeName = type, category, xyzPoint = Pt(x, 0, z), levelName = level, strict = true })["elementIds"][0]);
+
+        double LevelMm(string name) => new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().First(l => l.Name == name).Elevation / Mm;
 
         [Fact]
         public void CreateAirTerminalPlacesTheTerminalWithItsFlow()
@@ -31,6 +33,9 @@ namespace RevitMCP.Tests.MEP
             var t = Get<FamilyInstance>(r["elementIds"][0]);
             Assert.True(((LocationPoint)t.Location).Point.IsAlmostEqualTo(new XYZ(1000, 2000, 2400) * Mm));
             Assert.Equal(120, UnitUtils.ConvertFromInternalUnits(t.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).AsDouble(), UnitTypeId.LitersPerSecond), 6);
+            // On a raised level the terminal stands its offset above that level.
+            var up = Get<FamilyInstance>(Ok("create_air_terminal", new { familyTypeName = "Supply Diffuser: 600x600", levelName = "Level 2", xyzPoint = Pt(1000, 2000, 2400), flowLps = 120, strict = true })["elementIds"][0]);
+            Assert.Equal(LevelMm("Level 2") + 2400, ((LocationPoint)up.Location).Point.Z / Mm, 6);
         }
 
         [Fact]
@@ -80,6 +85,12 @@ namespace RevitMCP.Tests.MEP
             var ends = unit.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Select(c => c.Origin).ToArray();
             Assert.True(ends[0].IsAlmostEqualTo(new XYZ(11000, 0, 500) * Mm));
             Assert.True(ends[1].IsAlmostEqualTo(new XYZ(9000, 0, 500) * Mm));
+            // On Level 2 the unit and its connectors rise with the level; moving it updates its offset.
+            var high = Place("Air Handling Unit: Standard", null, 10000, 500, "Level 2");
+            double level2 = LevelMm("Level 2");
+            Assert.Equal(level2 + 1000, high.MEPModel.ConnectorManager.Lookup(0).Origin.Z / Mm, 6);
+            Ok("move_element", new { data = new { elementIds = new[] { high.Id.Value }, translation = Pt(0, 0, 300) } });
+            Assert.Equal(800, high.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM).AsDouble() / Mm, 6);
         }
 
         [Fact]
@@ -90,6 +101,23 @@ namespace RevitMCP.Tests.MEP
             var damper = Get<FamilyInstance>(r["accessoryId"]);
             Assert.Equal(2, Joined(damper).Length);
             Assert.Equal(3, new FilteredElementCollector(Doc).OfClass(typeof(Duct)).GetElementCount());
+
+            // A tap beyond the cut stays on the piece it sits on.
+            var trunk = TwoDucts(5000)[0];
+            var branch = Build(() => Duct.Create(Doc, trunk.MEPSystem.GetTypeId(), trunk.GetTypeId(), trunk.LevelId, new XYZ(2500, 5000, 2700) * Mm, new XYZ(2500, 6500, 2700) * Mm));
+            var tap = Get<FamilyInstance>(Ok("create_duct_fitting", new { kind = "tap", ductIds = new[] { branch.Id.Value.ToString(), trunk.Id.Value.ToString() } })["fittingId"][0]);
+            var cut = Ok("insert_mep_accessory", new { domain = "duct", hostDuctId = trunk.Id.Value.ToString(), stationMm = 1500, familyTypeName = "Volume Damper: Standard", strict = true });
+            Assert.Contains(long.Parse((string)cut["hostPieces"][1]["id"]), Joined(tap));
+
+            // A valve goes into a lone pipe: the pipe is in its system from the start, the valve's part type reads.
+            var pipe = Get<Pipe>(Ok("build_pipe_network", new
+            {
+                levelName = "Level 1", zOffsetMm = 2500, pipeTypeName = "Pipe Types: Default", systemTypeName = "Domestic Cold Water", strict = true,
+                network = new { segments = new[] { new { id = "P", fromXyMm = new[] { 0.0, 9000 }, toXyMm = new[] { 3000.0, 9000 }, diameterMm = 50, zStartMm = 0, zEndMm = 0 } } }
+            })["elementIds"][0]);
+            var valve = Get<FamilyInstance>(Ok("insert_mep_accessory", new { domain = "pipe", hostPipeId = pipe.Id.Value.ToString(), stationMm = 1500, familyTypeName = "Ball Valve: Standard", strict = true })["accessoryId"]);
+            Assert.Equal(2, Joined(valve).Length);
+            Assert.Equal(PartType.Normal, ((MechanicalFitting)valve.MEPModel).PartType);
         }
 
         [Fact]

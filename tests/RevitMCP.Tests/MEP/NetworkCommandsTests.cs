@@ -12,9 +12,9 @@ namespace RevitMCP.Tests.MEP
     [Collection(MepBridge.Collection)]
     public class NetworkCommandsTests : MepBridge
     {
-        static object DuctNet(object size, string systemType = "Supply Air") => new
+        static object DuctNet(object size, string systemType = "Supply Air", string level = "Level 1") => new
         {
-            levelName = "Level 1", zOffsetMm = 2700, ductTypeName = "Rectangular Duct: Default", systemTypeName = systemType, strict = true,
+            levelName = level, zOffsetMm = 2700, ductTypeName = "Rectangular Duct: Default", systemTypeName = systemType, strict = true,
             network = new
             {
                 segments = LSegments(0, size), fittings = new[] { Elbow(3000, 0) },
@@ -48,6 +48,11 @@ namespace RevitMCP.Tests.MEP
             var badSystem = Call("build_duct_network", DuctNet(new { shape = "rect", widthMm = 400, heightMm = 300 }, "Chilled Beam Air"));
             Assert.StartsWith("No MechanicalSystemType named 'Chilled Beam Air'.", (string)badSystem["error"]);
             Assert.Equal(2, new FilteredElementCollector(Doc).OfClass(typeof(Duct)).GetElementCount());
+
+            // On Level 2 the grille stands at the network's height above that level.
+            var up = Get<FamilyInstance>(Ok("build_duct_network", DuctNet(new { shape = "rect", widthMm = 400, heightMm = 300 }, level: "Level 2"))["byStage"]["terminals"][0]);
+            var level2 = new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().Single(l => l.Name == "Level 2");
+            Assert.Equal(level2.Elevation / Mm + 2700, ((LocationPoint)up.Location).Point.Z / Mm, 6);
         }
 
         [Fact]
@@ -92,7 +97,8 @@ namespace RevitMCP.Tests.MEP
                 steps = new object[]
                 {
                     new { step = 1, tool = "create_level", irRefs = new[] { "L3" }, @params = new { data = new[] { new { name = "Level 3", elevation = 8000 } } } },
-                    new { step = 2, tool = "build_duct_network", irRefs = new[] { "N1" }, @params = new
+                    new { step = 2, tool = "place_mep_equipment", irRefs = new[] { "E1" }, @params = new { familyTypeName = "Air Handling Unit: Standard", xyzPoint = new { x = 0, y = 3000, z = 0 }, levelName = "Level 3", strict = true } },
+                    new { step = 3, tool = "build_duct_network", irRefs = new[] { "N1" }, @params = new
                     {
                         levelName = "Level 3", zOffsetMm = 2700, ductTypeName = "Round Duct: Default", systemTypeName = "Supply Air", strict = true,
                         network = new { segments = new[] { new { id = "S1", fromXyMm = new[] { 0.0, 0 }, toXyMm = new[] { 4000.0, 0 }, shape = "round", diameterMm = 250 } } }
@@ -105,6 +111,9 @@ namespace RevitMCP.Tests.MEP
             Assert.Equal(level.Id, duct.LevelId);
             Assert.Equal(250, duct.Diameter / Mm, 6);
             Assert.Contains(duct.Id.Value.ToString(), r["committedIds"].Values<string>());
+            // The unit stands on Level 3, not below it.
+            var unit = new FilteredElementCollector(Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single();
+            Assert.Equal(8000, ((LocationPoint)unit.Location).Point.Z / Mm, 6);
         }
     }
 }
