@@ -194,7 +194,7 @@ namespace Autodesk.Revit.DB
         {
             var symbol = new FamilySymbol { FamilyIdInternal = Id };
             symbol.Name = (string)t["name"] ?? Name;
-            symbol.SetCategory(Category);
+            symbol.SetCategory(FamilyCategory);
             doc.AddElement(symbol);
             ApplyParameters(symbol, t["parameters"] as JObject);
             return symbol;

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         public static void RotateElements(Document document, ICollection<ElementId> elementsToRotate, Line axis, double angle)
         {
             if (axis == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("axis");
-            Apply(document, elementsToRotate, Transform.CreateRotationAtPoint(axis.Direction, angle, axis.GetEndPoint(0)));
+            Apply(document, elementsToRotate, Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
         }
 
         public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation) =>
@@ -144,6 +144,30 @@ namespace Autodesk.Revit.DB
             var old = ProfileInternal;
             Document?.RecordUndo(() => ProfileInternal = old);
             ProfileInternal = old.Select(l => l.Select(t.OfPoint).ToList()).ToList();
+        }
+    }
+
+    public partial class Wall
+    {
+        /// <summary>Its hosted instances keep their distance along the wall from its start and their place across it.</summary>
+        internal override void OnCurveChangedInternal(Curve old)
+        {
+            base.OnCurveChangedInternal(old);
+            var now = ((LocationCurve)Location).Curve;
+            if (old == null || !old.IsBound || !now.IsBound) return;
+            Transform Frame(Curve c, double u)
+            {
+                var d = c.ComputeDerivatives(u, true);
+                var x = new XYZ(d.BasisX.X, d.BasisX.Y, 0).Normalize();
+                return new Transform(d.Origin, x, XYZ.BasisZ.CrossProduct(x), XYZ.BasisZ);
+            }
+            foreach (var e in Document.AllElements.Where(e => e.HostIdInternal == Id && e.Location is LocationPoint).ToList())
+            {
+                var p = ((LocationPoint)e.Location).Point;
+                double u = (old.Project(p).Parameter - old.GetEndParameter(0)) / (old.GetEndParameter(1) - old.GetEndParameter(0));
+                double u2 = Math.Max(0, Math.Min(1, u * old.Length / now.Length));
+                ElementTransformUtils.TransformElement(e, Frame(now, u2).Multiply(Frame(old, u).Inverse));
+            }
         }
     }
 

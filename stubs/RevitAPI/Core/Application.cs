@@ -11,6 +11,8 @@ namespace Autodesk.Revit.ApplicationServices
     public partial class Application
     {
         internal readonly List<Document> DocumentsInternal = new List<Document>();
+        /// <summary>New projects made in this session (Project1, Project2...).</summary>
+        internal int NewProjectCountInternal;
         private Autodesk.Revit.Creation.Application _create;
 
         public Application() { }

@@ -37,6 +37,9 @@ namespace Autodesk.Revit.DB
         }
         internal string TitleInternal { get; set; }
 
+        /// <summary>Given when the document is created; saved with it.</summary>
+        public Guid CreationGUID { get; internal set; } = Guid.NewGuid();
+
         /// <summary>The active view; set by the UI stand-in or from the template/file.</summary>
         public View ActiveView
         {

@@ -90,6 +90,8 @@ namespace Autodesk.Revit.DB
             var doc = new Document(app);
             doc.Load(JObject.Parse(File.ReadAllText(path)));
             doc.PathName = "";
+            doc.TitleInternal = "Project" + ++doc.Application.NewProjectCountInternal;
+            doc.CreationGUID = Guid.NewGuid();
             doc.IsModified = false;
             return doc;
         }
@@ -204,14 +206,15 @@ namespace Autodesk.Revit.DB
         {
             var root = new JObject
             {
-                ["format"] = "RevitStandIn", ["version"] = Application.VersionNumber, ["title"] = TitleInternal,
+                ["format"] = "RevitStandIn", ["version"] = Application.VersionNumber, ["title"] = TitleInternal, ["creationGuid"] = CreationGUID.ToString("D"),
                 ["unitSystem"] = DisplayUnitSystem.ToString(), ["activeViewId"] = ActiveViewIdInternal.Value, ["nextId"] = _nextId,
                 ["familyDocument"] = IsFamilyDocument, ["workshared"] = IsWorkshared, ["centralPath"] = CentralPathInternal,
             };
             root["worksets"] = new JArray(WorksetsInternal.Select(w => new JObject { ["id"] = w.Id.IntegerValue, ["name"] = w.Name, ["kind"] = w.Kind.ToString() }));
             root["elements"] = new JArray(AllElements.Select(ElementToJson));
             if (DefaultTypesInternal.Count > 0) root["defaultTypes"] = new JObject(DefaultTypesInternal.Select(kv => new JProperty(kv.Key.ToString(), kv.Value.Value)));
-            if (JoinsInternal.Count > 0) root["joins"] = new JArray(JoinsInternal.Select(j => new JArray(j.Item1.Value, j.Item2.Value)));
+            var joins = AllElements.SelectMany(e => e.JoinedIdsInternal.Where(o => o.Value > e.Id.Value && GetElement(o) is Element x && x.JoinedIdsInternal.Contains(e.Id)).Select(o => new JArray(e.Id.Value, o.Value))).ToList();
+            if (joins.Count > 0) root["joins"] = new JArray(joins);
             if (_bindings != null)
                 root["bindings"] = new JArray(_bindings.Items.Select(kv => new JObject
                 {
@@ -237,9 +240,10 @@ namespace Autodesk.Revit.DB
                 ["class"] = e.ClassNameInternal ?? e.GetType().Name,
                 ["id"] = e.Id.Value,
                 ["uniqueId"] = e.UniqueId,
-                ["name"] = e.Name,
+                ["name"] = e.NameFromTypeInternal ? "" : e.Name,
             };
-            if (e.Category != null) o["category"] = e.Category.BuiltInCategory != BuiltInCategory.INVALID ? (JToken)e.Category.BuiltInCategory.ToString() : e.Category.Id.Value;
+            var cat = e.CategoryInternal;
+            if (cat != null) o["category"] = cat.BuiltInCategory != BuiltInCategory.INVALID ? (JToken)cat.BuiltInCategory.ToString() : cat.Id.Value;
             if (e.GetTypeId() != ElementId.InvalidElementId) o["typeId"] = e.GetTypeId().Value;
             if (e.LevelId != ElementId.InvalidElementId) o["levelId"] = e.LevelId.Value;
             if (e.OwnerViewId != ElementId.InvalidElementId) o["ownerViewId"] = e.OwnerViewId.Value;
@@ -284,6 +288,7 @@ namespace Autodesk.Revit.DB
             using (Unchecked())
             {
                 TitleInternal = (string)root["title"];
+                if (Guid.TryParse((string)root["creationGuid"], out var cg)) CreationGUID = cg;
                 if (Enum.TryParse<UnitSystem>((string)root["unitSystem"], out var us)) _units = new Units(us);
                 IsFamilyDocument = (bool?)root["familyDocument"] ?? false;
                 IsWorkshared = (bool?)root["workshared"] ?? false;
@@ -332,7 +337,10 @@ namespace Autodesk.Revit.DB
                 if (root["defaultTypes"] is JObject dt)
                     foreach (var prop in dt.Properties())
                         if (Enum.TryParse<ElementTypeGroup>(prop.Name, out var grp)) DefaultTypesInternal[grp] = new ElementId((long)prop.Value);
-                if (root["joins"] is JArray js) foreach (JArray j in js) JoinsInternal.Add(Tuple.Create(new ElementId((long)j[0]), new ElementId((long)j[1])));
+                if (root["joins"] is JArray js)
+                    foreach (JArray j in js)
+                        if (GetElement(new ElementId((long)j[0])) is Element a && GetElement(new ElementId((long)j[1])) is Element b)
+                        { a.JoinedIdsInternal.Add(b.Id); b.JoinedIdsInternal.Add(a.Id); }
                 if (root["extra"] is JObject dx) DocumentExtraReaders?.Invoke(this, dx);
                 ActiveViewIdInternal = new ElementId((long?)root["activeViewId"] ?? -1);
                 var next = (long?)root["nextId"] ?? 0;

@@ -23,13 +23,18 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; } = "";
 
+        /// <summary>An instance with no name of its own (wall, family instance...) is named by its type.</summary>
         public virtual string Name
         {
-            get => _name;
+            get => NameFromTypeInternal ? Document.GetElement(_typeId).Name : _name;
             set { Change(() => _name, v => _name = v, value ?? ""); }
         }
 
-        public Category Category => _category;
+        internal bool NameFromTypeInternal => _name.Length == 0 && !(this is ElementType) && Document?.GetElement(_typeId) is ElementType;
+
+        /// <summary>A family's category is its FamilyCategory; the Family element itself has none.</summary>
+        public Category Category => this is Family ? null : _category;
+        internal Category CategoryInternal => _category;
         internal void SetCategory(BuiltInCategory c) => _category = Category.Get(c);
         internal void SetCategory(Category c) => _category = c;
 

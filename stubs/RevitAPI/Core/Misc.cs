@@ -199,6 +199,8 @@ namespace Autodesk.Revit.DB
     public partial class ProjectInfo : Element
     {
         private string P(BuiltInParameter b) => get_Parameter(b)?.AsString() ?? "";
+        /// <summary>The Project Name (the element itself is named "Project Information").</summary>
+        public new string Name { get => P(BuiltInParameter.PROJECT_NAME); set => SetParam(BuiltInParameter.PROJECT_NAME, value); }
         public string Number { get => P(BuiltInParameter.PROJECT_NUMBER); set => SetParam(BuiltInParameter.PROJECT_NUMBER, value); }
         public string ClientName { get => P(BuiltInParameter.CLIENT_NAME); set => SetParam(BuiltInParameter.CLIENT_NAME, value); }
         public string Address { get => P(BuiltInParameter.PROJECT_ADDRESS); set => SetParam(BuiltInParameter.PROJECT_ADDRESS, value); }

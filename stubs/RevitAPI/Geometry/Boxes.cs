@@ -176,7 +176,7 @@ namespace Autodesk.Revit.DB
                 Owner?.Document?.RecordUndo(() => RestoreFrom(before));
                 _curve = value;
                 Owner?.Document?.MarkModified(Owner);
-                Owner?.OnCurveChangedInternal();
+                Owner?.OnCurveChangedInternal(((LocationCurve)before)._curve);
             }
         }
 
@@ -191,8 +191,8 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        /// <summary>Hook for the other areas: called after LocationCurve.Curve was set.</summary>
-        internal virtual void OnCurveChangedInternal() { }
+        /// <summary>Hook for the other areas: called after LocationCurve.Curve was set, with the curve it replaced.</summary>
+        internal virtual void OnCurveChangedInternal(Curve old) { }
 
     }
 

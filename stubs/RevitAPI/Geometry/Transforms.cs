@@ -1,4 +1,4 @@
-// Stand-in for Revit's API: moving, rotating, copying and mirroring elements; joins; solid utilities; ray casting.
+// Stand-in for Revit's API: moving, rotating, copying and mirroring elements; solid utilities; ray casting.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,14 +31,6 @@ namespace Autodesk.Revit.DB
     public partial class Element
     {
     }
-
-
-    public partial class Document
-    {
-        /// <summary>Joined pairs (cutting element first).</summary>
-        internal readonly List<Tuple<ElementId, ElementId>> JoinsInternal = new List<Tuple<ElementId, ElementId>>();
-    }
-
 
 
     public partial class Solid

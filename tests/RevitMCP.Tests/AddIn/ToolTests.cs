@@ -149,6 +149,7 @@ namespace RevitMCP.Tests.AddIn
                 doc.AddElement(new ProjectInfo());
                 var family = doc.AddElement(new Family());
                 family.Name = "Chair";
+                doc.AddElement(new Family()).SetCategory(BuiltInCategory.OST_TitleBlocks);
                 foreach (var (name, width) in new[] { ("A", 2.0), ("B", 2.0), ("C", 3.0) })
                 {
                     var symbol = doc.AddElement(new FamilySymbol { FamilyIdInternal = family.Id });
@@ -160,6 +161,7 @@ namespace RevitMCP.Tests.AddIn
             var plan = TemplateBuilder.Analyze(doc, new TemplateOptions { Merge = true }, (_, _, _, _, _) => { });
             Assert.Equal(new[] { symbols[1].Id.Value }, plan.Duplicates);
             Assert.Empty(plan.SkippedComparisons);
+            Assert.Empty(plan.TitleTypes);   // a title block family is no placed title block
         }
     
         [Fact]

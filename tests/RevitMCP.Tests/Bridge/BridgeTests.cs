@@ -27,6 +27,7 @@ namespace RevitMCP.Tests.Bridge
         {
             string model = Path.Combine(Path.GetTempPath(), "bridge-" + System.Guid.NewGuid().ToString("N") + ".json");
             long id;
+            string docId;
             using (var f = BridgeFixture.Start())
             using (var client = f.Connect())
             {
@@ -39,7 +40,8 @@ namespace RevitMCP.Tests.Bridge
                 Assert.Equal("Bridge RP", f.Document.GetElement(new Autodesk.Revit.DB.ElementId(id)).Name);
                 JObject state = client.Call("meta/state");
                 Assert.True((long)state["result"]["rev"] > rev);
-                Assert.False(string.IsNullOrEmpty((string)state["result"]["doc"]));
+                docId = (string)state["result"]["doc"];
+                Assert.Equal(f.Document.CreationGUID.ToString(), docId);
                 f.Document.SaveAs(model);
             }
             // The saved model, opened again, answers the read-back over the socket.
@@ -47,6 +49,12 @@ namespace RevitMCP.Tests.Bridge
             {
                 JObject details = f.Call("get_element_details", new JObject { ["elementIds"] = new JArray(id) });
                 Assert.Contains("Bridge RP", details["result"].ToString());
+                Assert.Equal(docId, (string)f.Call("meta/state")["result"]["doc"]);
+                // A new project is the next ProjectN, told apart from the others by meta/state.
+                int n = int.Parse(BridgeFixture.Revit.OpenDocument().Title.Substring("Project".Length));
+                var next = BridgeFixture.Revit.OpenDocument();
+                Assert.Equal("Project" + (n + 1), next.Title);
+                Assert.Equal(next.CreationGUID.ToString(), (string)f.Call("meta/state")["result"]["doc"]);
             }
             File.Delete(model);
         }

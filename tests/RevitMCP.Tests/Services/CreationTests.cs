@@ -48,8 +48,9 @@ namespace RevitMCP.Tests.Services
             foreach (var method in new[] { "check_building_code_compliance", "optimize_room_layout", "validate_spatial_relationships" })
                 Assert.Contains(Id(room).ToString(), Ok(method, new { roomIds = new[] { Id(room) } })["response"].ToString());
             Assert.Contains("Office", Ok("run_energy_analysis", new { })["response"].ToString());
-            Assert.Contains(Id(window).ToString(), Ok("get_element_spatial_data", new { elementIds = new[] { Id(window) } }).ToString());
-            Assert.Contains(Id(south).ToString(), Ok("get_obstacles", new { categories = new[] { "OST_Walls" }, levelName = "Level 1" }).ToString());
+            Assert.Equal(window.Symbol.Name, (string)Ok("get_element_spatial_data", new { elementIds = new[] { Id(window) } })["response"]["data"][0]["name"]);
+            var obstacle = Ok("get_obstacles", new { categories = new[] { "OST_Walls" }, levelName = "Level 1" })["sources"][0]["elements"].Single(e => (long)e["id"] == Id(south));
+            Assert.Equal(south.WallType.Name, (string)obstacle["name"]);
         }
     }
 }

@@ -43,6 +43,7 @@ namespace RevitMCP.Tests.Services
             Assert.Equal("revit_link", (string)link["kind"]);
             Assert.Contains("site.rvt", Ok("manage_links", new { action = "list" }).ToString());
             Assert.Contains("Level 2", Ok("get_linked_elements", new { linkId = link["instanceId"].ToString(), categories = new[] { "OST_Levels" } }).ToString());
+            Assert.Equal(0, (int)Ok("get_linked_elements", new { linkId = link["instanceId"].ToString(), categories = new[] { "OST_Doors" } })["links"][0]["elementCount"]);
             Assert.Equal("use_load_family", (string)Call("link_local_file", new { fileRefId = Attach("chair.rfa", "{}") })["refused"]);
 
             // A family file in the stand-in's form, loaded, then refused a second time.

@@ -34,12 +34,20 @@ namespace RevitMCP.Tests.Services
             var d = Wall(2000, 3000, 4000, 3000);
             Ok("join_geometry", new { elementId1 = Id(a), elementId2 = Id(d) });
             Assert.True(JoinGeometryUtils.AreElementsJoined(Doc, a, d));
+            // The join is saved with the model and read back.
+            string saved = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "joins-" + System.Guid.NewGuid().ToString("N") + ".json");
+            Doc.SaveAs(saved);
+            var back = Document.Open(saved);
+            Assert.True(JoinGeometryUtils.AreElementsJoined(back, back.GetElement(a.Id), back.GetElement(d.Id)));
+            System.IO.File.Delete(saved);
             Ok("unjoin_geometry", new { elementId1 = Id(a), elementId2 = Id(d) });
             Assert.Equal("Elements are not joined.", (string)Call("unjoin_geometry", new { elementId1 = Id(a), elementId2 = Id(d) })["message"]);
             Assert.Contains("does not support direct scaling", (string)Call("scale_element", new { elementIds = new[] { Id(b) }, scale = 2 })["message"]);
 
             Assert.Equal(2, Ok("check_model_health", new { })["writeSafety"]["phases"].Count());
-            Assert.Contains("Level 1", Ok("get_project_context", new { }).ToString());
+            var context = Ok("get_project_context", new { });
+            Assert.Contains("Level 1", context.ToString());
+            Assert.Equal(Doc.ProjectInformation.get_Parameter(BuiltInParameter.PROJECT_NAME).AsString(), (string)context["projectInfo"]["name"]);
             Assert.True((bool)Ok("get_element_relationships", new { elementIds = new[] { Id(a) } })["success"]);
             Assert.Contains("Desk", Ok("get_furniture_catalog", new { includeInactive = true }).ToString());
             Assert.True((double)Ok("calculate_carbon_footprint", new { elementIds = new[] { Id(a) } })["response"]["totalCarbonKgCo2e"] >= 0);

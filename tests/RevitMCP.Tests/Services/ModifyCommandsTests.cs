@@ -29,7 +29,14 @@ namespace RevitMCP.Tests.Services
             var c = ((LocationCurve)wall.Location).Curve;
             Assert.True(c.GetEndPoint(1).IsAlmostEqualTo(new XYZ(1000 * Mm, 4500 * Mm, 0)));
 
+            // A window in the wall follows it when it is offset, and when it turns about an unbound axis.
+            var window = (FamilyInstance)Doc.GetElement(new ElementId((long)Ok("create_window", new { data = new[] { new { locationPoint = new { x = 1000, y = 3000, z = 0 } } } })["response"][0]));
             Ok("offset_element", new { elementIds = new[] { Id(wall) }, distance = 500, copy = false });
+            Assert.Equal(0, ((LocationCurve)wall.Location).Curve.Distance(((LocationPoint)window.Location).Point), 6);
+            var before = ((LocationCurve)wall.Location).Curve;
+            Ok("modify_element", new { action = "rotate", elementIds = new[] { Id(wall).ToString() }, rotationDegrees = 180 });
+            Assert.True(((LocationCurve)wall.Location).Curve.GetEndPoint(0).IsAlmostEqualTo(before.GetEndPoint(1)));
+            Assert.Equal(0, ((LocationCurve)wall.Location).Curve.Distance(((LocationPoint)window.Location).Point), 6);
             Ok("pin_unpin_element", new { elementIds = new[] { Id(wall) }, pinned = true });
             Assert.True(wall.Pinned);
             var edit = Call("edit_element_parameters", new { elementIds = new[] { Id(wall) }, parameters = new JObject { ["Comments"] = "checked" } });

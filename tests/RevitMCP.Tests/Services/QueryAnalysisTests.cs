@@ -19,6 +19,7 @@ namespace RevitMCP.Tests.Services
             var pair = (JObject)clash["clashes"].Single();
             Assert.Contains(Id(duct).ToString(), pair.ToString());
             Assert.Contains(Id(beam).ToString(), pair.ToString());
+            Assert.Equal((duct.DuctType.Name, beam.Symbol.Name), ((string)pair["a"]["name"], (string)pair["b"]["name"]));
             var detect = Ok("detect_clashes", new { elementIds1 = new[] { Id(duct) }, elementIds2 = new[] { Id(beam) } })["response"];
             Assert.Equal(1, (int)detect["count"]);
             Assert.Contains("categoryA is required", Call("clash_detection", new { categoryB = "OST_Walls" }).ToString());
@@ -31,6 +32,10 @@ namespace RevitMCP.Tests.Services
             Assert.Equal(System.Math.Round(2 * (a * b + b * h + a * h) * 45, 2), (double)costs["elements"][0]["estimatedCost"], 1);
             Assert.Equal(costs["elements"].Sum(e => (double)e["estimatedCost"]), (double)costs["totalEstimatedCost"], 1);
             Assert.Equal(0, (int)Ok("calculate_costs", new { elementIds = new[] { 999999 } })["response"]["elementCount"]);
+            // The template's door and furniture families are no doors or desks of the model.
+            Assert.Equal(0, (int)Ok("calculate_costs", new { categories = new[] { "OST_Doors" } })["response"]["elementCount"]);
+            Build(() => { var s = Symbol(BuiltInCategory.OST_Furniture); s.Activate(); return Doc.Create.NewFamilyInstance(XYZ.Zero, s, Level("Level 1"), Autodesk.Revit.DB.Structure.StructuralType.NonStructural); });
+            Assert.Equal(1, (int)Ok("clash_detection", new { categoryA = "OST_Furniture", categoryB = "OST_Walls" })["setASize"]);
 
             var distance = Ok("measure_distance", new { fromPoint = new { x = 0, y = 0, z = 0 }, toPoint = new { x = 3000, y = 4000, z = 0 } })["response"];
             Assert.Contains("5000", distance.ToString());
