@@ -69,10 +69,11 @@ namespace RevitMCP.Tests.Services
                 return Doc.Create.NewFamilyInstance(new XYZ(3000 * Mm, 12000 * Mm, 0), s, Level("Level 1"), Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
             });
             var spatial = Ok("get_element_spatial_data", new { elementIds = new[] { Id(window), Id(desk) } });
-            Assert.Contains(Id(window).ToString(), spatial.ToString());
+            Assert.Equal(window.Symbol.Name, (string)spatial["response"]["data"].Single(e => (long)e["elementId"] == Id(window))["name"]);
             var size = spatial["response"]["data"].Single(e => (long)e["elementId"] == Id(desk))["boundingBox"]["dimensions"];
             Assert.Equal((1525.0, 762.0), (System.Math.Round((double)size["width"]), System.Math.Round((double)size["depth"])));
-            Assert.Contains(Id(south).ToString(), Ok("get_obstacles", new { categories = new[] { "OST_Walls" }, levelName = "Level 1" }).ToString());
+            var obstacle = Ok("get_obstacles", new { categories = new[] { "OST_Walls" }, levelName = "Level 1" })["sources"][0]["elements"].Single(e => (long)e["id"] == Id(south));
+            Assert.Equal(south.WallType.Name, (string)obstacle["name"]);
         }
     }
 }
