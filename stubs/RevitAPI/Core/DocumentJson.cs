@@ -341,6 +341,8 @@ namespace Autodesk.Revit.DB
                     foreach (JArray j in js)
                         if (GetElement(new ElementId((long)j[0])) is Element a && GetElement(new ElementId((long)j[1])) is Element b)
                         { a.JoinedIdsInternal.Add(b.Id); b.JoinedIdsInternal.Add(a.Id); }
+                // Saved MEP joins are made once every element is read, so both sides of a join see it.
+                foreach (var c in AllElements.OfType<MEPCurve>().ToList()) _ = c.ConnectorManager;
                 if (root["extra"] is JObject dx) DocumentExtraReaders?.Invoke(this, dx);
                 ActiveViewIdInternal = new ElementId((long?)root["activeViewId"] ?? -1);
                 var next = (long?)root["nextId"] ?? 0;

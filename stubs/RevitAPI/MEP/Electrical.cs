@@ -55,8 +55,9 @@ namespace Autodesk.Revit.DB.Electrical
 
         /// <summary>The members' apparent load (VA), from their connectors' apparent load parameter.</summary>
         public double ApparentLoad => MemberInstances.Sum(m => m.get_Parameter(BuiltInParameter.ELEC_APPARENT_LOAD)?.AsDouble() ?? 0);
-        public double Voltage => BaseEquipment?.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE)?.AsDouble()
-            ?? MemberInstances.Select(m => m.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE)?.AsDouble()).FirstOrDefault(v => v.HasValue) ?? 0;
+        /// <summary>The loads' voltage; the panel's only when no load has one.</summary>
+        public double Voltage => MemberInstances.Select(m => m.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE)?.AsDouble()).FirstOrDefault(v => v.HasValue)
+            ?? BaseEquipment?.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE)?.AsDouble() ?? 0;
         public double ApparentCurrent => Voltage > 0 ? ApparentLoad / Voltage : 0;
         public int PolesNumber => MemberInstances.Select(m => m.get_Parameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES)?.AsInteger()).FirstOrDefault(v => v.HasValue) ?? 1;
         /// <summary>The panel's name: its own name, else its type's.</summary>

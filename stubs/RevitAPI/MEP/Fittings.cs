@@ -33,19 +33,7 @@ namespace Autodesk.Revit.Creation
             if (connector == null || curve == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("connector");
             var line = curve.CurveInternal as Line
                 ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The trunk has no straight location.");
-            XYZ at = line.Project(connector.Origin)?.XYZPoint ?? connector.Origin;
-            var trunkSide = new Connector(curve, curve.ConnectorManager.List.Max(c => c.Id) + 1, connector.Domain, connector.Shape, ConnectorType.Curve)
-            {
-                Origin = at,
-                Facing = (connector.Origin - at).IsZeroLength() ? XYZ.BasisZ : (connector.Origin - at).Normalize(),
-                SystemClassificationInternal = connector.SystemClassificationInternal
-            };
-            // The tap's opening on the trunk is the branch's size.
-            trunkSide.InitSize(connector.Shape == ConnectorProfileType.Round ? connector.Radius : 0,
-                connector.Shape != ConnectorProfileType.Round ? connector.Width : 0, connector.Shape != ConnectorProfileType.Round ? connector.Height : 0);
-            var list = curve.ConnectorManager.List;
-            list.Add(trunkSide);
-            curve.Document?.RecordUndo(() => list.Remove(trunkSide));
+            var trunkSide = curve.AddSideConnector(line, connector);
             return Fittings.Join(Doc, RoutingPreferenceRuleGroupType.Junctions, PartType.TapAdjustable, "takeoff", connector, trunkSide);
         }
 

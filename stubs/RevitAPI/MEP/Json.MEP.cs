@@ -1,4 +1,4 @@
-// Stand-in for Revit's API: the MEP elements' own state in a saved document's "extra" record (joins, system members, types), written from this project's callers.
+// Stand-in for Revit's API: the MEP elements' own state in a saved document's "extra" record (joins, side connectors, system members, types), written from this project's callers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +11,8 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Joins read from a saved document, made when the connectors are first used.</summary>
         private List<(int mine, long otherId, int other)> _pendingLinks;
+        /// <summary>Side connectors (taps', on-duct terminals') read from a saved document.</summary>
+        private JArray _pendingSides;
 
         internal override void WriteExtra(JObject extra)
         {
@@ -20,6 +22,15 @@ namespace Autodesk.Revit.DB
                 foreach (Connector o in c.AllRefs)
                     links.Add(new JArray(c.Id, o.Owner.Id.Value, o.Id));
             if (links.Count > 0) extra["mepLinks"] = links;
+            var sides = new JArray();
+            foreach (var c in ConnectorManager.List.Where(c => c.ConnectorType == ConnectorType.Curve))
+            {
+                bool round = c.Shape == ConnectorProfileType.Round;
+                sides.Add(new JArray(c.Id, c.Domain.ToString(), c.Shape.ToString(), c.SystemClassificationInternal.ToString(),
+                    c.Origin.X, c.Origin.Y, c.Origin.Z, c.Facing.X, c.Facing.Y, c.Facing.Z,
+                    round ? c.Radius : 0, round ? 0 : c.Width, round ? 0 : c.Height));
+            }
+            if (sides.Count > 0) extra["mepSides"] = sides;
         }
 
         internal override void ReadExtra(JObject extra)
@@ -27,6 +38,7 @@ namespace Autodesk.Revit.DB
             base.ReadExtra(extra);
             if (extra["mepLinks"] is JArray links)
                 _pendingLinks = links.OfType<JArray>().Select(l => ((int)l[0], (long)l[1], (int)l[2])).ToList();
+            _pendingSides = extra["mepSides"] as JArray;
         }
 
         /// <summary>
@@ -35,6 +47,17 @@ namespace Autodesk.Revit.DB
         /// </summary>
         private void ResolvePendingLinks()
         {
+            foreach (var l in (_pendingSides ?? new JArray()).OfType<JArray>())
+            {
+                var side = new Connector(this, (int)l[0], Enum.Parse<Domain>((string)l[1]), Enum.Parse<ConnectorProfileType>((string)l[2]), ConnectorType.Curve)
+                {
+                    SystemClassificationInternal = Enum.Parse<MEPSystemClassification>((string)l[3]),
+                    Origin = new XYZ((double)l[4], (double)l[5], (double)l[6]), Facing = new XYZ((double)l[7], (double)l[8], (double)l[9])
+                };
+                side.InitSize((double)l[10], (double)l[11], (double)l[12]);
+                _manager.List.Add(side);
+            }
+            _pendingSides = null;
             if (_pendingLinks == null || Document == null) return;
             var pending = _pendingLinks;
             _pendingLinks = null;

@@ -49,6 +49,27 @@ namespace Autodesk.Revit.DB
 
         internal Curve CurveInternal => (Location as LocationCurve)?.Curve;
 
+        /// <summary>
+        /// A connector of the curve's own on its side, where the branch connector projects onto
+        /// the centreline, facing the branch and of the branch's size (a tap's or a terminal's join).
+        /// </summary>
+        internal Connector AddSideConnector(Line line, Connector branch)
+        {
+            XYZ at = line.Project(branch.Origin)?.XYZPoint ?? branch.Origin;
+            var side = new Connector(this, ConnectorManager.List.Max(c => c.Id) + 1, branch.Domain, branch.Shape, ConnectorType.Curve)
+            {
+                Origin = at,
+                Facing = (branch.Origin - at).IsZeroLength() ? XYZ.BasisZ : (branch.Origin - at).Normalize(),
+                SystemClassificationInternal = branch.SystemClassificationInternal
+            };
+            side.InitSize(branch.Shape == ConnectorProfileType.Round ? branch.Radius : 0,
+                branch.Shape != ConnectorProfileType.Round ? branch.Width : 0, branch.Shape != ConnectorProfileType.Round ? branch.Height : 0);
+            var list = ConnectorManager.List;
+            list.Add(side);
+            Document?.RecordUndo(() => list.Remove(side));
+            return side;
+        }
+
         private XYZ EndPoint(int end) => CurveInternal?.GetEndPoint(end) ?? XYZ.Zero;
 
         /// <summary>An end connector faces away from the curve: the start backwards, the end forwards.</summary>

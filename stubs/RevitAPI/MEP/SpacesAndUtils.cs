@@ -66,7 +66,11 @@ namespace Autodesk.Revit.DB.Mechanical
         public static ElementId BreakCurve(Document document, ElementId ductId, XYZ ptBreak) =>
             CurveBreak.Break(document, ductId, ptBreak);
 
-        /// <summary>Joins the terminal's duct connector to the side of the duct, through a tap.</summary>
+        /// <summary>
+        /// Joins the terminal's free duct connector to the side of the duct with no fitting: the duct
+        /// gains a connector of its own where the terminal's projects onto its centreline, and its
+        /// ends stay where they are.
+        /// </summary>
         public static bool ConnectAirTerminalOnDuct(Document document, ElementId airTerminalId, ElementId ductId)
         {
             var terminal = document.GetElement(airTerminalId) as FamilyInstance;
@@ -77,7 +81,7 @@ namespace Autodesk.Revit.DB.Mechanical
             var line = duct.CurveInternal as Line;
             var proj = line?.Project(c.Origin);
             if (proj == null || proj.Parameter < 0 || proj.Parameter > line.Length) return false;
-            document.Create.NewTakeoffFitting(c, duct);
+            c.ConnectTo(duct.AddSideConnector(line, c));
             return true;
         }
     }

@@ -170,9 +170,10 @@ namespace RevitMCP.Tests.MEP
             Assert.Equal(2, (int)assigned["details"]["element_count"]);
             Assert.Equal(new[] { a.Id, b.Id }, circuit.Elements.Cast<Element>().Select(e => e.Id).OrderBy(i => i.Value));
             Assert.Equal(panel.Id, circuit.BaseEquipment.Id);
-            // Its load is its receptacles' (180 VA each); without wire data no voltage drop or wire size is given.
+            // Its load is its receptacles' (180 VA each at their 120 V, not the panel's 208 V); without wire data no voltage drop or wire size is given.
             var read = Ok("inspect_mep_system", new { rootElementId = circuit.Id.Value.ToString() })["electrical"];
-            Assert.Equal((360.0, JTokenType.Null, JTokenType.Null), (System.Math.Round((double)read["apparentLoadVA"], 6), read["voltageDropV"].Type, read["wireSize"].Type));
+            Assert.Equal((360.0, 120.0, 3.0), (System.Math.Round((double)read["apparentLoadVA"], 6), System.Math.Round((double)read["voltageV"], 6), System.Math.Round((double)read["apparentCurrentA"], 6)));
+            Assert.Equal((JTokenType.Null, JTokenType.Null), (read["voltageDropV"].Type, read["wireSize"].Type));
         }
 
         [Fact]

@@ -59,6 +59,34 @@ namespace RevitMCP.Tests.MEP
         }
 
         [Fact]
+        public void BuildDuctNetworkJoinsATerminalOnTheDuctsSideWithNoFitting()
+        {
+            var r = Ok("build_duct_network", new
+            {
+                levelName = "Level 1", zOffsetMm = 2700, ductTypeName = "Rectangular Duct: Default", systemTypeName = "Supply Air", strict = true,
+                network = new
+                {
+                    segments = new[] { new { id = "A", fromXyMm = new[] { 0.0, 0 }, toXyMm = new[] { 6000.0, 0 }, shape = "rect", widthMm = 400, heightMm = 300 } },
+                    terminals = new[] { new { atXyMm = new[] { 3000.0, 0 }, familyTypeName = "Supply Diffuser: 600x600", connectToSegmentId = "A", flowLps = 100,
+                        zOffsetMm = 2400, onDuct = true, onDuctAtMm = new[] { 3000.0, 0, 2700 } } }
+                }
+            });
+            var duct = Get<Duct>(r["byStage"]["ducts"][0]);
+            var terminal = Get<FamilyInstance>(r["byStage"]["terminals"][0]);
+            Assert.Contains(r["warnings"], w => ((string)w).Contains("R193: joined on segment 'A''s duct"));
+            Assert.Empty(r["byStage"]["takeoffs"]);
+            // The duct's own connector at the join point holds the terminal; its ends stay free and it carries the terminal's air.
+            var side = duct.ConnectorManager.Connectors.Cast<Connector>().Single(c => c.IsConnected);
+            Assert.True(side.Origin.IsAlmostEqualTo(new XYZ(3000, 0, 2700) * Mm));
+            Assert.Equal(new[] { terminal.Id.Value }, Joined(duct));
+            Assert.Equal(100, UnitUtils.ConvertFromInternalUnits(duct.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).AsDouble(), UnitTypeId.LitersPerSecond), 6);
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mep-" + System.Guid.NewGuid() + ".json");
+            Doc.SaveAs(path);
+            Assert.Equal(new[] { duct.Id.Value }, Joined(Document.Open(path).GetElement(terminal.Id)));
+            System.IO.File.Delete(path);
+        }
+
+        [Fact]
         public void BuildPipeNetworkJoinsPipesByAnElbow()
         {
             var r = Ok("build_pipe_network", new
