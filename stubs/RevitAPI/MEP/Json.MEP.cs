@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
 {
     public partial class MEPCurve
     {
-        /// <summary>Joins read from a saved document, made when the connectors are first used.</summary>
+        /// <summary>Joins read from a saved document, made when the document has read every element.</summary>
         private List<(int mine, long otherId, int other)> _pendingLinks;
         /// <summary>Side connectors (taps', on-duct terminals') read from a saved document.</summary>
         private JArray _pendingSides;
