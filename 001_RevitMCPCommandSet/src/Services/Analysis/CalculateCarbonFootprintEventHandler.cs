@@ -56,12 +56,21 @@ namespace RevitMCPCommandSet.Services.Analysis
                 }
                 else
                 {
-                    var structuralCats = new List<BuiltInCategory>
-                    {
-                        BuiltInCategory.OST_Walls,
-                        BuiltInCategory.OST_Floors,
-                        BuiltInCategory.OST_StructuralFraming
-                    };
+                    var structuralCats = new List<BuiltInCategory>();
+                    if (categories != null)
+                        foreach (var c in categories)
+                        {
+                            var name = c ?? "";
+                            if (Enum.TryParse(name.StartsWith("OST_", StringComparison.OrdinalIgnoreCase) ? name : "OST_" + name, true, out BuiltInCategory bic))
+                                structuralCats.Add(bic);
+                        }
+                    if (structuralCats.Count == 0)
+                        structuralCats = new List<BuiltInCategory>
+                        {
+                            BuiltInCategory.OST_Walls,
+                            BuiltInCategory.OST_Floors,
+                            BuiltInCategory.OST_StructuralFraming
+                        };
                     var filter = new ElementMulticategoryFilter(structuralCats);
                     elements = new FilteredElementCollector(doc)
                         .WherePasses(filter)
@@ -71,6 +80,7 @@ namespace RevitMCPCommandSet.Services.Analysis
                 }
 
                 var materialBreakdown = new Dictionary<string, double>();
+                int skippedElements = 0;
 
                 foreach (var element in elements)
                 {
@@ -135,7 +145,7 @@ namespace RevitMCPCommandSet.Services.Analysis
                             });
                         }
                     }
-                    catch { }
+                    catch { skippedElements++; }
 
                     if (results.Count >= 200) break;
                 }
@@ -150,6 +160,7 @@ namespace RevitMCPCommandSet.Services.Analysis
                     totalCarbonTCo2e = Math.Round(totalTons, 2),
                     totalVolumeCuFt = Math.Round(totalVolume, 2),
                     elementCount = results.Count,
+                    skippedElementCount = skippedElements,
                     breakdownByMaterial = materialBreakdown.ToDictionary(k => k.Key, v => Math.Round(v.Value, 2)),
                     elements = results.Take(100)
                 };
