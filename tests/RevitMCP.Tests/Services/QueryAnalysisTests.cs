@@ -27,12 +27,12 @@ namespace RevitMCP.Tests.Services
             Assert.Equal(1, (int)Ok("detect_clashes", new { })["response"]["count"]);
             Assert.Contains("categoryA is required", Call("clash_detection", new { categoryB = "OST_Walls" }).ToString());
 
-            // Costs: 45 per square foot of a wall's surface.
+            // Costs: 45 per square foot of a wall's area (one side, not every face).
             var wall = Wall(0, 6000, 4000, 6000);
-            double a = 4000 * Mm, b = 200 * Mm, h = 3000 * Mm;
+            double a = 4000 * Mm, h = 3000 * Mm;
             var costs = Ok("calculate_costs", new { elementIds = new[] { Id(wall), Id(beam) } })["response"];
             Assert.Equal(2, (int)costs["elementCount"]);
-            Assert.Equal(System.Math.Round(2 * (a * b + b * h + a * h) * 45, 2), (double)costs["elements"][0]["estimatedCost"], 1);
+            Assert.Equal(System.Math.Round(a * h * 45, 2), (double)costs["elements"][0]["estimatedCost"], 1);
             Assert.Equal(costs["elements"].Sum(e => (double)e["estimatedCost"]), (double)costs["totalEstimatedCost"], 1);
             Assert.Equal(0, (int)Ok("calculate_costs", new { elementIds = new[] { 999999 } })["response"]["elementCount"]);
             // The template's door and furniture families are no doors or desks of the model.

@@ -54,22 +54,26 @@ namespace RevitMCPCommandSet.Services.Analysis
                 {
                     var collector = new FilteredElementCollector(doc)
                         .WhereElementIsNotElementType();
+                    bool filtered = false;
 
                     if (categories != null && categories.Count > 0)
                     {
                         var catFilters = new List<BuiltInCategory>();
                         foreach (var catName in categories)
                         {
-                            if (Enum.TryParse<BuiltInCategory>(catName, true, out var bic))
+                            if (Enum.TryParse<BuiltInCategory>(catName, true, out var bic) ||
+                                Enum.TryParse<BuiltInCategory>("OST_" + catName.Replace(" ", ""), true, out bic))
                                 catFilters.Add(bic);
                         }
                         if (catFilters.Count > 0)
                         {
                             collector = collector.WherePasses(new ElementMulticategoryFilter(catFilters));
+                            filtered = true;
                         }
                     }
 
-                    elements = collector.Take(300).ToList();
+                    elements = (filtered ? collector : collector.Where(e => e.Category != null && e.Category.CategoryType == CategoryType.Model))
+                        .Take(300).ToList();
                 }
 
                 foreach (var element in elements)
@@ -121,6 +125,9 @@ namespace RevitMCPCommandSet.Services.Analysis
                             }
                         }
 
+                        var hostArea = element is FamilyInstance ? null : element.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED);
+                        if (hostArea != null && hostArea.AsDouble() > 0) areaSqFt = hostArea.AsDouble();
+
                         double costPerSqFt = 50;
                         foreach (var kv in CostPerSqFtByCategory)
                         {
@@ -133,7 +140,14 @@ namespace RevitMCPCommandSet.Services.Analysis
 
                         double calcArea = areaSqFt > 0 ? areaSqFt : 0;
                         double calcCost = 0;
-                        if (calcArea > 0)
+                        bool unitPriced = element.Category != null &&
+                            (element.Category.Id.Equals(new ElementId(BuiltInCategory.OST_Doors)) ||
+                             element.Category.Id.Equals(new ElementId(BuiltInCategory.OST_Windows)));
+                        if (unitPriced)
+                        {
+                            calcCost = unitCount * costPerSqFt;
+                        }
+                        else if (calcArea > 0)
                         {
                             calcCost = calcArea * costPerSqFt;
                         }
