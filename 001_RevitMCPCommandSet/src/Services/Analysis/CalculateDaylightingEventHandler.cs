@@ -80,16 +80,23 @@ namespace RevitMCPCommandSet.Services.Analysis
                                 double winArea = 0;
                                 try
                                 {
-                                    var geom = win.get_Geometry(new Options());
+                                    double winW = (fi.get_Parameter(BuiltInParameter.WINDOW_WIDTH) ?? fi.Symbol?.get_Parameter(BuiltInParameter.WINDOW_WIDTH))?.AsDouble() ?? 0;
+                                    double winH = (fi.get_Parameter(BuiltInParameter.WINDOW_HEIGHT) ?? fi.Symbol?.get_Parameter(BuiltInParameter.WINDOW_HEIGHT))?.AsDouble() ?? 0;
+                                    winArea = winW * winH;
+                                    var geom = winArea > 0 ? null : win.get_Geometry(new Options());
                                     if (geom != null)
                                     {
                                         foreach (GeometryObject go in geom)
                                         {
-                                            if (go is Solid solid && solid.Faces.Size > 0)
+                                            var parts = go is GeometryInstance gi ? gi.GetInstanceGeometry().Cast<GeometryObject>() : new[] { go };
+                                            foreach (GeometryObject part in parts)
                                             {
-                                                foreach (Face face in solid.Faces)
+                                                if (part is Solid solid && solid.Faces.Size > 0)
                                                 {
-                                                    try { winArea += face.Area; } catch { }
+                                                    foreach (Face face in solid.Faces)
+                                                    {
+                                                        try { winArea = Math.Max(winArea, face.Area); } catch { }
+                                                    }
                                                 }
                                             }
                                         }
