@@ -101,7 +101,6 @@ namespace RevitMCPCommandSet.Services.Analysis
                     .OfCategory(BuiltInCategory.OST_Doors)
                     .WhereElementIsNotElementType()
                     .Where(e => e is FamilyInstance fi && fi.Symbol?.LookupParameter("Width") != null)
-                    .Take(20)
                     .ToList();
 
                 foreach (var door in doors)
