@@ -120,16 +120,11 @@ namespace RevitMCPCommandSet.Services.Analysis
             var centerB = new XYZ((bbB.Min.X + bbB.Max.X) / 2, (bbB.Min.Y + bbB.Max.Y) / 2, (bbB.Min.Z + bbB.Max.Z) / 2);
             double centerDist = centerA.DistanceTo(centerB);
 
-            // Minimum distance between sampled bounding box corners
-            double minDist = double.MaxValue;
-            var cornersA = new[] { bbA.Min, bbA.Max, new XYZ(bbA.Min.X, bbA.Min.Y, bbA.Max.Z), new XYZ(bbA.Min.X, bbA.Max.Y, bbA.Min.Z) };
-            var cornersB = new[] { bbB.Min, bbB.Max };
-            foreach (var ca in cornersA)
-                foreach (var cb in cornersB)
-                {
-                    double d = ca.DistanceTo(cb);
-                    if (d < minDist) minDist = d;
-                }
+            // Minimum distance between bounding boxes
+            double gapX = Math.Max(0, Math.Max(bbB.Min.X - bbA.Max.X, bbA.Min.X - bbB.Max.X));
+            double gapY = Math.Max(0, Math.Max(bbB.Min.Y - bbA.Max.Y, bbA.Min.Y - bbB.Max.Y));
+            double gapZ = Math.Max(0, Math.Max(bbB.Min.Z - bbA.Max.Z, bbA.Min.Z - bbB.Max.Z));
+            double minDist = Math.Sqrt(gapX * gapX + gapY * gapY + gapZ * gapZ);
 
             return new
             {
