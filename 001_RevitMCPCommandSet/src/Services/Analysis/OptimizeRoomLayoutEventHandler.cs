@@ -59,7 +59,9 @@ namespace RevitMCPCommandSet.Services.Analysis
                         double compactness = perimeter > 0 ? (4 * Math.PI * area) / (perimeter * perimeter) : 0;
 
                         // Estimate aspect ratio from area and perimeter
-                        double aspectRatio = perimeter > 0 ? perimeter * perimeter / (16.0 * area) : 0; // Approximation
+                        double halfPerimeter = perimeter / 2.0;
+                        double sideSpread = Math.Sqrt(Math.Max(0, halfPerimeter * halfPerimeter - 4.0 * area));
+                        double aspectRatio = perimeter > 0 ? (halfPerimeter + sideSpread) / (halfPerimeter - sideSpread) : 0; // Approximation
 
                         var issues = new List<string>();
                         double optimal = 1.0;
