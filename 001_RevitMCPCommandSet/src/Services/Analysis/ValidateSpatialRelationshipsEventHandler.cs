@@ -31,7 +31,7 @@ namespace RevitMCPCommandSet.Services.Analysis
                     .OfCategory(BuiltInCategory.OST_Rooms)
                     .WhereElementIsNotElementType()
                     .Cast<Room>()
-                    .Where(r => r.Area > 0)
+                    .Where(r => r != null)
                     .ToList();
 
                 var roomIds = _parameters["roomIds"]?.ToObject<List<long>>();
