@@ -60,8 +60,9 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                             targetElements = collector.ToList();
                     }
 
-                    if (targetElements == null || targetElements.Count < 2)
-                    { trans.RollBack(); SetError("At least 2 elements are needed for dimensioning"); return; }
+                    int minCount = dimensionMode == "wall_lengths" ? 1 : 2;
+                    if (targetElements == null || targetElements.Count < minCount)
+                    { trans.RollBack(); SetError($"At least {minCount} element(s) needed for dimensioning"); return; }
 
                     if (dimensionMode == "wall_lengths")
                     {
@@ -134,7 +135,7 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                                 var dim = doc.Create.NewDimension(targetView, dimLine, refs);
                                 if (dim != null) dimensionIds.Add(GetElementIdValue(dim));
                             }
-                            catch { }
+                            catch { throw; }
                         }
                     }
                     else
@@ -159,7 +160,7 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                                     if (dim != null) dimensionIds.Add(GetElementIdValue(dim));
                                 }
                             }
-                            catch { }
+                            catch { throw; }
                         }
                     }
 
