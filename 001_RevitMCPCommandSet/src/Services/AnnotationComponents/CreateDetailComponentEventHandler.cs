@@ -34,7 +34,8 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
             if (view == null) { SetError("No view found"); return; }
             FamilySymbol symbol = null;
             var matching = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
-                .Where(fs => fs.Family.Name.Equals(familyName, StringComparison.OrdinalIgnoreCase) || fs.Family.Name.Contains(familyName, StringComparison.OrdinalIgnoreCase));
+                .Where(fs => fs.Family.Name.Equals(familyName, StringComparison.OrdinalIgnoreCase) || fs.Family.Name.Contains(familyName, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(fs => fs.Family.Name.Equals(familyName, StringComparison.OrdinalIgnoreCase));
             if (!string.IsNullOrEmpty(typeName))
                 symbol = matching.FirstOrDefault(fs => fs.Name.Equals(typeName, StringComparison.OrdinalIgnoreCase));
             if (symbol == null) symbol = matching.FirstOrDefault();
@@ -57,8 +58,8 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                         }
                         bool flipH = (bool?)_parameters["flipHorizontal"] ?? false;
                         bool flipV = (bool?)_parameters["flipVertical"] ?? false;
-                        if (flipH && inst.CanFlipFacing) { try { inst.flipFacing(); } catch { } }
-                        if (flipV && inst.CanFlipHand) { try { inst.flipHand(); } catch { } }
+                        if (flipH && inst.CanFlipHand) { try { inst.flipHand(); } catch { } }
+                        if (flipV && inst.CanFlipFacing) { try { inst.flipFacing(); } catch { } }
                         t.Commit();
                         SetSuccess("Detail component created", new
                         {
