@@ -54,7 +54,7 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                                     var gs = doc.GetElement(lineStyleId) as GraphicsStyle;
                                     if (gs != null) { var cel = dc as CurveElement; if (cel != null) cel.LineStyle = gs; }
                                 }
-                                catch { }
+                                catch (Exception ex) { throw new InvalidOperationException($"Line style could not be applied: {ex.Message}", ex); }
                             }
                             ids.Add(GetElementIdValue(dc));
                         }
