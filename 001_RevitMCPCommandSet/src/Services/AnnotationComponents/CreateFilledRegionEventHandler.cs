@@ -42,6 +42,7 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
             {
                 points.Add(XyzFromMm((double?)pt["x"] ?? 0, (double?)pt["y"] ?? 0, (double?)pt["z"] ?? 0));
             }
+            if (points.Count > 1 && points[points.Count - 1].IsAlmostEqualTo(points[0])) points.RemoveAt(points.Count - 1);
             if (points.Count < 3) { SetError("At least 3 points required for boundary"); return; }
             List<Curve> curves = new List<Curve>();
             for (int i = 0; i < points.Count; i++)
