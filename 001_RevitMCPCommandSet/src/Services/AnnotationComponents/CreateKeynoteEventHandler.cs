@@ -43,6 +43,7 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
             {
                 var tagType = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_KeynoteTags).WhereElementIsElementType().ToElements().Select(e => e as ElementType).Where(t => t != null).FirstOrDefault();
                 if (tagType != null) tagTypeId = tagType.Id;
+                if (tagTypeId == null) { SetError("No keynote tag type is loaded; load one or specify keynoteTagTypeId"); return; }
             }
             var refKeynote = GetKeynoteReference(element, view);
             if (refKeynote == null) { SetError("Could not obtain reference for keynote"); return; }
