@@ -34,7 +34,7 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
             {
                 // Find first masking region type
                 var collector = new FilteredElementCollector(doc)
-                    .OfCategory((BuiltInCategory)(-2000194))
+                    .OfClass(typeof(FilledRegionType))
                     .WhereElementIsElementType()
                     .Cast<FilledRegionType>()
                     .FirstOrDefault();
@@ -57,6 +57,9 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                     (double)(p["z"] ?? 0.0)));
             }
 
+            if (points.Count > 1 && points[0].DistanceTo(points[points.Count - 1]) <= doc.Application.ShortCurveTolerance)
+                points.RemoveAt(points.Count - 1);
+
             if (points.Count < 3) { SetError("At least 3 points required for boundary"); return; }
 
             // Close the loop if not closed
@@ -75,7 +78,9 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                 trans.Start();
                 try
                 {
-                    var region = FilledRegion.Create(doc, typeId, view.Id, loops);
+                    var region = (maskingTypeId.HasValue && maskingTypeId.Value > 0)
+                        ? FilledRegion.Create(doc, typeId, view.Id, loops)
+                        : FilledRegion.CreateMaskingRegion(doc, view.Id, loops);
                     trans.Commit();
                     SetSuccess("Masking region created", new { maskingRegionId = GetElementIdValue(region) });
                 }
