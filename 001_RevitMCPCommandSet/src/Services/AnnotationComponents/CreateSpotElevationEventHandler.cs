@@ -112,6 +112,29 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                                 }
                             }
                         }
+                        else if (obj is GeometryInstance gi)
+                        {
+                            var localPt = gi.Transform.Inverse.OfPoint(nearPoint);
+                            foreach (var sub in gi.GetSymbolGeometry())
+                            {
+                                if (sub is Solid subSolid)
+                                {
+                                    foreach (Face subFace in subSolid.Faces)
+                                    {
+                                        var subResult = subFace.Project(localPt);
+                                        if (subResult != null && subFace.Reference != null)
+                                        {
+                                            double subDist = subResult.XYZPoint.DistanceTo(localPt);
+                                            if (subDist < closestDist)
+                                            {
+                                                closestDist = subDist;
+                                                closestRef = subFace.Reference;
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
                         else if (obj is PlanarFace pf)
                         {
                             return pf.Reference;
