@@ -140,6 +140,8 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                 var revisionId = _parameters["revisionId"]?.Value<long?>();
                 if (!revisionId.HasValue) { SetError("revisionId is required for Delete"); return; }
 
+                if (!(doc.GetElement(CreateElementId(revisionId.Value)) is Revision)) { SetError("Revision not found"); return; }
+
                 using (var trans = new Transaction(doc, "Delete Revision"))
                 {
                     trans.Start();
