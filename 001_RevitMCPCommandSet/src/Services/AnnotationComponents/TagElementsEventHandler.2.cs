@@ -188,10 +188,22 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                             try
                             {
                                 // IndependentTag is the API behind "Tag By Category".
-                                var refer = new Reference(el);
-                                var tag = IndependentTag.Create(
-                                    _doc, tagType.Id, view.Id, refer, useLeader,
-                                    TagOrientation.Horizontal, point);
+                                // Rooms and spaces take their own tag classes; IndependentTag refuses them.
+                                Element tag;
+                                if (el is Autodesk.Revit.DB.Architecture.Room room)
+                                    tag = _doc.Create.NewRoomTag(new LinkElementId(room.Id), new UV(point.X, point.Y), view.Id);
+                                else if (el is Autodesk.Revit.DB.Mechanical.Space space)
+                                    tag = _doc.Create.NewSpaceTag(space, new UV(point.X, point.Y), view);
+                                else
+                                {
+                                    var refer = new Reference(el);
+                                    tag = IndependentTag.Create(
+                                        _doc, tagType.Id, view.Id, refer, useLeader,
+                                        TagOrientation.Horizontal, point);
+                                }
+
+                                if (tag != null && tag.GetTypeId() != tagType.Id)
+                                    tag.ChangeTypeId(tagType.Id);
 
                                 if (tag == null)
                                 {
