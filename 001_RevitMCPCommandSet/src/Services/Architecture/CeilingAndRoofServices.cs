@@ -84,7 +84,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                                         rampId = GetElementIdValue(stairs),
                                         baseLevel = baseLevel.Name,
                                         topLevel = topLevel.Name,
-                                        height = FeetToMm(runLength)
+                                        height = FeetToMm(heightDiff)
                                     });
                             }
                             else tx.RollBack();
