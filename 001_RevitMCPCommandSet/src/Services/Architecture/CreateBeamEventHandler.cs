@@ -56,7 +56,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                                 .FirstOrDefault();
                         }
 
-                        if (beamType == null) continue;
+                        if (beamType == null) { result.Add(new { error = "No structural framing beam type found" }); continue; }
                         if (!beamType.IsActive) beamType.Activate();
 
                         // Resolve level
