@@ -26,6 +26,7 @@ namespace RevitMCPCommandSet.Services.Architecture
         protected override void ExecuteCore()
         {
             var results = new List<object>();
+            int createdCount = 0;
             var pads = _parameters["pads"]?.ToObject<JArray>();
 
             if (pads == null || pads.Count == 0)
@@ -103,6 +104,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                         if (floor != null)
                         {
                             results.Add(new { elementId = GetElementIdValue(floor), padType = padType.Name });
+                            createdCount++;
                         }
                     }
                     catch (Exception ex)
@@ -114,7 +116,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                 trans.Commit();
             }
 
-            SetSuccess($"Created {results.Count} building pad(s)", results);
+            SetSuccess($"Created {createdCount} building pad(s)", results);
         }
     }
 }
