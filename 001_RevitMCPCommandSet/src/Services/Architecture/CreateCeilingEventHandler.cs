@@ -141,7 +141,11 @@ namespace RevitMCPCommandSet.Services.Architecture
                     return;
                 }
 
-                trans.Commit();
+                if (trans.Commit() != TransactionStatus.Committed)
+                {
+                    SetError("Ceiling creation was rolled back due to errors during commit");
+                    return;
+                }
             }
 
             SetSuccess($"Created {successCount} ceiling(s)", results);
