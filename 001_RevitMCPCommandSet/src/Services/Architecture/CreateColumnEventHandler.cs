@@ -110,7 +110,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                 trans.Commit();
             }
 
-            SetSuccess($"Created {results.Count} column(s)", results);
+            SetSuccess($"Created {results.Count(r => r.GetType().GetProperty("error") == null)} column(s)", results);
         }
     }
 }
