@@ -75,7 +75,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                             var offset = gridInfo["offset"]?.Value<double>() ?? 0;
                             var offsetFeet = MmToFeet(offset);
                             
-                            var gridPoint = startPoint + (direction * offsetFeet);
+                            var gridPoint = line.Evaluate(0.5, true) + (XYZ.BasisZ * offsetFeet);
                             var gridLine = grid.AddGridLine(true, gridPoint, false);
                             
                             if (gridLine != null)
