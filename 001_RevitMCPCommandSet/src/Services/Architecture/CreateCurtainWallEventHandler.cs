@@ -71,7 +71,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                 }
                 trans.Commit();
             }
-            SetSuccess($"Created {results.Count} curtain wall(s)", results);
+            SetSuccess($"Created {results.Count(r => r.GetType().GetProperty("error") == null)} curtain wall(s)", results);
         }
     }
 
@@ -151,7 +151,11 @@ namespace RevitMCPCommandSet.Services.Architecture
                     return;
                 }
 
-                trans.Commit();
+                if (trans.Commit() != TransactionStatus.Committed)
+                {
+                    SetError("Floor creation was rolled back due to an error during commit");
+                    return;
+                }
             }
             SetSuccess($"Created {createdCount} floor(s)", results);
         }
@@ -263,7 +267,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                 }
                 trans.Commit();
             }
-            SetSuccess($"Created {results.Count} foundation(s)", results);
+            SetSuccess($"Created {results.Count(r => r.GetType().GetProperty("error") == null)} foundation(s)", results);
         }
     }
 }
