@@ -137,6 +137,8 @@ namespace RevitMCPCommandSet.Services.Components
                                 break;
                         }
 
+                        placedFurniture.RemoveAll(id => id == 0);
+
                         results.Add(new
                         {
                             roomId = roomId,
