@@ -53,9 +53,9 @@ namespace RevitMCPCommandSet.Services.Components
             {
                 foreach (var point in points)
                 {
-                    double x = point["x"]?.Value<double>() ?? point?[0]?.Value<double>() ?? 0;
-                    double y = point["y"]?.Value<double>() ?? point?[1]?.Value<double>() ?? 0;
-                    double z = point["z"]?.Value<double>() ?? point?[2]?.Value<double>() ?? 0;
+                    double x = (point as JObject)?["x"]?.Value<double>() ?? (point as JArray)?[0]?.Value<double>() ?? 0;
+                    double y = (point as JObject)?["y"]?.Value<double>() ?? (point as JArray)?[1]?.Value<double>() ?? 0;
+                    double z = (point as JObject)?["z"]?.Value<double>() ?? (point as JArray)?[2]?.Value<double>() ?? 0;
                     placementXyz.Add(XyzFromMm(x, y, z));
                 }
             }
