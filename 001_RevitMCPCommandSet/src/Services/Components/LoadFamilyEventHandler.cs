@@ -34,7 +34,13 @@ namespace RevitMCPCommandSet.Services.Components
             }
 
             Family loadedFamily = null;
-            bool loaded = doc.LoadFamily(familyFilePath, out loadedFamily);
+            bool loaded;
+            using (var tx = new Transaction(doc, "Load Family"))
+            {
+                tx.Start();
+                loaded = doc.LoadFamily(familyFilePath, out loadedFamily);
+                if (loaded) tx.Commit(); else tx.RollBack();
+            }
             if (!loaded || loadedFamily == null)
             {
                 SetError("Failed to load family from " + familyFilePath);
