@@ -95,8 +95,7 @@ namespace RevitMCPCommandSet.Services.Components
 
                         // Determine host for hosted families
                         FamilyInstance instance = null;
-                        bool isHosted = familySymbol.Family.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted ||
-                                        familySymbol.Family.FamilyPlacementType == FamilyPlacementType.TwoLevelsBased;
+                        bool isHosted = familySymbol.Family.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted;
 
                         if (isHosted)
                         {
@@ -160,7 +159,7 @@ namespace RevitMCPCommandSet.Services.Components
                 trans.Commit();
             }
 
-            SetSuccess($"Placed {results.Count} component(s)", results);
+            SetSuccess($"Placed {results.Count(r => r.GetType().GetProperty("elementId") != null)} component(s)", results);
         }
 
         private Wall FindNearestWall(XYZ point, Level level, Dictionary<long, List<Wall>> wallsByLevel)
