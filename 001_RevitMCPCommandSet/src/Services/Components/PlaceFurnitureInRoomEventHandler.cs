@@ -34,6 +34,7 @@ namespace RevitMCPCommandSet.Services.Components
             }
 
             var results = new List<object>();
+            int placedCount = 0;
 
             using (Transaction trans = new Transaction(doc, "Place Furniture In Room"))
             {
@@ -64,7 +65,7 @@ namespace RevitMCPCommandSet.Services.Components
                             else
                             {
                                 var locPoint = room.Location as LocationPoint;
-                                location = locPoint != null ? locPoint.Point : new XYZ(room.Level.Elevation, 0, 0);
+                                location = locPoint != null ? locPoint.Point : new XYZ(0, 0, room.Level.Elevation);
                             }
                         }
                         else
@@ -92,6 +93,7 @@ namespace RevitMCPCommandSet.Services.Components
                         }
 
                         results.Add(new { placedId = GetElementIdValue(inst), typeName = fs.FamilyName, symbolName = fs.Name, roomId = room != null ? (long?)GetElementIdValue(room) : (long?)null });
+                        placedCount++;
                     }
                     catch (Exception ex)
                     {
@@ -102,7 +104,7 @@ namespace RevitMCPCommandSet.Services.Components
                 trans.Commit();
             }
 
-            SetSuccess($"Placed {results.Count} furniture item(s)", results);
+            SetSuccess($"Placed {placedCount} furniture item(s)", results);
         }
     }
 }
