@@ -128,7 +128,12 @@ namespace RevitMCPCommandSet.Services.DataExtraction
                                 anyParameterSucceeded.Add(idStr);
                         }
 
-                        transaction.Commit();
+                        var commitStatus = transaction.Commit();
+                        if (commitStatus != TransactionStatus.Committed)
+                        {
+                            throw new InvalidOperationException(
+                                $"set_parameters: transaction did not commit (status: {commitStatus}) - no changes were saved.");
+                        }
                         sw.Stop();
                         Result = new
                         {
@@ -143,7 +148,8 @@ namespace RevitMCPCommandSet.Services.DataExtraction
                     }
                     catch (Exception)
                     {
-                        transaction.RollBack();
+                        if (transaction.GetStatus() == TransactionStatus.Started)
+                            transaction.RollBack();
                         throw;
                     }
                 }
@@ -355,6 +361,12 @@ namespace RevitMCPCommandSet.Services.DataExtraction
                 {
                     var name = req.Name;
                     var isClear = req.Value == null || req.Value.Type == JTokenType.Null;
+
+                    if (string.IsNullOrWhiteSpace(name))
+                    {
+                        perParam.Add(new { Name = name ?? "(unnamed)", Exists = false, Reason = "Parameter request has no name." });
+                        continue;
+                    }
 
                     var param = element.LookupParameter(name);
 
