@@ -659,7 +659,7 @@ namespace RevitMCPCommandSet.Services.DataExtraction
                             }
                         }
 
-                        bool rowChanged = validation.Count == 0 && applied.Count > 0;
+                        bool rowChanged = applied.Count > 0;
                         if (rowChanged)
                         {
                             changed.Add(idText);
