@@ -525,7 +525,8 @@ namespace RevitMCPCommandSet.Services.DataExtraction
         {
             // Anything but a Double with a value gives an empty cell, so an element whose column
             // is not a length, or is unset, leaves its '(mm)' cell blank.
-            if (p == null || !p.HasValue || p.StorageType != StorageType.Double)
+            if (p == null || !p.HasValue || p.StorageType != StorageType.Double ||
+                ParameterUnitHelper.DetectLength(p, out _) != LengthVerdict.Detected)
             {
                 return "";
             }
