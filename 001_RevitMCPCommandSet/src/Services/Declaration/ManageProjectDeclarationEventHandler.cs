@@ -55,7 +55,7 @@ namespace RevitMCPCommandSet.Services.Declaration
         /// </summary>
         private UIApplication _uiApp;
         private UIDocument _uiDoc => _uiApp.ActiveUIDocument;
-        private Document _doc => _uiDoc.Document;
+        private Document _doc => _uiDoc?.Document;
 
         public void ResetCompletion() => _resetEvent.Reset();
 
