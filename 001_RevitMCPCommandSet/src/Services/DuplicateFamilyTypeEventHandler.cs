@@ -110,13 +110,13 @@ namespace RevitMCPCommandSet.Services
                             var param = newType.LookupParameter(p.Key);
                             if (param != null && !param.IsReadOnly)
                             {
-                                // The JSON token type picks the overload. Strings and integers are
-                                // written as they are, while every floating-point value is treated
-                                // as millimetres and divided by 304.8, so 200.0 becomes about
-                                // 0.656 but 200 is written unchanged. Booleans, nulls and objects
-                                // are ignored.
+                                // The JSON token type picks the overload. Strings, and integers for
+                                // parameters not stored as doubles, are written as they are, while every
+                                // floating-point value, and an integer for a double-stored parameter, is
+                                // treated as millimetres and divided by 304.8, so 200.0 and 200 both
+                                // become about 0.656. Booleans, nulls and objects are ignored.
                                 if (p.Value.Type == JTokenType.String) param.Set(p.Value.ToString());
-                                else if (p.Value.Type == JTokenType.Integer) param.Set(p.Value.Value<int>());
+                                else if (p.Value.Type == JTokenType.Integer) { if (param.StorageType == StorageType.Double) param.Set(p.Value.Value<double>() / 304.8); else param.Set(p.Value.Value<int>()); }
                                 else if (p.Value.Type == JTokenType.Float) param.Set(p.Value.Value<double>() / 304.8);
                             }
                         }
@@ -225,7 +225,7 @@ namespace RevitMCPCommandSet.Services
                         }
                     }
 
-                    tx.Commit();
+                    if (tx.Commit() != TransactionStatus.Committed) throw new Exception("Transaction was not committed.");
                 }
 
                 // Reached only after Commit, so a success result always names a type that was
