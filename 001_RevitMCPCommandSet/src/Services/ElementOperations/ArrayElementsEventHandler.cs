@@ -67,7 +67,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
 
             string anchorMember = _parameters["anchorMember"]?.Value<string>() ?? "last";
             bool moveToLast = linear?["moveToLast"]?.Value<bool?>() ?? false;
-            ArrayAnchorMember anchor = anchorMember.Equals("second", StringComparison.OrdinalIgnoreCase) || moveToLast
+            ArrayAnchorMember anchor = anchorMember.Equals("second", StringComparison.OrdinalIgnoreCase) && !moveToLast
                 ? ArrayAnchorMember.Second : ArrayAnchorMember.Last;
 
             var view = doc.ActiveView ?? new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().FirstOrDefault(v => !v.IsTemplate);
