@@ -30,7 +30,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
             if (ids.Count == 0) { SetError("At least one element ID is required"); return; }
 
             string alignTo = _parameters["alignTo"]?.Value<string>() ?? "center"; // "min", "max", "center"
-            string axis = _parameters["axis"]?.Value<string>() ?? "x"; // "x", "y", "z"
+            string axis = (_parameters["axis"]?.Value<string>() ?? "x").ToLowerInvariant(); // "x", "y", "z"
 
             var elements = ids.Select(id => doc.GetElement(id)).Where(e => e != null).ToList();
             if (elements.Count == 0) { SetError("No valid elements found"); return; }
@@ -82,8 +82,10 @@ namespace RevitMCPCommandSet.Services.ElementOperations
 
                         if (bounds == null) continue;
 
-                        // 计算当前元素的中心点
-                        double currentValue = axis == "x" ? (bounds.Min.X + bounds.Max.X) / 2.0 :
+                        // 计算当前元素的参考值（最小边、最大边或中心点）
+                        double currentValue = alignTo.Equals("min", StringComparison.OrdinalIgnoreCase) ? (axis == "x" ? bounds.Min.X : axis == "y" ? bounds.Min.Y : bounds.Min.Z) :
+                                              alignTo.Equals("max", StringComparison.OrdinalIgnoreCase) ? (axis == "x" ? bounds.Max.X : axis == "y" ? bounds.Max.Y : bounds.Max.Z) :
+                                              axis == "x" ? (bounds.Min.X + bounds.Max.X) / 2.0 :
                                               axis == "y" ? (bounds.Min.Y + bounds.Max.Y) / 2.0 :
                                               (bounds.Min.Z + bounds.Max.Z) / 2.0;
 
