@@ -49,6 +49,13 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                 {
                     // Override graphic settings
                     var overrideSettings = new OverrideGraphicSettings();
+                    var solidFill = new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement))
+                        .Cast<FillPatternElement>().FirstOrDefault(fp => fp.GetFillPattern().IsSolidFill);
+                    if (solidFill != null)
+                    {
+                        overrideSettings.SetSurfaceForegroundPatternId(solidFill.Id);
+                        overrideSettings.SetCutForegroundPatternId(solidFill.Id);
+                    }
                     overrideSettings.SetSurfaceForegroundPatternColor(color);
                     overrideSettings.SetProjectionLineColor(color);
                     overrideSettings.SetCutForegroundPatternColor(color);
