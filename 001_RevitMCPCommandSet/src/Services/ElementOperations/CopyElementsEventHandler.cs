@@ -58,6 +58,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
 
             var createdIds = new List<long>();
             var failed = new List<object>();
+            var copied = new List<object>();
 
             using (var t = new Transaction(doc, "Copy Elements"))
             {
@@ -107,7 +108,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                                     var newIds = ElementTransformUtils.CopyElement(doc, id, offset);
                                     foreach (var nid in newIds)
                                         createdIds.Add(GetElementIdLong(nid));
-                                    failed.Add(new
+                                    copied.Add(new
                                     {
                                         originalId = GetElementIdLong(id),
                                         destinationLevelId = destLeveId,
@@ -156,7 +157,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                                 var newIds = ElementTransformUtils.CopyElement(doc, id, translation);
                                 foreach (var nid in newIds)
                                     createdIds.Add(GetElementIdLong(nid));
-                                failed.Add(new
+                                copied.Add(new
                                 {
                                     originalId = GetElementIdLong(id),
                                     newElementIds = newIds.Select(e => GetElementIdLong(e)).ToList()
@@ -208,7 +209,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                                     var newIds = ElementTransformUtils.CopyElement(doc, id, thisTranslation);
                                     foreach (var nid in newIds)
                                         createdIds.Add(GetElementIdLong(nid));
-                                    failed.Add(new
+                                    copied.Add(new
                                     {
                                         originalId = GetElementIdLong(id),
                                         copyNumber = i + 1,
