@@ -64,7 +64,11 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                 long singleValue;
                 if (idsJToken.Type == JTokenType.String)
                 {
-                    long.TryParse(idsJToken.Value<string>(), out singleValue);
+                    if (!long.TryParse(idsJToken.Value<string>(), out singleValue))
+                    {
+                        SetError($"No valid elements to delete. Invalid IDs: {idsJToken.Value<string>()}");
+                        return;
+                    }
                 }
                 else
                 {
