@@ -162,9 +162,9 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                     }
                     else
                     {
+                        ElementTransformUtils.MirrorElements(doc, ids, mirrorPlane, false);
                         foreach (var id in ids)
                         {
-                            ElementTransformUtils.MirrorElement(doc, id, mirrorPlane);
                             newElementIds.Add(GetElementIdLong(id));
                         }
                     }
