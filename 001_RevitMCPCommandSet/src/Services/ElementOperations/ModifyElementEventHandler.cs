@@ -202,6 +202,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                 return new { elementId, action = "set_parameter", error = "parameters object required" };
 
             var paramResults = new Dictionary<string, string>();
+            var allSet = true;
 
             foreach (var prop in parameters.Properties())
             {
@@ -221,25 +222,34 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                 try
                 {
                     var value = prop.Value;
+                    bool ok;
                     switch (value.Type)
                     {
                         case JTokenType.Integer:
-                            param.Set(value.Value<int>());
+                            ok = param.Set(value.Value<int>());
                             break;
                         case JTokenType.Float:
-                            param.Set(value.Value<double>());
+                            ok = param.Set(value.Value<double>());
                             break;
                         case JTokenType.String:
-                            param.Set(value.Value<string>());
+                            ok = param.Set(value.Value<string>());
                             break;
                         case JTokenType.Boolean:
-                            param.Set(value.Value<bool>() ? 1 : 0);
+                            ok = param.Set(value.Value<bool>() ? 1 : 0);
                             break;
                         default:
-                            param.Set(value.ToString());
+                            ok = param.Set(value.ToString());
                             break;
                     }
-                    paramResults[prop.Name] = "Set";
+                    if (ok)
+                    {
+                        paramResults[prop.Name] = "Set";
+                    }
+                    else
+                    {
+                        paramResults[prop.Name] = "Value not accepted by parameter";
+                        allSet = false;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -251,7 +261,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
             {
                 elementId,
                 action = "set_parameter",
-                success = true,
+                success = allSet,
                 results = paramResults
             };
         }
