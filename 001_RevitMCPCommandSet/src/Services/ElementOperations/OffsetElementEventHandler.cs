@@ -70,7 +70,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                                 if (curve is Line line)
                                 {
                                     var lineDir = line.Direction;
-                                    dir = lineDir.CrossProduct(XYZ.BasisZ).Normalize();
+                                    dir = XYZ.BasisZ;
                                 }
                                 else
                                 {
