@@ -32,6 +32,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
             long materialId;
 
             // Support batch format: assignments [{elementId, materialId}, ...]
+            var materialMap = new Dictionary<long, long>();
             var assignments = _parameters["assignments"] as JArray;
             if (assignments != null && assignments.Count > 0)
             {
@@ -40,8 +41,10 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                 foreach (var a in assignments)
                 {
                     long eidVal = a["elementId"]?.Value<long>() ?? 0;
+                    long midVal = a["materialId"]?.Value<long>() ?? 0;
                     if (eidVal > 0) elementIds.Add(CreateElementId(eidVal));
-                    if (materialId == 0) materialId = a["materialId"]?.Value<long>() ?? 0;
+                    if (eidVal > 0 && midVal > 0) materialMap[eidVal] = midVal;
+                    if (materialId == 0) materialId = midVal;
                 }
                 if (elementIds.Count == 0) { SetError("No valid elementIds in assignments"); return; }
                 if (materialId == 0) { SetError("materialId required in assignments"); return; }
@@ -76,6 +79,11 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                         var elem = doc.GetElement(elemId);
                         if (elem == null) continue;
 
+                        var elemMaterial = materialMap.TryGetValue(GetElementIdLong(elemId), out long elemMatId)
+                            ? doc.GetElement(CreateElementId(elemMatId)) as Autodesk.Revit.DB.Material
+                            : material;
+                        if (elemMaterial == null) continue;
+
                         try
                         {
                             // Get the solid faces of the element
@@ -99,7 +107,7 @@ namespace RevitMCPCommandSet.Services.ElementOperations
 
                                     try
                                     {
-                                        doc.Paint(elemId, face, material.Id);
+                                        doc.Paint(elemId, face, elemMaterial.Id);
                                         if (!paintedIds.Contains(GetElementIdLong(elemId)))
                                             paintedIds.Add(GetElementIdLong(elemId));
                                         if (!paintAllFaces)
@@ -111,6 +119,8 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                                     }
                                     faceIndex++;
                                 }
+                                if (!paintAllFaces && paintedIds.Contains(GetElementIdLong(elemId)))
+                                    break;
                             }
                         }
                         catch (Exception)
