@@ -124,18 +124,22 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                             try
                             {
                                 var token = prop.Value;
+                                bool ok;
                                 if (token.Type == JTokenType.Integer)
-                                    paramObj2.Set(token.Value<int>());
+                                    ok = paramObj2.StorageType == StorageType.Double
+                                        ? paramObj2.Set(token.Value<double>())
+                                        : paramObj2.Set(token.Value<int>());
                                 else if (token.Type == JTokenType.Float)
-                                    paramObj2.Set(token.Value<double>());
+                                    ok = paramObj2.Set(token.Value<double>());
                                 else if (token.Type == JTokenType.String)
-                                    paramObj2.Set(token.Value<string>());
+                                    ok = paramObj2.Set(token.Value<string>());
                                 else if (token.Type == JTokenType.Boolean)
-                                    paramObj2.Set(token.Value<bool>() ? 1 : 0);
+                                    ok = paramObj2.Set(token.Value<bool>() ? 1 : 0);
                                 else if (token.Type == JTokenType.Object && token["elementId"] != null)
-                                    paramObj2.Set(CreateElementId(token["elementId"].Value<long>()));
+                                    ok = paramObj2.Set(CreateElementId(token["elementId"].Value<long>()));
                                 else
-                                    paramObj2.Set(token.ToString());
+                                    ok = paramObj2.Set(token.ToString());
+                                if (!ok) throw new Exception($"Parameter '{paramName}' could not be set to the given value");
                                 paramValues[paramName] = "Set";
                             }
                             catch (Exception paramEx)
