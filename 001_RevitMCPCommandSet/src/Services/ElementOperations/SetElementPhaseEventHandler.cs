@@ -53,16 +53,16 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                             if (createdPhaseId.HasValue)
                             {
                                 var createdParam = elem.get_Parameter(BuiltInParameter.PHASE_CREATED);
-                                if (createdParam != null && !createdParam.IsReadOnly)
-                                    createdParam.Set(CreateElementId(createdPhaseId.Value));
+                                if (createdParam == null || createdParam.IsReadOnly || !createdParam.Set(CreateElementId(createdPhaseId.Value)))
+                                { results.Add(new { elementId = elemId, error = "Created phase parameter could not be set" }); continue; }
                             }
 
                             // Set demolished phase via BuiltInParameter
                             if (demolishedPhaseId.HasValue)
                             {
                                 var demolishedParam = elem.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED);
-                                if (demolishedParam != null && !demolishedParam.IsReadOnly)
-                                    demolishedParam.Set(CreateElementId(demolishedPhaseId.Value));
+                                if (demolishedParam == null || demolishedParam.IsReadOnly || !demolishedParam.Set(CreateElementId(demolishedPhaseId.Value)))
+                                { results.Add(new { elementId = elemId, error = "Demolished phase parameter could not be set" }); continue; }
                             }
 
                             count++;
