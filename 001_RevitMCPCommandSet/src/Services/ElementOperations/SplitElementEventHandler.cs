@@ -85,8 +85,10 @@ namespace RevitMCPCommandSet.Services.ElementOperations
             Curve curve2 = null;
 
             // Split the curve at the split point
-            curve1 = Line.CreateBound(curve.GetEndPoint(0), actualSplitPoint);
-            curve2 = Line.CreateBound(actualSplitPoint, curve.GetEndPoint(1));
+            curve1 = curve.Clone();
+            curve1.MakeBound(startParam, splitParam);
+            curve2 = curve.Clone();
+            curve2.MakeBound(splitParam, endParam);
 
             if (curve1 == null || curve2 == null)
             {
