@@ -144,7 +144,13 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                         {
                             Curve elementCurve = elementLoc.Curve;
                             IntersectionResultArray results;
-                            SetComparisonResult result = elementCurve.Intersect(boundaryCurve, out results);
+                            Curve intersectCurve = elementCurve;
+                            if (mode.Equals("extend", StringComparison.OrdinalIgnoreCase))
+                            {
+                                intersectCurve = elementCurve.Clone();
+                                intersectCurve.MakeUnbound();
+                            }
+                            SetComparisonResult result = intersectCurve.Intersect(boundaryCurve, out results);
 
                             if (result == SetComparisonResult.Disjoint || results == null || results.Size == 0)
                                 continue;
@@ -162,9 +168,15 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                                 double endParam = elementCurve.GetEndParameter(1);
 
                                 if (intersectionParam < startParam)
-                                    newCurve = Line.CreateBound(intersectionPoint, elementCurve.GetEndPoint(1));
+                                {
+                                    newCurve = elementCurve.Clone();
+                                    newCurve.MakeBound(intersectionParam, endParam);
+                                }
                                 else if (intersectionParam > endParam)
-                                    newCurve = Line.CreateBound(elementCurve.GetEndPoint(0), intersectionPoint);
+                                {
+                                    newCurve = elementCurve.Clone();
+                                    newCurve.MakeBound(startParam, intersectionParam);
+                                }
                             }
                             else
                             {
@@ -173,7 +185,10 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                                 double endParam = elementCurve.GetEndParameter(1);
 
                                 if (intersectionParam > startParam && intersectionParam < endParam)
-                                    newCurve = Line.CreateBound(elementCurve.GetEndPoint(0), intersectionPoint);
+                                {
+                                    newCurve = elementCurve.Clone();
+                                    newCurve.MakeBound(startParam, intersectionParam);
+                                }
                             }
 
                             if (newCurve != null)
