@@ -339,6 +339,7 @@ namespace RevitMCPCommandSet.Services.Files
             catch (Exception)
             {
                 // A solid that fails to split is attributed as a whole.
+                lumps = null;
                 UnsplitSolids++;
             }
 
