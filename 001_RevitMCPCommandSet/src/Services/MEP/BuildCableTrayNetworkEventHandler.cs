@@ -936,6 +936,11 @@ namespace RevitMCPCommandSet.Services.MEP
                 }
                 conns.Add(conn);
             }
+            // A vertical segment has both free ends on the node in plan; take the end nearest the other chosen connectors.
+            for (var k = 0; k < conns.Count; k++)
+            {
+                conns[k] = PreferEndNearOthers(fit.Segments[k], conns, k);
+            }
 
             // Warn before the call when the chosen connectors are not coincident.
             var maxPairGapFeet = 0.0;
@@ -1489,6 +1494,21 @@ namespace RevitMCPCommandSet.Services.MEP
             }
             why = null;
             return best;
+        }
+
+        /// <summary>Among the segment's free connectors at the same plan point as chosen[k], the one nearest the other chosen connectors.</summary>
+        private Connector PreferEndNearOthers(SegmentSpec seg, List<Connector> chosen, int k)
+        {
+            var picked = chosen[k];
+            var others = chosen.Where((o, idx) => idx != k).ToList();
+            var candidates = ResolveTray(seg)?.ConnectorManager?.Connectors?.Cast<Connector>()
+                .Where(c => !c.IsConnected && Math.Sqrt(Math.Pow(c.Origin.X - picked.Origin.X, 2) + Math.Pow(c.Origin.Y - picked.Origin.Y, 2)) <= NodeMatchToleranceFeet)
+                .ToList();
+            if (others.Count == 0 || candidates == null || candidates.Count < 2)
+            {
+                return picked;
+            }
+            return candidates.OrderBy(c => others.Min(o => c.Origin.DistanceTo(o.Origin))).First();
         }
 
         private Autodesk.Revit.DB.Electrical.CableTray ResolveTray(SegmentSpec seg)
