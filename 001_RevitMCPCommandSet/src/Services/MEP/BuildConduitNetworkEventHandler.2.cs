@@ -204,6 +204,14 @@ namespace RevitMCPCommandSet.Services.MEP
                                 "failures on the finished assembly (docs/09 §28.5). The captured errors are " +
                                 "listed above; nothing was created.");
                         }
+                        else if (_activeCapture != null)
+                        {
+                            for (int i = failureMessageCount; i < _activeCapture.Messages.Count; i++)
+                            {
+                                AddWarning(warnings, "revit warning during build: " + _activeCapture.Messages[i]);
+                            }
+                            failureMessageCount = _activeCapture.Messages.Count;
+                        }
                     }
                     catch (Exception)
                     {
@@ -422,6 +430,18 @@ namespace RevitMCPCommandSet.Services.MEP
                     return reason;
                 }
                 connectors.Add(conn);
+            }
+
+            // A vertical segment has both ends at the node in plan; pick the end nearest the
+            // other segments' chosen connectors.
+            for (int k = 0; k < fit.Segments.Count; k++)
+            {
+                var s = fit.Segments[k];
+                double planLen = Math.Sqrt(
+                    Math.Pow(s.StartXYZ.X - s.EndXYZ.X, 2) + Math.Pow(s.StartXYZ.Y - s.EndXYZ.Y, 2));
+                if (planLen > NodeMatchToleranceFeet) continue;
+                var others = connectors.Where((c, j) => j != k).ToList();
+                connectors[k] = PickFreeConnectorNearest(s, others, connectors[k]);
             }
 
             // When the chosen connectors are NOT near-coincident, Revit may still refuse the
@@ -681,6 +701,29 @@ namespace RevitMCPCommandSet.Services.MEP
             }
 
             why = null;
+            return best;
+        }
+
+        /// <summary>
+        /// Among the conduit's free connectors, pick the one nearest (3D) any of the given
+        /// connectors; returns the fallback when there is nothing to compare against.
+        /// </summary>
+        private Connector PickFreeConnectorNearest(SegmentSpec seg, List<Connector> others, Connector fallback)
+        {
+            if (others.Count == 0) return fallback;
+            Connector best = fallback;
+            double bestDist = double.MaxValue;
+            Conduit conduit = ResolveConduit(seg);
+            if (conduit == null) return fallback;
+            foreach (Connector c in conduit.ConnectorManager.Connectors.Cast<Connector>().Where(x => !x.IsConnected))
+            {
+                double d = others.Min(o => o.Origin.DistanceTo(c.Origin));
+                if (d < bestDist)
+                {
+                    bestDist = d;
+                    best = c;
+                }
+            }
             return best;
         }
 
