@@ -683,10 +683,20 @@ namespace RevitMCPCommandSet.Services.MEP
                 string wanted = term.FamilyTypeName.Trim();
 
                 // 1. The name as given: a type name, or an exact "Family: Type".
-                FamilySymbol symbol = symbols.FirstOrDefault(
-                    s => string.Equals(s.Name, wanted, StringComparison.OrdinalIgnoreCase));
-                // An exact type-name match is returned without a warning: the first such type in
-                // collector order.
+                List<FamilySymbol> sameName = symbols.Where(
+                    s => string.Equals(s.Name, wanted, StringComparison.OrdinalIgnoreCase)).ToList();
+                // A type name carried by several loaded types is refused, listing them as
+                // "Family: Type" so the caller can pick one.
+                if (sameName.Count > 1)
+                {
+                    throw new ArgumentException(
+                        $"network.terminals[{term.Index}].family_type_name '{wanted}' is a type name shared by "
+                        + $"{sameName.Count} loaded types, so it is ambiguous and this tool will not pick one. "
+                        + CandidateSymbolNames(sameName));
+                }
+                FamilySymbol symbol = sameName.FirstOrDefault();
+                // An exact type-name match is returned without a warning when only one type
+                // carries that name.
                 if (symbol != null)
                 {
                     return symbol;
