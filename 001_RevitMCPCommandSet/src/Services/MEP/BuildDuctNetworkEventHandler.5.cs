@@ -482,7 +482,7 @@ namespace RevitMCPCommandSet.Services.MEP
                 }
                 // When nothing had to change, the method returns here without writing a ledger row
                 // or dropping any assumptions.
-                if (!changedPlacement)
+                if (!changedPlacement && Math.Abs(num) <= 1E-09)
                 {
                     return;
                 }
