@@ -90,9 +90,9 @@ namespace RevitMCPCommandSet.Services.MEP
         /// to the constant network Z for segments that don't carry per-endpoint Z.</summary>
         private static double SegmentOwnZ(SegmentSpec seg, double x, double y, double networkZMm)
         {
-            // Only ZStartMm decides the path: a null segment, or one without it, gets the constant
+            // A null segment, or one missing either ZStartMm or ZEndMm, gets the constant
             // network Z.
-            if (seg == null || !seg.ZStartMm.HasValue)
+            if (seg == null || !seg.ZStartMm.HasValue || !seg.ZEndMm.HasValue)
                 return networkZMm;
             // Both endpoints with their elevations, plus the query point (x, y), go to
             // SegmentZRules.NearestEndZ, which supplies the returned Z.
