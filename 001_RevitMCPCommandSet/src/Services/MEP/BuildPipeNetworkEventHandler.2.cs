@@ -83,6 +83,9 @@ public class BuildPipeNetworkEventHandler : IExternalEventHandler, IWaitableExte
     /// <summary>Installed for the duration of the build transaction.</summary>
     private Utils.CapturingFailurePreprocessor _activeCapture;
 
+    /// <summary>Number of captured messages already copied into warnings.</summary>
+    private int _drainedFailureCount;
+
     /// <summary>
     /// Resets the completion signal before the event is raised.
     /// </summary>
@@ -253,6 +256,7 @@ public class BuildPipeNetworkEventHandler : IExternalEventHandler, IWaitableExte
             using (var tx = new Transaction(_doc, GroupName))
             {
                 _activeCapture = InstallFailureHandling(tx);
+                _drainedFailureCount = 0;
                 tx.Start();
                 txnStarted = true;
                 try
@@ -402,18 +406,21 @@ public class BuildPipeNetworkEventHandler : IExternalEventHandler, IWaitableExte
     }
 
     /// <summary>
-    /// Copies every message the capturing preprocessor has accumulated into
-    /// this tool's own non-fatal warnings, up to the warning cap.
+    /// Copies every message the capturing preprocessor has accumulated since
+    /// the previous call into this tool's own non-fatal warnings, up to the
+    /// warning cap.
     /// </summary>
-    private static void DrainFailures(Utils.CapturingFailurePreprocessor capture,
+    private void DrainFailures(Utils.CapturingFailurePreprocessor capture,
                                       string stage,
                                       List<string> warnings)
     {
         if (capture == null) return;
-        foreach (var msg in capture.Messages)
+        int start = _drainedFailureCount;
+        _drainedFailureCount = capture.Messages.Count;
+        for (int i = start; i < capture.Messages.Count; i++)
         {
             if (warnings.Count >= MaxWarnings) return;
-            warnings.Add($"revit warning during {stage}: {msg}");
+            warnings.Add($"revit warning during {stage}: {capture.Messages[i]}");
         }
     }
 
