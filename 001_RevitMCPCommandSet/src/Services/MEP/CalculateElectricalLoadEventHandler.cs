@@ -44,6 +44,7 @@ namespace RevitMCPCommandSet.Services.MEP
 
                 double totalLoad = 0;
                 double totalTrueLoad = 0;
+                int measuredCount = 0;
                 foreach (var idToken in ids)
                 {
                     try
@@ -64,6 +65,7 @@ namespace RevitMCPCommandSet.Services.MEP
 
                             totalLoad += apparentLoad;
                             totalTrueLoad += trueLoad;
+                            measuredCount++;
 
                             results.Add(new
                             {
@@ -80,13 +82,13 @@ namespace RevitMCPCommandSet.Services.MEP
                     }
                 }
 
-                if (results.Count == 0)
+                if (measuredCount == 0)
                 {
                     SetError("No valid electrical circuits or panels found.");
                     return;
                 }
 
-                SetSuccess($"Calculated load for {results.Count} element(s)", new
+                SetSuccess($"Calculated load for {measuredCount} element(s)", new
                 {
                     results,
                     totalApparentLoad = UnitUtils.ConvertFromInternalUnits(totalLoad, UnitTypeId.Watts),
