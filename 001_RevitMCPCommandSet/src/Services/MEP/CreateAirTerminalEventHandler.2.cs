@@ -157,7 +157,12 @@ namespace RevitMCPCommandSet.Services.MEP
                             warnings.Add("placed unconnected (connect:'none').");
                         }
 
-                        tx.Commit();
+                        TransactionStatus commitStatus = tx.Commit();
+                        if (commitStatus != TransactionStatus.Committed)
+                        {
+                            throw new InvalidOperationException(
+                                $"Transaction '{TransactionName}' did not commit (status: {commitStatus}); the air terminal was not placed.");
+                        }
 
                         sw.Stop();
                         Result = new
@@ -171,7 +176,10 @@ namespace RevitMCPCommandSet.Services.MEP
                     }
                     catch
                     {
-                        tx.RollBack();
+                        if (tx.GetStatus() == TransactionStatus.Started)
+                        {
+                            tx.RollBack();
+                        }
                         throw;
                     }
                 }
