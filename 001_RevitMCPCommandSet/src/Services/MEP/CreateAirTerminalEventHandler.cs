@@ -195,7 +195,7 @@ namespace RevitMCPCommandSet.Services.MEP
                         placementType,
                         hostedOn,
                         xyzPoint = new { x = point.X, y = point.Y, z = point.Z },
-                        mirrored = connectMode == "direct",
+                        mirrored = data.Mirrored == true,
                         flow = request is null ? null : (object)new
                         {
                             lps = request.Lps,
