@@ -386,6 +386,10 @@ namespace RevitMCPCommandSet.Services.MEP
         private (Connector connA, Connector connB, List<object> candidates) ResolveCoincidentPair(
             DuctContext ductA, DuctContext ductB)
         {
+            if (ductA.Curve.Id == ductB.Curve.Id)
+                throw new ArgumentException(
+                    $"Duct ids '{ductA.DuctId}' and '{ductB.DuctId}' refer to the same Duct element; two different ducts are required.");
+
             // Both duct checks run before the search, so a failure names the specific duct that
             // has no free end.
             if (ductA.FreeConnectors.Count == 0)
