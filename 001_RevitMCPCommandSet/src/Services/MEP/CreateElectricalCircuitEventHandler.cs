@@ -47,7 +47,7 @@ namespace RevitMCPCommandSet.Services.MEP
                     {
                         try
                         {
-                            JArray ids = circuitToken["elementIds"] as JArray ?? circuitToken as JArray;
+                            JArray ids = circuitToken as JArray ?? circuitToken["elementIds"] as JArray;
                             if (ids == null)
                             {
                                 results.Add(new { error = "elementIds array required" });
@@ -66,7 +66,7 @@ namespace RevitMCPCommandSet.Services.MEP
                                 continue;
                             }
 
-                            string systemTypeStr = circuitToken["electricalSystemType"]?.Value<string>() ?? "PowerCircuit";
+                            string systemTypeStr = (circuitToken as JObject)?["electricalSystemType"]?.Value<string>() ?? "PowerCircuit";
                             ElectricalSystemType systemType = Enum.TryParse(systemTypeStr, true, out ElectricalSystemType st) ? st : defaultType;
 
                             var circuit = ElectricalSystem.Create(doc, elementIds, systemType);
