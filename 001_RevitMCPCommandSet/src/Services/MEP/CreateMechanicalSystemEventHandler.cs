@@ -30,6 +30,7 @@ namespace RevitMCPCommandSet.Services.MEP
             try
             {
                 var results = new List<object>();
+                int created = 0;
                 var systems = _parameters["systems"] as JArray;
                 if (systems == null)
                 {
@@ -101,6 +102,7 @@ namespace RevitMCPCommandSet.Services.MEP
                             var mechSystem = doc.Create.NewMechanicalSystem(baseConnector, terminalConnectors, ductSystemType);
                             if (mechSystem != null)
                             {
+                                created++;
                                 results.Add(new
                                 {
                                     elementId = GetElementIdValue(mechSystem),
@@ -120,7 +122,7 @@ namespace RevitMCPCommandSet.Services.MEP
                     trans.Commit();
                 }
 
-                SetSuccess($"Created {results.Count} mechanical system(s)", results);
+                SetSuccess($"Created {created} mechanical system(s)", results);
             }
             catch (Exception ex)
             {
