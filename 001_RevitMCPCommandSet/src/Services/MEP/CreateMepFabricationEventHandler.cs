@@ -29,6 +29,7 @@ namespace RevitMCPCommandSet.Services.MEP
             try
             {
                 var results = new List<object>();
+                int createdCount = 0;
                 var parts = _parameters["parts"] as JArray ?? _parameters["elements"] as JArray;
                 if (parts == null)
                 {
@@ -83,6 +84,7 @@ namespace RevitMCPCommandSet.Services.MEP
                             if (created != null)
                             {
                                 results.Add(new { elementId = GetElementIdValue(created) });
+                                createdCount++;
                             }
                             else
                             {
@@ -97,7 +99,7 @@ namespace RevitMCPCommandSet.Services.MEP
                     trans.Commit();
                 }
 
-                SetSuccess($"Created {results.Count} fabrication part(s)", results);
+                SetSuccess($"Created {createdCount} fabrication part(s)", results);
             }
             catch (Exception ex)
             {
