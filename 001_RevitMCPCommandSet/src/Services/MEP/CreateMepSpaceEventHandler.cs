@@ -30,6 +30,7 @@ namespace RevitMCPCommandSet.Services.MEP
             try
             {
                 var results = new List<object>();
+                int createdCount = 0;
                 var spaces = _parameters["spaces"] as JArray ?? _parameters["locations"] as JArray;
                 if (spaces == null)
                 {
@@ -93,6 +94,7 @@ namespace RevitMCPCommandSet.Services.MEP
                             if (newSpace != null)
                             {
                                 results.Add(new { elementId = GetElementIdValue(newSpace), levelId = GetElementIdValue(level) });
+                                createdCount++;
                             }
                             else
                             {
@@ -107,7 +109,7 @@ namespace RevitMCPCommandSet.Services.MEP
                     trans.Commit();
                 }
 
-                SetSuccess($"Created {results.Count} MEP space(s)", results);
+                SetSuccess($"Created {createdCount} MEP space(s)", results);
             }
             catch (Exception ex)
             {
