@@ -1473,7 +1473,7 @@ namespace RevitMCPCommandSet.Services.MEP
             {
                 // The target never merges into itself, and a system deleted by an earlier step is
                 // skipped.
-                if (other.Id == target.Id || !other.IsValidObject) continue;
+                if (!other.IsValidObject || other.Id == target.Id) continue;
                 string idStr = other.Id.GetValue().ToString();
 
                 // A sub-transaction per system means a rollback undoes only that system's delete
