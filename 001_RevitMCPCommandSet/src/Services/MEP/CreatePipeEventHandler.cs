@@ -194,13 +194,15 @@ namespace RevitMCPCommandSet.Services.MEP
                     }
                     else
                     {
-                        // Matching is exact apart from trimming and case, with no "Family: Type"
-                        // prefix handling. If several types share the name, the first one
-                        // collected wins.
+                        // Matching is exact apart from trimming and case, against either the bare
+                        // name or the "Family: Type" form shown in candidate lists. If several
+                        // types share the name, the first one collected wins.
                         PipingSystemType system = new FilteredElementCollector(_doc)
                             .OfClass(typeof(PipingSystemType))
                             .Cast<PipingSystemType>()
                             .FirstOrDefault(e => string.Equals(e.Name,
+                                info.SystemTypeName.Trim(), StringComparison.OrdinalIgnoreCase)
+                                || string.Equals(e.FamilyName + ": " + e.Name,
                                 info.SystemTypeName.Trim(), StringComparison.OrdinalIgnoreCase));
 
                         if (system != null)
