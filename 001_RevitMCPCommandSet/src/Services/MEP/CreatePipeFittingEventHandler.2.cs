@@ -163,7 +163,10 @@ namespace RevitMCPCommandSet.Services.MEP
                     {
                         Element createdFitting = CreateFitting(kind, connectors, warnings);
 
-                        transaction.Commit();
+                        TransactionStatus commitStatus = transaction.Commit();
+                        if (commitStatus != TransactionStatus.Committed)
+                            throw new InvalidOperationException(
+                                $"The {kind} fitting could not be committed (transaction status: {commitStatus}); no fitting was created.");
                         stopwatch.Stop();
 
                         // One request → one created fitting → one element id.
@@ -178,7 +181,8 @@ namespace RevitMCPCommandSet.Services.MEP
                     }
                     catch (Exception)
                     {
-                        transaction.RollBack();
+                        if (transaction.GetStatus() == TransactionStatus.Started)
+                            transaction.RollBack();
                         throw;
                     }
                 }
