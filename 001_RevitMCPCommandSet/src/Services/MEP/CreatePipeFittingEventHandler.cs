@@ -212,7 +212,12 @@ namespace RevitMCPCommandSet.Services.MEP
                         // The warnings list is shared with the union path, which may add a
                         // substitution note that ends up in Result.
                         var fitting = CreateFitting(kind, connectors, warnings);
-                        transaction.Commit();
+                        var commitStatus = transaction.Commit();
+                        if (commitStatus != TransactionStatus.Committed)
+                        {
+                            throw new InvalidOperationException(
+                                $"Transaction '{TransactionName}' did not commit (status {commitStatus}); the fitting was not kept.");
+                        }
                         sw.Stop();
                         // elementIds holds the returned element's id, which for a union may be the
                         // substituted fitting.
@@ -229,7 +234,10 @@ namespace RevitMCPCommandSet.Services.MEP
                     {
                         // Roll back before rethrowing, so the outer catch records the failure with
                         // txOpened already true.
-                        transaction.RollBack();
+                        if (transaction.GetStatus() == TransactionStatus.Started)
+                        {
+                            transaction.RollBack();
+                        }
                         throw;
                     }
                 }
