@@ -26,6 +26,7 @@ namespace RevitMCPCommandSet.Services.MEP
             try
             {
                 var results = new List<object>();
+                int created = 0;
                 var systems = _parameters["systems"] as JArray;
                 if (systems == null)
                 {
@@ -84,9 +85,15 @@ namespace RevitMCPCommandSet.Services.MEP
 
                             if (connectorSet.Size < 1) { results.Add(new { error = "Need at least one other element with unused connector" }); continue; }
 
-                            var pipingSys = doc.Create.NewPipingSystem(startConnector, connectorSet, PipeSystemType.DomesticHotWater);
+                            // The system is made of the requested type's classification, then given that very type.
+                            var pipeSystemType = Enum.TryParse(pipingSystemType.SystemClassification.ToString(), out PipeSystemType classification) ? classification : PipeSystemType.DomesticHotWater;
+                            var pipingSys = doc.Create.NewPipingSystem(startConnector, connectorSet, pipeSystemType);
                             if (pipingSys != null)
+                            {
+                                pipingSys.ChangeTypeId(pipingSystemType.Id);
+                                created++;
                                 results.Add(new { id = GetElementIdValue(pipingSys), name = pipingSystemType.Name });
+                            }
                             else
                                 results.Add(new { error = "Failed to create piping system" });
                         }
@@ -97,7 +104,12 @@ namespace RevitMCPCommandSet.Services.MEP
                     }
                     trans.Commit();
                 }
-                SetSuccess($"Created {results.Count} plumbing system(s)", results);
+                if (created == 0)
+                {
+                    SetError("No plumbing systems were created: " + JArray.FromObject(results).ToString());
+                    return;
+                }
+                SetSuccess($"Created {created} plumbing system(s)", results);
             }
             catch (Exception ex)
             {
@@ -119,7 +131,7 @@ namespace RevitMCPCommandSet.Services.MEP
             if (cm == null) return null;
             foreach (Connector c in cm.Connectors)
             {
-                if (!c.IsConnected && (c.Domain == Domain.DomainPiping || c.Domain == Domain.DomainHvac))
+                if (!c.IsConnected && c.Domain == Domain.DomainPiping)
                     return c;
             }
             return null;
