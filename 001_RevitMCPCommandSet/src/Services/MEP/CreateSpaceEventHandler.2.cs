@@ -163,9 +163,12 @@ namespace RevitMCPCommandSet.Services.MEP
                         if (!string.IsNullOrWhiteSpace(info.Number))
                             try { space.Number = info.Number; } catch (Exception e) { warnings.Add("could not set number: " + e.Message); }
 
-                        transaction.Commit();
-                        // Everything captured since the transaction started rides out with the success response.
+                        var commitStatus = transaction.Commit();
+                        // Everything captured since the transaction started rides out with the response.
                         warnings.AddRange(failureLog.Messages);
+                        if (commitStatus != TransactionStatus.Committed)
+                            throw new InvalidOperationException(
+                                $"Transaction '{TransactionName}' did not commit (status: {commitStatus}); the space was not created.");
 
                         // Read AFTER commit from the live object.
                         double areaFt2 = 0;
@@ -191,7 +194,7 @@ namespace RevitMCPCommandSet.Services.MEP
                             // "point outside" from "level badly configured".
                             try
                             {
-                                var rch = level?.get_Parameter(BuiltInParameter.ROOM_HEIGHT);
+                                var rch = level?.get_Parameter(BuiltInParameter.LEVEL_ROOM_COMPUTATION_HEIGHT);
                                 if (rch != null && rch.StorageType == StorageType.Double && rch.AsDouble() * MmPerFoot < 500)
                                     warnings.Add(
                                         $"LIKELY CAUSE: level '{level.Name}' has Room Computation Height = " +
