@@ -220,8 +220,11 @@ namespace RevitMCPCommandSet.Services.MEP
 
                         // Area is read only after the commit; if reading it throws, area stays 0
                         // and the space is reported as not enclosed.
-                        trans.Commit();
+                        var commitStatus = trans.Commit();
                         warnings.AddRange(failurePreprocessor.Messages);
+                        if (commitStatus != TransactionStatus.Committed)
+                            throw new InvalidOperationException(
+                                $"Transaction '{TransactionName}' did not commit (status: {commitStatus}); the space was not kept. See warnings for the reported failures.");
 
                         double area = 0;
                         try { area = space.Area; } catch { }
