@@ -27,6 +27,7 @@ namespace RevitMCPCommandSet.Services.MEP
             try
             {
                 var results = new List<object>();
+                int createdCount = 0;
                 var pipes = _parameters["pipes"] as JArray ?? _parameters["ducts"] as JArray;
                 if (pipes == null)
                 {
@@ -85,6 +86,7 @@ namespace RevitMCPCommandSet.Services.MEP
                                     param.Set(MmToFeet(diameter.Value));
                             }
                             results.Add(new { id = GetElementIdValue(newPipe), pipingSystem = defaultPst.Name, type = "Sprinkler" });
+                            createdCount++;
                         }
                         catch (Exception ex)
                         {
@@ -93,7 +95,7 @@ namespace RevitMCPCommandSet.Services.MEP
                     }
                     trans.Commit();
                 }
-                SetSuccess($"Created {results.Count} sprinkler pipe(s)", results);
+                SetSuccess($"Created {createdCount} sprinkler pipe(s)", results);
             }
             catch (Exception ex)
             {
