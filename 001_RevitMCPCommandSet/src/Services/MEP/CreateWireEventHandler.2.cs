@@ -142,7 +142,8 @@ namespace RevitMCPCommandSet.Services.MEP
 
                 // --- Vertex points handed to Wire.Create ---
                 // An endpoint that is a connector is passed as startConnectorTo/endConnectorTo,
-                // so its own point is left out; the intermediate vertices are always kept.
+                // so its own point is left out unless fewer than two vertices would remain; the
+                // intermediate vertices are always kept.
                 var wirePoints = new List<XYZ>();
                 if (startConnector == null)
                     wirePoints.Add(allPoints[0]);
@@ -150,6 +151,8 @@ namespace RevitMCPCommandSet.Services.MEP
                     wirePoints.Add(allPoints[i]);
                 if (endConnector == null)
                     wirePoints.Add(allPoints[allPoints.Count - 1]);
+                if (wirePoints.Count < 2)
+                    wirePoints = allPoints;
 
                 if (wireData.DryRun)
                 {
