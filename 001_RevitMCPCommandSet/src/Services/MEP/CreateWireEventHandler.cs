@@ -188,6 +188,9 @@ namespace RevitMCPCommandSet.Services.MEP
                 if (startConnectorTo == null) wireVertexPoints.Add(vertexPoints[0]);
                 for (var i = 1; i < vertexPoints.Count - 1; i++) wireVertexPoints.Add(vertexPoints[i]);
                 if (endConnectorTo == null) wireVertexPoints.Add(vertexPoints[vertexPoints.Count - 1]);
+                // Two connector ends and no middle vertex would leave the list empty; Wire.Create
+                // needs points, so both ends' projected origins are passed then.
+                if (wireVertexPoints.Count == 0) wireVertexPoints.AddRange(vertexPoints);
 
                 // ---- Dry run: every mapping/validation step above has already run for real
                 // - nothing is created.
@@ -279,8 +282,9 @@ namespace RevitMCPCommandSet.Services.MEP
         private Wire CreateWire(ElementId wireTypeId, ElementId viewId, WiringType wiringType,
                                 IList<XYZ> vertexPoints, Connector startConnectorTo, Connector endConnectorTo)
         {
-            // The vertex list already excludes any endpoint given as a connector; a null connector
-            // argument means that end is a free vertex in the list.
+            // The vertex list excludes an endpoint given as a connector unless both ends are
+            // connectors with no middle vertex; a null connector argument means that end is a
+            // free vertex in the list.
             return Wire.Create(_doc, wireTypeId, viewId, wiringType, vertexPoints,
                               startConnectorTo, endConnectorTo);
         }
