@@ -265,7 +265,7 @@ namespace RevitMCPCommandSet.Services.MEP
 
                 // ---- The diff: what is assigned to the system vs what is CONNECTED to it -------
                 List<long> unreachable = null;
-                if (memberIds != null)
+                if (memberIds != null && !truncated)
                 {
                     unreachable = memberIds.Where(m => !visited.Contains(m)).OrderBy(m => m).ToList();
                     if (unreachable.Count > 0)
