@@ -172,7 +172,13 @@ namespace RevitMCPCommandSet.Services.MEP
                                 break;
                         }
 
-                        trans.Commit();
+                        TransactionStatus commitStatus = trans.Commit();
+                        if (commitStatus != TransactionStatus.Committed)
+                        {
+                            throw new InvalidOperationException(
+                                "Transaction '" + TransactionName + "' did not commit (status " +
+                                commitStatus + "); the change was not applied.");
+                        }
 
                         string panelAfter = SafePanelName(circuit);
                         if (action == "assign_panel" && string.IsNullOrWhiteSpace(panelAfter))
@@ -208,7 +214,10 @@ namespace RevitMCPCommandSet.Services.MEP
                     }
                     catch (Exception)
                     {
-                        trans.RollBack();
+                        if (trans.GetStatus() == TransactionStatus.Started)
+                        {
+                            trans.RollBack();
+                        }
                         throw;
                     }
                 }
