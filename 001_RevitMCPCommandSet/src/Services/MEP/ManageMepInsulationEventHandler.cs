@@ -240,8 +240,10 @@ namespace RevitMCPCommandSet.Services.MEP
                         bool has = existingByHost.ContainsKey(hostId);
                         if (has && !info.Replace) continue;
 
+                        SubTransaction st = new SubTransaction(_doc);
                         try
                         {
+                            st.Start();
                             if (has && info.Replace)
                                 foreach (long goneId in existingByHost[hostId])
                                     _doc.Delete(ElementIdCompat.New(goneId));
@@ -254,13 +256,16 @@ namespace RevitMCPCommandSet.Services.MEP
                             else
                                 made = PipeInsulation.Create(_doc, host.Id, pipeType.Id, thicknessFt);
                             created.Add(made.Id.GetValue().ToString());
+                            st.Commit();
                         }
                         catch (Exception ex)
                         {
+                            if (st.HasStarted() && !st.HasEnded()) st.RollBack();
                             failures.Add("host " + hostId + ": " + ex.Message);
                         }
+                        finally { st.Dispose(); }
                     }
-                    if (created.Count == 0)
+                    if (created.Count == 0 && failures.Count > 0)
                         throw new InvalidOperationException("No " + kind + " could be created on any host. Nothing was committed. First failures: " + String.Join(" | ", failures.Take(3)));
                     t.Commit();
                 }
@@ -268,7 +273,7 @@ namespace RevitMCPCommandSet.Services.MEP
             }
 
             if (failures.Count > 0)
-                warnings.Add(failures.Count + " host(s) could NOT be " + (kind == "lining" ? "lined" : "insulated") + " and remain bare: " + String.Join(" | ", failures.Take(10)) + ".");
+                warnings.Add(failures.Count + " host(s) could NOT be " + (kind == "lining" ? "lined" : "insulated") + " and were left unchanged: " + String.Join(" | ", failures.Take(10)) + ".");
 
             sw.Stop();
             return new Dictionary<string, object>
