@@ -278,7 +278,7 @@ namespace RevitMCPCommandSet.Services.MEP
                         placementTilt = tilt,
                         connectorDiameterMm = hostSize.DiameterMm,
                         systemName = canSystemName, systemTypeId = systemTypeParam,
-                        insulationThicknessMm = hostThicknessMm.Count,
+                        insulationThicknessMm = hostThicknessMm.Count > 0 ? hostThicknessMm[0] : (double?)null,
                         gaRowMatch = "read from the placed instance's two piping connectors; the host is " +
                                      "broken at station -/+ half of it",
                         mark = info.Mark
