@@ -56,7 +56,7 @@ namespace RevitMCPCommandSet.Services.MEP
                 }
                 trans.Commit();
             }
-            SetSuccess($"Placed {results.Count} electrical equipment", results);
+            SetSuccess($"Placed {results.Count(r => r.GetType().GetProperty("error") == null)} electrical equipment", results);
         }
     }
 }
