@@ -24,6 +24,7 @@ namespace RevitMCPCommandSet.Services.MEP
         protected override void ExecuteCore()
         {
             var results = new List<object>();
+            var placed = 0;
             var fixtures = _parameters["fixtures"]?.ToObject<JArray>();
             if (fixtures == null)
             {
@@ -50,7 +51,7 @@ namespace RevitMCPCommandSet.Services.MEP
                         if (level == null) level = doc.ActiveView.GenLevel ?? new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().FirstOrDefault();
                         FamilyInstance inst = null;
                         var family = ft.Family;
-                        if (family.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted || family.FamilyPlacementType == FamilyPlacementType.TwoLevelsBased)
+                        if (family.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted)
                         {
                             var host = FindNearestHost(p, level);
                             if (host != null)
@@ -77,6 +78,7 @@ namespace RevitMCPCommandSet.Services.MEP
                             }
                         }
                         results.Add(new { id = GetElementIdValue(inst), type = ft.FamilyName, name = ft.Name, category = ft.Category?.Name ?? "Electrical Fixture" });
+                        placed++;
                     }
                     catch (Exception ex)
                     {
@@ -85,7 +87,7 @@ namespace RevitMCPCommandSet.Services.MEP
                 }
                 trans.Commit();
             }
-            SetSuccess($"Placed {results.Count} electrical fixture(s)", results);
+            SetSuccess($"Placed {placed} electrical fixture(s)", results);
         }
 
         private Element FindNearestHost(XYZ point, Level level)
@@ -105,8 +107,9 @@ namespace RevitMCPCommandSet.Services.MEP
                 var curve = w.Location as LocationCurve;
                 if (curve != null)
                 {
-                    var proj = curve.Curve.Project(point).XYZPoint;
-                    var d = point.DistanceTo(proj);
+                    var flat = new XYZ(point.X, point.Y, curve.Curve.GetEndPoint(0).Z);
+                    var proj = curve.Curve.Project(flat).XYZPoint;
+                    var d = flat.DistanceTo(proj);
                     if (d < minDist && d < UnitUtils.ConvertToInternalUnits(1, UnitTypeId.Feet)) { minDist = d; best = w; }
                 }
             }
