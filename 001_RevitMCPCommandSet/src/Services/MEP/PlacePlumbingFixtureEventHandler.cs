@@ -20,6 +20,7 @@ namespace RevitMCPCommandSet.Services.MEP
             try
             {
                 var results = new List<object>();
+                int placed = 0;
                 var fixtures = _parameters["fixtures"] as JArray ?? _parameters["equipment"] as JArray;
                 if (fixtures == null) { SetError("No fixtures specified. Provide 'fixtures' array."); return; }
 
@@ -81,12 +82,14 @@ namespace RevitMCPCommandSet.Services.MEP
                                 typeName = symType.Name,
                                 categoryName = symType.Category?.Name ?? "Plumbing Fixture"
                             });
+                            placed++;
                         }
                         catch (Exception ex) { results.Add(new { error = ex.Message }); }
                     }
                     trans.Commit();
                 }
-                SetSuccess($"Placed {results.Count} plumbing fixture(s)", results);
+                if (placed == 0 && results.Count > 0) { SetError("No plumbing fixtures placed: " + JArray.FromObject(results).ToString()); return; }
+                SetSuccess($"Placed {placed} plumbing fixture(s), {results.Count - placed} failed", results);
             }
             catch (Exception ex) { SetError(HandlerName + " failed: " + ex.Message); }
         }
