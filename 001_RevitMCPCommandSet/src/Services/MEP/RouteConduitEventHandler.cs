@@ -73,14 +73,14 @@ namespace RevitMCPCommandSet.Services.MEP
 
                             results.Add(new {
                                 elementId = GetElementIdValue(conduit),
-                                typeName = condType.Name
+                                typeName = doc.GetElement(condTypeId).Name
                             });
                         }
                         catch (Exception ex) { results.Add(new { error = ex.Message }); }
                     }
                     trans.Commit();
                 }
-                SetSuccess($"Created {results.Count} conduit(s)", results);
+                SetSuccess($"Created {results.Count(r => r.GetType().GetProperty("error") == null)} conduit(s)", results);
             }
             catch (Exception ex) { SetError(HandlerName + " failed: " + ex.Message); }
         }
