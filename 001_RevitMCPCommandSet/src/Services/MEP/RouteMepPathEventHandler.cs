@@ -84,7 +84,7 @@ namespace RevitMCPCommandSet.Services.MEP
                     catch (Exception ex) { results.Add(new { error = ex.Message }); }
                 }
                 txn.Commit();
-                SetSuccess($"Created {results.Count} MEP path segment(s)", results);
+                SetSuccess($"Created {results.Count(r => r.GetType().GetProperty("error") == null)} MEP path segment(s)", results);
             }
             catch (Exception ex) { SetError(HandlerName + " failed: " + ex.Message); }
         }
