@@ -184,13 +184,28 @@ namespace RevitMCPCommandSet.Services
                                     + " (grouped elements and many system families refuse it)");
                                 continue;
                             }
-                            pCreated.Set(created.Id);
+                            var oldCreated = pCreated.AsElementId();
+                            if (!pCreated.Set(created.Id))
+                            {
+                                failures.Add("element " + element.Id.GetValue() + ": Phase Created was refused by Revit");
+                                continue;
+                            }
 
                             if (demolished != null || clearDemolished)
                             {
                                 var pDemo = element.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED);
                                 if (pDemo != null && !pDemo.IsReadOnly)
-                                    pDemo.Set(clearDemolished ? ElementId.InvalidElementId : demolished.Id);
+                                {
+                                    bool demoSet;
+                                    try { demoSet = pDemo.Set(clearDemolished ? ElementId.InvalidElementId : demolished.Id); }
+                                    catch { pCreated.Set(oldCreated); throw; }
+                                    if (!demoSet)
+                                    {
+                                        pCreated.Set(oldCreated);
+                                        failures.Add("element " + element.Id.GetValue() + ": Phase Demolished was refused by Revit");
+                                        continue;
+                                    }
+                                }
                                 else
                                     warnings.Add("element " + element.Id.GetValue() + ": created phase set, but Phase Demolished is read-only/absent and was left alone.");
                             }
@@ -265,7 +280,11 @@ namespace RevitMCPCommandSet.Services
                                     + (p == null ? "absent" : "READ-ONLY") + " (elements inside groups refuse it)");
                                 continue;
                             }
-                            p.Set(target.Id.IntegerValue);
+                            if (!p.Set(target.Id.IntegerValue))
+                            {
+                                failures.Add("element " + element.Id.GetValue() + ": workset parameter was refused by Revit");
+                                continue;
+                            }
                             changed.Add(element.Id.GetValue().ToString());
                         }
                         catch (Exception ex)
