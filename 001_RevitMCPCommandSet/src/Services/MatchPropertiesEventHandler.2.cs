@@ -151,7 +151,6 @@ namespace RevitMCPCommandSet.Services
                 using (var txn = new Transaction(_doc, TxnName))
                 {
                     txn.Start();
-                    committed = true;
                     try
                     {
                         foreach (var target in targets)
@@ -172,10 +171,10 @@ namespace RevitMCPCommandSet.Services
                                 {
                                     switch (sp.StorageType)
                                     {
-                                        case StorageType.Double: tp.Set(sp.AsDouble()); break;
-                                        case StorageType.Integer: tp.Set(sp.AsInteger()); break;
-                                        case StorageType.String: tp.Set(sp.AsString() ?? ""); break;
-                                        case StorageType.ElementId: tp.Set(sp.AsElementId()); break;
+                                        case StorageType.Double: if (!tp.Set(sp.AsDouble())) { skippedWrites++; continue; } break;
+                                        case StorageType.Integer: if (!tp.Set(sp.AsInteger())) { skippedWrites++; continue; } break;
+                                        case StorageType.String: if (!tp.Set(sp.AsString() ?? "")) { skippedWrites++; continue; } break;
+                                        case StorageType.ElementId: if (!tp.Set(sp.AsElementId())) { skippedWrites++; continue; } break;
                                         default: skippedWrites++; continue;   // None - no safe copy
                                     }
                                     copied++;
@@ -196,6 +195,7 @@ namespace RevitMCPCommandSet.Services
                                 "(different categories or families?).");
 
                         txn.Commit();
+                        committed = true;
                     }
                     catch (Exception)
                     {
