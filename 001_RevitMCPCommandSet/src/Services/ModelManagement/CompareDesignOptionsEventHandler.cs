@@ -23,7 +23,10 @@ namespace RevitMCPCommandSet.Services.ModelManagement
 
             var designOptions = new FilteredElementCollector(doc)
                 .OfClass(typeof(DesignOption))
-                .Cast<DesignOption>();
+                .Cast<DesignOption>()
+                .Where(d => setId == null
+                    || (doc.GetElement(d.get_Parameter(BuiltInParameter.OPTION_SET_ID).AsElementId()) is Element optionSet
+                        && GetElementIdValue(optionSet) == setId));
 
             var data = new List<object>();
             foreach (var dop in designOptions)
