@@ -39,7 +39,7 @@ namespace RevitMCPCommandSet.Services.ModelManagement
                 foreach (var fid in fieldOrder)
                 {
                     var field = definition.GetField(fid);
-                    if (field != null)
+                    if (field != null && !field.IsHidden)
                         headers.Add(field.GetName());
                 }
 
