@@ -37,7 +37,9 @@ namespace RevitMCPCommandSet.Services.ModelManagement {
                             if (string.IsNullOrEmpty(value)) continue;
                             
                             if (value.Equals("Families", StringComparison.OrdinalIgnoreCase)) {
-                                categoriesToPurge.Add(new ElementId(BuiltInCategory.OST_Furniture));
+                                foreach (var family in new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>()) {
+                                    if (family.FamilyCategory != null) categoriesToPurge.Add(family.FamilyCategory.Id);
+                                }
                             } else if (value.Equals("Views", StringComparison.OrdinalIgnoreCase)) {
                                 categoriesToPurge.Add(new ElementId(BuiltInCategory.OST_Views));
                             } else if (value.Equals("Materials", StringComparison.OrdinalIgnoreCase)) {
@@ -56,7 +58,7 @@ namespace RevitMCPCommandSet.Services.ModelManagement {
                             try {
                                 doc.Delete(unusedIds);
                                 purgedCount += unusedIds.Count;
-                            } catch { }
+                            } catch { break; }
                             unusedIds = doc.GetUnusedElements(categoriesToPurge)?.ToList() ?? new List<ElementId>();
                         }
                     } else if (dryRun) {
