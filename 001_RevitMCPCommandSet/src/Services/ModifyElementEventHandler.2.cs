@@ -250,7 +250,7 @@ namespace RevitMCPCommandSet.Services
                                 bool target = action == "pin";
                                 foreach (var el in elements)
                                 {
-                                    try { el.Pinned = target; changed++; }
+                                    try { bool was = el.Pinned; el.Pinned = target; if (was != target) changed++; }
                                     catch (Exception ex) { warnings.Add($"element {el.Id.GetValue()}: {ex.Message}"); }
                                 }
                                 if (pinChanged > 0)
