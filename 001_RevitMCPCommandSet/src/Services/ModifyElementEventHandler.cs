@@ -365,12 +365,16 @@ namespace RevitMCPCommandSet.Services
                         }
                         // Commit comes after the whole switch, so an exception from any transform
                         // reaches the catch while the transaction is still started.
-                        tx.Commit();
+                        var status = tx.Commit();
+                        if (status != TransactionStatus.Committed)
+                            throw new InvalidOperationException(
+                                "Revit did not commit the " + action + " (transaction status " + status
+                                + "); nothing was changed.");
                     }
                     catch (Exception)
                     {
                         // RollBack explicitly, so a failure leaves no transaction open.
-                        tx.RollBack();
+                        if (tx.GetStatus() == TransactionStatus.Started) tx.RollBack();
                         // Rethrown so the outer catch turns it into the ok=false reply, with the
                         // transaction named.
                         throw;
