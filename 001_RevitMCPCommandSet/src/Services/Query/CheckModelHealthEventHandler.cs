@@ -177,7 +177,11 @@ namespace RevitMCPCommandSet.Services.Query
                     cadLinks = imports.Count(i => i.IsLinked);
                     cadImports = imports.Count - cadLinks;
                 }
-                catch (Exception ex) { warnings.Add($"CAD imports could not be counted: {ex.Message}"); }
+                catch (Exception ex)
+                {
+                    cadImports = -1; cadLinks = -1;
+                    warnings.Add($"CAD imports could not be counted: {ex.Message}. Both CAD figures are reported as -1, which means UNKNOWN, not zero.");
+                }
 
                 if (cadImports > 0)
                     warnings.Add(
