@@ -215,6 +215,7 @@ namespace RevitMCPCommandSet.Services.Query
                                 continue;
                             }
 
+                            var seenB = new HashSet<ElementId>();
                             foreach (var aSolid in aSolids)
                             {
                                 if (clashes.Count >= maxResults)
@@ -256,6 +257,7 @@ namespace RevitMCPCommandSet.Services.Query
                                         truncated = true;
                                         break;
                                     }
+                                    if (!seenB.Add(b.Id)) continue;
                                     clashes.Add(Describe(a, b, "link", li.Name, li.Id.GetValue()));
                                 }
                             }
