@@ -103,7 +103,7 @@ namespace RevitMCPCommandSet.Services.Query
         /// so a single bad id cannot abort the rest of the batch.</summary>
         private object DescribeElement(string idStr, List<string> warnings)
         {
-            if (!int.TryParse(idStr?.Trim(), out int id))
+            if (!long.TryParse(idStr?.Trim(), out long id))
             {
                 return new { id = idStr, found = false, error = $"'{idStr}' is not a valid integer element id." };
             }
@@ -111,7 +111,7 @@ namespace RevitMCPCommandSet.Services.Query
             Element element;
             try
             {
-                element = _doc.GetElement(new ElementId((long)id));
+                element = _doc.GetElement(new ElementId(id));
             }
             catch (Exception ex)
             {
