@@ -336,8 +336,8 @@ namespace RevitMCPCommandSet.Services.Query
                     volumeFt3 = Math.Round(room.Volume, 4),
                     volumeM3 = Math.Round(room.Volume * CuFtToCuM, 4),
                     unboundedHeightMm = Math.Round(room.UnboundedHeight * FeetToMm, 3),
-                    // An unplaced room reports an area of zero.
-                    isPlaced = room.Area > 0,
+                    // An unplaced room has no location.
+                    isPlaced = room.Location != null,
                 };
             }
 
