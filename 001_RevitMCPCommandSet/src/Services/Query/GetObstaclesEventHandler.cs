@@ -127,7 +127,7 @@ namespace RevitMCPCommandSet.Services.Query
                         // Full floor-to-floor span from this level's ABSOLUTE ELEVATION up to the next
                         // HIGHER level's elevation.
                         double next = NextLevelElevation(levelForTrapCheck);
-                        zMinFt = levelForTrapCheck.Elevation;
+                        zMinFt = levelForTrapCheck.ProjectElevation;
                         zMaxFt = next;
 
                         warnings.Add(
@@ -472,21 +472,21 @@ namespace RevitMCPCommandSet.Services.Query
         }
 
         /// <summary>
-        /// The Level.Elevation of the next HIGHER level, used as the upper edge of a level-derived
+        /// The Level.ProjectElevation of the next HIGHER level, used as the upper edge of a level-derived
         /// Z band.
         /// </summary>
         private double NextLevelElevation(Level level)
         {
             var next = new FilteredElementCollector(_doc).OfClass(typeof(Level)).Cast<Level>()
-                .Where(l => l.Elevation > level.Elevation + 1e-6)
-                .OrderBy(l => l.Elevation)
+                .Where(l => l.ProjectElevation > level.ProjectElevation + 1e-6)
+                .OrderBy(l => l.ProjectElevation)
                 .FirstOrDefault();
 
             // Top level in the model: nothing above it, so extend one floor span (13.123 ft, ~4000mm).
             if (next == null)
-                return level.Elevation + 13.123359580052494;
+                return level.ProjectElevation + 13.123359580052494;
 
-            return next.Elevation;
+            return next.ProjectElevation;
         }
 
         private static object SafeLevelId(Element el)
