@@ -45,11 +45,6 @@ namespace RevitMCPCommandSet.Services.Site
                 return;
             }
 
-            if (!symbol.IsActive)
-            {
-                symbol.Activate();
-            }
-
             double startX = _parameters["startX"]?.Value<double>() ?? 0;
             double startY = _parameters["startY"]?.Value<double>() ?? 0;
             double startZ = _parameters["startZ"]?.Value<double>() ?? 0;
@@ -67,12 +62,19 @@ namespace RevitMCPCommandSet.Services.Site
             double rowSpacingMm = _parameters["rowSpacingMm"]?.Value<double>() ?? 6000;
 
             var createdIds = new List<long>();
+            var failures = new List<string>();
 
             using (Transaction trans = new Transaction(doc, "Create Parking Layout"))
             {
                 trans.Start();
                 try
                 {
+                    if (!symbol.IsActive)
+                    {
+                        symbol.Activate();
+                        doc.Regenerate();
+                    }
+
                     double spacingFt = MmToFeet(spacingMm);
                     double rowSpacingFt = MmToFeet(rowSpacingMm);
                     XYZ perpendicular = new XYZ(-direction.Y, direction.X, 0);
@@ -89,17 +91,22 @@ namespace RevitMCPCommandSet.Services.Site
                                 if (fi != null)
                                     createdIds.Add(GetElementIdValue(fi));
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                failures.Add($"Row {row}, space {col}: {ex.Message}");
+                            }
                         }
                     }
 
                     trans.Commit();
-                    SetSuccess($"Created parking layout with {createdIds.Count} space(s)", new
+                    SetSuccess($"Created parking layout with {createdIds.Count} space(s), {failures.Count} failed", new
                     {
                         success = true,
                         action = "create_parking_layout",
                         createdCount = createdIds.Count,
-                        created = createdIds
+                        created = createdIds,
+                        failedCount = failures.Count,
+                        failures = failures
                     });
                 }
                 catch (Exception ex)
