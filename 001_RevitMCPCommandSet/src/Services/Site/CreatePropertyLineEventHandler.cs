@@ -67,7 +67,8 @@ namespace RevitMCPCommandSet.Services.Site
                             elementIds.Add(GetElementIdValue(modelCurve));
                     }
 
-                    tr.Commit();
+                    if (elementIds.Count > 0)
+                        tr.Commit();
 
                     if (elementIds.Count > 0)
                     {
@@ -83,7 +84,8 @@ namespace RevitMCPCommandSet.Services.Site
                 }
                 catch (Exception ex)
                 {
-                    tr.RollBack();
+                    if (tr.GetStatus() == TransactionStatus.Started)
+                        tr.RollBack();
                     SetError("Create property line failed: " + ex.Message);
                 }
             }
