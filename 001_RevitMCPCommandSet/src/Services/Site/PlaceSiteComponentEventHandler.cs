@@ -24,7 +24,6 @@ namespace RevitMCPCommandSet.Services.Site
 
             var symbol = doc.GetElement(CreateElementId(symbolId)) as FamilySymbol;
             if (symbol == null) { SetError("Family symbol not found"); return; }
-            if (!symbol.IsActive) symbol.Activate();
 
             double x = _parameters["x"]?.Value<double>() ?? 0;
             double y = _parameters["y"]?.Value<double>() ?? 0;
@@ -43,6 +42,7 @@ namespace RevitMCPCommandSet.Services.Site
                 tr.Start();
                 try
                 {
+                    if (!symbol.IsActive) symbol.Activate();
                     FamilyInstance instance = null;
 
                     if (hostTopographyId.HasValue && hostTopographyId.Value > 0)
@@ -58,7 +58,7 @@ namespace RevitMCPCommandSet.Services.Site
                     else
                     {
                         var view = uiDoc.ActiveView;
-                        if (view != null)
+                        if (view != null && symbol.Family.FamilyPlacementType == FamilyPlacementType.ViewBased)
                             instance = doc.Create.NewFamilyInstance(location, symbol, view);
                         else
                             instance = doc.Create.NewFamilyInstance(location, symbol, StructuralType.NonStructural);
