@@ -124,7 +124,7 @@ namespace RevitMCPCommandSet.Services.Structure
                                 XYZ force1 = new XYZ(MmToFeet(force1X) * loadScaleMmToKn, MmToFeet(force1Y) * loadScaleMmToKn, MmToFeet(force1Z) * loadScaleMmToKn);
                                 XYZ force2 = new XYZ(MmToFeet(force2X) * loadScaleMmToKn, MmToFeet(force2Y) * loadScaleMmToKn, MmToFeet(force2Z) * loadScaleMmToKn);
 
-                                var ll = LineLoad.Create(doc, CreateElementId(hostId), force1, force2, lineLoadType);
+                                var ll = LineLoad.Create(doc, CreateElementId(hostId), force1, XYZ.Zero, lineLoadType);
                                 if (ll != null)
                                     results.Add(new { type = "line", elementId = GetElementIdValue(ll), hostId = hostId });
                             }
@@ -136,7 +136,7 @@ namespace RevitMCPCommandSet.Services.Structure
                     }
 
                     trans.Commit();
-                    int createdCount = results.Count;
+                    int createdCount = results.Count(r => r.GetType().GetProperty("elementId") != null);
                     SetSuccess($"Applied {createdCount} structural load(s)", new
                     {
                         success = true,
