@@ -79,6 +79,7 @@ namespace RevitMCPCommandSet.Services.Views
                     if (marker != null)
                     {
                         var createdViews = new List<object>();
+                        var failedViews = new List<object>();
 
                         // Parse elevation directions from parameters
                         var directions = _parameters["elevationDirections"]?.ToObject<JArray>();
@@ -119,7 +120,10 @@ namespace RevitMCPCommandSet.Services.Views
                                         });
                                     }
                                 }
-                                catch { }
+                                catch (Exception ex)
+                                {
+                                    failedViews.Add(new { direction, error = ex.Message });
+                                }
                             }
                         }
                         else
@@ -132,8 +136,9 @@ namespace RevitMCPCommandSet.Services.Views
                         }
 
                         trans.Commit();
-                        SetSuccess($"Elevation marker created with {createdViews.Count} view(s)",
-                            new { markerId = GetElementIdValue(marker), createdViews });
+                        SetSuccess($"Elevation marker created with {createdViews.Count} view(s)" +
+                            (failedViews.Count > 0 ? $", {failedViews.Count} view(s) failed" : ""),
+                            new { markerId = GetElementIdValue(marker), createdViews, failedViews });
                     }
                     else { trans.RollBack(); SetError("Failed to create elevation marker"); }
                 }
