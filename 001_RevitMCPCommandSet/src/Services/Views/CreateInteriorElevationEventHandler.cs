@@ -30,16 +30,23 @@ namespace RevitMCPCommandSet.Services.Views
         public string ResultMessage { get; private set; }
         public object ResponseData { get; private set; }
         public bool TaskCompleted { get; private set; } = false;
-        public string InputJson { get; set; }
+        private string _inputJson;
+        public string InputJson
+        {
+            get => _inputJson;
+            set
+            {
+                _inputJson = value;
+                _resetEvent.Reset();
+            }
+        }
 
         /// <summary>
-        /// The event is reset here rather than when a request is stored. The caller therefore has
-        /// to start waiting before Execute finishes, or the signal is cleared and the wait runs to
-        /// its timeout.
+        /// The event is reset when a request is stored rather than here, so a signal set before
+        /// the caller starts waiting is kept.
         /// </summary>
         public bool WaitForCompletion(int timeoutMilliseconds = 10000)
         {
-            _resetEvent.Reset();
             return _resetEvent.WaitOne(timeoutMilliseconds);
         }
 
