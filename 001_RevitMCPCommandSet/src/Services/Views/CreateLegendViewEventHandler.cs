@@ -37,14 +37,14 @@ namespace RevitMCPCommandSet.Services.Views
                     }
                     else
                     {
-                        // Create legend view (drafting view with legend type)
+                        // Create legend view (duplicate of an existing legend view)
                         var legendType = new FilteredElementCollector(doc)
-                            .OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
-                            .FirstOrDefault(x => x.ViewFamily == ViewFamily.Legend);
+                            .OfClass(typeof(View)).Cast<View>()
+                            .FirstOrDefault(x => x.ViewType == ViewType.Legend && !x.IsTemplate && !(x is ViewSchedule));
                         
                         if (legendType != null)
                         {
-                            view = ViewDrafting.Create(doc, legendType.Id);
+                            view = doc.GetElement(legendType.Duplicate(ViewDuplicateOption.Duplicate)) as View;
                         }
                     }
 
@@ -55,7 +55,7 @@ namespace RevitMCPCommandSet.Services.Views
                         SetSuccess("Legend view created",
                             new { viewId = GetElementIdValue(view), name = view.Name, isKeynoteLegend = isKeynote });
                     }
-                    else { trans.RollBack(); SetError("Failed to create legend view. Ensure Legend view family type exists."); }
+                    else { trans.RollBack(); SetError("Failed to create legend view. Ensure a Legend view exists."); }
                 }
                 catch (Exception ex) { trans.RollBack(); SetError($"{HandlerName} failed: {ex.Message}"); }
             }
