@@ -102,7 +102,11 @@ namespace RevitMCPCommandSet.Services.Views
                 try
                 {
                     ViewSchedule schedule;
-                    if (tableId != ElementId.InvalidElementId && scheduleCatId == new ElementId((long)BuiltInCategory.OST_Areas))
+                    if (isSheetList)
+                        schedule = ViewSchedule.CreateSheetList(doc);
+                    else if (isViewList)
+                        schedule = ViewSchedule.CreateViewList(doc);
+                    else if (tableId != ElementId.InvalidElementId && scheduleCatId == new ElementId((long)BuiltInCategory.OST_Areas))
                         schedule = ViewSchedule.CreateSchedule(doc, scheduleCatId, tableId);
                     else
                         schedule = ViewSchedule.CreateSchedule(doc, scheduleCatId);
