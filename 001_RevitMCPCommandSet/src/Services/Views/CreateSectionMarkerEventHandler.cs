@@ -72,7 +72,7 @@ namespace RevitMCPCommandSet.Services.Views
                 sectionBox = new BoundingBoxXYZ();
                 var trans = Transform.Identity;
                 trans.Origin = viewOrigin;
-                trans.BasisX = lineDir;
+                trans.BasisX = XYZ.BasisZ.CrossProduct(normalDir);
                 trans.BasisY = XYZ.BasisZ;
                 trans.BasisZ = normalDir;
                 sectionBox.Transform = trans;
@@ -131,12 +131,15 @@ namespace RevitMCPCommandSet.Services.Views
                     }
 
                     var scale = _parameters["scale"]?.Value<int?>();
+                    bool scaleApplied = true;
+                    string scaleError = null;
                     if (scale.HasValue && scale.Value > 0)
                     {
-                        try { section.Scale = scale.Value; } catch { }
+                        try { section.Scale = scale.Value; } catch (System.Exception sex) { scaleApplied = false; scaleError = sex.Message; }
                     }
                     t.Commit();
-                    SetSuccess("Section created", new { viewId = GetElementIdValue(section), name = section.Name });
+                    SetSuccess(scaleApplied ? "Section created" : "Section created, but scale was not applied: " + scaleError,
+                        new { viewId = GetElementIdValue(section), name = section.Name, scaleApplied });
                 }
                 catch (System.Exception ex)
                 {
