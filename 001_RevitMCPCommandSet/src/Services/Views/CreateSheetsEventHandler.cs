@@ -32,13 +32,15 @@ namespace RevitMCPCommandSet.Services.Views
         public string InputJson { get; set; }
 
         /// <summary>
-        /// Clears any earlier signal before waiting, so the wait must begin before Execute
-        /// completes for the signal to be seen.
+        /// Clears the signal once it has been seen, so a signal set by Execute before the wait
+        /// begins is still observed.
         /// </summary>
         public bool WaitForCompletion(int timeoutMilliseconds = 10000)
         {
-            _resetEvent.Reset();
-            return _resetEvent.WaitOne(timeoutMilliseconds);
+            bool signaled = _resetEvent.WaitOne(timeoutMilliseconds);
+            if (signaled)
+                _resetEvent.Reset();
+            return signaled;
         }
 
         public void Execute(UIApplication app)
@@ -67,10 +69,11 @@ namespace RevitMCPCommandSet.Services.Views
                     {
                         // The per-sheet try keeps one bad entry from aborting the batch. A sheet
                         // created before a later step throws, such as assigning a taken number, is
-                        // still committed but appears only as an error entry.
+                        // deleted and appears only as an error entry.
+                        ViewSheet sheet = null;
                         try
                         {
-                            ViewSheet sheet = ViewSheet.Create(doc, titleBlockId);
+                            sheet = ViewSheet.Create(doc, titleBlockId);
                             // An empty number or name keeps the value the application gives a new
                             // sheet.
                             if (!string.IsNullOrEmpty(sheetInfo.SheetNumber))
@@ -132,6 +135,8 @@ namespace RevitMCPCommandSet.Services.Views
                         }
                         catch (Exception ex)
                         {
+                            if (sheet != null && sheet.IsValidObject)
+                                doc.Delete(sheet.Id);
                             results.Add(new { error = ex.Message });
                         }
                     }
