@@ -309,7 +309,7 @@ namespace RevitMCPCommandSet.Services.Views
 
         /// <summary>
         /// Builds the section view's bounding box from start/end/depthMm. The transform's X axis
-        /// runs along the line from start to end, its Y axis is world up, and its Z axis (the view
+        /// runs along the horizontal projection of the line from start to end, its Y axis is world up, and its Z axis (the view
         /// depth) is perpendicular to the line and horizontal. The box spans half the line's length
         /// to each side of the midpoint, extends half the line's length below the lower and above
         /// the higher endpoint, and is depthMm deep. A warning asks the caller to verify the
@@ -331,7 +331,7 @@ namespace RevitMCPCommandSet.Services.Views
                 throw new ArgumentException("create_view kind:'section' requires sectionBoxMm.depthMm to be positive.");
             }
 
-            XYZ inPlaneDir = (end - start).Normalize();
+            XYZ inPlaneDir = new XYZ(end.X - start.X, end.Y - start.Y, 0);
             XYZ worldUp = XYZ.BasisZ;
             XYZ viewDir = inPlaneDir.CrossProduct(worldUp);
             if (viewDir.GetLength() < 1e-9)
@@ -341,6 +341,7 @@ namespace RevitMCPCommandSet.Services.Views
                     "perfectly vertical line, which is ambiguous for a horizontal crop-width axis.");
             }
             viewDir = viewDir.Normalize();
+            inPlaneDir = inPlaneDir.Normalize();
 
             Transform transform = Transform.Identity;
             transform.Origin = (start + end) / 2;
@@ -350,8 +351,9 @@ namespace RevitMCPCommandSet.Services.Views
 
             double halfWidth = lineLength / 2;
             double halfHeight = lineLength / 2;
-            double zMin = Math.Min(start.Z, end.Z) - halfHeight;
-            double zMax = Math.Max(start.Z, end.Z) + halfHeight;
+            double midZ = (start.Z + end.Z) / 2;
+            double zMin = Math.Min(start.Z, end.Z) - midZ - halfHeight;
+            double zMax = Math.Max(start.Z, end.Z) - midZ + halfHeight;
 
             var bbox = new BoundingBoxXYZ();
             bbox.Transform = transform;
