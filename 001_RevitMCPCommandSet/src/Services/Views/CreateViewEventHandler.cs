@@ -714,10 +714,10 @@ namespace RevitMCPCommandSet.Services.Views
 
             // Half the line length sets the width on either side of the origin: 5 in the trace.
             double halfWidth = start.DistanceTo(end) / 2.0;
-            // The vertical range is the endpoints' Z values padded by halfWidth, giving -5 to 5 in
-            // the trace.
-            double heightMin = System.Math.Min(start.Z, end.Z) - halfWidth;
-            double heightMax = System.Math.Max(start.Z, end.Z) + halfWidth;
+            // The vertical range is the endpoints' Z values relative to the origin, padded by
+            // halfWidth, giving -5 to 5 in the trace.
+            double heightMin = System.Math.Min(start.Z, end.Z) - transform.Origin.Z - halfWidth;
+            double heightMax = System.Math.Max(start.Z, end.Z) - transform.Origin.Z + halfWidth;
 
             var boundingBox = new BoundingBoxXYZ();
             boundingBox.Transform = transform;
