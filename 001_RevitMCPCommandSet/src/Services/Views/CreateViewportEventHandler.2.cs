@@ -84,11 +84,14 @@ namespace RevitMCPCommandSet.Services.Views
                 // would be rolled back — short-circuit before opening one.
                 if (data.DryRun)
                 {
+                    if (!Viewport.CanAddViewToSheet(_doc, sheetId, viewId))
+                        throw new InvalidOperationException(DescribeViewportFailure(sheetId, viewId, null));
+
                     stopwatch.Stop();
                     Result = new
                     {
                         success = true,
-                        placed = true,
+                        placed = new string[0],
                         message = (string)null,
                         durationMs = stopwatch.ElapsedMilliseconds,
                         executionLog = executionLog,
