@@ -37,7 +37,7 @@ namespace RevitMCPCommandSet.Services.Views
                 if (format.Equals("pdf", System.StringComparison.OrdinalIgnoreCase))
                 {
                     // PDF Export
-                    string directory = System.IO.Path.GetDirectoryName(filePath) ?? "";
+                    string directory = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filePath)) ?? "";
                     string fileName = System.IO.Path.GetFileName(filePath) ?? "export.pdf";
 
                     if (!System.IO.Directory.Exists(directory))
