@@ -75,21 +75,10 @@ namespace RevitMCPCommandSet.Services.Views
         private static readonly BuiltInCategory[] MechanicalFilterCategories =
         {
             BuiltInCategory.OST_DuctCurves,
-            BuiltInCategory.OST_FabricationHangerTags,
-            BuiltInCategory.OST_FabricationHangers,
-            BuiltInCategory.OST_FlexDuctCurves,
-            BuiltInCategory.OST_MechanicalAccessories,
-            BuiltInCategory.OST_MechanicalFabricationPart,
-            BuiltInCategory.OST_MechanicalFittingAnnotations,
-            BuiltInCategory.OST_MechanicalFittings,
-            BuiltInCategory.OST_MechanicalInsulation,
-            BuiltInCategory.OST_MechanicalLoadTags,
-            BuiltInCategory.OST_MechanicalLoadAnnotations,
-            BuiltInCategory.OST_MechanicalLoads,
-            BuiltInCategory.OST_MechanicalSpecialty,
-            BuiltInCategory.OST_MechEquipmentSet,
-            BuiltInCategory.OST_DuctSystemTags,
-            BuiltInCategory.OST_DuctTags
+            BuiltInCategory.OST_DuctFitting,
+            BuiltInCategory.OST_DuctAccessory,
+            BuiltInCategory.OST_DuctTerminal,
+            BuiltInCategory.OST_FlexDuctCurves
         };
 
         // Read inside Execute() from the UIApplication Revit passes in — the handler
