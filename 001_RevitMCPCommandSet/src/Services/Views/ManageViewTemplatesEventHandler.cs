@@ -67,7 +67,8 @@ namespace RevitMCPCommandSet.Services.Views
                         
                         if (tempTemplate != null)
                         {
-                            try { tempTemplate.Name = templateName; } catch { }
+                            // Only a name the caller asked for must take; the default one may be taken.
+                            try { tempTemplate.Name = templateName; } catch when (_parameters["templateName"] == null) { }
                             t.Commit();
                             SetSuccess("View template created", new { viewId = GetElementIdValue(tempTemplate), templateName = tempTemplate.Name });
                         }
