@@ -74,7 +74,7 @@ namespace RevitMCPCommandSet.Services.Views
                     }
                     else
                     {
-                        range.SetLevelId(PlanViewPlane.TopClipPlane, viewLevel.Id);
+                        range.SetLevelId(PlanViewPlane.TopClipPlane, range.GetLevelId(PlanViewPlane.TopClipPlane));
                     }
 
                     if (cutLevelId.HasValue && cutLevelId.Value > 0)
@@ -83,7 +83,7 @@ namespace RevitMCPCommandSet.Services.Views
                     }
                     else
                     {
-                        range.SetLevelId(PlanViewPlane.CutPlane, viewLevel.Id);
+                        range.SetLevelId(PlanViewPlane.CutPlane, range.GetLevelId(PlanViewPlane.CutPlane));
                     }
 
                     if (bottomLevelId.HasValue && bottomLevelId.Value > 0)
@@ -92,7 +92,7 @@ namespace RevitMCPCommandSet.Services.Views
                     }
                     else
                     {
-                        range.SetLevelId(PlanViewPlane.BottomClipPlane, viewLevel.Id);
+                        range.SetLevelId(PlanViewPlane.BottomClipPlane, range.GetLevelId(PlanViewPlane.BottomClipPlane));
                     }
 
                     if (topOffset.HasValue)
