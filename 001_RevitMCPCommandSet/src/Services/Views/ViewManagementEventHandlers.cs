@@ -89,8 +89,9 @@ namespace RevitMCPCommandSet.Services.Views
             }
             if (callout_vft == null)
             {
-                var vf = parentView.ViewType == ViewType.Detail ? ViewFamily.Drafting :
-                         parentView.ViewType == ViewType.FloorPlan ? ViewFamily.FloorPlan : ViewFamily.Section;
+                var vf = parentView.ViewType == ViewType.FloorPlan ? ViewFamily.FloorPlan :
+                         parentView.ViewType == ViewType.CeilingPlan ? ViewFamily.CeilingPlan :
+                         parentView.ViewType == ViewType.EngineeringPlan ? ViewFamily.StructuralPlan : ViewFamily.Detail;
                 callout_vft = new FilteredElementCollector(doc)
                     .OfClass(typeof(ViewFamilyType))
                     .Cast<ViewFamilyType>()
