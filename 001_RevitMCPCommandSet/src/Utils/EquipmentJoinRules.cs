@@ -189,8 +189,8 @@ namespace RevitMCPCommandSet.Utils
                     return new EquipmentJoinPlan { Problem = $"connector_index {requestedIndex.Value} is a {chosen.Domain} connector, not a duct (HVAC) one." };
                 if (chosen.Taken)
                     return new EquipmentJoinPlan { Problem = $"connector_index {requestedIndex.Value} is already connected or taken by another connection." };
-                // A requested connector is the only candidate and is ranked 0 below, so
-                // classification never overrides the caller's choice.
+                // A requested connector is the only candidate, so classification never overrides
+                // the caller's choice; its tier below only names the basis.
                 candidates = new List<JoinConnector> { chosen };
             }
             else
@@ -210,7 +210,7 @@ namespace RevitMCPCommandSet.Utils
                 // off is the straight distance from the connector to the end as placed, before any
                 // turn; it tells whether a connector already sits on the end.
                 double off = Math.Sqrt((c.X - ex) * (c.X - ex) + (c.Y - ey) * (c.Y - ey) + (c.Z - ez) * (c.Z - ez));
-                results.Add((c, requestedIndex.HasValue ? 0 : Tier(networkClassification, c), turn, gap, off));
+                results.Add((c, Tier(networkClassification, c), turn, gap, off));
             }
             // Tiers are tried from best to worst, and the first tier with any connector that
             // reaches the end decides; worse tiers are never examined once a better one reaches,
