@@ -548,17 +548,13 @@ namespace RevitMCPCommandSet.Utils
             string name = RunEndRules.PlaneName(px, py, pz, n.X, n.Y, n.Z);
 
             // Reuse an existing plane when it is still through this end and along the run.
-            ReferencePlane existing = null;
-            // Only the first plane with exactly this name (ordinal, case-sensitive) is considered.
-            foreach (ReferencePlane rp in new FilteredElementCollector(doc)
+            bool stale = false;
+            // Every plane with this name or one of its numbered names (ordinal, case-sensitive)
+            // is considered.
+            foreach (ReferencePlane existing in new FilteredElementCollector(doc)
                 .OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>())
             {
-                if (!string.Equals(rp.Name, name, StringComparison.Ordinal)) continue;
-                existing = rp;
-                break;
-            }
-            if (existing != null)
-            {
+                if (!IsNameOrNumbered(existing.Name, name)) continue;
                 XYZ bubble = existing.BubbleEnd;
                 XYZ en = existing.Normal;
                 // Reused only while its bubble end and normal still fit the end point and run
@@ -569,6 +565,10 @@ namespace RevitMCPCommandSet.Utils
                     ParameterUnitHelper.FeetToMillimeters(bubble.Z),
                     en.X, en.Y, en.Z, px, py, pz, n.X, n.Y, n.Z))
                     return ReuseGardetecPlane(existing, out madeNow);
+                stale = true;
+            }
+            if (stale)
+            {
                 // A plane that no longer fits is neither moved nor deleted; the warning names it
                 // and a new plane takes the next free name.
                 warnings?.Add("R111: reference plane '" + name + "' exists but is no longer through the duct end facing along it (it was moved or turned after Gardetec made it); it is left as it is and a new plane takes the next free name.");
@@ -608,6 +608,17 @@ namespace RevitMCPCommandSet.Utils
             // madeNow false keeps PlaceOnRunEnd from deleting a plane it did not create.
             madeNow = false;
             return plane;
+        }
+
+        private static bool IsNameOrNumbered(string candidate, string baseName)
+        {
+            // True for baseName itself or baseName followed by " (n)" with n of 2 or more.
+            if (string.Equals(candidate, baseName, StringComparison.Ordinal)) return true;
+            if (candidate == null || candidate.Length <= baseName.Length + 3
+                || !candidate.StartsWith(baseName + " (", StringComparison.Ordinal)
+                || !candidate.EndsWith(")", StringComparison.Ordinal)) return false;
+            string digits = candidate.Substring(baseName.Length + 2, candidate.Length - baseName.Length - 3);
+            return int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out int number) && number >= 2;
         }
 
         private static string UnusedPlaneName(Document doc, string baseName)
@@ -1784,23 +1795,25 @@ namespace RevitMCPCommandSet.Utils
             problem = null;
             // A name set by PlanHost is used; otherwise it is derived here the same way.
             string instead = plan.PlaneName ?? SubstitutePlaneNameFor(level, plan);
+            bool moved = false;
             foreach (ReferencePlane rp in new FilteredElementCollector(doc)
                 .OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>())
             {
-                if (!string.Equals(rp.Name, instead, StringComparison.Ordinal)) continue;
+                if (!IsNameOrNumbered(rp.Name, instead)) continue;
                 XYZ n = rp.Normal;
                 // Distance of the face point from the existing plane along its normal; the plane
                 // is reused only when it faces the same way and lies within 0.01 mm.
                 double offset = System.Math.Abs(ParameterUnitHelper.FeetToMillimeters(n.DotProduct(plan.PointFeet - rp.BubbleEnd)));
                 if (PlacementPathRules.SameDirection(n.X, n.Y, n.Z, normal.X, normal.Y, normal.Z) && offset <= 0.01)
                 {
+                    plan.PlaneName = rp.Name;
                     madePlane = rp;
                     return rp.GetReference();
                 }
-                if (warnings != null) warnings.Add("reference plane '" + instead + "' exists but no longer lies on the linked face (it was moved or turned after Gardetec made it); it is left as it is and a new plane takes the next free name.");
-                // Only the first plane of that name is examined.
-                break;
+                // Every plane of that name or one of its numbered names is examined.
+                moved = true;
             }
+            if (moved && warnings != null) warnings.Add("reference plane '" + instead + "' exists but no longer lies on the linked face (it was moved or turned after Gardetec made it); it is left as it is and a new plane takes the next free name.");
 
             // The plane runs from the point to a bubble end 1000 mm away in the face; both cut
             // directions are tried and the one whose normal matches the face is kept.
