@@ -38,8 +38,8 @@ o.Success=true;o.Cleared=true;return o;
 }
 switch(param.StorageType){
 case StorageType.String:
-param.Set(rawValue.Type==JTokenType.String?rawValue.ToObject<string>():rawValue.ToString());
-o.Success=true;
+o.Success=param.Set(rawValue.Type==JTokenType.String?rawValue.ToObject<string>():rawValue.ToString());
+if(!o.Success)o.Reason="Revit rejected the value for this parameter.";
 break;
 case StorageType.Integer:
 int iv;
@@ -47,8 +47,8 @@ if(rawValue.Type==JTokenType.Boolean)iv=rawValue.ToObject<bool>()?1:0;
 else if(rawValue.Type==JTokenType.Integer||rawValue.Type==JTokenType.Float)iv=(int)Math.Round(rawValue.ToObject<double>());
 else if(int.TryParse(rawValue.ToString(),out int parsedInt))iv=parsedInt;
 else{o.Success=false;o.Reason="Value '"+rawValue+"' is not a valid integer/boolean for this parameter.";return o;}
-param.Set(iv);
-o.Success=true;
+o.Success=param.Set(iv);
+if(!o.Success)o.Reason="Revit rejected the value for this parameter.";
 break;
 case StorageType.Double:
 double dv;
@@ -64,17 +64,18 @@ return o;
 }
 if(kind==LengthKind.Length){
 double feet=MillimetersToFeet(dv);
-param.Set(feet);
-o.Success=true;o.Converted=true;o.InputMm=dv;o.WrittenFeet=feet;
+o.Success=param.Set(feet);
+if(!o.Success){o.Reason="Revit rejected the value for this parameter.";return o;}
+o.Converted=true;o.InputMm=dv;o.WrittenFeet=feet;
 }else{
-param.Set(dv);
-o.Success=true;
+o.Success=param.Set(dv);
+if(!o.Success)o.Reason="Revit rejected the value for this parameter.";
 }
 break;
 case StorageType.ElementId:
 if(!int.TryParse(rawValue.ToString(),out int elementIdInt)){o.Success=false;o.Reason="Value '"+rawValue+"' is not a valid integer element id.";return o;}
-param.Set(new ElementId((long)elementIdInt));
-o.Success=true;
+o.Success=param.Set(new ElementId((long)elementIdInt));
+if(!o.Success)o.Reason="Revit rejected the value for this parameter.";
 break;
 default:
 o.Success=false;o.Reason="Unsupported StorageType '"+param.StorageType+"' for writing.";
