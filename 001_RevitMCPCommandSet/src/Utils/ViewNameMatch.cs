@@ -78,7 +78,9 @@ namespace RevitMCPCommandSet.Utils
             // 0.85 cap keeps a full token overlap below an exact match.
             s = Math.Max(s, 0.85 * hit / Math.Max(wantTokens.Length, nameTokens.Length));
             int d = Levenshtein(name, want);
-            s = Math.Max(s, 1.0 - d / (double)Math.Max(name.Length, want.Length));
+            // Edit distance counts only when the digits agree, so "level 1" never scores near "level 2".
+            if (name.Where(c => char.IsDigit(c)).SequenceEqual(want.Where(c => char.IsDigit(c))))
+                s = Math.Max(s, 1.0 - d / (double)Math.Max(name.Length, want.Length));
             return s;
         }
 
