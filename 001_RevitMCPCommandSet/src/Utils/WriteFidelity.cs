@@ -164,7 +164,7 @@ namespace RevitMCPCommandSet.Utils
         /// <summary>Slopes are declared in mm/m; there the displayed rounding is the contract.</summary>
         public const double SlopeToleranceMmPerM = 0.1;
         /// <summary>Host offsets round to whole millimetres (docs/48 section 1.3, item 3).</summary>
-        public const double HostOffsetToleranceMm = 5.0;
+        public const double HostOffsetToleranceMm = 1.0;
         /// <summary>Node elevations round to millimetres; migrated enforced slopes, 1 mm.</summary>
         public const double NodeOffsetToleranceMm = 1.0;
         /// <summary>How many Revit warnings a response lists before the rest are counted.</summary>
