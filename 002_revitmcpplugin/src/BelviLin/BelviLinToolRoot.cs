@@ -401,7 +401,7 @@ public sealed class ToolWindow : Window
     public Button Action(
         string label, Action action, bool accent = false, bool cancel = false)
     {
-        var button = new Button { Content = label, IsCancel = cancel };
+        var button = new Button { Content = label, IsCancel = cancel, IsDefault = accent };
         if (accent)
         {
             button.Background = Brush("#354C3B");
