@@ -69,7 +69,7 @@ internal static class DimensionPlanDialog
         // was attached.
         ShowReference();
         offset = Field("_First dimension offset (mm)", new TextBox { Text = "1000" }, "Distance from the outer wall to the first dimension row.");
-        spacing = Field("_Spacing between rows (mm)", new TextBox { Text = "1300" }, "Model millimetres. At 1:100, 1,300 mm prints as 13 mm.");
+        spacing = Field("_Spacing between rows (mm)", new TextBox { Text = "1300" }, "Model millimetres. At 1:100, 1300 mm prints as 13 mm.");
         names = new CheckBox { Content = "Show _room names below dimensions", IsChecked = true, Margin = new Thickness(0, 18, 0, 4) };
         AutomationProperties.SetName(names, "Show room names below dimensions");
         settings.Children.Add(names);
@@ -153,7 +153,8 @@ internal static class DimensionPlanDialog
     internal static double MilliText(TextBox box)
     {
         // Thousands separators are not allowed and the decimal mark follows the current culture,
-        // so "1,300" is rejected and "1.5" fails where the comma is the decimal mark. Exponents
+        // so "1,300" is rejected where the period is the decimal mark but reads as 1.3 where the
+        // comma is, and "1.5" fails where the comma is the decimal mark. Exponents
         // and spaces are rejected too.
         if (!double.TryParse(box.Text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out double value))
         { box.Focus(); throw new ArgumentException("Enter a distance in millimetres, without a thousands separator."); }
