@@ -398,7 +398,7 @@ internal static partial class TemplateBuilder
             // this point rolls the whole group back instead.
             if (group.Assimilate() != TransactionStatus.Committed)
                 throw new InvalidOperationException("Revit rolled back the template cleanup.");
-            return new { units = 2, titleTypes = 3, sheets = sheets.Count,
+            return new { units = 2, titleTypes = plan.TitleTypes.Count, sheets = sheets.Count,
                 templates = plan.Templates.Count, libraryDefinitions = protectedIds.Count,
                 equivalentTypesRemoved = plan.Duplicates.Count, definitionsRenamed = renamed,
                 inPlaceArchived = plan.Options.ArchiveInPlace ? plan.InPlace.Count : 0,
