@@ -85,6 +85,7 @@ namespace revit_mcp_plugin.Chat
             // reset so a later Loaded can retry.
             if (initializing || disposed) return;
             initializing = true;
+            Content = browser;
             try
             {
                 // Keep runtime files under AppData instead of beside the Revit DLL.
