@@ -195,8 +195,9 @@ namespace revit_mcp_plugin.Chat
             var id = message["id"]?.ToString();
             TaskCompletionSource<JToken> completion;
             if (id == null || !pending.TryRemove(id, out completion)) return;
-            if (message["error"] != null)
-                completion.TrySetException(new IOException(message["error"]?["message"]?.ToString() ?? "AI request failed."));
+            var error = message["error"];
+            if (error != null && error.Type != JTokenType.Null)
+                completion.TrySetException(new IOException((error.Type == JTokenType.Object ? error["message"]?.ToString() : error.ToString()) ?? "AI request failed."));
             else completion.TrySetResult(message["result"] ?? JValue.CreateNull());
         }
 
