@@ -414,8 +414,8 @@ namespace revit_mcp_plugin.Core
                     if (_linkEstablished)
                     {
                         // Resetting to 1 makes the next delay about one second, and the next pass
-                        // reports attempt 2. A failure that throws skips this reset, even after a
-                        // welcome, so the delay keeps doubling on repeated exceptions.
+                        // reports attempt 2. A failure that throws after a welcome is reset the
+                        // same way in the handler below.
                         attempt = 1;
                     }
                 }
@@ -432,6 +432,10 @@ namespace revit_mcp_plugin.Core
                     // Handshake and network errors are logged and shown in the status, then
                     // retried.
                     HandleConnectFailure(ex);
+                    if (_linkEstablished)
+                    {
+                        attempt = 1;
+                    }
                 }
 
                 if (stopRetrying || ct.IsCancellationRequested)
