@@ -99,7 +99,20 @@ namespace revit_mcp_plugin.Core
             }
 
             // Raised outside the lock, because the handler takes Gate itself.
-            return Raise();
+            if (Raise())
+            {
+                return true;
+            }
+
+            // The raise was not accepted, so the version is no longer kept as waiting.
+            lock (Gate)
+            {
+                if (Versions.Same(_version, version))
+                {
+                    _version = null;
+                }
+            }
+            return false;
         }
 
         private static bool Raise()
