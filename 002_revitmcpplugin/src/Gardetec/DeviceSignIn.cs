@@ -474,7 +474,7 @@ namespace revit_mcp_plugin.Gardetec
                 };
                 start = await PostJsonAsync(new Uri(origin, StartPath), body, ct).ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 return; // the pilot moved on
             }
@@ -559,7 +559,7 @@ namespace revit_mcp_plugin.Gardetec
                         new JObject { ["deviceCode"] = deviceCode }, ct).ConfigureAwait(false);
                     failures = 0;
                 }
-                catch (OperationCanceledException) { break; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
                 catch (Exception ex)
                 {
                     failures++;
