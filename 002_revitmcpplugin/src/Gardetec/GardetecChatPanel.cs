@@ -238,12 +238,12 @@ namespace revit_mcp_plugin.Gardetec
         {
             // A second call returns at once with a fixed answer.
             if (_shutDown) return "already closed";
-            // Setting the flag first makes pending StartWebViewAsync and RecreateWebViewAsync
-            // steps stop at their next check.
-            _shutDown = true;
             // Unhooking and disposing touch WPF and WebView2 objects owned by the UI thread; from
             // another thread the method returns without doing either.
             if (!Dispatcher.CheckAccess()) return "not closed (called off the UI thread)";
+            // Setting the flag first makes pending StartWebViewAsync and RecreateWebViewAsync
+            // steps stop at their next check.
+            _shutDown = true;
             try
             {
                 ChatLink.Instance.FrameReceived -= PostToPage;
@@ -788,6 +788,10 @@ namespace revit_mcp_plugin.Gardetec
                 // query; text that is not an absolute URI is logged as a placeholder.
                 Log.Warning("Gardetec chat: the pane may not load {0}; refused.",
                     Uri.TryCreate(e.Uri, UriKind.Absolute, out uri) ? uri.GetLeftPart(UriPartial.Authority) : "(not an address)");
+                // A refused redirect of the pending served load leaves no page, so the bundled
+                // one is loaded once this handler has returned.
+                if (ReferenceEquals(sender, _core) && _servedNavigationId != 0 && e.NavigationId == _servedNavigationId)
+                    Dispatcher.BeginInvoke((Action)(() => NavigateBundled("the served pane went to an origin not allowed")));
                 return;
             }
             // The bundled page needs no timeout.
