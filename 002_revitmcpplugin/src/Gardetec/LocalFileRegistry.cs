@@ -479,7 +479,9 @@ namespace revit_mcp_plugin.Gardetec
             // backslash, and each escaped backslash becomes [\\/]+. Example: C:\Jobs\plan.pdf
             // becomes the pattern C:[\\/]+Jobs[\\/]+plan\.pdf, which matches C:/Jobs/plan.pdf and
             // the doubled-backslash JSON form alike.
-            string pattern = Regex.Escape(path.Replace('/', '\\')).Replace(@"\\", @"[\\/]+");
+            // The trailing lookahead stops a match that would end partway through a longer name,
+            // such as C:\Jobs\A inside C:\Jobs\AB or plan.pdf inside plan.pdf.bak.
+            string pattern = Regex.Escape(path.Replace('/', '\\')).Replace(@"\\", @"[\\/]+") + @"(?![\w-]|\.\w)";
             // Any $ in the replacement is doubled, so Regex.Replace inserts it literally instead
             // of reading it as a group reference. A null replacement becomes empty.
             return Regex.Replace(text, pattern, (replacement ?? "").Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
