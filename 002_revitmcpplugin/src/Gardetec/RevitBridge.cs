@@ -46,6 +46,8 @@ namespace revit_mcp_plugin.Gardetec
         /// not draining cannot build an unbounded backlog.
         /// </summary>
         const int MaxQueued = 32;
+        // Actions queued and not yet run or withdrawn; Enqueue compares it with MaxQueued.
+        static int _queued;
         /// <summary>
         /// Created once by Initialize. While it is null the bridge never started, and Enqueue
         /// reports that as an error.
@@ -517,7 +519,7 @@ namespace revit_mcp_plugin.Gardetec
             // Both early returns leave the work unqueued and hand the caller a message to show
             // instead.
             if (_event == null) return "The Revit bridge did not start with the add-in.";
-            if (Queue.Count >= MaxQueued) return "Too many Revit requests waiting; try again.";
+            if (Volatile.Read(ref _queued) >= MaxQueued) return "Too many Revit requests waiting; try again.";
 
             // A modal Revit dialog would otherwise just park the event until
             // the user found it; naming the dialog tells the user which
@@ -527,11 +529,22 @@ namespace revit_mcp_plugin.Gardetec
                 return RevitDialogProbe.Message(blocking);
 
             // Work is queued before Raise so the handler finds it whenever it runs. If the raise
-            // is refused, the action stays queued until a later handler run drains it.
-            Queue.Enqueue(work);
+            // is refused, the action is withdrawn unless a running handler has already taken it.
+            int claimed = 0;
+            Interlocked.Increment(ref _queued);
+            Queue.Enqueue(a =>
+            {
+                if (Interlocked.Exchange(ref claimed, 1) != 0) return;
+                Interlocked.Decrement(ref _queued);
+                work(a);
+            });
             var result = _event.Raise();
             if (result == ExternalEventRequest.Denied || result == ExternalEventRequest.TimedOut)
+            {
+                if (Interlocked.Exchange(ref claimed, 1) != 0) return null;
+                Interlocked.Decrement(ref _queued);
                 return "Revit did not accept the request (" + result.ToString() + ").";
+            }
 
             // The nudge starts only after Revit accepted the raise; Handler.Execute stops it when
             // draining begins and again when the queue is empty.
