@@ -92,7 +92,15 @@ namespace revit_mcp_plugin.Core
             var execution = _inFlight.GetOrAdd(
                 commandId,
                 _ => new Lazy<Task<JObject>>(
-                    () => ExecuteAndJournalAsync(command, parameters ?? new JObject(), commandId, cancellationToken),
+                    () =>
+                    {
+                        lock (_journalLock)
+                        {
+                            if (_journal.TryGetValue(commandId, out JObject journaled))
+                                return Task.FromResult((JObject)journaled.DeepClone());
+                        }
+                        return ExecuteAndJournalAsync(command, parameters ?? new JObject(), commandId, cancellationToken);
+                    },
                     LazyThreadSafetyMode.ExecutionAndPublication));
 
             // Reading Value starts the execution on first access; every caller then awaits the
