@@ -308,7 +308,8 @@ namespace revit_mcp_plugin.Core
             // The loop receives the token of the source created just above. Its finally block
             // compares that token with the current source to learn whether it is still the active
             // loop.
-            _pollingTask = Task.Run(() => PollCommandsAsync(datumApiBaseUrl, sessionToken, _pollingCancellation.Token));
+            var pollingToken = _pollingCancellation.Token;
+            _pollingTask = Task.Run(() => PollCommandsAsync(datumApiBaseUrl, sessionToken, pollingToken));
             _logger.Info("Started Datum HTTPS polling backup.");
             PublishStatus("Connected - HTTPS backup active; registering realtime", true);
         }
@@ -393,6 +394,7 @@ namespace revit_mcp_plugin.Core
                     cancellationToken).ConfigureAwait(false);
                 if (!pendingDelivered)
                 {
+                    PublishStatus("Command result delivery is pending; reconnecting is required", false);
                     return;
                 }
                 ClearPendingResult();
