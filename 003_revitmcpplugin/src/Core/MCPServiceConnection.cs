@@ -104,8 +104,12 @@ namespace revit_mcp_plugin.Core
             {
                 try
                 {
-                    _descriptor["heartbeatAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
-                    WriteDescriptor();
+                    lock (_lock)
+                    {
+                        if (cancellationToken.IsCancellationRequested) break;
+                        _descriptor["heartbeatAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+                        WriteDescriptor();
+                    }
                     await Task.Delay(TimeSpan.FromSeconds(15), cancellationToken).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
