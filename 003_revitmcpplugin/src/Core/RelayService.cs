@@ -412,6 +412,7 @@ namespace revit_mcp_plugin.Core
                 // Validate token and re-register if server restarted
                 await ValidateAndRefreshTokenAsync();
 
+                _webSocket?.Dispose();
                 _webSocket = new ClientWebSocket();
 
                 _logger.Info($"Connecting to relay server: {_relayUrl}");
@@ -554,6 +555,8 @@ namespace revit_mcp_plugin.Core
             {
                 byte[] buffer = new byte[8192];
                 StringBuilder messageBuilder = new StringBuilder();
+                Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
+                char[] charBuffer = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
                 while (_isConnected && !_cancellationSource.IsCancellationRequested)
                 {
@@ -581,7 +584,8 @@ namespace revit_mcp_plugin.Core
                         break;
                     }
 
-                    messageBuilder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    int charCount = utf8Decoder.GetChars(buffer, 0, result.Count, charBuffer, 0, result.EndOfMessage);
+                    messageBuilder.Append(charBuffer, 0, charCount);
 
                     if (result.EndOfMessage)
                     {
