@@ -33,6 +33,13 @@ namespace revit_mcp_plugin.UI
 
             // Subscribe to status changes
             _datumConnectionService.OnStatusChanged += UpdateConnectionStatus;
+            Loaded += (s, e) =>
+            {
+                _datumConnectionService.OnStatusChanged -= UpdateConnectionStatus;
+                _datumConnectionService.OnStatusChanged += UpdateConnectionStatus;
+                UpdateConnectionStatus(_datumConnectionService.StatusMessage, _datumConnectionService.IsConnected);
+            };
+            Unloaded += (s, e) => _datumConnectionService.OnStatusChanged -= UpdateConnectionStatus;
 
             LoadSettings();
             // The explicit call paints the current state right away instead of waiting for the
