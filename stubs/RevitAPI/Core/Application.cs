@@ -25,6 +25,9 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string SharedParametersFilename { get; set; } = "";
 
+        /// <summary>Shortest curve Revit accepts (1/256 ft).</summary>
+        public double ShortCurveTolerance => Line.ShortCurveTolerance;
+
         public Autodesk.Revit.Creation.Application Create => _create ?? (_create = new Autodesk.Revit.Creation.Application(this));
 
         public DocumentSet Documents => new DocumentSet(DocumentsInternal);

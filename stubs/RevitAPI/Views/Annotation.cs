@@ -284,6 +284,14 @@ namespace Autodesk.Revit.DB
             return r;
         }
 
+        /// <summary>Creates a masking region with the document's masking filled region type.</summary>
+        public static FilledRegion CreateMaskingRegion(Document document, ElementId viewId, IList<CurveLoop> boundaries)
+        {
+            var type = document.AllElements.OfType<FilledRegionType>().FirstOrDefault(t => t.IsMasking)
+                ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has no masking region type.");
+            return Create(document, type.Id, viewId, boundaries);
+        }
+
         private static double Area(IList<CurveLoop> loops)
         {
             double total = 0;
