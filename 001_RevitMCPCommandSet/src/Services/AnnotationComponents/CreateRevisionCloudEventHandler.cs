@@ -47,6 +47,7 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                     (double)(p2["y"] ?? 0.0),
                     (double)(p2["z"] ?? 0.0));
 
+                if (xyz1.IsAlmostEqualTo(xyz2)) continue;
                 curves.Add(Line.CreateBound(xyz1, xyz2));
             }
 
