@@ -204,6 +204,8 @@ namespace RevitMCP.Tests.Views
             Assert.True((bool)Call("create_filled_region", new { boundary = loop })["success"]);
             Assert.True((bool)Call("create_masking_region", new { boundary = loop })["success"]);
             Assert.Equal(new[] { false, true }, new FilteredElementCollector(doc).OfClass(typeof(FilledRegion)).Cast<FilledRegion>().Select(r => r.IsMasking));
+            // A loop closed by repeating its first point is taken as the same loop.
+            Assert.True((bool)Call("create_masking_region", new { boundary = loop.Append(loop[0]).ToArray() })["success"]);
             Assert.True((bool)Call("create_reference_plane", new { bubbleEnd = new { x = 0, y = 0, z = 0 }, freeEnd = new { x = 0, y = 5000, z = 0 } })["success"]);
             Assert.Equal(5000, Math.Round(First<ReferencePlane>().FreeEnd.Y * 304.8, 6));
             Assert.Equal(0, (int)Call("create_scope_box", new { action = "list" })["response"]["count"]);
@@ -229,6 +231,9 @@ namespace RevitMCP.Tests.Views
             Call("manage_revisions", new { action = "Issue", revisionId = rev });
             Assert.Equal(("Tender", true), (First<Revision>().Description, First<Revision>().Issued));
             Assert.Equal("Revision not found", (string)Call("manage_revisions", new { action = "Issue", revisionId = 1 })["message"]);
+            // Delete takes revisions only: a wall's id leaves the wall in place.
+            Assert.Equal("Revision not found", (string)Call("manage_revisions", new { action = "Delete", revisionId = wall.Id.Value })["message"]);
+            Assert.NotNull(doc.GetElement(wall.Id));
         }
     }
 }
