@@ -97,7 +97,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                 }
             }
 
-            SetSuccess($"Created {results.Count} ramp(s)", results);
+            SetSuccess($"Created {results.Count(r => r.GetType().GetProperty("error") == null)} ramp(s)", results);
         }
     }
 
@@ -172,7 +172,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                 t.Commit();
             }
 
-            SetSuccess($"Created {results.Count} roof(s)", results);
+            SetSuccess($"Created {results.Count(r => r.GetType().GetProperty("error") == null)} roof(s)", results);
         }
     }
 
@@ -258,7 +258,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                 t.Commit();
             }
 
-            SetSuccess($"Created {results.Count} room separation line(s)", results);
+            SetSuccess($"Created {results.Count(r => r.GetType().GetProperty("error") == null)} room separation line(s)", results);
         }
     }
 }
