@@ -84,7 +84,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                 trans.Commit();
             }
 
-            SetSuccess($"Created {result.Count} brace(s)", result);
+            SetSuccess($"Created {result.Count(r => r.GetType().GetProperty("error") == null)} brace(s)", result);
         }
     }
 }
