@@ -80,7 +80,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                 trans.Commit();
             }
 
-            SetSuccess($"Created {result.Count} area plan(s)", result);
+            SetSuccess($"Created {result.Count(r => r.GetType().GetProperty("error") == null)} area plan(s)", result);
         }
     }
 }
