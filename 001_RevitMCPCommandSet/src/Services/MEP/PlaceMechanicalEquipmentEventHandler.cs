@@ -67,7 +67,7 @@ namespace RevitMCPCommandSet.Services.MEP
                     }
                     trans.Commit();
                 }
-                SetSuccess($"Placed {results.Count} mechanical equipment", results);
+                SetSuccess($"Placed {results.Count(r => r.GetType().GetProperty("error") == null)} mechanical equipment", results);
             }
             catch (Exception ex) { SetError(HandlerName + " failed: " + ex.Message); }
         }
