@@ -156,7 +156,7 @@ namespace RevitMCPCommandSet.Services.Components
                 t.Commit();
             }
 
-            SetSuccess($"Auto-furnished {results.Count} room(s)", results);
+            SetSuccess($"Auto-furnished {results.Count(r => r.GetType().GetProperty("error") == null)} room(s)", results);
         }
 
         private bool CanActivateSymbol(FamilySymbol symbol)
