@@ -76,7 +76,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                                 .FirstOrDefault();
                         }
 
-                        if (symbol == null) continue;
+                        if (symbol == null) { results.Add(new { error = "No column type found" }); continue; }
 
                         if (!symbol.IsActive)
                         {
