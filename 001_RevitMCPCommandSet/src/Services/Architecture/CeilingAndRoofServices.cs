@@ -132,7 +132,7 @@ namespace RevitMCPCommandSet.Services.Architecture
                         long? roofTypeId = roofData["roofTypeId"]?.Value<long?>();
                         if (roofTypeId != null) roofType = doc.GetElement(CreateElementId(roofTypeId.Value)) as RoofType;
                         if (roofType == null) roofType = new FilteredElementCollector(doc).OfClass(typeof(RoofType)).Cast<RoofType>().FirstOrDefault();
-                        if (roofType == null || level == null) continue;
+                        if (roofType == null || level == null) { results.Add(new { error = "No roof type found" }); continue; }
 
                         var boundaryPoints = ParseBoundaryPoints(roofData["boundary"]);
                         if (boundaryPoints == null || boundaryPoints.Count < 3) continue;
