@@ -48,8 +48,7 @@ namespace RevitMCPCommandSet.Services.MEP
                             if (level == null) { results.Add(new { error = "No level found" }); continue; }
 
                             FamilyInstance inst = null;
-                            if (symType.Family.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted ||
-                                symType.Family.FamilyPlacementType == FamilyPlacementType.TwoLevelsBased)
+                            if (symType.Family.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted)
                             {
                                 // Try host-based placement
                                 var hostRef = FindNearestHost(xyz, level);
