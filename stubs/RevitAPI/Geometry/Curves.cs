@@ -77,6 +77,21 @@ namespace Autodesk.Revit.DB
 
         public Curve Clone() => Make(P0, P1, Bound);
 
+        /// <summary>Bounds the curve in place to the given raw parameters.</summary>
+        public void MakeBound(double startParameter, double endParameter)
+        {
+            if (!(endParameter > startParameter) || (IsCyclic && endParameter - startParameter > Period + 1e-9))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The end parameter must be greater than the start parameter.");
+            P0 = startParameter; P1 = endParameter; Bound = true;
+        }
+
+        /// <summary>Unbounds the curve in place: a line becomes infinite, an arc its full circle.</summary>
+        public void MakeUnbound()
+        {
+            if (IsCyclic) P1 = P0 + Period;
+            Bound = false;
+        }
+
         public Curve CreateTransformed(Transform transform) => TransformedInternal(transform);
 
         public virtual Curve CreateReversed() => throw new NotSupportedException();
@@ -108,13 +123,13 @@ namespace Autodesk.Revit.DB
         public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray resultArray)
         {
             resultArray = new IntersectionResultArray();
-            var a = Tessellate(); var b = curve.Tessellate();
+            var a = Points(this, curve); var b = Points(curve, this);
             // Overlap of collinear lines.
             if (this is Line la && curve is Line lb && la.Direction.CrossProduct(lb.Direction).IsZeroLength()
                 && la.DistanceToLine(lb.Origin) < 1e-9)
             {
                 var pts = new[] { lb.GetEndPoint(0), lb.GetEndPoint(1) }.Where(p => la.Distance(p) < 1e-9)
-                    .Concat(new[] { la.GetEndPoint(0), la.GetEndPoint(1) }.Where(p => lb.Distance(p) < 1e-9)).ToList();
+                    .Concat(la.IsBound ? new[] { la.GetEndPoint(0), la.GetEndPoint(1) }.Where(p => lb.Distance(p) < 1e-9) : Enumerable.Empty<XYZ>()).ToList();
                 if (pts.Count == 0) return SetComparisonResult.Disjoint;
                 foreach (var p in pts.Distinct(new PointEq())) resultArray.Append(new IntersectionResult { XYZPoint = p, Parameter = la.ClosestParam(p) });
                 return resultArray.Size == 1 ? SetComparisonResult.Overlap : SetComparisonResult.Equal;
@@ -124,6 +139,14 @@ namespace Autodesk.Revit.DB
                     if (SegSeg(a[i], a[i + 1], b[j], b[j + 1], out var p) && !resultArray.Items.Any(r => r.XYZPoint.IsAlmostEqualTo(p, 1e-7)))
                         resultArray.Append(new IntersectionResult { XYZPoint = p, Parameter = ClosestParam(p), UVPoint = new UV(ClosestParam(p), curve.ClosestParam(p)) });
             return resultArray.Size > 0 ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint;
+        }
+
+        /// <summary>Polyline of a curve; an unbound line spans the other curve's reach along it.</summary>
+        private static IList<XYZ> Points(Curve c, Curve other)
+        {
+            if (c.Bound || !(c is Line l)) return c.Tessellate();
+            var ts = other.Tessellate().Select(l.ClosestParam).ToList();
+            return new List<XYZ> { l.At(ts.Min() - 1), l.At(ts.Max() + 1) };
         }
 
         private sealed class PointEq : IEqualityComparer<XYZ>
@@ -238,7 +261,7 @@ namespace Autodesk.Revit.DB
             var t = Math.Atan2(v.DotProduct(YDirection), v.DotProduct(XDirection));
             while (t < P0 - 1e-12) t += 2 * Math.PI;
             while (t > P0 + 2 * Math.PI) t -= 2 * Math.PI;
-            if (t > P1)
+            if (Bound && t > P1)
             {
                 // Outside the sweep: the nearer end.
                 return At(P0).DistanceTo(p) <= At(P1).DistanceTo(p) ? P0 : P1;
