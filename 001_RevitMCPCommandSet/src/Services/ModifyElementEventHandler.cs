@@ -348,8 +348,9 @@ namespace RevitMCPCommandSet.Services
                                 {
                                     try
                                     {
+                                        bool was = el.Pinned;
                                         el.Pinned = pin;
-                                        changed++;
+                                        if (was != pin) changed++;
                                     }
                                     catch (Exception pex)
                                     {
@@ -357,7 +358,7 @@ namespace RevitMCPCommandSet.Services
                                     }
                                 }
                                 // alreadyPinned was counted before the change. Elements already in
-                                // the target state are still set and are still counted in changed.
+                                // the target state are still set but are not counted in changed.
                                 if (alreadyPinned > 0)
                                     warnings.Add(alreadyPinned + " element(s) were already "
                                         + (pin ? "pinned" : "unpinned") + ".");
