@@ -260,11 +260,15 @@ namespace RevitMCPCommandSet.Services
                             }
                         }
 
-                        txn.Commit();
+                        var status = txn.Commit();
+                        if (status != TransactionStatus.Committed)
+                            throw new InvalidOperationException(
+                                "Revit did not commit the " + action + " (transaction status " + status
+                                + "); nothing was changed.");
                     }
                     catch (Exception)
                     {
-                        txn.RollBack();
+                        if (txn.GetStatus() == TransactionStatus.Started) txn.RollBack();
                         throw;
                     }
                 }
