@@ -434,10 +434,13 @@ namespace RevitMCPCommandSet.Services.MEP
             {
                 string wanted = nameStr.Trim();
 
-                // The comparison is case-insensitive. When two families share a type name, the
-                // first one in collector order is returned.
-                FamilySymbol? byType = candidates.FirstOrDefault(s => string.Equals(s.Name, wanted, StringComparison.OrdinalIgnoreCase));
-                if (byType != null) return byType;
+                // The comparison is case-insensitive. A type name shared by types of several
+                // families is ambiguous and refused with their "Family: Type" names.
+                List<FamilySymbol> byType = candidates.Where(s => string.Equals(s.Name, wanted, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (byType.Count > 1)
+                    throw new ArgumentException($"familyTypeName '{wanted}' is a type name shared by {byType.Count} loaded types, so it " +
+                        "is ambiguous and this tool will not pick one. " + CandidateSymbolNames(byType));
+                if (byType.Count == 1) return byType[0];
 
                 FamilySymbol? byQualified = candidates.FirstOrDefault(s =>
                     string.Equals($"{s.FamilyName}: {s.Name}", wanted, StringComparison.OrdinalIgnoreCase));
