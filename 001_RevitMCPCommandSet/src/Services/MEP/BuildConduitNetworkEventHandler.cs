@@ -873,6 +873,18 @@ namespace RevitMCPCommandSet.Services.MEP
                 picks.Add(c);
             }
 
+            // A vertical segment has both ends at the node in plan; pick the end nearest the
+            // other segments' chosen connectors.
+            for (int k = 0; k < fit.Segments.Count; k++)
+            {
+                var s = fit.Segments[k];
+                double planLen = Math.Sqrt(
+                    Math.Pow(s.StartXYZ.X - s.EndXYZ.X, 2) + Math.Pow(s.StartXYZ.Y - s.EndXYZ.Y, 2));
+                if (planLen > NodeMatchToleranceFeet) continue;
+                var others = picks.Where((c, j) => j != k).ToList();
+                picks[k] = PickFreeConnectorNearest(s, others, picks[k]);
+            }
+
             // The largest distance between any two picks; picks 0.5 mm apart exceed the 0.0003 mm
             // tolerance, so a warning is added but the fitting is still attempted.
             double maxPairwise = 0;
@@ -1152,6 +1164,29 @@ namespace RevitMCPCommandSet.Services.MEP
                 return null;
             }
             why = null;
+            return best;
+        }
+
+        /// <summary>
+        /// Among the conduit's free connectors, pick the one nearest (3D) any of the given
+        /// connectors; returns the fallback when there is nothing to compare against.
+        /// </summary>
+        private Connector PickFreeConnectorNearest(SegmentSpec seg, List<Connector> others, Connector fallback)
+        {
+            if (others.Count == 0) return fallback;
+            Connector best = fallback;
+            double bestDist = double.MaxValue;
+            Conduit conduit = ResolveConduit(seg);
+            if (conduit == null) return fallback;
+            foreach (Connector c in conduit.ConnectorManager.Connectors.Cast<Connector>().Where(x => !x.IsConnected))
+            {
+                double d = others.Min(o => o.Origin.DistanceTo(c.Origin));
+                if (d < bestDist)
+                {
+                    bestDist = d;
+                    best = c;
+                }
+            }
             return best;
         }
 
