@@ -302,6 +302,10 @@ public class BuildPipeNetworkEventHandler : IExternalEventHandler, IWaitableExte
                             "error-severity failures on the finished assembly (docs/09 §28.5). The captured " +
                             "errors are listed above; nothing was created.");
                     }
+                    else
+                    {
+                        DrainFailures(_activeCapture, "build", warnings);
+                    }
                 }
                 catch (Exception)
                 {
