@@ -355,6 +355,10 @@ namespace RevitMCPCommandSet.Services.MEP
         /// </summary>
         private (Connector a, Connector b, List<object> matched) ResolveCoincidentPair(PipeContext pipeA, PipeContext pipeB)
         {
+            if (int.Parse(pipeA.PipeId.Trim()) == int.Parse(pipeB.PipeId.Trim()))
+            {
+                throw new ArgumentException($"Pipe ids '{pipeA.PipeId}' and '{pipeB.PipeId}' refer to the same Pipe element; two different pipes are required.");
+            }
             // Each pipe is checked for free connectors first, so the error names the pipe that
             // blocks the fitting.
             if (pipeA.FreeConnectors.Count == 0)
