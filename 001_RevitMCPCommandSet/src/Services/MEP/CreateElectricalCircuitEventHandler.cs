@@ -30,6 +30,7 @@ namespace RevitMCPCommandSet.Services.MEP
             try
             {
                 var results = new List<object>();
+                int created = 0;
                 var circuits = _parameters["circuits"] as JArray;
                 if (circuits == null && _parameters["elementIds"] is JArray singleIds)
                     circuits = new JArray(new JObject { ["elementIds"] = singleIds });
@@ -72,6 +73,7 @@ namespace RevitMCPCommandSet.Services.MEP
                             var circuit = ElectricalSystem.Create(doc, elementIds, systemType);
                             if (circuit != null)
                             {
+                                created++;
                                 results.Add(new
                                 {
                                     elementId = GetElementIdValue(circuit),
@@ -91,7 +93,7 @@ namespace RevitMCPCommandSet.Services.MEP
                     trans.Commit();
                 }
 
-                SetSuccess($"Created {results.Count} electrical circuit(s)", results);
+                SetSuccess($"Created {created} electrical circuit(s)", results);
             }
             catch (Exception ex)
             {
