@@ -54,6 +54,7 @@ namespace RevitMCPCommandSet.Services.MEP
                     return;
                 }
 
+                int measuredCount = 0;
                 foreach (var idToken in ids)
                 {
                     try
@@ -63,6 +64,7 @@ namespace RevitMCPCommandSet.Services.MEP
                         var space = doc.GetElement(CreateElementId(elemId)) as Space;
                         if (space == null) continue;
                         results.Add(GetSpaceLoadData(space));
+                        measuredCount++;
                     }
                     catch (Exception ex)
                     {
@@ -70,13 +72,13 @@ namespace RevitMCPCommandSet.Services.MEP
                     }
                 }
 
-                if (results.Count == 0)
+                if (measuredCount == 0)
                 {
                     SetError("No valid spaces found.");
                     return;
                 }
 
-                SetSuccess($"Calculated HVAC load for {results.Count} space(s)", results);
+                SetSuccess($"Calculated HVAC load for {measuredCount} space(s)", results);
             }
             catch (Exception ex)
             {
