@@ -123,6 +123,29 @@ namespace RevitMCP.Tests.MEP
         }
 
         [Fact]
+        public void BuildCableTrayNetworkJoinsARiserAtItsTop()
+        {
+            Ok("build_cable_tray_network", new
+            {
+                levelName = "Level 1", zOffsetMm = 0, trayTypeName = "Cable Tray with Fittings: Default", strict = true,
+                network = new
+                {
+                    segments = new[]
+                    {
+                        new { id = "R", fromXyMm = new[] { 0.0, 0 }, toXyMm = new[] { 0.0, 0 }, zStartMm = 0.0, zEndMm = 3000.0, widthMm = 300, heightMm = 100 },
+                        new { id = "C", fromXyMm = new[] { 0.0, 0 }, toXyMm = new[] { 4000.0, 0 }, zStartMm = 3000.0, zEndMm = 3000.0, widthMm = 300, heightMm = 100 }
+                    },
+                    fittings = new[] { new { atXyMm = new[] { 0.0, 0 }, kind = "elbow", segmentIds = new[] { "R", "C" } } }
+                }
+            });
+            var trays = new FilteredElementCollector(Doc).OfClass(typeof(CableTray)).Cast<CableTray>().ToArray();
+            Assert.Single(Joined(trays[0]).Intersect(Joined(trays[1])));
+            // The elbow takes the riser's top end, where the run starts.
+            var joined = trays[0].ConnectorManager.Connectors.Cast<Connector>().Single(c => c.IsConnected);
+            Assert.Equal(3000, joined.Origin.Z / Mm, 6);
+        }
+
+        [Fact]
         public void BuildFromMepIrRunsItsStepsAsOneRun()
         {
             var r = Ok("build_from_mep_ir", new
