@@ -850,7 +850,7 @@ namespace RevitMCPCommandSet.Services.MEP
                 // physical walk actually reached. A copied network keeps its system
                 // assignment and loses its topology, so it disagrees here.
                 List<long> unreachable = null;
-                if (membership != null)
+                if (membership != null && !truncated)
                 {
                     // Members not visited, sorted by id. For example, a system listing 10 members
                     // of which the walk reached 7 gives 3 ids here, and the warning reports 10
