@@ -150,6 +150,10 @@ namespace RevitMCP.Tests.MEP
             Ok("manage_mep_insulation", new { action = "add", elementIds = new[] { duct.Id.Value.ToString() }, kind = "insulation", thicknessMm = 25, typeName = "Fiberglass" });
             var ins = Doc.GetElement(InsulationLiningBase.GetInsulationIds(Doc, duct.Id).Single()) as InsulationLiningBase;
             Assert.Equal(25, ins.Thickness / Mm, 6);
+            // Added again without replace: the host is skipped, not an error, and keeps its insulation.
+            var again = Ok("manage_mep_insulation", new { action = "add", elementIds = new[] { duct.Id.Value.ToString() }, kind = "insulation", thicknessMm = 40, typeName = "Fiberglass" });
+            Assert.Equal((0, 1), ((int)again["created"], (int)again["skippedExisting"]));
+            Assert.Equal(ins.Id, InsulationLiningBase.GetInsulationIds(Doc, duct.Id).Single());
         }
 
         [Fact]
