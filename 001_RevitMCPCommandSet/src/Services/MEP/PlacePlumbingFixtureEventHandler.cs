@@ -111,7 +111,8 @@ namespace RevitMCPCommandSet.Services.MEP
             {
                 if (w.Location is LocationCurve lc)
                 {
-                    double dist = point.DistanceTo(lc.Curve.Project(point).XYZPoint);
+                    var flat = new XYZ(point.X, point.Y, lc.Curve.GetEndPoint(0).Z);
+                    double dist = flat.DistanceTo(lc.Curve.Project(flat).XYZPoint);
                     if (dist < minDist && dist < 1.0) { minDist = dist; closest = w; }
                 }
             }
