@@ -130,7 +130,9 @@ namespace RevitMCPCommandSet.Services.MEP
                             .OfClass(typeof(PipingSystemType))
                             .Cast<PipingSystemType>()
                             .FirstOrDefault(e => string.Equals(
-                                e.Name, data.SystemTypeName.Trim(), StringComparison.OrdinalIgnoreCase));
+                                e.Name, data.SystemTypeName.Trim(), StringComparison.OrdinalIgnoreCase)
+                                || string.Equals(e.FamilyName + ": " + e.Name,
+                                data.SystemTypeName.Trim(), StringComparison.OrdinalIgnoreCase));
 
                         if (byName != null)
                         {
