@@ -540,6 +540,7 @@ namespace RevitMCPCommandSet.Services.Query
                             continue;
                         }
 
+                        var seenB = new HashSet<ElementId>();
                         foreach (var solid in solids)
                         {
                             if (clashes.Count >= maxResults) { truncated = true; break; }
@@ -568,11 +569,11 @@ namespace RevitMCPCommandSet.Services.Query
                                 continue;
                             }
 
-                            // Hits are not de-duplicated: if two solids of one A element meet the
-                            // same B element, the pair is listed twice.
+                            // A B element met by several solids of one A element is listed once.
                             foreach (var elB in hits)
                             {
                                 if (clashes.Count >= maxResults) { truncated = true; break; }
+                                if (!seenB.Add(elB.Id)) continue;
                                 clashes.Add(Describe(elA, elB, "link", plan.Link.Name, plan.Link.Id.GetValue()));
                             }
                         }
