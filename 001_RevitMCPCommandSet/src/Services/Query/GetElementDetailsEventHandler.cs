@@ -172,7 +172,7 @@ namespace RevitMCPCommandSet.Services.Query
         {
             // Trim allows " 123 " to parse as 123; "abc" or a null id fails TryParse and yields a
             // not-found row whose id echoes the input as given.
-            if (!int.TryParse(idStr?.Trim(), out int id))
+            if (!long.TryParse(idStr?.Trim(), out long id))
             {
                 return new { id = idStr, found = false, message = $"'{idStr}' is not a valid integer element id." };
             }
