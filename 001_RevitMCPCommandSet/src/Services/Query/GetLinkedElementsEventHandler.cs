@@ -333,7 +333,7 @@ namespace RevitMCPCommandSet.Services.Query
             // ---- room-specific measurements ----
             if (e is Room room)
             {
-                // placed is derived only from area, so a room with zero area reports false.
+                // An unplaced room has no location; a placed one that is not enclosed has zero area.
                 double areaFt2 = room.Area;
                 dto["roomData"] = new
                 {
@@ -344,7 +344,7 @@ namespace RevitMCPCommandSet.Services.Query
                     volumeCuFt = Math.Round(room.Volume, 4),
                     volumeCuM = Math.Round(room.Volume * CuFtToCuM, 4),
                     unboundedHeightMm = Math.Round(room.UnboundedHeight * FeetToMm, 3),
-                    placed = areaFt2 > 0
+                    placed = room.Location != null
                 };
             }
 
