@@ -504,7 +504,7 @@ namespace revit_mcp_plugin.Core
                     // Waits 1 second after handling a job and 2 seconds when idle.
                     await Task.Delay(TimeSpan.FromSeconds(jobs.Count > 0 ? 1 : 2), cancellationToken);
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                 {
                     return;
                 }
