@@ -35,10 +35,27 @@ namespace Autodesk.Revit.DB
             if (categoryId == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("categoryId");
             if (categoryId != ElementId.InvalidElementId && Category.GetCategory(document, categoryId) == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("categoryId is not a schedulable category.");
+            // Sheets and views are listed only by the list factories below.
+            if (categoryId == new ElementId(BuiltInCategory.OST_Sheets) || categoryId == new ElementId(BuiltInCategory.OST_Views))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("categoryId is not a valid category for a regular schedule.");
             var vs = new ViewSchedule();
             vs.Definition = new ScheduleDefinition(vs, categoryId);
             string catName = categoryId == ElementId.InvalidElementId ? "Multi-Category" : Category.GetCategory(document, categoryId).Name;
             return AddView(document, vs, ViewType.Schedule, null, catName + " Schedule");
+        }
+
+        /// <summary>A schedule listing the document's sheets.</summary>
+        public static ViewSchedule CreateSheetList(Document document) => CreateList(document, BuiltInCategory.OST_Sheets, "Sheet List");
+
+        /// <summary>A schedule listing the document's views (not sheets, schedules or templates).</summary>
+        public static ViewSchedule CreateViewList(Document document) => CreateList(document, BuiltInCategory.OST_Views, "View List");
+
+        private static ViewSchedule CreateList(Document document, BuiltInCategory category, string name)
+        {
+            document.CheckModifiable();
+            var vs = new ViewSchedule();
+            vs.Definition = new ScheduleDefinition(vs, new ElementId(category));
+            return AddView(document, vs, ViewType.Schedule, null, name);
         }
 
         public static ViewSchedule CreateKeynoteLegend(Document document)
@@ -180,6 +197,10 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Element> ElementsInternal()
         {
             if (Doc == null) return Enumerable.Empty<Element>();
+            if (CategoryId == new ElementId(BuiltInCategory.OST_Sheets))
+                return Doc.AllElements.OfType<ViewSheet>().Where(v => !v.IsTemplate);
+            if (CategoryId == new ElementId(BuiltInCategory.OST_Views))
+                return Doc.AllElements.OfType<View>().Where(v => !v.IsTemplate && !(v is ViewSheet) && !(v is ViewSchedule));
             return Doc.AllElements.Where(e => !(e is ElementType) && !(e is View) && e.Category != null
                 && (CategoryId == ElementId.InvalidElementId ? e.Category.CategoryType == CategoryType.Model : e.Category.Id == CategoryId));
         }
