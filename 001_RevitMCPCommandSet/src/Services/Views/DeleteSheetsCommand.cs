@@ -45,12 +45,15 @@ namespace RevitMCPCommandSet.Services.Views
         public string InputJson { get; set; }
 
         /// <summary>
-        /// Resets before waiting, so the caller has to be waiting before Execute ends.
+        /// Clears the signal once it has been seen, so a signal set by Execute before the wait
+        /// begins is still observed.
         /// </summary>
         public bool WaitForCompletion(int timeoutMilliseconds = 10000)
         {
-            _resetEvent.Reset();
-            return _resetEvent.WaitOne(timeoutMilliseconds);
+            bool signaled = _resetEvent.WaitOne(timeoutMilliseconds);
+            if (signaled)
+                _resetEvent.Reset();
+            return signaled;
         }
 
         public void Execute(UIApplication app)
