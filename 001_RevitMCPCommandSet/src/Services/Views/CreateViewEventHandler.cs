@@ -692,8 +692,9 @@ namespace RevitMCPCommandSet.Services.Views
             if (depthFeet <= 0)
                 throw new ArgumentException("create_view kind:'section' requires sectionBoxMm.depthMm to be positive.");
 
-            // Tracing start (0,0,0) and end (10,0,0): the direction is (1,0,0).
-            XYZ sectionDirection = (end - start).Normalize();
+            // Tracing start (0,0,0) and end (10,0,0): the direction is (1,0,0). A sloped line is
+            // taken level, so the axis stays square to world up.
+            XYZ sectionDirection = new XYZ(end.X - start.X, end.Y - start.Y, 0);
             XYZ worldZ = XYZ.BasisZ;
 
             // The cross product of (1,0,0) with Z is (0,-1,0); a vertical start-to-end line is
@@ -702,6 +703,7 @@ namespace RevitMCPCommandSet.Services.Views
             if (heightAxis.GetLength() < 1e-09)
                 throw new ArgumentException("create_view kind:'section' could not compute a section orientation - start/end define a perfectly vertical line, which is ambiguous for a horizontal crop-width axis.");
             heightAxis = heightAxis.Normalize();
+            sectionDirection = sectionDirection.Normalize();
 
             // The box's local X runs along the section line, local Y is world up, and local Z is
             // the perpendicular horizontal axis along which depth is measured.
