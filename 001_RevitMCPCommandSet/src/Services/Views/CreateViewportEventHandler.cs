@@ -132,6 +132,9 @@ namespace RevitMCPCommandSet.Services.Views
                 // document untouched and reports no transaction name.
                 if (data.DryRun)
                 {
+                    if (schedule == null && !Viewport.CanAddViewToSheet(_doc, sheetId, viewId))
+                        throw new System.InvalidOperationException(DescribeViewportFailure(sheetId, viewId, null));
+
                     timer.Stop();
                     Result = new
                     {
