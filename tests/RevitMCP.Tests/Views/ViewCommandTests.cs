@@ -81,6 +81,8 @@ namespace RevitMCP.Tests.Views
             Assert.Equal(sheet.Id.Value, (long)Call("open_view", new { sheetNumber = sheet.SheetNumber })["viewId"]);
 
             Assert.Equal("view_not_found", (string)Call("open_view", new { viewName = "Nowhere" })["refused"]);
+            // A level number that no view has offers no view of another level.
+            Assert.Empty(Call("open_view", new { viewName = "Level 3" })["candidates"] ?? new JArray());
             Assert.Equal("View 'Nowhere' not found.", (string)Call("set_active_view", new { viewName = "Nowhere" })["message"]);
             Assert.StartsWith("No sheet with number 'Z9'", (string)Call("open_view", new { sheetNumber = "Z9" })["error"]);
             Assert.StartsWith("No sheet with number 'Z9'", (string)Call("place_viewport", new { sheetNumber = "Z9", viewId = Id(First<ViewPlan>()), center = new { x = 1, y = 1 } })["message"]);
@@ -169,6 +171,8 @@ namespace RevitMCP.Tests.Views
             Assert.True((bool)Call("place_viewport", new { sheetNumber = sheet.SheetNumber, viewId = Id(plan), center = new { x = 400, y = 300 } })["success"]);
             var vp = First<Viewport>();
             Assert.Equal((sheet.Id, plan.Id, 400.0), (vp.SheetId, vp.ViewId, Math.Round(vp.GetBoxCenter().X * 304.8, 6)));
+            // A view already on a sheet is refused by the dry run as by the real run.
+            Assert.False((bool)Call("place_viewport", new { sheetNumber = NewSheet().SheetNumber, viewId = Id(plan), center = new { x = 400, y = 300 }, dryRun = true })["success"]);
 
             var table = Call("place_text_table", new { sheetNumber = sheet.SheetNumber, title = "Options", columns = new[] { "Option", "Cost" },
                 rows = new[] { new[] { "A", "10" }, new[] { "B", "12" } }, currentOption = "A", assumptions = "Prices 2026" });
