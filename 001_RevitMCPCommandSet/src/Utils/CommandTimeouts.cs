@@ -12,13 +12,13 @@ using System.Globalization;
 namespace RevitMCPCommandSet.Utils
 {
     /// <summary>
-    /// Tunable wall time for the MCP <c>ExternalEvent</c> queue (issue #1).
+    /// Tunable wall time for the MCP <c>ExternalEvent</c> queue.
     /// </summary>
     /// <remarks>
     /// Every tool from every SDK process shares ONE out-of-process queue in the Revit process,
-    /// so a handler that stalls holds the whole channel (issue #1 is the clearest case: the IFC
+    /// so a handler that stalls holds the whole channel (the clearest case: the IFC
     /// export's 90 s bound could not fire because its blocking
-    /// <c>Document.Export</c> does not pump the external-event queue - #88 now bounds it).
+    /// <c>Document.Export</c> does not pump the external-event queue - it is now bounded).
     /// The SDK's queue wait stays ABOVE the handler's own bound so a handler that overruns
     /// still gets to deliver its own diagnosis through the reply channel - a queue-level
     /// backstop must exist here, but it cannot preempt a blocking native Revit API call;
@@ -43,7 +43,7 @@ namespace RevitMCPCommandSet.Utils
         public const string PickDataKey = "Gardetec.PickInProgress";
 
         /// <summary>
-        /// Caller-supplied queue wait for <c>execute_revit_code</c> (issue #1): your own
+        /// Caller-supplied queue wait for <c>execute_revit_code</c>: your own
         /// statement that a long-running snippet is worth waiting for, so the requested wall
         /// time -- not the env/compile-time default -- becomes the queue wait. A compile wait
         /// is free (Roslyn never enters the document) and Revit stays pumping throughout.
@@ -129,8 +129,8 @@ namespace RevitMCPCommandSet.Utils
                        + " ms; it may still run later, so verify the model before retrying a write)";
             if (PickInProgress())
             {
-                // The likeliest cause of a stall is a modal pick mark the agent orphaned
-                // (issue #81). Say so in the payload, since the wrapper reads the structured
+                // The likeliest cause of a stall is a modal pick mark the agent orphaned.
+                // Say so in the payload, since the wrapper reads the structured
                 // error rather than our process's AppDomain flags.
                 full += " (a Gardetec 'Pick in model' is still open in Revit — press Finish or Esc)";
             }

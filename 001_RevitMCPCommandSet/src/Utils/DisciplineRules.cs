@@ -14,11 +14,11 @@ using System.Linq;
 namespace RevitMCPCommandSet.Utils
 {
     /// <summary>
-    /// Discipline classification from Revit authority (#123) - pure translation, no Revit types.
+    /// Discipline classification from Revit authority - pure translation, no Revit types.
     ///
     /// Every table here mirrors a machine-readable `asset` block in the owning
     /// documentation/*/README.md; the generator (tools/tests/gen_discipline_rules.py)
-    /// regenerates this file from those bodies and a test (#125) byte-compares it.
+    /// regenerates this file from those bodies and a test byte-compares it.
     /// Inputs are vocabulary KEYS (Revit's fixed enum member names) so the table needs
     /// no string normalisation at lookup time.
     /// </summary>
@@ -33,7 +33,7 @@ namespace RevitMCPCommandSet.Utils
         public const string BasisNone = "none";
 
         /// <summary>
-        /// The IR-category gate (#124): the disciplines a category could be, or null when
+        /// The IR-category gate: the disciplines a category could be, or null when
         /// the id is not a spec category (explicit ids keep today's unchecked behaviour).
         /// </summary>
         public static IReadOnlyList<string> AllowedFor(string irCategory)
@@ -220,7 +220,7 @@ namespace RevitMCPCommandSet.Utils
             "CondensateDrain",
         };
 
-        /// <summary>Category binning the two permissive services read (#111, decided).</summary>
+        /// <summary>Category binning the two permissive services read.</summary>
         public static readonly IReadOnlyDictionary<string, string> Categories =
             new Dictionary<string, string>(StringComparer.Ordinal)
         {
@@ -256,7 +256,7 @@ namespace RevitMCPCommandSet.Utils
         };
 
         /// <summary>
-        /// The IR-category gate (#124): the disciplines each spec category can be BY
+        /// The IR-category gate: the disciplines each spec category can be BY
         /// CONSTRUCTION (the acceptance test is a Revit documentation proof, asset-backed).
         /// The G category binds only `discipline: any` partitions; explicit ids keep
         /// today's behaviour and are never checked.

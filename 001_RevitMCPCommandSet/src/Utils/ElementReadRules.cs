@@ -12,7 +12,7 @@ namespace RevitMCPCommandSet.Utils
 {
     /// <summary>
     /// Which structure an element read reports - the structural twin of
-    /// <see cref="DisciplineRules"/> (#132): pure translation with no Revit types, so
+    /// <see cref="DisciplineRules"/>: pure translation with no Revit types, so
     /// the rules are testable without a host and the two bindings cannot drift.
     /// </summary>
     public static class ElementReadRules

@@ -15,7 +15,7 @@ namespace RevitMCPCommandSet.Utils
 {
     /// <summary>
     /// Resolve a caller <c>object</c> id (or name) to an EQUIPMENT-category FamilySymbol for the
-    /// mechanical/electrical <i>equipment</i> placement tools (#89) - the same pick-by-id pattern
+    /// mechanical/electrical <i>equipment</i> placement tools - the same pick-by-id pattern
     /// as <c>SheetFloorPlanBuilder.ResolveTextTypeId</c> and
     /// <c>PlaceFamilyInstanceCommand.ResolveFamilyType</c>.
     ///

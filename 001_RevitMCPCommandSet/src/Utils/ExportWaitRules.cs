@@ -12,8 +12,8 @@ using Newtonsoft.Json.Linq;
 namespace RevitMCPCommandSet.Utils
 {
     /// <summary>
-    /// The queue-wait decision for the export tools (#137) - the export face of the
-    /// timeout facility (#136): the caller's requested wall time is STATED in the
+    /// The queue-wait decision for the export tools - the export face of the
+    /// timeout facility: the caller's requested wall time is STATED in the
     /// registration object, so the queue waits that long and the answer's "requested
     /// wall time" is the caller's wall time (with its source named), the expected
     /// artifact path rides on the TimedOut body, and `not_run` stays a queue fact -
@@ -62,7 +62,7 @@ namespace RevitMCPCommandSet.Utils
         /// <c>+</c> "." <c>+</c> <see cref="Extension"/> - or <c>null</c> when the
         /// naming is not derivable: image (one file per view, per-view names we do not
         /// see), PDF/DWG at <c>viewCount &gt; 1</c> (individual files each carry a
-        /// suffix; a combined merge may take another stem, #143), or a missing folder or
+        /// suffix; a combined merge may take another stem), or a missing folder or
         /// file name. IFC at any viewCount derives: exportAllViews=false is ONE file
         /// under exactly the stated name.
         /// </summary>

@@ -13,9 +13,9 @@ namespace RevitMCPCommandSet.Utils
 {
     /// <summary>
     /// One family-authored connector, as fact: where in the authored family file it sits,
-    /// what it is (#126's classification enumerates fixed to text with the intersection
+    /// what it is (the classification enumerates fixed to text with the intersection
     /// rule stated), and the mm geometry of the VIEW that declares it - only
-    /// cross-verified connectors (the passes agree, or one disclaims - #38 stage 2.9's own
+    /// cross-verified connectors (the passes agree, or one disclaims - their own
     /// coherence gate) reach these fields; the rest frame only the status line.
     /// </summary>
     public sealed class FamilyConnectorFact
