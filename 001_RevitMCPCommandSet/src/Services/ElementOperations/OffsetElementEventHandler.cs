@@ -69,7 +69,6 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                                 // Default: perpendicular to curve direction in XY plane
                                 if (curve is Line line)
                                 {
-                                    var lineDir = line.Direction;
                                     dir = XYZ.BasisZ;
                                 }
                                 else

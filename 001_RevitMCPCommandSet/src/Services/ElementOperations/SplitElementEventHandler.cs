@@ -69,7 +69,6 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                 return;
             }
             double splitParam = projected.Parameter;
-            XYZ actualSplitPoint = projected.XYZPoint;
 
             double startParam = curve.GetEndParameter(0);
             double endParam = curve.GetEndParameter(1);

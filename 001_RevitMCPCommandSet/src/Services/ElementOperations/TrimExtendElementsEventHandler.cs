@@ -156,7 +156,6 @@ namespace RevitMCPCommandSet.Services.ElementOperations
                                 continue;
 
                             IntersectionResult firstIntersection = results[0];
-                            XYZ intersectionPoint = firstIntersection.XYZPoint;
                             double intersectionParam = firstIntersection.Parameter;
 
                             Curve newCurve = null;

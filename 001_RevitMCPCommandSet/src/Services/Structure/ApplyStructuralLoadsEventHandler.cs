@@ -116,13 +116,9 @@ namespace RevitMCPCommandSet.Services.Structure
                                 double force1X = loadObj["force1X"]?.Value<double>() ?? 0;
                                 double force1Y = loadObj["force1Y"]?.Value<double>() ?? 0;
                                 double force1Z = loadObj["force1Z"]?.Value<double>() ?? -1;
-                                double force2X = loadObj["force2X"]?.Value<double>() ?? 0;
-                                double force2Y = loadObj["force2Y"]?.Value<double>() ?? 0;
-                                double force2Z = loadObj["force2Z"]?.Value<double>() ?? -1;
 
                                 double loadScaleMmToKn = 0.0146;
                                 XYZ force1 = new XYZ(MmToFeet(force1X) * loadScaleMmToKn, MmToFeet(force1Y) * loadScaleMmToKn, MmToFeet(force1Z) * loadScaleMmToKn);
-                                XYZ force2 = new XYZ(MmToFeet(force2X) * loadScaleMmToKn, MmToFeet(force2Y) * loadScaleMmToKn, MmToFeet(force2Z) * loadScaleMmToKn);
 
                                 var ll = LineLoad.Create(doc, CreateElementId(hostId), force1, XYZ.Zero, lineLoadType);
                                 if (ll != null)
