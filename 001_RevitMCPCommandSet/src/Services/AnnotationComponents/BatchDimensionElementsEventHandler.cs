@@ -127,15 +127,11 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                         }
                         if (refs.Size >= 2 && minPoint != null && maxPoint != null)
                         {
-                            try
-                            {
-                                var dimLoc = new XYZ(minPoint.X, minPoint.Y - offset, minPoint.Z);
-                                var endLoc = new XYZ(maxPoint.X, minPoint.Y - offset, minPoint.Z);
-                                var dimLine = Line.CreateBound(dimLoc, endLoc);
-                                var dim = doc.Create.NewDimension(targetView, dimLine, refs);
-                                if (dim != null) dimensionIds.Add(GetElementIdValue(dim));
-                            }
-                            catch { throw; }
+                            var dimLoc = new XYZ(minPoint.X, minPoint.Y - offset, minPoint.Z);
+                            var endLoc = new XYZ(maxPoint.X, minPoint.Y - offset, minPoint.Z);
+                            var dimLine = Line.CreateBound(dimLoc, endLoc);
+                            var dim = doc.Create.NewDimension(targetView, dimLine, refs);
+                            if (dim != null) dimensionIds.Add(GetElementIdValue(dim));
                         }
                     }
                     else
@@ -147,20 +143,16 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
                         }
                         if (refs.Size >= 2)
                         {
-                            try
+                            var first = targetElements[0].get_BoundingBox(targetView);
+                            var last = targetElements[targetElements.Count - 1].get_BoundingBox(targetView);
+                            if (first != null && last != null)
                             {
-                                var first = targetElements[0].get_BoundingBox(targetView);
-                                var last = targetElements[targetElements.Count - 1].get_BoundingBox(targetView);
-                                if (first != null && last != null)
-                                {
-                                    var dimLoc = new XYZ(first.Min.X, first.Min.Y - offset, 0);
-                                    var endLoc = new XYZ(last.Max.X, last.Min.Y - offset, 0);
-                                    var dimLine = Line.CreateBound(dimLoc, endLoc);
-                                    var dim = doc.Create.NewDimension(targetView, dimLine, refs);
-                                    if (dim != null) dimensionIds.Add(GetElementIdValue(dim));
-                                }
+                                var dimLoc = new XYZ(first.Min.X, first.Min.Y - offset, 0);
+                                var endLoc = new XYZ(last.Max.X, last.Min.Y - offset, 0);
+                                var dimLine = Line.CreateBound(dimLoc, endLoc);
+                                var dim = doc.Create.NewDimension(targetView, dimLine, refs);
+                                if (dim != null) dimensionIds.Add(GetElementIdValue(dim));
                             }
-                            catch { throw; }
                         }
                     }
 
