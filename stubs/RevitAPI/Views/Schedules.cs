@@ -433,7 +433,6 @@ namespace Autodesk.Revit.DB
         public ElementId SheetId => OwnerViewId;
         public ElementId ViewId { get; private set; } = ElementId.InvalidElementId;
         private XYZ _center = XYZ.Zero;
-        private double _rotationDummy;
 
         public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId)
         {
