@@ -234,6 +234,10 @@ namespace revit_mcp_plugin.Core
                 var previousCredentialId = revit_mcp_plugin.Configuration.CredentialStore.LoadPluginCredentialId(instanceId);
                 var previousBridgeSecret = revit_mcp_plugin.Configuration.CredentialStore.LoadBridgeSecret(instanceId);
                 var wasConnected = DatumConnectionService.Instance.IsConnected;
+                // Once this instance holds a bridge secret, only a caller that knows it may provision again.
+                if (!string.IsNullOrWhiteSpace(previousBridgeSecret)
+                    && !BridgeSecurity.FixedTimeEquals(bridgeSecret, previousBridgeSecret))
+                    return ErrorResponse("The desktop bridge secret was rejected");
 
                 try
                 {
