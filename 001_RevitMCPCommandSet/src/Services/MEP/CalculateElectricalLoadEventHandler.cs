@@ -55,13 +55,20 @@ namespace RevitMCPCommandSet.Services.MEP
                         if (element == null) continue;
 
                         ElectricalSystem circuit = element as ElectricalSystem;
-                        if (circuit != null)
+                        // A panel stands for the circuits it feeds: one row with their summed loads.
+                        ICollection<ElectricalSystem> circuits = circuit != null ? new List<ElectricalSystem> { circuit }
+                            : (element as FamilyInstance)?.MEPModel?.GetAssignedElectricalSystems();
+                        if (circuits != null && circuits.Count > 0)
                         {
-                            double apparentLoad = circuit.ApparentLoad;
+                            double apparentLoad = 0;
                             double trueLoad = 0;
-                            var trueLoadParam = circuit.LookupParameter("True Load");
-                            if (trueLoadParam != null && trueLoadParam.HasValue)
-                                trueLoad = trueLoadParam.AsDouble();
+                            foreach (var c in circuits)
+                            {
+                                apparentLoad += c.ApparentLoad;
+                                var trueLoadParam = c.LookupParameter("True Load");
+                                if (trueLoadParam != null && trueLoadParam.HasValue)
+                                    trueLoad += trueLoadParam.AsDouble();
+                            }
 
                             totalLoad += apparentLoad;
                             totalTrueLoad += trueLoad;
@@ -69,10 +76,10 @@ namespace RevitMCPCommandSet.Services.MEP
 
                             results.Add(new
                             {
-                                elementId = GetElementIdValue(circuit),
+                                elementId = GetElementIdValue(element),
                                 apparentLoad = UnitUtils.ConvertFromInternalUnits(apparentLoad, UnitTypeId.Watts),
                                 trueLoad = UnitUtils.ConvertFromInternalUnits(trueLoad, UnitTypeId.Watts),
-                                name = circuit.Name
+                                name = element.Name
                             });
                         }
                     }
