@@ -60,6 +60,10 @@ namespace RevitMCP.Tests.Services
             var violations = Ok("check_building_code_compliance", new { roomIds = new[] { Id(room) } })["response"]["violations"];
             Assert.Contains(violations, v => (long)v["elementId"] == Id(narrow));
             Assert.DoesNotContain(violations, v => (long)v["elementId"] == Id(wide));
+            // A 1.5 x 9 m corridor (6:1) is longer for its width than the limit.
+            Wall(20000, 20000, 20000, 21700); Wall(20000, 21700, 29200, 21700); Wall(29200, 21700, 29200, 20000); Wall(29200, 20000, 20000, 20000);
+            var corridor = Build(() => { var r = new Room(); r.SetCategory(BuiltInCategory.OST_Rooms); r.LevelId = Level("Level 1").Id; r.Location = new LocationPoint(new XYZ(24600 * Mm, 20850 * Mm, 0)); return Doc.AddElement(r); });
+            Assert.Contains(Ok("check_building_code_compliance", new { roomIds = new[] { Id(corridor) } })["response"]["violations"], v => ((string)v["violation"]).StartsWith("Aspect ratio 6.0 exceeds"));
             Assert.Contains("Office", Ok("run_energy_analysis", new { })["response"].ToString());
             // A desk's box is its type's width by depth (1525 x 762 mm).
             var desk = Build(() =>

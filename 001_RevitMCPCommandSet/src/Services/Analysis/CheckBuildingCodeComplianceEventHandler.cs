@@ -62,7 +62,8 @@ namespace RevitMCPCommandSet.Services.Analysis
                             roomViolations.Add($"Ceiling height {heightFt:F1} ft below minimum {MinCeilingHeightFt} ft");
 
                         double hydraulicRadius = perimeterFt > 0 ? (4.0 * areaSqFt) / perimeterFt : 0;
-                        double aspectRatio = perimeterFt * perimeterFt / (16.0 * areaSqFt);
+                        double halfSpread = Math.Sqrt(Math.Max(0, perimeterFt * perimeterFt / 16.0 - areaSqFt));
+                        double aspectRatio = (perimeterFt / 4.0 + halfSpread) / (perimeterFt / 4.0 - halfSpread);
 
                         if (aspectRatio > MaxAspectRatio && areaSqFt > 0)
                             roomViolations.Add($"Aspect ratio {aspectRatio:F1} exceeds maximum {MaxAspectRatio}");
