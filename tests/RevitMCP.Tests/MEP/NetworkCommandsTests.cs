@@ -99,6 +99,8 @@ namespace RevitMCP.Tests.MEP
             Assert.All(pipes, p => Assert.Equal(50, p.Diameter / Mm, 6));
             // The inner diameter follows the 50 mm size (a 1 mm + 4 % wall), not the type's default.
             Assert.All(pipes, p => Assert.Equal(44, p.get_Parameter(BuiltInParameter.RBS_PIPE_INNER_DIAM_PARAM).AsDouble() / Mm, 6));
+            // get_element_details gives each end's radius: half the 50 mm size.
+            Assert.All(Call("get_element_details", new { elementIds = new[] { pipes[0].Id.Value.ToString() } })["elements"][0]["connectors"], c => Assert.Equal(25, (double)c["radiusMm"], 3));
             Assert.Single(Joined(pipes[0]).Intersect(Joined(pipes[1])));
         }
 

@@ -623,10 +623,9 @@ namespace RevitMCPCommandSet.Services.Query
                     // read through a tolerant helper. Sizes are converted
                     // feet -> mm.
                     double? radiusMm = null, widthMm = null, heightMm = null;
-                    // The field named radiusMm carries twice the radius: a round connector with
-                    // radius 0.25 ft gives 0.5 ft, and TryMm turns that into 152.4.
+                    // radiusMm is the radius: a round connector with radius 0.25 ft gives 76.2.
                     if (connector.Shape == ConnectorProfileType.Round)
-                        radiusMm = TryMm(() => connector.Radius * 2.0); // diameter_mm
+                        radiusMm = TryMm(() => connector.Radius);
                     // Width and height are only read for rectangular connectors; oval and other
                     // shapes leave all three size fields null.
                     if (connector.Shape == ConnectorProfileType.Rectangular)
