@@ -86,7 +86,7 @@ namespace Autodesk.Revit.DB
             int edge = Math.Max(16, Math.Min(options.PixelSize, 15000));
             foreach (var v in views)
             {
-                string path = views.Count == 1 ? stem + ext : stem + " - " + ExportNameOf(v) + ext;
+                string path = options.ExportRange != ExportRange.SetOfViews ? stem + ext : stem + " - " + ExportNameOf(v) + ext;
                 int w = options.FitDirection == FitDirectionType.Horizontal ? edge : edge * 4 / 3;
                 int h = options.FitDirection == FitDirectionType.Horizontal ? edge * 3 / 4 : edge;
                 if (ext == ".png") File.WriteAllBytes(path, PlaceholderPng(w, h));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
 
@@ -64,6 +65,11 @@ namespace RevitMCPCommandSet.Services.Views
                         : ImageFileType.JPEGMedium;
 
                     doc.ExportImage(imageOptions);
+                    // Revit names the file of each view of a set "<name> - <view type> - <view name>.<ext>":
+                    // the newest such file is the one reported.
+                    string ext = imageOptions.HLRandWFViewsFileType == ImageFileType.PNG ? ".png" : ".jpg";
+                    filePath = System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filePath)), System.IO.Path.GetFileNameWithoutExtension(filePath) + " - * - " + view.Name + ext)
+                        .OrderByDescending(System.IO.File.GetLastWriteTimeUtc).FirstOrDefault() ?? filePath;
                 }
 
                 SetSuccess("View exported", new { path = filePath });
