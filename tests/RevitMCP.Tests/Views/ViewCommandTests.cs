@@ -195,6 +195,8 @@ namespace RevitMCP.Tests.Views
             var level1 = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Where(v => v.Name == "Level 1").Select(Id).ToArray();
             Assert.True((bool)Call("export_document", new { format = "dwg", folderPath = folder, fileName = "plans", viewIds = level1, approve = true })["success"]);
             Assert.Equal(2, Directory.GetFiles(folder, "plans - *.dwg").Length);
+            // An image of a set of views is named after its view, and that file is the one reported.
+            Assert.True(File.Exists((string)Call("export_document", new { format = "image", folderPath = folder, fileName = "plan", viewIds = level1.Take(1), approve = true })["targetPath"]));
             Assert.Contains("approve:true", (string)Call("export_document", new { format = "ifc", folderPath = folder, fileName = "m" })["error"]);
             // The image is re-encoded with WPF, which this machine does not have (README).
             Assert.Contains("PresentationCore", Call("export_view_image", new { maxEdgePx = 500 }).ToString());

@@ -97,9 +97,9 @@ namespace RevitMCPCommandSet.Services.Export
                         $"export_document: folder '{info.FolderPath}' does not exist. This tool never creates directories - create it first, then retry.");
                 }
 
-                // Only ExportImageFile writes to this exact path; the pdf, dwg and ifc exporters
-                // hand folder and name to Revit separately, so for them the path serves the
-                // dry-run report and the Result payload.
+                // Only ExportImageFile of the current view's region writes to this exact path; the
+                // pdf, dwg and ifc exporters hand folder and name to Revit separately, so for them
+                // the path serves the dry-run report and the Result payload.
                 string targetPath = Path.Combine(info.FolderPath, $"{info.FileName}.{ext}");
 
                 // View resolution happens BEFORE the DryRun early-out so a DryRun still validates viewIds.
@@ -146,6 +146,10 @@ namespace RevitMCPCommandSet.Services.Export
                         break;
                     case "image":
                         ExportImageFile(targetPath, viewIds, warnings);
+                        // Revit names the image of each view of a set "<fileName> - <view type> - <view name>.png":
+                        // the newest such file is reported.
+                        if (viewIds != null && viewIds.Count > 0)
+                            targetPath = Directory.GetFiles(info.FolderPath, info.FileName + " - *.png").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault() ?? targetPath;
                         break;
                     default:
                         throw new System.InvalidOperationException($"Unreachable: format '{format}' has no export dispatch case.");
