@@ -62,6 +62,9 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Kilograms { get; } = U("kilograms");
         public static ForgeTypeId Celsius { get; } = U("celsius");
         public static ForgeTypeId Kelvin { get; } = U("kelvin");
+        public static ForgeTypeId Kilonewtons { get; } = U("kilonewtons");
+        public static ForgeTypeId KilonewtonMeters { get; } = U("kilonewtonMeters");
+        public static ForgeTypeId KilonewtonsPerMeter { get; } = U("kilonewtonsPerMeter");
     }
 
     public static partial class SpecTypeId
@@ -75,6 +78,9 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Angle { get; } = S("angle");
         public static ForgeTypeId Slope { get; } = S("slope");
         public static ForgeTypeId Mass { get; } = S("mass");
+        public static ForgeTypeId Force { get; } = P("structural", "force");
+        public static ForgeTypeId Moment { get; } = P("structural", "moment");
+        public static ForgeTypeId LinearForce { get; } = P("structural", "linearForce");
         public static ForgeTypeId DuctSize { get; } = P("hvac", "ductSize");
         public static ForgeTypeId AirFlow { get; } = P("hvac", "airFlow");
         public static ForgeTypeId HvacVelocity { get; } = P("hvac", "velocity");
@@ -173,6 +179,9 @@ namespace Autodesk.Revit.DB
             U(UnitTypeId.RiseDividedBy1000Millimeters, SpecTypeId.Slope, 0.001, "mm/m", "Rise / 1000 millimeters");
             U(UnitTypeId.Percentage, SpecTypeId.Slope, 0.01, "%", "Percentage");
             U(UnitTypeId.Kilograms, SpecTypeId.Mass, 1, "kg", "Kilograms");
+            U(UnitTypeId.Kilonewtons, SpecTypeId.Force, 1000 / ft, "kN", "Kilonewtons");
+            U(UnitTypeId.KilonewtonMeters, SpecTypeId.Moment, 1000 / ft2, "kN-m", "Kilonewton meters");
+            U(UnitTypeId.KilonewtonsPerMeter, SpecTypeId.LinearForce, 1000, "kN/m", "Kilonewtons per meter");
             U(UnitTypeId.Fixed, SpecTypeId.Number, 1, "", "Fixed");
             U(UnitTypeId.General, SpecTypeId.Number, 1, "", "General");
 

@@ -89,8 +89,8 @@ namespace RevitMCPCommandSet.Services.Structure
                                 double momentZ = loadObj["momentZ"]?.Value<double>() ?? 0;
 
                                 XYZ point = XyzFromMm(x, y, z);
-                                XYZ force = new XYZ(MmToFeet(forceX) * 0.00445, MmToFeet(forceY) * 0.00445, MmToFeet(forceZ) * 0.00445);
-                                XYZ moment = new XYZ(MmToFeet(momentX) * 1.3558, MmToFeet(momentY) * 1.3558, MmToFeet(momentZ) * 1.3558);
+                                XYZ force = new XYZ(UnitUtils.ConvertToInternalUnits(forceX, UnitTypeId.Kilonewtons), UnitUtils.ConvertToInternalUnits(forceY, UnitTypeId.Kilonewtons), UnitUtils.ConvertToInternalUnits(forceZ, UnitTypeId.Kilonewtons));
+                                XYZ moment = new XYZ(UnitUtils.ConvertToInternalUnits(momentX, UnitTypeId.KilonewtonMeters), UnitUtils.ConvertToInternalUnits(momentY, UnitTypeId.KilonewtonMeters), UnitUtils.ConvertToInternalUnits(momentZ, UnitTypeId.KilonewtonMeters));
 
                                 long? hostId = loadObj["hostElementId"]?.Value<long?>();
                                 if (hostId.HasValue && hostId.Value > 0)
@@ -117,8 +117,7 @@ namespace RevitMCPCommandSet.Services.Structure
                                 double force1Y = loadObj["force1Y"]?.Value<double>() ?? 0;
                                 double force1Z = loadObj["force1Z"]?.Value<double>() ?? -1;
 
-                                double loadScaleMmToKn = 0.0146;
-                                XYZ force1 = new XYZ(MmToFeet(force1X) * loadScaleMmToKn, MmToFeet(force1Y) * loadScaleMmToKn, MmToFeet(force1Z) * loadScaleMmToKn);
+                                XYZ force1 = new XYZ(UnitUtils.ConvertToInternalUnits(force1X, UnitTypeId.KilonewtonsPerMeter), UnitUtils.ConvertToInternalUnits(force1Y, UnitTypeId.KilonewtonsPerMeter), UnitUtils.ConvertToInternalUnits(force1Z, UnitTypeId.KilonewtonsPerMeter));
 
                                 var ll = LineLoad.Create(doc, CreateElementId(hostId), force1, XYZ.Zero, lineLoadType);
                                 if (ll != null)
