@@ -214,6 +214,8 @@ namespace RevitMCP.Tests.Views
             Assert.True((bool)Call("create_masking_region", new { boundary = loop.Append(loop[0]).ToArray() })["success"]);
             Assert.True((bool)Call("create_reference_plane", new { bubbleEnd = new { x = 0, y = 0, z = 0 }, freeEnd = new { x = 0, y = 5000, z = 0 } })["success"]);
             Assert.Equal(5000, Math.Round(First<ReferencePlane>().FreeEnd.Y * 304.8, 6));
+            // Two points at one elevation give a plane standing vertical through them.
+            Assert.True(First<ReferencePlane>().Normal.IsAlmostEqualTo(XYZ.BasisX), First<ReferencePlane>().Normal.ToString());
             Assert.Equal(0, (int)Call("create_scope_box", new { action = "list" })["response"]["count"]);
             // A scope box 30 x 20 x 10 ft (made as Revit's UI would) is listed in mm.
             using (doc.Unchecked()) { var sb = doc.AddElement(new Element()); sb.SetCategory(BuiltInCategory.OST_VolumeOfInterest); sb.BoxInternal = new BoundingBoxXYZ { Max = new XYZ(30, 20, 10) }; }

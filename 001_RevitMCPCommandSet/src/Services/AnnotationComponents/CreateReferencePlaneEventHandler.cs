@@ -78,10 +78,11 @@ namespace RevitMCPCommandSet.Services.AnnotationComponents
         private XYZ ComputeCutVector(XYZ bubbleEnd, XYZ freeEnd)
         {
             var direction = (freeEnd - bubbleEnd).Normalize();
-            // Cross product with Z axis gives a perpendicular direction
+            // The cut vector lies in the plane: the horizontal normal (direction × Z) crossed
+            // with the direction gives it, so the plane stands vertical through the line
             if (Math.Abs(direction.Z) < 0.9) // not nearly vertical
             {
-                return XYZ.BasisZ.CrossProduct(direction).Normalize();
+                return direction.CrossProduct(XYZ.BasisZ).CrossProduct(direction).Normalize();
             }
             // For vertical lines, use Y
             return XYZ.BasisY.CrossProduct(direction).Normalize();

@@ -66,8 +66,9 @@ namespace RevitMCPCommandSet.Services.Creation
                     transaction.Start();
                     
                     // The plane is placed in the active view, so the view open at call time
-                    // decides where it appears.
-                    ReferencePlane refPlane = doc.Create.NewReferencePlane(p0, p1, normal, doc.ActiveView);
+                    // decides where it appears. Revit takes a cut vector lying in the plane, so
+                    // normal × dir is passed to give the plane the normal computed above.
+                    ReferencePlane refPlane = doc.Create.NewReferencePlane(p0, p1, normal.CrossProduct(dir), doc.ActiveView);
                     // A null or empty name keeps the name Revit assigns; a name already in use may
                     // make the setter throw and fail the request.
                     if (!string.IsNullOrEmpty(OperationData.Name))
